@@ -1,0 +1,58 @@
+using System;
+using System.Globalization;
+using System.Windows.Data;
+using PririVik.Renletia.DataModel.Types;
+using LanbeLix;
+
+namespace ApplicationFramework.ViewModels
+{
+    /// <summary>
+    /// Strings pass through unchanged, invalid values give null, and acquisition modes are shown by
+    /// detector label.
+    /// </summary>
+    public class AcquisitionModeFullDescriptionConverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            if (value is string)
+            {
+                return value;
+            }
+            if (!ConverterHelper.IsValidValueForConverter<sAcquisitionMode.AcquisitionModes>(value))
+            {
+                return null;
+            }
+            return ((sAcquisitionMode.AcquisitionModes)value).DetectorLabel();
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            throw new NotSupportedException();
+        }
+    }
+
+    public static class AcquisitionModeExtensions
+    {
+        public static string DetectorLabel(this sAcquisitionMode.AcquisitionModes acquisitionMode)
+        {
+            switch (acquisitionMode)
+            {
+                case sAcquisitionMode.AcquisitionModes.Unknown:
+                    return "Unknown acquisition-mode";
+                case sAcquisitionMode.AcquisitionModes.F350Ex485Em535:
+                    return "Nano - RED";
+                case sAcquisitionMode.AcquisitionModes.F420Ex520Em572:
+                    return "Nano - GREEN";
+                case sAcquisitionMode.AcquisitionModes.F473Ex535Em580:
+                    return "Nano - BLUE";
+                case sAcquisitionMode.AcquisitionModes.F350Ex670Em715:
+                    return "Pico - RED";
+                case sAcquisitionMode.AcquisitionModes.LabelFree:
+                    return "LabelFree";
+                default:
+                    // A new enum member without a case here throws when it is displayed.
+                    throw new NotImplementedException(String.Format("Unsupported acquisition-mode '{0}'", acquisitionMode));
+            }
+        }
+    }
+}

@@ -1,0 +1,34 @@
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using AffinityAnalysis.ViewModel.RawInspection;
+using BrinoZo;
+using SciChart.Charting.Model.DataSeries;
+using SciChart.Charting.Visuals;
+
+namespace AffinityAnalysis.Views.RawInspection
+{
+    /// <summary>
+    /// Interaction logic for MSTTraceInspectionView.xaml
+    /// </summary>
+    public partial class MSTTraceInspectionView : UserControl
+    {
+        public MSTTraceInspectionView()
+        {
+            InitializeComponent();
+        }
+
+        private void MSTTracesSciChartSurface_OnMouseUp(object sender, MouseButtonEventArgs e)
+        {
+            var viewModel = (MSTTraceInspectionViewModel) DataContext;
+            // The point is taken relative to the grid lines panel so it shares the plot area's
+            // coordinates with the series.
+            var mousePoint = e.GetPosition(MSTTracesSciChartSurface.GridLinesPanel as UIElement);
+
+            // The series list is reversed so the hit test checks the series drawn last, and so
+            // shown on top, before the ones beneath it.
+            viewModel.HitTest(mousePoint, MSTTracesSciChartSurface.RenderableSeries.Reverse());
+        }
+    }
+}
