@@ -112,6 +112,12 @@ namespace CaldaLio {
 			set { this.TheCapSlow = value; }
 		}
 		/// <summary>
+		/// Gets the capillary scan's id as read from its file.
+		/// </summary>
+		public int CapillariesCount {
+			get { return _capillariesCount; }
+		}
+		/// <summary>
 		/// Gets or sets the cap zero.
 		/// </summary>
 		/// <value>The cap zero.</value>

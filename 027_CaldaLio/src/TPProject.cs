@@ -690,7 +690,7 @@ namespace CaldaLio
 		/// <summary>
 		/// Compares two file format versions on their last, then their middle number.
 		/// </summary>
-		public static int CompareVersion(UInt16[] verA, UInt16[] verB)
+		public static int CompareVersion(UInt16[] verA, params UInt16[] verB)
 		{
 			// The first version number is never compared, e.g. 0.1.5 equals 1.1.5.
 			if (verA[2] > verB[2]) return 1;
