@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace DORTELIN.XControls
+{
+    /// <summary>
+    /// Exists so that a style can target this type instead of the standard Button.
+    /// </summary>
+    public class XButton : Button
+    {
+    }
+}
