@@ -56,7 +56,7 @@ namespace BrinoZo
                     throw new ArgumentException("Can't be infinity", "conversionFactor");
                 // 10e-18 equals 1e-17. The smallest factor in the table, 1e-15 for fM, passes this
                 // check.
-                if (Math.Abs(conversionFactor) < 10e-18)
+                if (System.Math.Abs(conversionFactor) < 10e-18)
                     throw new ArgumentException("Can't be zero, nor smaller than 10e-18", "conversionFactor");
 
                 Name = name;
@@ -199,37 +199,37 @@ namespace BrinoZo
         {
             get
             {
-                if (BaseValue < Math.Pow(10, -15))
+                if (BaseValue < System.Math.Pow(10, -15))
                 {
                     return GetPrettyValueAndUnit(3);
                 }
 
-                if (BaseValue < Math.Pow(10, -12))
+                if (BaseValue < System.Math.Pow(10, -12))
                 {
                     return GetPrettyValueAndUnit(3, "fM");
                 }
 
-                if (BaseValue < Math.Pow(10, -9))
+                if (BaseValue < System.Math.Pow(10, -9))
                 {
                     return GetPrettyValueAndUnit(3, "pM");
                 }
 
-                if (BaseValue < Math.Pow(10, -6))
+                if (BaseValue < System.Math.Pow(10, -6))
                 {
                     return GetPrettyValueAndUnit(3, "nM");
                 }
 
-                if (BaseValue < Math.Pow(10, -3))
+                if (BaseValue < System.Math.Pow(10, -3))
                 {
                     return GetPrettyValueAndUnit(3, "µM");
                 }
 
-                if (BaseValue < Math.Pow(10, 0))
+                if (BaseValue < System.Math.Pow(10, 0))
                 {
                     return GetPrettyValueAndUnit(3, "mM");
                 }
 
-                if (BaseValue < Math.Pow(10, 3))
+                if (BaseValue < System.Math.Pow(10, 3))
                 {
                     return GetPrettyValueAndUnit(3, "M");
                 }

@@ -81,9 +81,9 @@ namespace BrinoZo
           // A range only grows when the element equals next(To) under object Equals; for ints with
           // next = x + 1, the input 1,2,3,5,6 gives ranges 1..3 and 5..6, and a repeated 3 starts
           // a new range.
-          if (Equals(next(lastRange.To), enumerator.Current))
+          if (Equals(next(lastRange.Max), enumerator.Current))
           {
-            lastRange = new Range<T>(lastRange.From, enumerator.Current);
+            lastRange = new Range<T>(lastRange.Min, enumerator.Current);
           }
           else
           {

@@ -15,7 +15,7 @@ namespace BrinoZo
             {
                 // Each character is an uppercase letter A to Z, since Floor(26 * [0,1) + 65) lands
                 // in 65..90.
-                var ch = Convert.ToChar(Convert.ToInt32(Math.Floor(26F * (double)Rnd.NextDouble() + 65F)));
+                var ch = Convert.ToChar(Convert.ToInt32(System.Math.Floor(26F * (double)Rnd.NextDouble() + 65F)));
                 builder.Append(ch);
             }
             return builder.ToString();
@@ -54,7 +54,7 @@ namespace BrinoZo
         {
             // The integer part comes from [min, max - 1), then a fraction below 1 is added; min 0,
             // max 3 gives roughly 0 to 2 before rounding.
-            return Math.Round(Rnd.Next(min, max - 1) + Rnd.NextDouble(), digits);
+            return System.Math.Round(Rnd.Next(min, max - 1) + Rnd.NextDouble(), digits);
         }
 
         public static bool Bool()

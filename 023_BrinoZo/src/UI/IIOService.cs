@@ -1,6 +1,6 @@
 using System.Windows;
 
-namespace BrinoZo.UI
+namespace LanbeLix
 {
     public interface IIOService
     {

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Windows;
 using Microsoft.Win32;
 
-namespace BrinoZo.UI
+namespace LanbeLix
 {
     /// <summary>
     /// Dialogs and message boxes are owned by the application's main window.

@@ -22,7 +22,7 @@ namespace BrinoZo.UndoRedo
 			: this(methodOwner, method, new[] { argument })
 		{}
 
-		public MethodReflectionInvoker(object methodOwner, MethodInfo method, object[] argument)
+		public MethodReflectionInvoker(object methodOwner, MethodInfo method, params object[] argument)
 		{
 			_methodOwner = methodOwner;
 			_method = method;

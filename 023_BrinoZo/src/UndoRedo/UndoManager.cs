@@ -460,7 +460,7 @@ namespace BrinoZo.UndoRedo
         {
             int currentDistance = 0;
             // The sign only tells which stack holds the steps; the walk uses the magnitude.
-            int cleanlinessDistance = Math.Abs(distanceFromCleanliness);
+            int cleanlinessDistance = System.Math.Abs(distanceFromCleanliness);
 
             foreach (var command in stackToUse)
             {
