@@ -139,7 +139,7 @@ namespace Custom.HeaderTreeView
                 // 30 moves later headers down by 10.
                 reference = item.Item == changedItem;
                 if (reference)
-                    offset = changedItem.HeaderHeight - item.Item.HeaderHeight;
+                    offset = changedItem.HeaderHeight - item.HeaderHeight;
             }
         }
 
