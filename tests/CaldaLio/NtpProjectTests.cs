@@ -1,0 +1,58 @@
+using System.IO;
+using CaldaLio;
+using Xunit;
+
+namespace Tests.CaldaLio
+{
+    public class NtpProjectTests
+    {
+        [Fact]
+        public void ProjectWrittenInFormat005IsReadBackWithItsRunsAndTraces()
+        {
+            var path = Path.GetTempFileName();
+            try
+            {
+                var project = new TPProject(path, "binding");
+                project.AddInfoText("Target=Lysozyme");
+                project.AddTPExperiment();
+                project.LastExperiment.AddTPRun();
+                project.LastExperiment.LastRun.AddTimeTrace();
+                project.AddPointToLastTimeTrace(0.5, 100);
+                project.AddPointToLastTimeTrace(1.0, 90);
+                project.WriteToXLOpen();
+                project.WriteToXLAll2Rec();
+                project.WriteToXLClose();
+
+                var read = new TPProject();
+                read.ReadAnyNtpFileFormatFromFile(path);
+
+                Assert.Equal(new ushort[] { 0, 1, 5 }, TPProject.GetNtpFileFormatVersionFromFile(path));
+                Assert.Equal(new[] { "Target=Lysozyme" }, read.GetInfotext());
+                Assert.Equal(1, read.NumberOfExperiments);
+                Assert.Equal(1, read[0].NumberOfRuns);
+                var trace = read[0][0][0];
+                Assert.Equal(2, trace.NumberOfPoints);
+                Assert.Equal(90, trace[1].f, 6);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void FileWithoutMagicNumberHasNoVersion()
+        {
+            var path = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllBytes(path, new byte[12]);
+                Assert.Null(TPProject.GetNtpFileFormatVersionFromFile(path));
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+    }
+}
