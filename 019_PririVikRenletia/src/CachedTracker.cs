@@ -6,7 +6,7 @@ using System.Linq;
 using System.Runtime.Caching;
 using PririVik.Renletia.DataModel;
 using PririVik.Renletia.Exceptions;
-using PririVik.Renletia.Helper.Logging;
+using static PririVik.Renletia.Helper.Logging;
 
 namespace PririVik.Renletia
 {

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using PririVik.Renletia.DataModel;
 using PririVik.Renletia.Helper;
 using PririVik.Renletia.Helper.SQLManagement;
-using PririVik.Renletia.Helper.Logging;
+using static PririVik.Renletia.Helper.Logging;
 
 namespace PririVik.Renletia
 {

@@ -6,7 +6,7 @@ namespace PririVik.Renletia
   /// Provides declaration of the name a <see cref="RenletiaBase"/> deriving class  maps onto.
   /// </summary>
   [AttributeUsage(AttributeTargets.Class)]
-  public class RenletiaClassMapping : Attribute
+  public class RenletiaClassMappingAttribute : Attribute
   {
     public readonly string TableName;
     /// <summary>
@@ -14,7 +14,12 @@ namespace PririVik.Renletia
     /// </summary>
     public readonly int MinorVersion;
 
-    public RenletiaClassMapping(string tableName, int minorVersion)
+    public static class MappingVersions
+    {
+      public const int v201505 = 0;
+    }
+
+    public RenletiaClassMappingAttribute(string tableName, int minorVersion = 0)
     {
       MinorVersion = minorVersion;
       TableName = tableName;

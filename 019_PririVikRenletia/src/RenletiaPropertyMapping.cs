@@ -20,21 +20,29 @@ namespace PririVik.Renletia
     /// An empty string means no default value is given.
     /// </summary>
     public readonly string DdlDefaultValue;
+    /// <summary>
+    /// Not used as a search criterion, so no index is created for it.
+    /// </summary>
+    public readonly bool IsNonQueryable;
 
     public RenletiaPropertyMapping(
       string columnName,
       RenletiaDataTypes sqlLiteType,
-      bool isNullable,
-      bool belongsToTemplate,
+      bool isNullable = true,
+      bool belongsToTemplate = true,
       int existsSinceMinorVersion = 0,
-      string ddlDefaultValue = "")
+      string defaultValue = "",
+      bool isNonQueryable = false,
+      bool isConsolidable = true)
     {
       ColumnName = columnName;
       DataType = sqlLiteType;
       IsNullable = isNullable;
-      BelongsToTemplate = belongsToTemplate;
+      // A value that is not consolidable (an outcome rather than a setting) is not carried into template copies.
+      BelongsToTemplate = belongsToTemplate && isConsolidable;
       ExistsSinceMinorVersion = existsSinceMinorVersion;
-      DdlDefaultValue = ddlDefaultValue;
+      DdlDefaultValue = defaultValue;
+      IsNonQueryable = isNonQueryable;
     }
   }
 }

@@ -11,11 +11,10 @@ using System.Linq;
 using System.Reflection;
 using System.Security.Policy;
 using System.Threading;
-using PririVik.Renletia.DataModel.Math;
 using PririVik.Renletia.DataModel.Types;
 using PririVik.Renletia.Exceptions;
 using PririVik.Renletia.Helper;
-using PririVik.Renletia.Helper.Logging;
+using static PririVik.Renletia.Helper.Logging;
 using PririVik.Renletia.Helper.Migration;
 using PririVik.Renletia.Helper.SQLManagement;
 using BrinoZo;
@@ -588,13 +587,13 @@ namespace PririVik.Renletia.DataModel
                                                                                         t => t,
                                                                                         t =>
                                                                                         t.GetAttributeValue
-                                                                                         <RenletiaClassMapping, string>(
+                                                                                         <RenletiaClassMappingAttribute, string>(
                                                                                              classMapping =>
                                                                                              classMapping.TableName));
             public static readonly Dictionary<string, Type> LookupTypeByTable = Reflection.GetAllNonAbstractSubTypes(typeof(RenletiaBase))
                                                                                     .ToDictionary(
                                                                                         t => t.GetAttributeValue
-                                                                                                  <RenletiaClassMapping,
+                                                                                                  <RenletiaClassMappingAttribute,
                                                                                                       string>(
                                                                                                       classMapping =>
                                                                                                       classMapping
@@ -604,7 +603,7 @@ namespace PririVik.Renletia.DataModel
                                                                                     .ToDictionary(
                                                                                         t => t,
                                                                                         t =>t.GetAttributeValue
-                                                                                                 <RenletiaClassMapping,
+                                                                                                 <RenletiaClassMappingAttribute,
                                                                                                      int>(
                                                                                                      classMapping =>
                                                                                                      classMapping
@@ -1180,7 +1179,8 @@ namespace PririVik.Renletia.DataModel
                         column += " NULL";
                         tableColumns.Add(column);
 
-                        indexColumns.Add(propertyMapping.ColumnName);
+                        if (!propertyMapping.IsNonQueryable)
+                            indexColumns.Add(propertyMapping.ColumnName);
                     }
                     // lists of references are saved to the same column because their child items may be different renletiaTypes. The only thing we can do is store their id's delimited with a ";" 
                 }

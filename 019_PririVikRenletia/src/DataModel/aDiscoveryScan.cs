@@ -1,5 +1,4 @@
 using PririVik.Renletia.DataModel.Types;
-using PririVik.Renletia.Helper.SQLManagement.MethodCallBuilder.SpecializedBuilders;
 
 namespace PririVik.Renletia.DataModel {
   /// <summary>

@@ -1,4 +1,3 @@
-using PririVik.Renletia.Helper.SQLManagement.MethodCallBuilder.SpecializedBuilders;
 
 namespace PririVik.Renletia.DataModel {
   /// <summary>

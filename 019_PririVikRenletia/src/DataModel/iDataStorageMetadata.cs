@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using PririVik.Renletia.Helper.SQLManagement.MethodCallBuilder.SpecializedBuilders;
 
 namespace PririVik.Renletia.DataModel {
   /// <summary>

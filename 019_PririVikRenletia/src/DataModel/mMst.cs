@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
 using PririVik.Renletia.DataModel.Types;
-using PririVik.Renletia.Helper.SQLManagement.MethodCallBuilder.SpecializedBuilders;
 using BrinoZo;
 
 namespace PririVik.Renletia.DataModel {

@@ -1,6 +1,6 @@
 using PririVik.Renletia.DataModel;
 using System.Diagnostics;
-using PririVik.Renletia.Helper.Logging;
+using static PririVik.Renletia.Helper.Logging;
 using Types = PririVik.Renletia.DataModel.Types;
 
 namespace PririVik.Renletia.Helper
@@ -21,22 +21,22 @@ namespace PririVik.Renletia.Helper
         case Types.AnnotationType.AnnotationTypes.mM:
           // Stored mM values become molar: 2.5 mM gives a base value of 0.0025 M.
           baseValue = ann.NumericValue / 1000.0;
-          baseUnit = BrinoZo.Concentration.BaseUnits.M;
+          baseUnit = BrinoZo.Concentration.BaseUnits.Molar;
           break;
         case Types.AnnotationType.AnnotationTypes.gL:
           baseValue = ann.NumericValue;
-          baseUnit = BrinoZo.Concentration.BaseUnits.gL;
+          baseUnit = BrinoZo.Concentration.BaseUnits.GramPerLitre;
           break;
         case Types.AnnotationType.AnnotationTypes.dimless:
           baseValue = ann.NumericValue;
-          baseUnit = BrinoZo.Concentration.BaseUnits.Dimensionless;
+          baseUnit = BrinoZo.Concentration.BaseUnits.Dimless;
           break;
         default:
           // Unknown types are read as dimensionless, so the value keeps its stored number but
           // loses its unit.
           TheTraceSource.TraceEvent(TraceEventType.Warning, 0, "Cannot convert RENLETIA Annotation into a concentration-value, because its type is either an unknown or an inappropriate unit for concentration! Using Fallback!");
           baseValue = ann.NumericValue;
-          baseUnit = BrinoZo.Concentration.BaseUnits.Dimensionless;
+          baseUnit = BrinoZo.Concentration.BaseUnits.Dimless;
           break;
       }
       string originalUnit = ann.TextValue;
@@ -52,17 +52,17 @@ namespace PririVik.Renletia.Helper
       var ann = new Annotation();
       switch (concentration.BaseUnit)
       {
-        case BrinoZo.Concentration.BaseUnits.Dimensionless:
+        case BrinoZo.Concentration.BaseUnits.Dimless:
           ann.AnnotationType = (Types.AnnotationType)Types.AnnotationType.AnnotationTypes.dimless;
           ann.NumericValue = concentration.BaseValue;
           break;
-        case BrinoZo.Concentration.BaseUnits.M:
+        case BrinoZo.Concentration.BaseUnits.Molar:
           ann.AnnotationType = (Types.AnnotationType)Types.AnnotationType.AnnotationTypes.mM;
           // Molar values are stored in mM: 0.0025 M is saved as 2.5, which FromRenletiaAnnotation
           // divides back by 1000.
           ann.NumericValue = concentration.BaseValue * 1000.0;
           break;
-        case BrinoZo.Concentration.BaseUnits.gL:
+        case BrinoZo.Concentration.BaseUnits.GramPerLitre:
           ann.AnnotationType = (Types.AnnotationType)Types.AnnotationType.AnnotationTypes.gL;
           ann.NumericValue = concentration.BaseValue;
           break;
@@ -98,15 +98,15 @@ namespace PririVik.Renletia.Helper
       // Uses the same unit mapping as ToRenletiaAnnotation, so both paths store identical values.
       switch (concentration.BaseUnit)
       {
-        case BrinoZo.Concentration.BaseUnits.Dimensionless:
+        case BrinoZo.Concentration.BaseUnits.Dimless:
           annotation.AnnotationType = (Types.AnnotationType)Types.AnnotationType.AnnotationTypes.dimless;
           annotation.NumericValue = concentration.BaseValue;
           break;
-        case BrinoZo.Concentration.BaseUnits.M:
+        case BrinoZo.Concentration.BaseUnits.Molar:
           annotation.AnnotationType = (Types.AnnotationType)Types.AnnotationType.AnnotationTypes.mM;
           annotation.NumericValue = concentration.BaseValue*1000.0;
           break;
-        case BrinoZo.Concentration.BaseUnits.gL:
+        case BrinoZo.Concentration.BaseUnits.GramPerLitre:
           annotation.AnnotationType = (Types.AnnotationType)Types.AnnotationType.AnnotationTypes.gL;
           annotation.NumericValue = concentration.BaseValue;
           break;

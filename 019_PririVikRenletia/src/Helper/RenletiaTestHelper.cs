@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using PririVik.Renletia.Basic;
 using PririVik.Renletia.DataModel;
 using PririVik.Renletia.DataModel.Types;
 using PririVik.Renletia.Helper;

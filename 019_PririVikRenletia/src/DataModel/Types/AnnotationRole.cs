@@ -31,7 +31,7 @@ namespace PririVik.Renletia.DataModel.Types {
         /// </summary>
         protected override AnnotationRole SingletonFactory(string sqlId) {
             var o = new AnnotationRole { SqlId = sqlId };
-            switch (o) {
+            switch ((AnnotationRoles)o) {
                 case AnnotationRoles.unknown:
                     // Only the literal id "unknown" gets the plain caption; any other id that
                     // mapped to unknown keeps its raw text in both caption and description so it

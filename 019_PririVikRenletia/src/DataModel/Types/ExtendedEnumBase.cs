@@ -31,6 +31,11 @@ namespace PririVik.Renletia.DataModel.Types
 
         public virtual string SqlId { get; protected set; }
 
+        public static TSingleton GetBySqlId(string sqlId)
+        {
+            return CacheOfSingletons.GetOrAdd(sqlId, key => new TSingleton().SingletonFactory(key));
+        }
+
         public override string ToString()
         {
             return SqlId;

@@ -1,6 +1,6 @@
 using System;
 using System.ComponentModel;
-using PririVik.Renletia.Helper.Logging;
+using static PririVik.Renletia.Helper.Logging;
 
 namespace PririVik.Renletia.DataModel.Types
 {

@@ -1,7 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Diagnostics;
-using PririVik.Renletia.Helper.Logging;
+using static PririVik.Renletia.Helper.Logging;
 
 namespace PririVik.Renletia.DataModel.Types {
   /// UI-research supplied data (see GG-3782), describing what distinct shapes are

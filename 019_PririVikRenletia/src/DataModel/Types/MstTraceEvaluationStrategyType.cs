@@ -1,7 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Diagnostics;
-using PririVik.Renletia.Helper.Logging;
+using static PririVik.Renletia.Helper.Logging;
 
 namespace PririVik.Renletia.DataModel.Types {
   /// <summary>

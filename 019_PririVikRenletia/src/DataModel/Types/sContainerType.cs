@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.ComponentModel;
 using PririVik.Renletia.Exceptions;
-using PririVik.Renletia.Helper.Logging;
+using static PririVik.Renletia.Helper.Logging;
 
 namespace PririVik.Renletia.DataModel.Types
 {
