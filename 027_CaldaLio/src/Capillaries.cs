@@ -118,6 +118,18 @@ namespace CaldaLio {
 			get { return _capillariesCount; }
 		}
 		/// <summary>
+		/// Gets the cap offset, which is added to the found positions when UseCapOffset is set.
+		/// </summary>
+		public int CapOffset {
+			get { return TheCapOffset; }
+		}
+		/// <summary>
+		/// Gets whether the cap offset is added to the found positions.
+		/// </summary>
+		public bool UseCapOffset {
+			get { return TheUseCapOffset; }
+		}
+		/// <summary>
 		/// Gets or sets the cap zero.
 		/// </summary>
 		/// <value>The cap zero.</value>
@@ -710,6 +722,20 @@ namespace CaldaLio {
 			// The fields are read in exactly the order WriteToXL writes them, and both must change
 			// together. The "CAPILLARIESSCAN" string written first is not read here.
 			BinaryReader br = TheParentTpProject.BinaryReader;
+			ReadFromXL(br);
+		}
+		/// <summary>
+		/// Loads a capillary scan file: one "CAPILLARIESSCAN" record as WriteToXL writes it.
+		/// </summary>
+		/// <exception cref="System.IO.InvalidDataException">The file does not start with the marker.</exception>
+		public void Load(string fileName) {
+			using (BinaryReader br = new BinaryReader(File.OpenRead(fileName))) {
+				if (br.ReadString() != "CAPILLARIESSCAN") { throw new InvalidDataException(); }
+				ReadFromXL(br);
+			}
+		}
+
+		private void ReadFromXL(BinaryReader br) {
 			TheFirst = br.ReadInt32();
 			TheLast = br.ReadInt32();
 			TheCapDistance = br.ReadInt32();

@@ -261,7 +261,7 @@ namespace ShowCapScan
                 // Get capillary positions from scan 
                 // @@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@
                 System.Collections.Generic.List<int> CapPositions;
-                CapPositions = MyCapillaries.GetCapillaryPositions(2000000, MyCapillaries.CapScanFactor);
+                CapPositions = MyCapillaries.GetCapillaryPositions();
                 
                 // If the use of a capillary offset is requested, add the offset value to the detectet positions
                 // @@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@@
