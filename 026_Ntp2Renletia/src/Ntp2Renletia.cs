@@ -57,7 +57,7 @@ namespace Ntp2Renletia
                 using (new Logging.ActivityScope("Annotating all imported RENLETIA objects as having been imported with this importer version"))
                 {
                     AssemblyName ntp2ntdbAssemblyName = Assembly.GetExecutingAssembly().GetName();
-                    var annImportedWith = new Annotation {AnnotationRole = AnnotationRole.AnnotationRoles.Keyword, AnnotationType = AnnotationType.AnnotationTypes.Text, Caption = "ImportedWith", TextValue = ntp2ntdbAssemblyName.Name + " v" + ntp2ntdbAssemblyName.Version};
+                    var annImportedWith = new Annotation {AnnotationRole = AnnotationRole.AnnotationRoles.appdefined, AnnotationType = AnnotationType.AnnotationTypes.text, Caption = "ImportedWith", TextValue = ntp2ntdbAssemblyName.Name + " v" + ntp2ntdbAssemblyName.Version};
                     // Distinct skips objects added twice, and the SqlId check avoids a second
                     // ImportedWith annotation on the same object.
                     foreach (var objToBeSaved1 in objToBeSaved.Distinct())
@@ -88,7 +88,7 @@ namespace Ntp2Renletia
                     Caption = ntpProject.Name,
                     ParentAction = null,
                     IndexOnParentAction = 0,
-                    State = aBase.States.Finished,
+                    State = aBase.States.Completed,
                     Device = null
                 };
 
@@ -144,7 +144,7 @@ namespace Ntp2Renletia
                         ParentAction = renletiaProject,
                         IndexOnParentAction = GetLastChildActionIndex(objToBeSaved, renletiaProject) + 1,
                         Tag = String.Format("CapScanID={0}", iCap + 1),
-                        State = aBase.States.Finished,
+                        State = aBase.States.Completed,
                         UtcStarted = utcCapScan,
                         UtcFinished = utcCapScan + TimeSpan.FromSeconds(estimatedDurationInSeconds),
                         Tm = double.NaN,
@@ -196,7 +196,7 @@ namespace Ntp2Renletia
                     Caption = "Imported NTP experiment number " + (experimentNumber + 1),
                     ParentAction = parentAction,
                     IndexOnParentAction = GetLastChildActionIndex(objToBeSaved, parentAction) + 1,
-                    State = aBase.States.Finished,
+                    State = aBase.States.Completed,
                     Device = renletiaDevice,
                     ActionLogicImplementationId = actionImplementationName,
                 };
@@ -205,7 +205,7 @@ namespace Ntp2Renletia
                 var experimentContainer = new tContainer
                 {
                     Caption = ntpExperiment.Name,
-                    ContainerType = sContainerType.ContainerTypes.WellPlate96,
+                    ContainerType = sContainerType.ContainerTypes.Mtp_96,
                     ParentContainer = null,
                     IndexOnParentContainer = 0,
                 };
@@ -315,7 +315,7 @@ namespace Ntp2Renletia
                         Caption = "Imported NTP run number " + (iRun + 1),
                         ParentAction = renletiaAction,
                         IndexOnParentAction = GetLastChildActionIndex(objToBeSaved, renletiaAction) + 1,
-                        State = aBase.States.Finished,
+                        State = aBase.States.Completed,
                         Device = renletiaDevice,
                         ActionLogicImplementationId = actionImplementationName
                     };
@@ -342,14 +342,14 @@ namespace Ntp2Renletia
 
                         // Only the first trace seen for a capillary sets its Ligand annotation.
                         // Later runs do not overwrite it.
-                        if (renletiaStep.Annotations.All(a => !a.AnnotationRole.Equals(AnnotationRole.AnnotationRoles.Ligand)))
+                        if (renletiaStep.Annotations.All(a => !a.AnnotationRole.Equals(AnnotationRole.AnnotationRoles.ligand)))
                         {
                             var ligandAnnotation = new Annotation
                             {
                                 Caption = string.IsNullOrWhiteSpace(ntpTimeTrace.Name) ? "Ligand" : ntpTimeTrace.Name,
                                 NumericValue = ntpTimeTrace.Parameter,
-                                AnnotationType = AnnotationType.AnnotationTypes.Numeric, //Float
-                                AnnotationRole = AnnotationRole.AnnotationRoles.Ligand
+                                AnnotationType = AnnotationType.AnnotationTypes.dimless, //Float
+                                AnnotationRole = AnnotationRole.AnnotationRoles.ligand
                             };
                             ligandAnnotation.OverrideCreatedOn(ntpExperiment.TimeStamp.ToUniversalTime()); //createdOn is used in GUI to determine concentration sequences
                             renletiaStep.AddAnnotation(ligandAnnotation);
@@ -363,7 +363,7 @@ namespace Ntp2Renletia
                         double trueDurationOfPhase2; //msec
 
                         //flag used to work around free floating values in some .ntp files
-                        bool detectorTypeHasFreeFloatingValues = ntpExperiment.DetectorType == TPExperiment.eDetectorType.QuadDPLL || ntpExperiment.DetectorType == TPExperiment.eDetectorType.QuadDPLL2;
+                        bool detectorTypeHasFreeFloatingValues = false; // none of the detector types CaldaLio reads (eDetectorType) is a QuadDPLL
 
                         // Only format minor version 5 or later, with both laser times set, uses
                         // the per-trace on/off times. Everything else falls back to the run-level
@@ -508,7 +508,7 @@ namespace Ntp2Renletia
                             Caption = "Imported MST",
                             ParentAction = renletiaRun,
                             IndexOnParentAction = GetLastChildActionIndex(objToBeSaved, renletiaRun) + 1,
-                            State = mstTraceWasAborted ? aBase.States.Aborted : aBase.States.Finished,
+                            State = mstTraceWasAborted ? aBase.States.Cancelled : aBase.States.Completed,
                             Container = renletiaStep,
                             ActionLogicImplementationId = actionImplementationName,
                             UtcStarted = utcTimestamp,
@@ -546,10 +546,10 @@ namespace Ntp2Renletia
                 }
 
                 //annotate each RENLETIA tCapillary in this tContainer with DilutionSeries, etc., - and add to collection
-                var annDilutionSeries = new Annotation {Caption = "DilutionSeries", AnnotationType = AnnotationType.AnnotationTypes.Text,AnnotationRole = AnnotationRole.AnnotationRoles.DilutionSeries};
+                var annDilutionSeries = new Annotation {Caption = "DilutionSeries", AnnotationType = AnnotationType.AnnotationTypes.text,AnnotationRole = AnnotationRole.AnnotationRoles.dilutionseries};
                 annDilutionSeries.OverrideCreatedOn(ntpExperiment.TimeStamp.ToUniversalTime());
 
-                var annTarget = new Annotation {Caption = "Target", NumericValue = ntpExperiment.ConcentrationOne, AnnotationType = AnnotationType.AnnotationTypes.Numeric, AnnotationRole = AnnotationRole.AnnotationRoles.Target};
+                var annTarget = new Annotation {Caption = "Target", NumericValue = ntpExperiment.ConcentrationOne, AnnotationType = AnnotationType.AnnotationTypes.dimless, AnnotationRole = AnnotationRole.AnnotationRoles.target};
                 annTarget.OverrideCreatedOn(ntpExperiment.TimeStamp.ToUniversalTime());
 
                 foreach (var renletiaCapillary in capillaryDictionary.Values)
@@ -593,15 +593,15 @@ namespace Ntp2Renletia
                 case TPExperiment.LEDColor.Blue:                    
                     // Blue maps to NanoBlue only on the Type2_NT115_NTMST__1 hardware. Any other
                     // LED value throws.
-                    return ntpHardwareNumber != TPExperiment.eHardwareNumber.Type2_NT115_NTMST__1 ? sAcquisitionMode.AcquisitionModes.Blue : sAcquisitionMode.AcquisitionModes.NanoBlue;
+                    return sAcquisitionMode.AcquisitionModes.cB;
                 case TPExperiment.LEDColor.Green:
-                    return sAcquisitionMode.AcquisitionModes.Green;
+                    return sAcquisitionMode.AcquisitionModes.cG;
                 case TPExperiment.LEDColor.Red:
-                    return sAcquisitionMode.AcquisitionModes.Red;
+                    return sAcquisitionMode.AcquisitionModes.cR;
                 case TPExperiment.LEDColor.UV:
-                    return sAcquisitionMode.AcquisitionModes.UV;
-                case TPExperiment.LEDColor.UNKNOWN:
-                    return sAcquisitionMode.AcquisitionModes.Unknown;
+                    return sAcquisitionMode.AcquisitionModes.cU;
+                case TPExperiment.LEDColor.Unknown:
+                    return sAcquisitionMode.AcquisitionModes.unknown;
                 default:
                     throw new NotImplementedException("TranslateExcitationWavelengthToAcquisitionMode(): Unhandled LEDColor value!");
             }
@@ -622,20 +622,20 @@ namespace Ntp2Renletia
             switch (ntpExperiment.HardwareNumber)
             {
                 case TPExperiment.eHardwareNumber.NT115:
-                    renletiaDevice.DeviceType = sDeviceType.DeviceTypes.Monolith;
+                    renletiaDevice.DeviceType = sDeviceType.DeviceTypes.NT115nano;
                     break;
-                case TPExperiment.eHardwareNumber.Type2_NT115_NTMST__1:
-                    renletiaDevice.DeviceType = sDeviceType.DeviceTypes.MSTnano;
+                case TPExperiment.eHardwareNumber.NT115Pico:
+                    renletiaDevice.DeviceType = sDeviceType.DeviceTypes.NT115pico;
                     break;
-                case TPExperiment.eHardwareNumber.Type2_NT115_NTMST__2:
-                    renletiaDevice.DeviceType = sDeviceType.DeviceTypes.MST;
+                case TPExperiment.eHardwareNumber.Labelfree:
+                    renletiaDevice.DeviceType = sDeviceType.DeviceTypes.NTLabelFree;
                     break;
-                case TPExperiment.eHardwareNumber.UNKNOWN:
-                    renletiaDevice.DeviceType = sDeviceType.DeviceTypes.Unknown;
+                case TPExperiment.eHardwareNumber.Unknown:
+                    renletiaDevice.DeviceType = sDeviceType.DeviceTypes.unknown;
                     break;
                 default:
                     Logging.TheTraceSource.TraceEvent(TraceEventType.Warning, 0, "Unhandled NTP-experiment HarwareNumber {0}. Mapping it into unknown RENLETIA device type!", ntpExperiment.HardwareNumber.ToString());
-                    renletiaDevice.DeviceType = sDeviceType.DeviceTypes.Unknown;
+                    renletiaDevice.DeviceType = sDeviceType.DeviceTypes.unknown;
                     break;                
             }
                 
