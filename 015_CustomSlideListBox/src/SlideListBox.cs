@@ -9,7 +9,7 @@ using System.Windows.Threading;
 namespace Custom.SlideListBox
 {
     [TemplatePart(Name = "PART_SelectionMarker", Type = typeof(FrameworkElement))]
-    [TemplatePart(Name = "PART_OffsetHelepr", Type = typeof(FrameworkElement))]
+    [TemplatePart(Name = "PART_OffsetHelper", Type = typeof(FrameworkElement))]
     [StyleTypedProperty(Property = "ItemContainerStyle", StyleTargetType = typeof(SlideListBoxItem))]
     public class SlideListBox : ListBox, IDisposable
     {

@@ -1,0 +1,4 @@
+using System.Windows;
+
+// The default style of Sidebar lives in Themes/generic.xaml.
+[assembly: ThemeInfo(ResourceDictionaryLocation.None, ResourceDictionaryLocation.SourceAssembly)]
