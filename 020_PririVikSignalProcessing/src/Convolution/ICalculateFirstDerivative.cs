@@ -2,7 +2,7 @@ namespace PririVik.SignalProcessing.Convolution
 {
     using System.Collections.Generic;
     using PririVik.Renletia.DataModel.Types;
-    using PririVik.Renletia.DataModel.Types.sAcquisitionMode;
+    using static PririVik.Renletia.DataModel.Types.sAcquisitionMode;
 
     /// <summary>
     /// Contract for the first derivative of a melting-curve trace for a detector type.

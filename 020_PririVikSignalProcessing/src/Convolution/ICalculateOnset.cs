@@ -2,7 +2,7 @@ namespace PririVik.SignalProcessing.Convolution
 {
     using System.Collections.Generic;
     using PririVik.Renletia.DataModel.Types;
-    using PririVik.Renletia.DataModel.Types.sAcquisitionMode;
+    using static PririVik.Renletia.DataModel.Types.sAcquisitionMode;
 
     /// <summary>
     /// Contract for the onset of a melting-curve trace, returned as one double for the given

@@ -5,6 +5,7 @@ using System.Linq;
 using Extreme.Statistics;
 using PririVik.Renletia.DataModel.Types;
 using BrinoZo;
+using Math = System.Math;
 
 namespace PririVik.SignalProcessing.Convolution
 {

@@ -4,6 +4,7 @@ using System.Linq;
 using Extreme.Mathematics.Curves;
 using PririVik.Renletia.DataModel.Types;
 using BrinoZo;
+using Math = System.Math;
 
 namespace PririVik.SignalProcessing.Convolution {
 	public class ResampledTrace {

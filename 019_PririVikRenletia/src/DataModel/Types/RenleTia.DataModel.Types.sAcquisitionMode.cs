@@ -61,6 +61,9 @@ namespace PririVik.Renletia.DataModel.Types {
             s10R_dd, //stroboscopic mode 10%, dual detection
             s10R_d1, //stroboscopic mode 10%, detector one
             s10R_d2, //stroboscopic mode 10%, detector two
+
+            // detector types and measurement modes named by the melting-curve analysis of PririVik.SignalProcessing
+            type07, type20, Ratio, MODE_FL_RATIO, MODE_OP_SCATTERING,
         }
 
         protected override sAcquisitionMode SingletonFactory(string sqlId) {
