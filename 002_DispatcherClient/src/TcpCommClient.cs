@@ -43,6 +43,8 @@ namespace DispatcherClient
         public TcpCommClient()
         {
             MyNextToCall = null;
+            // The instrument's address comes from the setting InstrumentAddress (default 127.0.0.1).
+            MyIPAddress = Properties.Settings.Default.InstrumentAddress;
         }
         private String IPAddress { get { return MyIPAddress; } set { MyIPAddress = value; } }
         public Thread ThreadOne { get { return MyThreadOne; } set { MyThreadOne = value; } }

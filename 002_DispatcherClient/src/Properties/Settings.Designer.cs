@@ -12,5 +12,14 @@ namespace DispatcherClient.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("127.0.0.1")]
+        public string InstrumentAddress {
+            get {
+                return ((string)(this["InstrumentAddress"]));
+            }
+        }
     }
 }
