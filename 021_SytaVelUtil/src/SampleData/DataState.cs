@@ -6,6 +6,8 @@ namespace SytaVel.Util.SampleData
     public enum DataState : int
     {
         Live = 0,
-        Working      
+        Working,
+        Error,
+        Warning
     } ;
 }
