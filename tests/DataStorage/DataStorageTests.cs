@@ -205,6 +205,38 @@ namespace Tests.DataStorage
         }
 
         [Fact]
+        public void NonQueryableReferenceGetsNoIndexAndResultsAreLeftOutOfTemplates()
+        {
+            var scan = new aDiscoveryScan
+            {
+                ExcitationPowerLowerLimit = 10, ExcitationPowerOptimizationResult = 42,
+                CapillariesFound = new tContainer { ContainerType = sContainerType.Unknown },
+            };
+            var template = (aDiscoveryScan)scan.CreateTemplateBasedCopy();
+            Assert.Equal(10, template.ExcitationPowerLowerLimit);
+            Assert.True(double.IsNaN(template.ExcitationPowerOptimizationResult));
+            Assert.Null(template.CapillariesFound);
+
+            using (var ds = DS.Create(PathOf("idx.ntdb")))
+            {
+                ds.Save(scan);
+                var connection = ds.GetConnection();
+                try
+                {
+                    using (var command = new SQLiteCommand("SELECT name FROM sqlite_master WHERE type='index' AND tbl_name='aDiscoveryScan'", connection))
+                    using (var reader = command.ExecuteReader())
+                    {
+                        var names = new System.Collections.Generic.List<string>();
+                        while (reader.Read()) names.Add(reader.GetString(0));
+                        Assert.Contains("index_aDiscoveryScan_Container", names);
+                        Assert.DoesNotContain("index_aDiscoveryScan_CapillariesFound", names);
+                    }
+                }
+                finally { ds.ReleaseConnection(); }
+            }
+        }
+
+        [Fact]
         public void OpeningAMissingFileGivesNoStorage()
         {
             Assert.Null(DS.Open(PathOf("missing.ntdb")));
