@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using SciChart.Charting.Model.DataSeries;
+using SciChart.Charting.Visuals;
 using SciChart.Charting.Visuals.Axes;
 using SciChart.Charting.Visuals.PointMarkers;
 using SciChart.Data.Model;
@@ -53,7 +54,7 @@ namespace SciChart.Charting.Visuals.RenderableSeries
     public abstract class BaseRenderableSeries : Control, IRenderableSeries
     {
         public static readonly DependencyProperty DataSeriesProperty = DependencyProperty.Register(
-            nameof(DataSeries), typeof(IDataSeries), typeof(BaseRenderableSeries), new PropertyMetadata(null));
+            nameof(DataSeries), typeof(IDataSeries), typeof(BaseRenderableSeries), new PropertyMetadata(null, OnDataSeriesChanged));
         public static readonly DependencyProperty XAxisIdProperty = DependencyProperty.Register(
             nameof(XAxisId), typeof(string), typeof(BaseRenderableSeries), new PropertyMetadata(AxisBase.DefaultAxisId));
         public static readonly DependencyProperty YAxisIdProperty = DependencyProperty.Register(
@@ -111,6 +112,7 @@ namespace SciChart.Charting.Visuals.RenderableSeries
             set => SetValue(PointMarkerProperty, value);
         }
 
+        public ISciChartSurface ParentSurface { get; set; }
         public IAxis XAxis { get; set; }
         public IAxis YAxis { get; set; }
         public IRenderPassData CurrentRenderPassData { get; set; }
@@ -119,6 +121,13 @@ namespace SciChart.Charting.Visuals.RenderableSeries
         public virtual HitTestInfo HitTest(Point rawPoint, double hitTestRadius, bool interpolate = false) => HitTestInfo.Empty;
 
         public virtual IRange GetXRange() => DataSeries?.XRange;
+
+        private static void OnDataSeriesChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            var surface = ((BaseRenderableSeries)d).ParentSurface;
+            if (e.NewValue is IDataSeries dataSeries && surface != null) dataSeries.ParentSurface = surface;
+            surface?.InvalidateElement();
+        }
 
         private static void OnIsVisibleChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {

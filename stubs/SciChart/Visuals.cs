@@ -1,6 +1,8 @@
 // Stand-in for SciChart (not served here): the chart surface, a plain WPF control that renders nothing.
 using System;
 using System.Collections.ObjectModel;
+using System.Collections.Specialized;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using SciChart.Charting.ChartModifiers;
@@ -46,15 +48,15 @@ namespace SciChart.Charting.Visuals
     public class SciChartSurface : Control, ISciChartSurface
     {
         public static readonly DependencyProperty RenderableSeriesProperty = DependencyProperty.Register(
-            nameof(RenderableSeries), typeof(ObservableCollection<IRenderableSeries>), typeof(SciChartSurface), new PropertyMetadata(null));
+            nameof(RenderableSeries), typeof(ObservableCollection<IRenderableSeries>), typeof(SciChartSurface), new PropertyMetadata(null, OnCollectionChanged));
         public static readonly DependencyProperty XAxisProperty = DependencyProperty.Register(
             nameof(XAxis), typeof(IAxis), typeof(SciChartSurface), new PropertyMetadata(null, OnAxisChanged));
         public static readonly DependencyProperty YAxisProperty = DependencyProperty.Register(
             nameof(YAxis), typeof(IAxis), typeof(SciChartSurface), new PropertyMetadata(null, OnAxisChanged));
         public static readonly DependencyProperty XAxesProperty = DependencyProperty.Register(
-            nameof(XAxes), typeof(AxisCollection), typeof(SciChartSurface), new PropertyMetadata(null));
+            nameof(XAxes), typeof(AxisCollection), typeof(SciChartSurface), new PropertyMetadata(null, OnCollectionChanged));
         public static readonly DependencyProperty YAxesProperty = DependencyProperty.Register(
-            nameof(YAxes), typeof(AxisCollection), typeof(SciChartSurface), new PropertyMetadata(null));
+            nameof(YAxes), typeof(AxisCollection), typeof(SciChartSurface), new PropertyMetadata(null, OnCollectionChanged));
         public static readonly DependencyProperty AnnotationsProperty = DependencyProperty.Register(
             nameof(Annotations), typeof(AnnotationCollection), typeof(SciChartSurface), new PropertyMetadata(null));
         public static readonly DependencyProperty ChartModifierProperty = DependencyProperty.Register(
@@ -177,6 +179,7 @@ namespace SciChart.Charting.Visuals
         public void InvalidateElement()
         {
             if (IsSuspended || IsDisposed) return;
+            AttachAll();
             foreach (var axis in AllAxes()) (axis as AxisBase)?.UpdateDataRange();
             Rendered?.Invoke(this, EventArgs.Empty);
         }
@@ -208,16 +211,44 @@ namespace SciChart.Charting.Visuals
             foreach (var a in YAxes) if (a != YAxis) yield return a;
         }
 
+        /// <summary>Joins series, their data series and the axes to this surface; series get their axes by id.</summary>
+        private void AttachAll()
+        {
+            foreach (var axis in XAxes ?? new AxisCollection()) AttachAxis(axis, true);
+            foreach (var axis in YAxes ?? new AxisCollection()) AttachAxis(axis, false);
+            var axes = AllAxes().ToList();
+            foreach (var series in RenderableSeries ?? new ObservableCollection<IRenderableSeries>())
+            {
+                if (series is BaseRenderableSeries baseSeries) baseSeries.ParentSurface = this;
+                if (series.DataSeries != null) series.DataSeries.ParentSurface = this;
+                series.XAxis = axes.FirstOrDefault(a => a.IsXAxis && a.Id == series.XAxisId);
+                series.YAxis = axes.FirstOrDefault(a => !a.IsXAxis && a.Id == series.YAxisId);
+            }
+        }
+
+        private void AttachAxis(IAxis axis, bool isXAxis)
+        {
+            axis.ParentSurface = this;
+            if (axis is AxisBase axisBase) axisBase.IsXAxis = isXAxis;
+        }
+
+        private static void OnCollectionChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            var surface = (SciChartSurface)d;
+            if (e.OldValue is INotifyCollectionChanged oldCollection) oldCollection.CollectionChanged -= surface.OnItemsChanged;
+            if (e.NewValue is INotifyCollectionChanged newCollection) newCollection.CollectionChanged += surface.OnItemsChanged;
+            surface.InvalidateElement();
+        }
+
+        private void OnItemsChanged(object sender, NotifyCollectionChangedEventArgs e) => InvalidateElement();
+
         private static void OnAxisChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var surface = (SciChartSurface)d;
             bool isX = e.Property == XAxisProperty;
             if (e.OldValue is AxisBase oldAxis) oldAxis.ParentSurface = null;
-            if (e.NewValue is AxisBase newAxis)
-            {
-                newAxis.ParentSurface = surface;
-                newAxis.IsXAxis = isX;
-            }
+            if (e.NewValue is IAxis newAxis) surface.AttachAxis(newAxis, isX);
+            surface.InvalidateElement();
         }
 
         private static void OnChartModifierChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
