@@ -25,20 +25,8 @@ namespace SciChart.Charting.Model.DataSeries
         Hlc
     }
 
-    public enum DataSeriesUpdate
-    {
-        DataChanged,
-        DataSeriesCleared
-    }
-
     public class DataSeriesChangedEventArgs : EventArgs
     {
-        public DataSeriesChangedEventArgs(DataSeriesUpdate dataSeriesUpdate)
-        {
-            DataSeriesUpdate = dataSeriesUpdate;
-        }
-
-        public DataSeriesUpdate DataSeriesUpdate { get; }
     }
 
     public interface IDataSeries : ISuspendable
@@ -218,7 +206,7 @@ namespace SciChart.Charting.Model.DataSeries
         public void ResumeUpdates(IUpdateSuspender suspender)
         {
             DecrementSuspend();
-            if (!IsSuspended && HasDataChanges) RaiseChanged(DataSeriesUpdate.DataChanged);
+            if (!IsSuspended && HasDataChanges) RaiseChanged();
         }
 
         public void DecrementSuspend()
@@ -276,7 +264,7 @@ namespace SciChart.Charting.Model.DataSeries
             _metadata.Clear();
             ExtraRemoveRange(0, -1);
             HasDataChanges = true;
-            if (!IsSuspended) RaiseChanged(DataSeriesUpdate.DataSeriesCleared);
+            if (!IsSuspended) RaiseChanged();
         }
 
         public IDataSeries<TX, TY> Clone()
@@ -303,7 +291,7 @@ namespace SciChart.Charting.Model.DataSeries
         {
             TrimFifo();
             HasDataChanges = true;
-            if (!IsSuspended) RaiseChanged(DataSeriesUpdate.DataChanged);
+            if (!IsSuspended) RaiseChanged();
         }
 
         protected virtual void ExtraInsert(int index, TY[] yValues)
@@ -334,10 +322,10 @@ namespace SciChart.Charting.Model.DataSeries
             }
         }
 
-        private void RaiseChanged(DataSeriesUpdate update)
+        private void RaiseChanged()
         {
             HasDataChanges = false;
-            DataSeriesChanged?.Invoke(this, new DataSeriesChangedEventArgs(update));
+            DataSeriesChanged?.Invoke(this, new DataSeriesChangedEventArgs());
             ParentSurface?.InvalidateElement();
         }
 
@@ -452,7 +440,6 @@ namespace SciChart.Charting.Model.DataSeries
             return new HitTestInfo
             {
                 DataSeriesIndex = index,
-                DataSeriesName = SeriesName,
                 XValue = XList[index],
                 YValue = YList[index],
                 Metadata = _metadata[index]

@@ -18,34 +18,11 @@ namespace SciChart.Core.Utility.Mouse
         Alt
     }
 
-    public enum MouseButtons
-    {
-        None,
-        Left,
-        Middle,
-        Right
-    }
-
     public class ModifierMouseArgs
     {
-        public ModifierMouseArgs()
-        {
-        }
-
-        public ModifierMouseArgs(Point mousePoint, MouseButtons mouseButtons, MouseModifier modifier, int delta, bool isMaster)
-        {
-            MousePoint = mousePoint;
-            MouseButtons = mouseButtons;
-            Modifier = modifier;
-            Delta = delta;
-            IsMaster = isMaster;
-        }
-
         public Point MousePoint { get; set; }
-        public MouseButtons MouseButtons { get; set; }
         public MouseModifier Modifier { get; set; }
         public int Delta { get; set; }
-        public bool IsMaster { get; set; }
         public bool Handled { get; set; }
     }
 }
@@ -151,22 +128,9 @@ namespace SciChart.Charting.Visuals.Annotations
 {
     public interface IAnnotation
     {
-        bool IsHidden { get; set; }
     }
 
     public class AnnotationCollection : ObservableCollection<IAnnotation>
     {
-    }
-
-    public abstract class AnnotationBase : ContentControl, IAnnotation
-    {
-        public static readonly DependencyProperty IsHiddenProperty = DependencyProperty.Register(
-            nameof(IsHidden), typeof(bool), typeof(AnnotationBase), new PropertyMetadata(false));
-
-        public bool IsHidden
-        {
-            get => (bool)GetValue(IsHiddenProperty);
-            set => SetValue(IsHiddenProperty, value);
-        }
     }
 }

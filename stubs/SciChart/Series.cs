@@ -24,14 +24,10 @@ namespace SciChart.Charting.Visuals.RenderableSeries
 
         public bool IsHit { get; set; }
         public int DataSeriesIndex { get; set; }
-        public string DataSeriesName { get; set; }
         public IComparable XValue { get; set; }
         public IComparable YValue { get; set; }
         public IComparable ZValue { get; set; }
         public IPointMetadata Metadata { get; set; }
-        public Point HitTestPoint { get; set; }
-
-        public bool IsEmpty() => DataSeriesIndex < 0 && !IsHit;
     }
 
     public interface IRenderPassData
@@ -156,10 +152,6 @@ namespace SciChart.Charting.Visuals.RenderableSeries
 namespace SciChart.Charting.Visuals.PointMarkers
 {
     public abstract class BasePointMarker : ContentControl
-    {
-    }
-
-    public class EllipsePointMarker : BasePointMarker
     {
     }
 }
