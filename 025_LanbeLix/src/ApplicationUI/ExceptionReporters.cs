@@ -4,9 +4,9 @@ using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows;
-using LanbeLix.Utils;
 using Rollbar;
 using Rollbar.DTOs;
+using Exception = System.Exception;
 
 namespace LanbeLix.ApplicationUI
 {
@@ -98,13 +98,13 @@ namespace LanbeLix.ApplicationUI
                                                    ? Environment.MachineName
                                                    : null;
 
+                var rollbarConfig = new RollbarLoggerConfig(rollbarProjectToken, "production");
+                rollbarConfig.RollbarPayloadManipulationOptions.Reconfigure(new RollbarPayloadManipulationOptions(OnTransformRollbarEvent));
+                rollbarConfig.RollbarPayloadAdditionOptions.Reconfigure(new RollbarPayloadAdditionOptions(pririVikMachineName != null ? new Person(pririVikMachineName) : null));
+                if (!RollbarInfrastructure.Instance.IsInitialized)
+                    RollbarInfrastructure.Instance.Init(new RollbarInfrastructureConfig(rollbarProjectToken, "production"));
                 RollbarLocator.RollbarInstance
-                              .Configure(new RollbarConfig(rollbarProjectToken)
-                              {
-                                  Transform = OnTransformRollbarEvent,
-                                  Person = pririVikMachineName != null ? new Person(pririVikMachineName) : null,
-                                  Environment = "production"
-                              });
+                              .Configure(rollbarConfig);
 
                 // Show error message window:
                 bool? wantsToSend = new ExceptionUnhandledWindow
@@ -131,7 +131,7 @@ namespace LanbeLix.ApplicationUI
                     // After 2 seconds it gives up and only traces the timeout.
                     ManualResetEvent eventSent = new ManualResetEvent(false);
 
-                    RollbarQueueController.Instance.InternalEvent += (o, args) =>
+                    RollbarInfrastructure.Instance.QueueController.InternalEvent += (o, args) =>
                     {
                         var communicationArgs = args as CommunicationEventArgs;
 

@@ -2,9 +2,12 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using static System.Windows.Controls.Grid;
 
 namespace LanbeLix.Controls
 {
+    using Grid = System.Windows.Controls.Grid;
+
     public partial class GridSplitterForMinWidthColumns
     {
         /// <summary>

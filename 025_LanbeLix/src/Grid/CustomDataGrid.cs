@@ -207,7 +207,7 @@ namespace LanbeLix.Grid
 				
 				// The paste starts at the top-left selected cell. IndexOf returns -1 for an item
 				// not in Items, which Math.Max turns into 0.
-				var minRowIndex = SelectedCells.Select(cell => Math.Max(Items.IndexOf(cell.Item), 0)).Min();
+				var minRowIndex = SelectedCells.Select(cell => System.Math.Max(Items.IndexOf(cell.Item), 0)).Min();
 				// In FullRow mode the paste always starts at the first column.
 				var minColumnDisplayIndex = SelectionUnit != DataGridSelectionUnit.FullRow ? SelectedCells.Select(cell => Columns.IndexOf(cell.Column)).Min() : 0;
 

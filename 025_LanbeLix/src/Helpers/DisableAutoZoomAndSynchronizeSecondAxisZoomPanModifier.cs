@@ -1,7 +1,5 @@
 using System.Linq;
 using System.Windows;
-using BrinoZo.Monitoring;
-using BrinoZo.DLL;
 using SciChart.Charting.Visuals.Axes;
 using SciChart.Core.Framework;
 

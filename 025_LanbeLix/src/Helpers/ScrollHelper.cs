@@ -2,8 +2,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using BrinoZo.DLL;
-using BrinoZo.Monitoring;
 
 namespace LanbeLix.Helpers
 {

@@ -9,16 +9,16 @@ namespace LanbeLix.SciChart
         /// <summary>
         /// The cast throws InvalidCastException if the created range is not an IRange&lt;T&gt;.
         /// </summary>
-        public static IRange<T> ToSciChartRange<T>(this Range<T> range)
+        public static IRange<T> ToSciChartRange<T>(this BrinoZo.Range<T> range)
             where T : IComparable
         {
             return (IRange<T>)RangeFactory.NewRange(range.Min, range.Max);
         }
 
-        public static Range<T> ToCoreRange<T>(this IRange<T> range)
+        public static BrinoZo.Range<T> ToCoreRange<T>(this IRange<T> range)
             where T : IComparable
         {
-            return new Range<T>(range.Min, range.Max);
+            return new BrinoZo.Range<T>(range.Min, range.Max);
         }
     }
 }

@@ -61,7 +61,7 @@ namespace LanbeLix.SciChart
                 _fpsAverage.Push(currentFps);
 
             // FPS and FPSChanged change only when the average moves by at least 0.1.
-            if (Math.Abs(_fpsAverage.Current - previousAverage) >= _fpsFormatRoundFactor)
+            if (System.Math.Abs(_fpsAverage.Current - previousAverage) >= _fpsFormatRoundFactor)
                 FPS = double.IsNaN(_fpsAverage.Current) ? "-" : string.Format("{0:0.00}", _fpsAverage.Current);
 
             _lastFrameTime = currentTime;
