@@ -59,15 +59,21 @@ namespace PririVik.SignalProcessing.Convolution
                     var edge = x[i] - x[left] > x[right] - x[i] ? left : right;
                     var range = Math.Abs(x[edge] - x[i]);
                     double sumWeights = 0, sumX = 0, sumXSquared = 0, sumY = 0, sumXY = 0;
-                    for (var k = left; k <= right; k++)
+                    // A window whose points were all weighted out as outliers is fitted without
+                    // the robustness weights.
+                    for (var pass = 0; pass < 2 && sumWeights <= 0; pass++)
                     {
-                        var distance = Math.Abs(x[k] - x[i]);
-                        var w = (range > 0 ? Tricube(distance / range) : 1) * robustnessWeights[k];
-                        sumWeights += w;
-                        sumX += w * x[k];
-                        sumXSquared += w * x[k] * x[k];
-                        sumY += w * y[k];
-                        sumXY += w * x[k] * y[k];
+                        sumWeights = sumX = sumXSquared = sumY = sumXY = 0;
+                        for (var k = left; k <= right; k++)
+                        {
+                            var distance = Math.Abs(x[k] - x[i]);
+                            var w = (range > 0 ? Tricube(distance / range) : 1) * (pass == 0 ? robustnessWeights[k] : 1);
+                            sumWeights += w;
+                            sumX += w * x[k];
+                            sumXSquared += w * x[k] * x[k];
+                            sumY += w * y[k];
+                            sumXY += w * x[k] * y[k];
+                        }
                     }
                     if (sumWeights <= 0)
                         return null;
