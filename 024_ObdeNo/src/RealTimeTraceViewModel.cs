@@ -41,28 +41,28 @@ namespace ObdeNo
 			// captions carried by the model itself.
 			switch (realTimeTraceModel.TraceType)
 			{
-				case TraceTypes.MicroScale:
+				case TraceTypes.Mst:
 					ChartTitle = "MST";
 					XAxisTitle = "Time [s]";
 					YAxisTitle = "Raw fluorescence [counts]";
 
 					break;
 
-				case TraceTypes.XScan:
+				case TraceTypes.Scan_X:
 					ChartTitle = "X-Scan";
 					XAxisTitle = "Position along X-axis [mm]";
 					YAxisTitle = "Raw fluorescence [counts]";
 
 					break;
 
-				case TraceTypes.ZScan:
+				case TraceTypes.Scan_Z:
 					ChartTitle = "Z-Scan";
 					XAxisTitle = "Position along Z-axis [mm]";
 					YAxisTitle = "Raw fluorescence [counts]";
 
 					break;
 
-				case TraceTypes.TemperatureJump:
+				case TraceTypes.TemperatureOverTime:
 					ChartTitle = "Temperature";
 					XAxisTitle = "Time [s]";
 					YAxisTitle = "Temperature [°C]";
@@ -130,7 +130,7 @@ namespace ObdeNo
         public string YAxisID { get { return "DefaultAxisId"; } }
 
         public IDataSeries DataSeries { get { return _dataSeries; } }
-        public RenderableSeriesType RenderableSeriesType { get { return RenderableSeriesType.LineSeries; } }
+        public RenderableSeriesType RenderableSeriesType { get { return RenderableSeriesType.FastLine; } }
 
         public TraceTypes TraceType { get { return _realTimeTraceModel.TraceType; } }
 
