@@ -54,7 +54,7 @@ namespace Extreme.Mathematics
             return this;
         }
 
-        public double[] ToArray()
+        internal double[] ToArray()
         {
             var result = new double[Length];
             CopyTo(result, 0);
