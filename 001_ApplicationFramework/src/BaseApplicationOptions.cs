@@ -153,9 +153,9 @@ namespace ApplicationFramework
             {
                 switch (DefaultSoftwareRenderer)
                 {
-                    case SciChartSoftwareRenderer.HighSpeedRasterizer:
+                    case SciChartSoftwareRenderer.HighSpeed:
                         return typeof (HighSpeedRenderSurface);
-                    case SciChartSoftwareRenderer.HighQualityRasterizer:
+                    case SciChartSoftwareRenderer.HighQuality:
                         return typeof (HighQualityRenderSurface);
                     default:
                         // Any renderer other than the two rasterizers, including the default enum

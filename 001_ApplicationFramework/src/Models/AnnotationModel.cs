@@ -10,7 +10,7 @@ namespace ApplicationFramework.Models
 	/// <summary>
 	/// Wrapper around the annotation entity class providing easy value access.
 	/// </summary>
-	public class AnnotationModel
+	public partial class AnnotationModel
 	{
 		/// <summary>
 		/// Setup annotations all share this fixed key and keep the sample ID in Caption.
@@ -25,8 +25,8 @@ namespace ApplicationFramework.Models
 		/// </summary>
 		private readonly IDictionary<AnnotationRole.AnnotationRoles, Func<Annotation, string>> _keyGetters = new Dictionary<AnnotationRole.AnnotationRoles, Func<Annotation, string>>
 		{
-			{ AnnotationRole.AnnotationRoles.Setup, (a) => SampleIdKey },
-			{ AnnotationRole.AnnotationRoles.Custom, e => e.Caption }
+			{ AnnotationRole.AnnotationRoles.appdefined, (a) => SampleIdKey },
+			{ AnnotationRole.AnnotationRoles.userdefined, e => e.Caption }
 		};
 		
 		/// <summary>
@@ -34,14 +34,14 @@ namespace ApplicationFramework.Models
 		/// </summary>
 		private readonly IDictionary<AnnotationRole.AnnotationRoles, Func<Annotation, string>> _valueGetters = new Dictionary<AnnotationRole.AnnotationRoles, Func<Annotation, string>>
 		{
-			{ AnnotationRole.AnnotationRoles.Setup, a => a.Caption },
-			{ AnnotationRole.AnnotationRoles.Custom, a => a.TextValue }
+			{ AnnotationRole.AnnotationRoles.appdefined, a => a.Caption },
+			{ AnnotationRole.AnnotationRoles.userdefined, a => a.TextValue }
 		};
 		
 		private readonly IDictionary<AnnotationRole.AnnotationRoles, Action<Annotation, string>> _valueSetters = new Dictionary<AnnotationRole.AnnotationRoles, Action<Annotation, string>>
 		{
-			{ AnnotationRole.AnnotationRoles.Setup, (a, value) => { a.Caption = value; } },
-			{ AnnotationRole.AnnotationRoles.Custom, (e, value) => { e.TextValue = value; } }
+			{ AnnotationRole.AnnotationRoles.appdefined, (a, value) => { a.Caption = value; } },
+			{ AnnotationRole.AnnotationRoles.userdefined, (e, value) => { e.TextValue = value; } }
 		};
 
 		/// <summary>
@@ -56,6 +56,9 @@ namespace ApplicationFramework.Models
 		}
 
 		private string _value;
+		/// <summary>
+		/// The annotation value, for instance "87".
+		/// </summary>
 		public string Value
 		{
 			get
@@ -80,13 +83,19 @@ namespace ApplicationFramework.Models
 				ValueChanged(this, EventArgs.Empty);
 		}
 
+		/// <summary>
+		/// Caption, for instance "Residue".
+		/// </summary>
 		public string Key { get; private set; }
 
+		/// <summary>
+		/// Whether the annotation is a custom annotation or comes from an acquisition parameter.
+		/// </summary>
 		public bool IsCustomAnnotation
 		{
 			get
 			{
-				return _entity.AnnotationRole == AnnotationRole.AnnotationRoles.Custom;
+				return _entity.AnnotationRole == AnnotationRole.AnnotationRoles.userdefined;
 			}
 		}
 
@@ -100,8 +109,8 @@ namespace ApplicationFramework.Models
 
 			var annotation = new Annotation();
 			annotation.Caption = key;
-			annotation.AnnotationRole = PririVik.Renletia.DataModel.Types.AnnotationRole.AnnotationRoles.Custom;
-			annotation.AnnotationType = AnnotationType.AnnotationTypes.Text;
+			annotation.AnnotationRole = PririVik.Renletia.DataModel.Types.AnnotationRole.AnnotationRoles.userdefined;
+			annotation.AnnotationType = AnnotationType.AnnotationTypes.text;
 
 			// Value is assigned after construction and replaces what was read from the new entity.
 			// TextValue itself is only written by PersistValue.
@@ -119,8 +128,8 @@ namespace ApplicationFramework.Models
 		{
 			var result = new AnnotationModel(new Annotation
 			                                 	{
-			                                 		AnnotationRole = AnnotationRole.AnnotationRoles.Setup,
-													AnnotationType = AnnotationType.AnnotationTypes.Numeric,
+			                                 		AnnotationRole = AnnotationRole.AnnotationRoles.appdefined,
+													AnnotationType = AnnotationType.AnnotationTypes.dimless,
 													NumericValue = 1
 			                                 	});
 

@@ -3,7 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using PririVik.DataAccess;
-using PririVik.DataAccess.DataStorageWrapper;
+using static PririVik.DataAccess.DataStorageWrapper;
 using PririVik.Renletia.DataModel;
 using BrinoZo;
 using BrinoZo.IO;

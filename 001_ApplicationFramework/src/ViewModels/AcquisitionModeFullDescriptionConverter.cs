@@ -37,17 +37,17 @@ namespace ApplicationFramework.ViewModels
         {
             switch (acquisitionMode)
             {
-                case sAcquisitionMode.AcquisitionModes.Unknown:
+                case sAcquisitionMode.AcquisitionModes.unknown:
                     return "Unknown acquisition-mode";
-                case sAcquisitionMode.AcquisitionModes.F350Ex485Em535:
+                case sAcquisitionMode.AcquisitionModes.cR:
                     return "Nano - RED";
-                case sAcquisitionMode.AcquisitionModes.F420Ex520Em572:
+                case sAcquisitionMode.AcquisitionModes.cG:
                     return "Nano - GREEN";
-                case sAcquisitionMode.AcquisitionModes.F473Ex535Em580:
+                case sAcquisitionMode.AcquisitionModes.cB:
                     return "Nano - BLUE";
-                case sAcquisitionMode.AcquisitionModes.F350Ex670Em715:
+                case sAcquisitionMode.AcquisitionModes.cP:
                     return "Pico - RED";
-                case sAcquisitionMode.AcquisitionModes.LabelFree:
+                case sAcquisitionMode.AcquisitionModes.cU:
                     return "LabelFree";
                 default:
                     // A new enum member without a case here throws when it is displayed.

@@ -12,7 +12,6 @@ using BrinoZo.IO;
 using LanbeLix;
 using BrinoZo.UndoRedo;
 using LanbeLix;
-using LanbeLix.AccessControlSystem;
 using LanbeLix.Alerts;
 using LanbeLix.Helpers;
 
@@ -424,7 +423,7 @@ namespace ApplicationFramework.ViewModels
 			{
 				_errorManager.Alerts.Add(new AlertElement
 				                         	{
-				                         		AlertType = AlertType.Info,
+				                         		AlertType = AlertType.Information,
 				                         		Name = "No project created",
 				                         		Description = "Please choose a file for saving the new project. You can only measure after saving the project, because data is automatically saved as it is being acquired."
 				                         	});

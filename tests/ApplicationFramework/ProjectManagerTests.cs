@@ -1,0 +1,134 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading.Tasks;
+using ApplicationFramework.Models;
+using BrinoZo.IO;
+using BrinoZo.UndoRedo;
+using PririVik.DataAccess;
+using PririVik.Renletia.DataModel;
+using PririVik.Renletia.Helper.SQLManagement;
+using Xunit;
+
+namespace Tests.ApplicationFramework
+{
+    public class ProjectManagerTests : IDisposable
+    {
+        // The two abstract halves of the framework, filled in as the program's own project model does (Caption/Comments).
+        private class TestProject : ProjectModelBase
+        {
+            public TestProject(IDataAccess dataAccess, IDataStorageWrapper dataStorage, Project entity, bool isTemporaryProject)
+                : base(dataAccess, dataStorage, entity, isTemporaryProject)
+            {
+                Name = entity.Caption ?? "";
+                Comments = entity.Comments;
+            }
+
+            protected override Project SaveAs(ITransactionScope transaction, IDataStorageWrapper newDataStorage)
+            {
+                Entity.Caption = Name;
+                Entity.Comments = Comments;
+                return DataAccess.SaveCopy(Entity, transaction);
+            }
+        }
+
+        private class TestProjectManager : ProjectManager<TestProject>
+        {
+            public TestProjectManager() : base(new DataAccess(), new UndoManager()) { }
+
+            public override string ReadWriteFileExtension => ".nta";
+
+            protected override TestProject CreateProject(IDataStorageWrapper dataStorageWrapper, bool isTemporaryProject)
+                => new TestProject(DataAccess, dataStorageWrapper, new Project(), isTemporaryProject);
+
+            protected override Task<TestProject> LoadProject(IDataStorageWrapper dataStorageWrapper, Project projectEntity)
+                => Task.Run(() => new TestProject(DataAccess, dataStorageWrapper, projectEntity, false));
+        }
+
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "af-" + Guid.NewGuid().ToString("N"));
+        private readonly TestProjectManager _manager;
+
+        public ProjectManagerTests()
+        {
+            DataAccessModule.Initialize(new TraceSource("Tests.ApplicationFramework"));
+            Directory.CreateDirectory(_folder);
+            _manager = new TestProjectManager();
+        }
+
+        public void Dispose()
+        {
+            _manager.CloseCurrecaldaLioAsync().Wait();
+            Directory.Delete(_folder, true);
+        }
+
+        [Fact]
+        public async Task NewProjectIsWrittenSavedAndReopenedWithItsValues()
+        {
+            var path = Path.Combine(_folder, "run1.nta");
+            await _manager.NewCurrecaldaLioAsync(path);
+            Assert.True(File.Exists(path));
+            Assert.Equal(path, _manager.CurrecaldaLio.Path);
+
+            _manager.CurrecaldaLio.Name = "Binding run";
+            _manager.CurrecaldaLio.Comments = "Lysozyme, 16 capillaries";
+            Assert.True(await _manager.SaveCurrecaldaLioAsync());
+            await _manager.CloseCurrecaldaLioAsync();
+            Assert.Null(_manager.CurrecaldaLio);
+
+            Assert.True(await _manager.LoadCurrecaldaLioAsync(path));
+            Assert.Equal("Binding run", _manager.CurrecaldaLio.Name);
+            Assert.Equal("Lysozyme, 16 capillaries", _manager.CurrecaldaLio.Comments);
+            Assert.False(_manager.CurrecaldaLio.IsTemporaryProject);
+
+            // Opening the file that is open now first moves to a temporary project, so the file's lock is let go.
+            var reopened = _manager.CurrecaldaLio;
+            Assert.True(await _manager.LoadCurrecaldaLioAsync(path));
+            Assert.NotSame(reopened, _manager.CurrecaldaLio);
+            Assert.Equal("Binding run", _manager.CurrecaldaLio.Name);
+        }
+
+        [Fact]
+        public async Task TemporaryProjectSavedAsFileBecomesThatFile()
+        {
+            await _manager.NewCurrecaldaLioAsync(TempUtils.GetTempFileName(true), true);
+            Assert.True(_manager.CurrecaldaLio.IsTemporaryProject);
+            Assert.Equal("", _manager.CurrecaldaLio.Path);
+
+            var path = Path.Combine(_folder, "saved.nta");
+            _manager.CurrecaldaLio.Name = "Kept";
+            Assert.True(await _manager.SaveAsCurrecaldaLioAsync(path));
+            Assert.False(_manager.CurrecaldaLio.IsTemporaryProject);
+            Assert.Equal(path, _manager.CurrecaldaLio.Path);
+            await _manager.CloseCurrecaldaLioAsync();
+
+            Assert.True(await _manager.LoadCurrecaldaLioAsync(path));
+            Assert.Equal("Kept", _manager.CurrecaldaLio.Name);
+        }
+
+        [Theory]
+        [InlineData("missing.nta", false)]
+        [InlineData("other.txt", true)]
+        [InlineData("noextension", true)]
+        public async Task FilesThatCannotBeOpenedLeaveTheCurrentProject(string name, bool exists)
+        {
+            await _manager.NewCurrecaldaLioAsync(Path.Combine(_folder, "current.nta"));
+            var current = _manager.CurrecaldaLio;
+            var path = Path.Combine(_folder, name);
+            if (exists) File.WriteAllText(path, "not a project");
+
+            Assert.False(_manager.CanOpenProject(path));
+            Assert.False(await _manager.LoadCurrecaldaLioAsync(path));
+            Assert.Same(current, _manager.CurrecaldaLio);
+        }
+
+        [Fact]
+        public async Task NewProjectInAMissingFolderThrowsAndKeepsTheCurrentProject()
+        {
+            await _manager.NewCurrecaldaLioAsync(Path.Combine(_folder, "current.nta"));
+            var current = _manager.CurrecaldaLio;
+
+            await Assert.ThrowsAsync<DirectoryNotFoundException>(() => _manager.NewCurrecaldaLioAsync(Path.Combine(_folder, "no", "such", "p.nta")));
+            Assert.Same(current, _manager.CurrecaldaLio);
+        }
+    }
+}
