@@ -13,10 +13,10 @@ using AffinityAnalysis.ViewModel;
 using AffinityAnalysis.ViewModel.CompareResults;
 using AffinityAnalysis.ViewModel.RawInspection;
 using Autofac;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Shapes;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Shapes;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
 using PririVik.Renletia.DataModel;
 using PririVik.Renletia.DataModel.Types;
 using LanveRo.Model;
@@ -24,10 +24,10 @@ using LanveRo.Model.Fitting;
 using LanveRo.Model.PipelineModel;
 using BrinoZo;
 using BrinoZo.IO;
-using PdfSharp.Drawing;
-using PdfSharp.Pdf;
-using Color = MigraDoc.DocumentObjectModel.Color;
-using Paragraph = MigraDoc.DocumentObjectModel.Paragraph;
+using PdfSharpCore.Drawing;
+using PdfSharpCore.Pdf;
+using Color = MigraDocCore.DocumentObjectModel.Color;
+using Paragraph = MigraDocCore.DocumentObjectModel.Paragraph;
 
 namespace AffinityAnalysis.Framework
 {

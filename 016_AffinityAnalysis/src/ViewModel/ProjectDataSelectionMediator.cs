@@ -67,13 +67,6 @@ namespace AffinityAnalysis.ViewModel
         }
     }
 
-    public interface IProjectDataSelectionMediator
-    {
-        DelegateCommand<string[]> SwitchToDataSelectionAndLoadCommand { get; }
-        void SwitchToDataSelectionView();
-        void SwitchToWorkflowStep(IWorkflowViewModel workflowStep);
-    }
-
     /// <summary>
     /// No-op version for use where no main window exists; every call does nothing.
     /// </summary>

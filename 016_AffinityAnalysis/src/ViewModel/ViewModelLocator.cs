@@ -1,7 +1,5 @@
 using AffinityAnalysis.Framework;
-using AffinityAnalysis.Helper;
 using AffinityAnalysis.Model;
-using AffinityAnalysis.Services;
 using BrinoZo;
 using LanbeLix.Alerts;
 using System;
@@ -9,9 +7,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Windows;
 using Autofac;
-using AffinityAnalysis.Framework.Wrappers;
 using BrinoZo.UndoRedo;
-using BrinoZo.File;
 using AffinityAnalysis.ViewModel.ProjectTree;
 using AffinityAnalysis.ViewModel.RawInspection;
 using AffinityAnalysis.ViewModel.DataSelection;

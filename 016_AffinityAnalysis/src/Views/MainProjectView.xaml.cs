@@ -2,7 +2,6 @@ using System;
 using AffinityAnalysis.Framework;
 using AffinityAnalysis.ViewModel;
 using AffinityAnalysis.ViewModel.ProjectTree;
-using AffinityAnalysis.ViewModel.ToolsBar;
 using Autofac;
 using LanbeLix;
 using System.Windows;
@@ -13,10 +12,8 @@ using System.Globalization;
 using System.Linq;
 using System.IO;
 using BrinoZo;
-using Common.SharedResourceDictionary.CoreDisplayNames.DisplayValueConverters;
 using BrinoZo.Async;
 using Custom.HeaderTreeView;
-using Custom.HeaderTreeView.Behavior;
 using Custom.Sidebar;
 using DragEventArgs = System.Windows.DragEventArgs;
 

@@ -2,7 +2,6 @@ using AffinityAnalysis.ViewModel;
 using DORTELIN.XControls;
 using BrinoZo.UndoRedo;
 using LanbeLix.Alerts;
-using LanbeLix.Framework;
 using SciChart.Charting.Visuals;
 using System;
 using System.Collections.Generic;

@@ -4,12 +4,8 @@ using SciChart.Charting.Model.DataSeries;
 
 namespace AffinityAnalysis.ViewModel.DataSelection
 {
-    public interface IMSTDataSelectionViewModel
+    public partial interface IMSTDataSelectionViewModel
     {
-        string Name { get; }
-        double Value { get; }
-        double TemperatureMeasured { get; }
-        double TemperatureSetpoint { get; }
         /// <summary>
         /// Async because building the normalized series can take time. Callers must await it before
         /// binding.

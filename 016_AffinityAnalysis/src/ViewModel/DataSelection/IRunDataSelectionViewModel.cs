@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using LanveRo.Model;
 using BrinoZo;
-using BrinoZo.RunViewModel;
 using LanbeLix.SciChart;
 
 namespace AffinityAnalysis.ViewModel.DataSelection

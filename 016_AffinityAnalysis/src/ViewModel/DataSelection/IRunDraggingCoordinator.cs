@@ -17,6 +17,4 @@ namespace AffinityAnalysis.ViewModel.DataSelection
         /// </summary>
         void StopDragging();
     }
-
-    public delegate void MergeSetsRunChangedEventHandler(object sender, MergeSetRunsChangedEventArgs eventArgs);
 }

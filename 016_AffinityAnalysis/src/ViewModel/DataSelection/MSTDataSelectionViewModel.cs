@@ -1,7 +1,6 @@
 namespace AffinityAnalysis.ViewModel.DataSelection
 {
 	using System.Threading.Tasks;
-    using ApplicationFramework.SciChart;
     using AffinityAnalysis.Framework;
     using LanveRo.Model;
     using BrinoZo;
@@ -12,7 +11,7 @@ namespace AffinityAnalysis.ViewModel.DataSelection
     /// <summary>
     /// Interface for <see cref="MSTDataSelectionViewModel"/> and <see cref="DesignerMST"/>
     /// </summary>
-    public interface IMSTDataSelectionViewModel
+    public partial interface IMSTDataSelectionViewModel
     {
         /// <summary>
         /// Gets the name.
@@ -33,12 +32,6 @@ namespace AffinityAnalysis.ViewModel.DataSelection
         /// Gets the temperature setpoint.
         /// </summary>
         double TemperatureSetpoint { get; }
-
-        /// <summary>
-        /// Gets the <see cref="XyDataSeries{XDataType,YDataType}"/> of <see cref="double"/> normalized to a range between 0 and 1.
-        /// </summary>
-        /// <returns>The <see cref="XyDataSeries{XDataType,YDataType}"/> of <see cref="double"/> normalized to a range between 0 and 1.</returns>
-        Task<XyDataSeries<double, double>> GetNormalizedMstDataSeriesAsync();
     }
 
     /// <summary>

@@ -5,7 +5,6 @@ using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Media;
-using AffinityAnalysis.Business;
 using AffinityAnalysis.Framework;
 using AffinityAnalysis.ViewModel.SciChartHelpers;
 using PririVik.Renletia.DataModel.Types;

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using MO.AffinityAnalysis.Framework.KDA;
 using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
@@ -238,6 +240,15 @@ namespace AffinityAnalysis.ViewModel.ProjectTree {
             get;
             private set;
         }
+
+        public TargetKdValueDefinition CurrentTargetValueDefinition {
+            get;
+            set;
+        }
+
+        public IList<TargetKdValueDefinition> AvailableTargetValueDefinitions {
+            get;
+        } = new List<TargetKdValueDefinition>();
 
         /// <summary>
         /// Changes the underlying model analysis mode to MST.

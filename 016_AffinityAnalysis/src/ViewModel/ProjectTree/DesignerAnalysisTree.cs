@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using MO.AffinityAnalysis.Framework.KDA;
 using BrinoZo;
 using System;
 using System.Collections.ObjectModel;
@@ -115,6 +117,15 @@ namespace AffinityAnalysis.ViewModel.ProjectTree {
             get;
             private set;
         }
+
+        public TargetKdValueDefinition CurrentTargetValueDefinition {
+            get;
+            set;
+        }
+
+        public IList<TargetKdValueDefinition> AvailableTargetValueDefinitions {
+            get;
+        } = new List<TargetKdValueDefinition>();
 
         public DelegateCommand ChangeAnalysisModeToMSTCommand {
             get;

@@ -22,7 +22,7 @@ namespace AffinityAnalysis.ViewModel.ProjectTree
     /// Tree node for one analysis and its merge sets. The dragging flags show whether the run being
     /// dragged may be dropped here.
     /// </summary>
-    public interface IAnalysisTreeViewModel
+    public partial interface IAnalysisTreeViewModel
     {
         string Name { get; set; }
         DateTime TimeStamp { get; }

@@ -7,7 +7,7 @@ namespace AffinityAnalysis.ViewModel.ProjectTree
     /// Analysis node. ProjectTreeBindableSelectedItemBehavior treats it as the parent of merge set,
     /// run and MST nodes when locating a selection.
     /// </summary>
-    public interface IAnalysisTreeViewModel : IProjectTreeViewModel
+    public partial interface IAnalysisTreeViewModel : IProjectTreeViewModel
     {
         /// <summary>
         /// Gets or sets the current target value definition.

@@ -3,7 +3,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using AffinityAnalysis.Framework;
 using ApplicationFramework.Models;
-using ApplicationFramework.ViewModel;
 using AffinityAnalysis.ViewModel.DataSelection;
 using LanveRo.Model;
 using BrinoZo;
