@@ -12,6 +12,7 @@ using PririVik.Renletia.Helper.SQLManagement;
 using LanveRo.Model.Fitting;
 using LanveRo.Model.PipelineModel;
 using BrinoZo;
+using Math = System.Math;
 using BrinoZo.PropertyWrapper;
 
 namespace LanveRo.Model
@@ -62,7 +63,7 @@ namespace LanveRo.Model
                 // A passed-in InitialFluorescence evaluator is reused. Otherwise a fresh one with
                 // the default strategy is created, so this field is never null.
                 InitialFluorescenceResponseEvaluatorModel = createResponseEvaluatorModel as InitialFluorescenceResponseEvaluatorModel
-                                                            ?? new InitialFluorescenceResponseEvaluatorModel{EvaluationStrategy = IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.DefaultEvaluationStrategy};
+                                                            ?? new InitialFluorescenceResponseEvaluatorModel{EvaluationStrategy = IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.IniFluoOfPhase1};
 
                 if (loading)
                 {
@@ -83,12 +84,12 @@ namespace LanveRo.Model
                     InitialFluorescenceResponseEvaluatorModel.EvaluationStrategy = renletiaAnalysis.IniFluoEvaluationStrategy;
 
                     // ANALYSIS TYPE-----------------------------
-                    switch (renletiaAnalysis.AffinityAnalysisType.Value)
+                    switch ((AffinityAnalysisType.AffinityAnalysisTypes)renletiaAnalysis.AffinityAnalysisType)
                     {
-                        case AffinityAnalysisType.AffinityAnalysisTypes.MstAffinityAnalysis:
+                        case AffinityAnalysisType.AffinityAnalysisTypes.mst:
                             AnalysisSetMode = AnalysisSetMode.MST;
                             break;
-                        case AffinityAnalysisType.AffinityAnalysisTypes.InitialFluorescenceAffinityAnalysis:
+                        case AffinityAnalysisType.AffinityAnalysisTypes.iniFluo:
                             AnalysisSetMode = AnalysisSetMode.InitialFluorescence;
                             break;
                         default:
@@ -105,15 +106,15 @@ namespace LanveRo.Model
 
                     // An unknown stored chart type falls back to Fnorm. Save uses the same
                     // fallback, so the two stay symmetric.
-                    switch (renletiaAnalysis.ChartTypeForComparison.Value)
+                    switch ((ChartType.ChartTypes)renletiaAnalysis.ChartTypeForComparison)
                     {
-                        case ChartType.ChartTypes.Fnorm:
+                        case ChartType.ChartTypes.DRraw:
                             NormalizationMode = NormalizationModes.Fnorm;
                             break;
-                        case ChartType.ChartTypes.DeltaFNorm:
+                        case ChartType.ChartTypes.DRdelta:
                             NormalizationMode = NormalizationModes.DeltaFNorm;
                             break;
-                        case ChartType.ChartTypes.FractionBound:
+                        case ChartType.ChartTypes.DRfraction:
                             NormalizationMode = NormalizationModes.FractionBound;
                             break;
                         default:
@@ -126,7 +127,7 @@ namespace LanveRo.Model
                     // The ORDER BY keeps the stored merge-set order, which Save writes as each
                     // set's index. Adding the sets fires MergeSetGotAdded, which wires each set to
                     // the evaluator and the normalization mode.
-                    MergeSets.Add(mergeSetList.Select(renletiaMergeSet => new MergeSetModel(renletiaMergeSet, _responseEvaluatorPropertyWrapper, withComputation: true)));
+                    MergeSets.Add(mergeSetList.Select(renletiaMergeSet => new MergeSetModel(renletiaMergeSet, _responseEvaluatorPropertyWrapper, loading: true)));
                 }
                 else
                 {
@@ -354,7 +355,7 @@ namespace LanveRo.Model
         public event EventHandler UseKdFitEquationChanged;
         public bool UseKdFitEquation
         {
-            get { return _enabledFitEquationTypes.Contains(FitEquationType.KdFitEquation); }
+            get { return _enabledFitEquationTypes.Contains(FitEquationType.FitEquationTypes.kd); }
             set
             {
                 if (value == UseKdFitEquation) return;
@@ -363,13 +364,13 @@ namespace LanveRo.Model
                     // Each merge set's model for this equation is created or fetched and given the
                     // current normalization mode before the type is enabled. This way, listeners
                     // reacting to the collection change see fit models that are already set up.
-                    MergeSets.ForEach(ms => ms.GetOrCreateFitEquationModel(FitEquationType.KdFitEquation).CurrentNormalizationMode = _normalizationMode);
-                    _enabledFitEquationTypes.Add(FitEquationType.KdFitEquation);
+                    MergeSets.ForEach(ms => ms.GetOrCreateFitEquationModel(FitEquationType.FitEquationTypes.kd).CurrentNormalizationMode = _normalizationMode);
+                    _enabledFitEquationTypes.Add(FitEquationType.FitEquationTypes.kd);
                 }
                 else
                 {
                     // Removes every matching entry, so duplicates are handled too.
-                    _enabledFitEquationTypes.Remove(_enabledFitEquationTypes.Where(fet => fet.Equals(FitEquationType.KdFitEquation)).ToList());
+                    _enabledFitEquationTypes.Remove(_enabledFitEquationTypes.Where(fet => fet.Equals(FitEquationType.FitEquationTypes.kd)).ToList());
                 }
                 OnUseKdFitModelChanged();
                 OnListOfMetaDataLabelsAndValuesChanged();
@@ -386,7 +387,7 @@ namespace LanveRo.Model
         public event EventHandler UseHillFitEquationChanged;
         public bool UseHillFitEquation
         {
-            get { return _enabledFitEquationTypes.Contains(FitEquationType.Hill); }
+            get { return _enabledFitEquationTypes.Contains(FitEquationType.FitEquationTypes.hill); }
             set
             {
                 if (value == UseHillFitEquation) return;
@@ -394,12 +395,12 @@ namespace LanveRo.Model
                 {
                     // Same order as for Kd: the fit models are prepared before the type is
                     // enabled.
-                    MergeSets.ForEach(ms => ms.GetOrCreateFitEquationModel(FitEquationType.Hill).CurrentNormalizationMode = _normalizationMode);
-                    _enabledFitEquationTypes.Add(FitEquationType.Hill);
+                    MergeSets.ForEach(ms => ms.GetOrCreateFitEquationModel(FitEquationType.FitEquationTypes.hill).CurrentNormalizationMode = _normalizationMode);
+                    _enabledFitEquationTypes.Add(FitEquationType.FitEquationTypes.hill);
                 }
                 else
                 {
-                    _enabledFitEquationTypes.Remove(_enabledFitEquationTypes.Where(fet => fet.Equals(FitEquationType.Hill)).ToList());
+                    _enabledFitEquationTypes.Remove(_enabledFitEquationTypes.Where(fet => fet.Equals(FitEquationType.FitEquationTypes.hill)).ToList());
                 }
                 OnUseHillFitModelChanged();
                 OnListOfMetaDataLabelsAndValuesChanged();
@@ -589,22 +590,22 @@ namespace LanveRo.Model
             switch (HotColdRegionModel.HotColdRegionMode)
             {
                 case HotColdRegionState.Manual:
-                    renletiaAnalysis.MstTraceEvaluationStrategy = MstTraceEvaluationStrategyType.MstTraceEvaluationStrategyTypes.ManualAdjust;
+                    renletiaAnalysis.MstTraceEvaluationStrategy = MstTraceEvaluationStrategyType.MstTraceEvaluationStrategyTypes.m;
                     break;
                 case HotColdRegionState.ThermophoresisAndTJump:
-                    renletiaAnalysis.MstTraceEvaluationStrategy = MstTraceEvaluationStrategyType.MstTraceEvaluationStrategyTypes.AutodetectThermoTransientPhase;
+                    renletiaAnalysis.MstTraceEvaluationStrategy = MstTraceEvaluationStrategyType.MstTraceEvaluationStrategyTypes.jt;
                     break;
                 case HotColdRegionState.Thermophoresis:
-                    renletiaAnalysis.MstTraceEvaluationStrategy = MstTraceEvaluationStrategyType.MstTraceEvaluationStrategyTypes.AutodetectThermoPhase;
+                    renletiaAnalysis.MstTraceEvaluationStrategy = MstTraceEvaluationStrategyType.MstTraceEvaluationStrategyTypes.t;
                     break;
                 case HotColdRegionState.TJump:
-                    renletiaAnalysis.MstTraceEvaluationStrategy = MstTraceEvaluationStrategyType.MstTraceEvaluationStrategyTypes.AutodetectTemperatureTransientPhase;
+                    renletiaAnalysis.MstTraceEvaluationStrategy = MstTraceEvaluationStrategyType.MstTraceEvaluationStrategyTypes.j;
                     break;
                 case HotColdRegionState.DefaultOnTime:
-                    renletiaAnalysis.MstTraceEvaluationStrategy = MstTraceEvaluationStrategyType.MstTraceEvaluationStrategyTypes.DefaultOnTime;
+                    renletiaAnalysis.MstTraceEvaluationStrategy = MstTraceEvaluationStrategyType.MstTraceEvaluationStrategyTypes.o;
                     break;
                 default:
-                    renletiaAnalysis.MstTraceEvaluationStrategy = MstTraceEvaluationStrategyType.MstTraceEvaluationStrategyTypes.ManualAdjust;
+                    renletiaAnalysis.MstTraceEvaluationStrategy = MstTraceEvaluationStrategyType.MstTraceEvaluationStrategyTypes.m;
                     break;
             }
             // Saves the computed region bounds, not the raw user values, so autodetected regions
@@ -623,10 +624,10 @@ namespace LanveRo.Model
             switch (AnalysisSetMode)
             {
                 case AnalysisSetMode.MST:
-                    renletiaAnalysis.AffinityAnalysisType = AffinityAnalysisType.AffinityAnalysisTypes.MstAffinityAnalysis;
+                    renletiaAnalysis.AffinityAnalysisType = AffinityAnalysisType.AffinityAnalysisTypes.mst;
                     break;
                 case AnalysisSetMode.InitialFluorescence:
-                    renletiaAnalysis.AffinityAnalysisType = AffinityAnalysisType.AffinityAnalysisTypes.InitialFluorescenceAffinityAnalysis;
+                    renletiaAnalysis.AffinityAnalysisType = AffinityAnalysisType.AffinityAnalysisTypes.iniFluo;
                     break;
                 default:
                     throw new ArgumentOutOfRangeException();
@@ -639,16 +640,16 @@ namespace LanveRo.Model
             switch (NormalizationMode)
             {
                 case NormalizationModes.Fnorm:
-                    renletiaAnalysis.ChartTypeForComparison = ChartType.ChartTypes.Fnorm;
+                    renletiaAnalysis.ChartTypeForComparison = ChartType.ChartTypes.DRraw;
                     break;
                 case NormalizationModes.DeltaFNorm:
-                    renletiaAnalysis.ChartTypeForComparison = ChartType.ChartTypes.DeltaFNorm;
+                    renletiaAnalysis.ChartTypeForComparison = ChartType.ChartTypes.DRdelta;
                     break;
                 case NormalizationModes.FractionBound:
-                    renletiaAnalysis.ChartTypeForComparison = ChartType.ChartTypes.FractionBound;
+                    renletiaAnalysis.ChartTypeForComparison = ChartType.ChartTypes.DRfraction;
                     break;
                 default:
-                    renletiaAnalysis.ChartTypeForComparison = ChartType.ChartTypes.Fnorm;
+                    renletiaAnalysis.ChartTypeForComparison = ChartType.ChartTypes.DRraw;
                     break;
             }
 
@@ -744,15 +745,15 @@ namespace LanveRo.Model
                 // On load, every stored autodetect strategy maps to Manual, so the saved region
                 // bounds are used as they are and not recomputed. Only DefaultOnTime is restored
                 // as itself. Unknown values also fall back to Manual.
-                switch (renletiaAnalysis.MstTraceEvaluationStrategy.Value)
+                switch ((MstTraceEvaluationStrategyType.MstTraceEvaluationStrategyTypes)renletiaAnalysis.MstTraceEvaluationStrategy)
                 {
-                    case MstTraceEvaluationStrategyType.MstTraceEvaluationStrategyTypes.ManualAdjust:
-                    case MstTraceEvaluationStrategyType.MstTraceEvaluationStrategyTypes.AutodetectThermoTransientPhase:
-                    case MstTraceEvaluationStrategyType.MstTraceEvaluationStrategyTypes.AutodetectThermoPhase:
-                    case MstTraceEvaluationStrategyType.MstTraceEvaluationStrategyTypes.AutodetectTemperatureTransientPhase:
+                    case MstTraceEvaluationStrategyType.MstTraceEvaluationStrategyTypes.m:
+                    case MstTraceEvaluationStrategyType.MstTraceEvaluationStrategyTypes.jt:
+                    case MstTraceEvaluationStrategyType.MstTraceEvaluationStrategyTypes.t:
+                    case MstTraceEvaluationStrategyType.MstTraceEvaluationStrategyTypes.j:
                         hotColdRegionState = HotColdRegionState.Manual;
                         break;
-                    case MstTraceEvaluationStrategyType.MstTraceEvaluationStrategyTypes.DefaultOnTime:
+                    case MstTraceEvaluationStrategyType.MstTraceEvaluationStrategyTypes.o:
                         hotColdRegionState = HotColdRegionState.DefaultOnTime;
                         break;
                     default: // unknown

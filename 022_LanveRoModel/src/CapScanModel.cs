@@ -76,7 +76,7 @@ namespace LanveRo.Model
                 return;
             }
 
-            if (renletiaCapScan.AlongAxis != mCapScan.AlongAxisDirections.Horizontal)
+            if (renletiaCapScan.AlongAxis != mCapScan.AlongAxisDirections.X)
             {
                 return;
             }

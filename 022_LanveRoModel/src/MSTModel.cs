@@ -383,7 +383,7 @@ namespace LanveRo.Model
 			{
 				// Only a change in value raises LigandConcentrationChanged; other differences are
 				// stored silently.
-				if (!_ligandConcentration.Equals(value, ConcentrationComparison.CompareValue))
+				if (!_ligandConcentration.Equals(value, ConcentrationComparison.BaseValueOnly))
 				{
 					_ligandConcentration = value;
 					OnLigandConcentrationChanged();
@@ -505,14 +505,14 @@ namespace LanveRo.Model
 			// These lookups take the first annotation of each role and read it without a null
 			// check. They therefore expect a capillary that has passed
 			// IsValidMstForAffinityAnalysis, which requires exactly one annotation per role.
-			var dilutionSeries = rawMstCapillary.Annotations.FirstOrDefault(a => a.AnnotationRole.Equals(AnnotationRole.AnnotationRoles.DilutionSeries));
+			var dilutionSeries = rawMstCapillary.Annotations.FirstOrDefault(a => a.AnnotationRole.Equals(AnnotationRole.AnnotationRoles.dilutionseries));
 			DilutionSeriesSqlId = dilutionSeries.SqlId;
 
-			var annotationConcentrationTarget = rawMstCapillary.Annotations.FirstOrDefault(a => a.AnnotationRole.Equals(AnnotationRole.AnnotationRoles.ConcentrationsTarget));
+			var annotationConcentrationTarget = rawMstCapillary.Annotations.FirstOrDefault(a => a.AnnotationRole.Equals(AnnotationRole.AnnotationRoles.target));
 			TargetCaption = annotationConcentrationTarget.Caption;
 			TargetConcentration = ConcentrationHelper.FromRenletiaAnnotation(annotationConcentrationTarget);
 
-			var annotationConcentrationLigand = rawMstCapillary.Annotations.FirstOrDefault(a => a.AnnotationRole.Equals(AnnotationRole.AnnotationRoles.ConcentrationsLigand));
+			var annotationConcentrationLigand = rawMstCapillary.Annotations.FirstOrDefault(a => a.AnnotationRole.Equals(AnnotationRole.AnnotationRoles.ligand));
 			LigandCaption = annotationConcentrationLigand.Caption;
 			LigandConcentration = ConcentrationHelper.FromRenletiaAnnotation(annotationConcentrationLigand);
 
@@ -636,7 +636,7 @@ namespace LanveRo.Model
 		{
 			#region fundamentals
 			// return false if this MST is not in a valid state
-			if (candidateMst.State != aBase.States.Valid)
+			if (candidateMst.State != aBase.States.Completed)
 			{
 				return false;
 			}
@@ -686,7 +686,7 @@ namespace LanveRo.Model
 
 
 			// return false if this capillary is not annotated excatly once with a DilutionSeries annotation 
-			if (capillaryItself.Annotations.Count(a => a.AnnotationRole.Equals(AnnotationRole.AnnotationRoles.DilutionSeries)) != 1)
+			if (capillaryItself.Annotations.Count(a => a.AnnotationRole.Equals(AnnotationRole.AnnotationRoles.dilutionseries)) != 1)
 			{
 				return false;
 			}
@@ -696,13 +696,13 @@ namespace LanveRo.Model
 
 
 			// return false if this capillary is not annotated excatly once with a ConcentrationsTarget annotation
-			if (capillaryItself.Annotations.Count(a => a.AnnotationRole.Equals(AnnotationRole.AnnotationRoles.ConcentrationsTarget)) != 1)
+			if (capillaryItself.Annotations.Count(a => a.AnnotationRole.Equals(AnnotationRole.AnnotationRoles.target)) != 1)
 			{
 				return false;
 			}
 
 			// return false if this capillary is not annotated excatly once with a ConcentrationsLigand annotation
-			if (capillaryItself.Annotations.Count(a => a.AnnotationRole.Equals(AnnotationRole.AnnotationRoles.ConcentrationsLigand)) != 1)
+			if (capillaryItself.Annotations.Count(a => a.AnnotationRole.Equals(AnnotationRole.AnnotationRoles.ligand)) != 1)
 			{
 				return false;
 			}
@@ -710,7 +710,7 @@ namespace LanveRo.Model
 			// mehrere und entgegengesetzte Annotations im Kapillarenbehaelter ausschliessen
 			var annotationTypeDescriptions =
 				capillaryItself.Annotations
-					.Where(a => a.AnnotationRole.Equals(AnnotationRole.AnnotationRoles.ConcentrationsTarget) || a.AnnotationRole.Equals(AnnotationRole.AnnotationRoles.ConcentrationsLigand))
+					.Where(a => a.AnnotationRole.Equals(AnnotationRole.AnnotationRoles.target) || a.AnnotationRole.Equals(AnnotationRole.AnnotationRoles.ligand))
 					.Select(a => a.AnnotationType.ToString()).Distinct().ToArray();
 
 			if (annotationTypeDescriptions.Length != 1)
@@ -719,9 +719,9 @@ namespace LanveRo.Model
 			}
 
 			var allowedAnnotationTypes = new[]{
-					AnnotationType.AnnotationTypes.mol.ToString(),
-					AnnotationType.AnnotationTypes.pct.ToString(),
-					AnnotationType.AnnotationTypes.None.ToString()
+					AnnotationType.AnnotationTypes.mM.ToString(),
+					AnnotationType.AnnotationTypes.gL.ToString(),
+					AnnotationType.AnnotationTypes.dimless.ToString()
 				};
 
 			// Only mol, pct or None are accepted as that shared type.
@@ -731,7 +731,7 @@ namespace LanveRo.Model
 			}
 
 			// Liganden-Konzentration muss eine Zahl enthalten
-			if (Double.IsNaN(candidateMst.Container.Annotations.First(a => a.AnnotationRole.Equals(AnnotationRole.AnnotationRoles.ConcentrationsLigand)).NumericValue))
+			if (Double.IsNaN(candidateMst.Container.Annotations.First(a => a.AnnotationRole.Equals(AnnotationRole.AnnotationRoles.ligand)).NumericValue))
 			{
 				return false;
 			}

@@ -26,7 +26,7 @@ namespace LanveRo.Model
 		private string _caption = string.Empty;
 		private string _comments = string.Empty;
 		private Color _color = Colors.DarkBlue;
-		private MarkerShape _markerShape = MarkerShape.Circle;
+		private MarkerShape _markerShape = MarkerShape.MarkerShapes.Cs;
 
 
 		// "The Bag"
@@ -291,13 +291,13 @@ namespace LanveRo.Model
 			result = FitEquationBaseModel.CreateNewFitEquationModel(fitEquationType, ResponseEvaluatorSource, MergedDoseResponseSeries);
 
 			// Override initial guess with the target concentration and fix it
-			if (Equals(fitEquationType, FitEquationType.StokesEinstein))
+			if (Equals(fitEquationType, (FitEquationType)FitEquationType.FitEquationTypes.kd))
 			{
 				if (!TargetConcentration.Equals(Concentration.Undefined))
 				{
 					if (TargetConcentration.IsValid)
 					{
-						var kd = result.CurveParameters.FirstOrDefault(curveParameter => curveParameter.FitParameterType == FitParameterType.Kd);
+						var kd = result.CurveParameters.FirstOrDefault(curveParameter => curveParameter.FitParameterType == (FitParameterType)FitParameterType.FitParameterTypes.kd_ct);
 						if (kd != null)
 						{
 							kd.OverriddenInitialGuess = TargetConcentration.BaseValue;

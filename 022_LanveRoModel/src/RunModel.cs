@@ -437,7 +437,7 @@ namespace LanveRo.Model
 
         private Color _color = Colors.DarkBlue;
 
-        private MarkerShape _markerShape = MarkerShape.Circle;
+        private MarkerShape _markerShape = MarkerShape.MarkerShapes.Cs;
 
         public DateTime UtcStarted
         {

@@ -44,8 +44,8 @@ namespace LanveRo.Model.Fakes
             return new Annotation
             {
                 Caption = "DilutionSeries",
-                AnnotationType = AnnotationType.AnnotationTypes.StringArray,
-                AnnotationRole = AnnotationRole.AnnotationRoles.DilutionSeries,
+                AnnotationType = AnnotationType.AnnotationTypes.text,
+                AnnotationRole = AnnotationRole.AnnotationRoles.dilutionseries,
             };
         }
 
@@ -53,7 +53,7 @@ namespace LanveRo.Model.Fakes
         {
             return new tContainer
                 {
-                    ContainerType = sContainerType.ContainerTypes.Imaginary,
+                    ContainerType = sContainerType.ContainerTypes.unknown,
                     ParentContainer = null,
                     IndexOnParentContainer = 0,
                 };
@@ -79,7 +79,7 @@ namespace LanveRo.Model.Fakes
             var capillary = new tCapillary
                 {
                     Caption = "Capillary#" + ic,
-                    ContainerType = sContainerType.ContainerTypes.Capillary,
+                    ContainerType = sContainerType.ContainerTypes.Cap_K002,
                     ParentContainer = topMostContainer,
                     IndexOnParentContainer = ic,
                 };
@@ -89,8 +89,8 @@ namespace LanveRo.Model.Fakes
                     Caption = "targetName",
                     NumericValue = 0.2,
                     TextValue = "µM",
-                    AnnotationType = AnnotationType.AnnotationTypes.Double,
-                    AnnotationRole = AnnotationRole.AnnotationRoles.Target,
+                    AnnotationType = AnnotationType.AnnotationTypes.mM,
+                    AnnotationRole = AnnotationRole.AnnotationRoles.target,
                 };
 
             var ligandAnno = new Annotation
@@ -98,15 +98,15 @@ namespace LanveRo.Model.Fakes
                     Caption = "ligandName",
                     NumericValue = ligandConcentration,
                     TextValue = "mM",
-                    AnnotationType = AnnotationType.AnnotationTypes.Double,
-                    AnnotationRole = AnnotationRole.AnnotationRoles.Ligand,
+                    AnnotationType = AnnotationType.AnnotationTypes.mM,
+                    AnnotationRole = AnnotationRole.AnnotationRoles.ligand,
                 };
 
             capillary.AddAnnotations(dilutionSeries, targetAnno, ligandAnno);
 
             var mst = new mMst
             {
-                AcquisitionMode = sAcquisitionMode.AcquisitionModes.MST,
+                AcquisitionMode = sAcquisitionMode.AcquisitionModes.cR,
                 MstTrace =
                     new ListOfTfSingles
                         {
@@ -121,11 +121,11 @@ namespace LanveRo.Model.Fakes
                             new TfPoint<float, float>(2f, 0.5f - hotOffset),
                             new TfPoint<float, float>(3f, 1f - hotOffset),
                         },
-                State = aBase.States.Done,
+                State = aBase.States.Completed,
                 Container = capillary,
                 MstPower = 20,
                 TrueDurationOfPhase2 = 2,
-                Optics = new tOptics(sOpticsType.OpticsTypes.Red, "This Is A Serial Number")
+                Optics = new tOptics(sOpticsType.OpticsTypes.pico_v1, "This Is A Serial Number")
                            {
                                Caption = "An imaginary optics module"
                            }

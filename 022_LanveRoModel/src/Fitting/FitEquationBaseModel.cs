@@ -11,6 +11,7 @@ using PririVik.SignalProcessing;
 using LanveRo.Model.PipelineModel;
 using LanveRo.Model.Types;
 using BrinoZo;
+using Math = System.Math;
 using BrinoZo.PropertyWrapper;
 
 namespace LanveRo.Model.Fitting
@@ -396,15 +397,15 @@ namespace LanveRo.Model.Fitting
 		{
 			switch ((FitEquationType.FitEquationTypes)fitEquationType)
 			{
-				case FitEquationType.FitEquationTypes.Kd:
+				case FitEquationType.FitEquationTypes.kd:
 					return new KdFitEquationModel(mergedDoseResponseSeriesModel, evaluationStrategyDetailsSource,
 						renletiaFitParameters);
 
-				case FitEquationType.FitEquationTypes.Hill:
+				case FitEquationType.FitEquationTypes.hill:
 					return new HillFitEquationModel(mergedDoseResponseSeriesModel, evaluationStrategyDetailsSource,
 						renletiaFitParameters);
 
-				case FitEquationType.FitEquationTypes.Undefined:
+				case FitEquationType.FitEquationTypes.unknown:
 					return null;
 
 				default:
@@ -624,7 +625,7 @@ namespace LanveRo.Model.Fitting
 			// Points not marked Include are left out of the initial guesses, the fitter and the
 			// dof count, but the full series is still returned for plotting.
 			var mergedDoseResponseSeriesWithoutOutliers = mergedDoseResponseSeries
-				.Where(mdrpv => mdrpv.Includance == ItemIncludanceInAnalysisState.Include).ToList();
+				.Where(mdrpv => mdrpv.Includance == ItemIncludanceInAnalysisState.Included).ToList();
 			var doseValues = mergedDoseResponseSeriesWithoutOutliers.Select(p => p.Dose).ToArray();
 			var responseValues = mergedDoseResponseSeriesWithoutOutliers.Select(p => p.ResponseAverage).ToArray();
 
@@ -730,7 +731,7 @@ namespace LanveRo.Model.Fitting
 		{
 			var rawFitResult = await RawFitComputationNode.GetOrComputeValueAsync().ConfigureAwait(false);
 			var fittedMergedDoseResponseSeriesWithoutOutliers = rawFitResult.ListOfFittedDoseResponsePointValues
-				.Where(mdrpv => mdrpv.Includance == ItemIncludanceInAnalysisState.Include).ToList();
+				.Where(mdrpv => mdrpv.Includance == ItemIncludanceInAnalysisState.Included).ToList();
 
 			// A failed fit, any NaN output or no included points gives an all-NaN quality with
 			// zero counts.

@@ -5,7 +5,6 @@ using PririVik.Renletia;
 using PririVik.Renletia.DataModel;
 using PririVik.Renletia.DataModel.Types;
 using PririVik.Renletia.Helper.SQLManagement;
-using PririVik.SignalProcessing.FittingAlgorithms.Parameters;
 using LanveRo.Model.PipelineModel;
 using BrinoZo;
 using BrinoZo.PropertyWrapper;
@@ -106,19 +105,17 @@ namespace LanveRo.Model.Fitting
         private Range<double> ParameterConstraint(FitParameterType.FitParameterTypes parameterType, IKnowEvaluationStrategyDetails evaluationStrategyDetails)
         {
             switch (parameterType) {
-                case FitParameterType.FitParameterTypes.LowerAsymptote:
-                case FitParameterType.FitParameterTypes.UpperAsymptote:
-                case FitParameterType.FitParameterTypes.MeanAsymptote:
-                case FitParameterType.FitParameterTypes.Delta:
+                case FitParameterType.FitParameterTypes.kd_u:
+                case FitParameterType.FitParameterTypes.kd_b:
+                case FitParameterType.FitParameterTypes.hill_u:
+                case FitParameterType.FitParameterTypes.hill_b:
                     // Response-type parameters may go down to -1e6 only when the strategy can
                     // produce negative response values; otherwise the lower limit is 0. Example: a
                     // start value of -5 becomes 0 under a strategy without negative responses.
                     var min = evaluationStrategyDetails.CanGenerateNegativeResponseValues ? -1e+6 : 0;
                     return new Range<double>(min, 1e+6);
-                case FitParameterType.FitParameterTypes.KD:
-                case FitParameterType.FitParameterTypes.HillCoefficient:
-                case FitParameterType.FitParameterTypes.KD1:
-                case FitParameterType.FitParameterTypes.KD2:
+                case FitParameterType.FitParameterTypes.kd_kd:
+                case FitParameterType.FitParameterTypes.hill_s:
                     // Dissociation constants and the Hill coefficient must stay strictly positive,
                     // so the lower limit is 1e-15 rather than 0.
                     return new Range<double>(1e-15, 1e+6);

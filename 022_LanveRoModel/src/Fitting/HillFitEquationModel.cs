@@ -22,22 +22,22 @@ namespace LanveRo.Model.Fitting
 
         public sealed override FitEquationType FitEquationType
         {
-            get { return (FitEquationType)FitEquationType.FitEquationTypes.HillEquation; }
+            get { return (FitEquationType)FitEquationType.FitEquationTypes.hill; }
         }
 
         protected override FitParameterType FitParameterTypeUnbound
         {
-            get { return (FitParameterType)FitParameterType.FitParameterTypes.FixedSmallResponse; }
+            get { return (FitParameterType)FitParameterType.FitParameterTypes.hill_u; }
         }
 
         protected override FitParameterType FitParameterTypeBound
         {
-            get { return (FitParameterType)FitParameterType.FitParameterTypes.FixedLargeResponse; }
+            get { return (FitParameterType)FitParameterType.FitParameterTypes.hill_b; }
         }
 
         public override FitParameterType FitParameterTypeMainResult
         {
-            get { return (FitParameterType)FitParameterType.FitParameterTypes.Ec50; }
+            get { return (FitParameterType)FitParameterType.FitParameterTypes.hill_e; }
         }
 
         #endregion
@@ -92,22 +92,22 @@ namespace LanveRo.Model.Fitting
                     int numberOfSignificantDigits;
                     switch ((FitParameterType.FitParameterTypes)fitParameterValues.FitParameterType)
                     {
-                        case FitParameterType.FitParameterTypes.FixedSmallResponse:
+                        case FitParameterType.FitParameterTypes.hill_u:
                             initialValue = orderedRawData.First().Y;
                             numberOfSignificantDigits = 3;
                             break;
-                        case FitParameterType.FitParameterTypes.FixedLargeResponse:
+                        case FitParameterType.FitParameterTypes.hill_b:
                             initialValue = orderedRawData.Last().Y;
                             numberOfSignificantDigits = 3;
                             break;
-                        case FitParameterType.FitParameterTypes.Ec50:
+                        case FitParameterType.FitParameterTypes.hill_e:
                             // The geometric mean of the dose range, i.e. the midpoint on a log
                             // scale. Example: doses 1e-9 and 1e-5 give 10^((-9 + -5)/2) = 1e-7. A
                             // dose of 0 gives Log10 = -Infinity, and the result is then 0.
                             initialValue = System.Math.Pow(10, (System.Math.Log10(orderedRawData.XValues.Max()) + System.Math.Log10(orderedRawData.XValues.Min())) / 2);
                             numberOfSignificantDigits = 2;
                             break;
-                        case FitParameterType.FitParameterTypes.Slope:
+                        case FitParameterType.FitParameterTypes.hill_s:
                             initialValue = 1.8;
                             numberOfSignificantDigits = 2;
                             break;
@@ -133,7 +133,7 @@ namespace LanveRo.Model.Fitting
                 // Fitting process will takes the initial guesses and assumes that lower bound <= initial guess <= upper bound.
                 // Fitting process will result in optimized parameter values in the same order by type.
                 double lowerBound = fitParameterValues.IsFixed ? initialValue : fitParameterValues.LowerBoundConstraint;
-                if ((FitParameterType.FitParameterTypes) fitParameterValues.FitParameterType == FitParameterType.FitParameterTypes.Ec50
+                if ((FitParameterType.FitParameterTypes) fitParameterValues.FitParameterType == FitParameterType.FitParameterTypes.hill_e
                      && fitParameterValues.IsFixed == false
                      && orderedRawData.XValues.Count() != 0)
                 {
@@ -144,7 +144,7 @@ namespace LanveRo.Model.Fitting
                 }
 
                 double upperBound = fitParameterValues.IsFixed ? initialValue : fitParameterValues.UpperBoundConstraint;
-                if ((FitParameterType.FitParameterTypes)fitParameterValues.FitParameterType == FitParameterType.FitParameterTypes.Ec50
+                if ((FitParameterType.FitParameterTypes)fitParameterValues.FitParameterType == FitParameterType.FitParameterTypes.hill_e
                      && fitParameterValues.IsFixed == false
                      && orderedRawData.XValues.Count() != 0)
                 {
@@ -178,10 +178,10 @@ namespace LanveRo.Model.Fitting
         {
             // This order has to match the index layout in HillCurve and the positional merging in
             // ComputeFit. First throws if a type is missing.
-            yield return unsortedFitParameters.First(fp => ((FitParameterType.FitParameterTypes)fp.FitParameterType) == FitParameterType.FitParameterTypes.FixedSmallResponse);
-            yield return unsortedFitParameters.First(fp => ((FitParameterType.FitParameterTypes)fp.FitParameterType) == FitParameterType.FitParameterTypes.FixedLargeResponse);
-            yield return unsortedFitParameters.First(fp => ((FitParameterType.FitParameterTypes)fp.FitParameterType) == FitParameterType.FitParameterTypes.Ec50);
-            yield return unsortedFitParameters.First(fp => ((FitParameterType.FitParameterTypes)fp.FitParameterType) == FitParameterType.FitParameterTypes.Slope);
+            yield return unsortedFitParameters.First(fp => ((FitParameterType.FitParameterTypes)fp.FitParameterType) == FitParameterType.FitParameterTypes.hill_u);
+            yield return unsortedFitParameters.First(fp => ((FitParameterType.FitParameterTypes)fp.FitParameterType) == FitParameterType.FitParameterTypes.hill_b);
+            yield return unsortedFitParameters.First(fp => ((FitParameterType.FitParameterTypes)fp.FitParameterType) == FitParameterType.FitParameterTypes.hill_e);
+            yield return unsortedFitParameters.First(fp => ((FitParameterType.FitParameterTypes)fp.FitParameterType) == FitParameterType.FitParameterTypes.hill_s);
         }
 
         #endregion
@@ -300,13 +300,13 @@ namespace LanveRo.Model.Fitting
             {
                 // Single throws unless each of the four types appears exactly once.
                 _pUnbound = orderedInitializationValues.Single(
-                        initialValue => (FitParameterType.FitParameterTypes)initialValue.FitParameterValues.FitParameterType == FitParameterType.FitParameterTypes.FixedSmallResponse);
+                        initialValue => (FitParameterType.FitParameterTypes)initialValue.FitParameterValues.FitParameterType == FitParameterType.FitParameterTypes.hill_u);
                 _pBound = orderedInitializationValues. Single(
-                        initialValue => (FitParameterType.FitParameterTypes)initialValue.FitParameterValues.FitParameterType == FitParameterType.FitParameterTypes.FixedLargeResponse);
+                        initialValue => (FitParameterType.FitParameterTypes)initialValue.FitParameterValues.FitParameterType == FitParameterType.FitParameterTypes.hill_b);
                 _pEC50 = orderedInitializationValues.Single(
-                        initialValue => (FitParameterType.FitParameterTypes)initialValue.FitParameterValues.FitParameterType == FitParameterType.FitParameterTypes.Ec50);
+                        initialValue => (FitParameterType.FitParameterTypes)initialValue.FitParameterValues.FitParameterType == FitParameterType.FitParameterTypes.hill_e);
                 _pSlope = orderedInitializationValues.Single(
-                        initialValue => (FitParameterType.FitParameterTypes)initialValue.FitParameterValues.FitParameterType == FitParameterType.FitParameterTypes.Slope);
+                        initialValue => (FitParameterType.FitParameterTypes)initialValue.FitParameterValues.FitParameterType == FitParameterType.FitParameterTypes.hill_s);
 
                 // decrease index in case parameter is fixed, since the fitter has not registered this parameter in list of input parameters
                 if (_pUnbound.FitParameterValues.IsFixed)

@@ -22,22 +22,22 @@ namespace LanveRo.Model.Fitting
     {
         public override sealed FitEquationType FitEquationType
         {
-            get { return (FitEquationType)FitEquationType.FitEquationTypes.Kd; }
+            get { return (FitEquationType)FitEquationType.FitEquationTypes.kd; }
         }
 
         protected override FitParameterType FitParameterTypeUnbound
         {
-            get { return (FitParameterType)FitParameterType.FitParameterTypes.UnboundFluorescence; }
+            get { return (FitParameterType)FitParameterType.FitParameterTypes.kd_u; }
         }
 
         protected override FitParameterType FitParameterTypeBound
         {
-            get { return (FitParameterType)FitParameterType.FitParameterTypes.BoundFluorescence; }
+            get { return (FitParameterType)FitParameterType.FitParameterTypes.kd_b; }
         }
 
         public override FitParameterType FitParameterTypeMainResult
         {
-            get { return (FitParameterType)FitParameterType.FitParameterTypes.KD; }
+            get { return (FitParameterType)FitParameterType.FitParameterTypes.kd_kd; }
         }
 
         protected class KdFitter : Fitter
@@ -191,8 +191,8 @@ namespace LanveRo.Model.Fitting
                 // Despite the names, aIsFixed tests whether KD is fixed and kdExpIsFixed tests
                 // whether the total concentration is fixed. The branches below depend on this
                 // reading.
-                bool aIsFixed = initializationValues.Count(value => value.FitParameterValues.IsFixed && (FitParameterType.FitParameterTypes)value.FitParameterValues.FitParameterType == FitParameterType.FitParameterTypes.KD) != 0;
-                bool kdExpIsFixed = initializationValues.Count(value => value.FitParameterValues.IsFixed && (FitParameterType.FitParameterTypes)value.FitParameterValues.FitParameterType == FitParameterType.FitParameterTypes.TotalConcentrationOfFluorophore) != 0;
+                bool aIsFixed = initializationValues.Count(value => value.FitParameterValues.IsFixed && (FitParameterType.FitParameterTypes)value.FitParameterValues.FitParameterType == FitParameterType.FitParameterTypes.kd_kd) != 0;
+                bool kdExpIsFixed = initializationValues.Count(value => value.FitParameterValues.IsFixed && (FitParameterType.FitParameterTypes)value.FitParameterValues.FitParameterType == FitParameterType.FitParameterTypes.kd_ct) != 0;
                 // When Kd is fixed, output[2] already holds the linear Kd, so the ratio is turned
                 // back into cT by multiplying with it. When Kd is free, output[2] holds the
                 // exponent and is first raised to 10^x. When cT is fixed, output[3] is its input
@@ -214,10 +214,10 @@ namespace LanveRo.Model.Fitting
             {
                 var xValues = rawData.Select(xy => xy.Dose).ToList();
                 var yValues = rawData.Select(xy => xy.ResponseAverage).ToList();
-                var unbound = initializationValues.Single(value => (FitParameterType.FitParameterTypes)value.FitParameterValues.FitParameterType == FitParameterType.FitParameterTypes.UnboundFluorescence);
-                var bound = initializationValues.Single(value => (FitParameterType.FitParameterTypes)value.FitParameterValues.FitParameterType == FitParameterType.FitParameterTypes.BoundFluorescence);
-                var kd = initializationValues.Single(value => (FitParameterType.FitParameterTypes)value.FitParameterValues.FitParameterType == FitParameterType.FitParameterTypes.KD);
-                var cT = initializationValues.Single(value => (FitParameterType.FitParameterTypes)value.FitParameterValues.FitParameterType == FitParameterType.FitParameterTypes.TotalConcentrationOfFluorophore);
+                var unbound = initializationValues.Single(value => (FitParameterType.FitParameterTypes)value.FitParameterValues.FitParameterType == FitParameterType.FitParameterTypes.kd_u);
+                var bound = initializationValues.Single(value => (FitParameterType.FitParameterTypes)value.FitParameterValues.FitParameterType == FitParameterType.FitParameterTypes.kd_b);
+                var kd = initializationValues.Single(value => (FitParameterType.FitParameterTypes)value.FitParameterValues.FitParameterType == FitParameterType.FitParameterTypes.kd_kd);
+                var cT = initializationValues.Single(value => (FitParameterType.FitParameterTypes)value.FitParameterValues.FitParameterType == FitParameterType.FitParameterTypes.kd_ct);
                 // Taken eagerly even when Kd is free, where it goes unused. A non-positive Kd
                 // guess becomes NaN or -Infinity here.
                 var kdExpFixedValue = Math.Log10(kd.InitialGuess);
@@ -280,10 +280,10 @@ namespace LanveRo.Model.Fitting
 
             private Curve CurveWithoutFixedParameters(ICollection<FitParameterInitializationValues> initializationValues)
             {
-                var pU = initializationValues.Single(value => (FitParameterType.FitParameterTypes)value.FitParameterValues.FitParameterType == FitParameterType.FitParameterTypes.UnboundFluorescence);
-                var pB = initializationValues.Single(value => (FitParameterType.FitParameterTypes)value.FitParameterValues.FitParameterType == FitParameterType.FitParameterTypes.BoundFluorescence);
-                var pKd = initializationValues.Single(value => (FitParameterType.FitParameterTypes)value.FitParameterValues.FitParameterType == FitParameterType.FitParameterTypes.KD);
-                var pcT = initializationValues.Single(value => (FitParameterType.FitParameterTypes)value.FitParameterValues.FitParameterType == FitParameterType.FitParameterTypes.TotalConcentrationOfFluorophore);
+                var pU = initializationValues.Single(value => (FitParameterType.FitParameterTypes)value.FitParameterValues.FitParameterType == FitParameterType.FitParameterTypes.kd_u);
+                var pB = initializationValues.Single(value => (FitParameterType.FitParameterTypes)value.FitParameterValues.FitParameterType == FitParameterType.FitParameterTypes.kd_b);
+                var pKd = initializationValues.Single(value => (FitParameterType.FitParameterTypes)value.FitParameterValues.FitParameterType == FitParameterType.FitParameterTypes.kd_kd);
+                var pcT = initializationValues.Single(value => (FitParameterType.FitParameterTypes)value.FitParameterValues.FitParameterType == FitParameterType.FitParameterTypes.kd_ct);
 
                 switch (String.Join(String.Empty, new[] { pU.FitParameterValues.IsFixed, pB.FitParameterValues.IsFixed, pKd.FitParameterValues.IsFixed, pcT.FitParameterValues.IsFixed }.Select(Convert.ToInt32)))
                 {
@@ -388,11 +388,11 @@ namespace LanveRo.Model.Fitting
                 // For a free Kd, the constraint is replaced by two decades around the dose range.
                 // For example, doses 0.1 to 1000 give bounds of 0.001 to 100000. These bounds are
                 // not clamped to the user constraints.
-                if ((FitParameterType.FitParameterTypes)fitParameter.FitParameterType == FitParameterType.FitParameterTypes.KD && !fitParameter.IsFixed && (rawData.XValues.Count() != 0))
+                if ((FitParameterType.FitParameterTypes)fitParameter.FitParameterType == FitParameterType.FitParameterTypes.kd_kd && !fitParameter.IsFixed && (rawData.XValues.Count() != 0))
                    lowerBoundFit = rawData.XValues.Min() * 0.01;
 
                 var upperBoundFit = fitParameter.IsFixed ? en : fitParameter.UpperBoundConstraint;
-                if ((FitParameterType.FitParameterTypes)fitParameter.FitParameterType == FitParameterType.FitParameterTypes.KD && !fitParameter.IsFixed && (rawData.XValues.Count() != 0))
+                if ((FitParameterType.FitParameterTypes)fitParameter.FitParameterType == FitParameterType.FitParameterTypes.kd_kd && !fitParameter.IsFixed && (rawData.XValues.Count() != 0))
                     upperBoundFit = rawData.XValues.Max() * 100;
 
                 initializationValues.Add(new FitParameterInitializationValues(fitParameter, en, lowerBoundFit, upperBoundFit));
@@ -406,21 +406,21 @@ namespace LanveRo.Model.Fitting
             int significantDigits;
             switch ((FitParameterType.FitParameterTypes) fitParameter.FitParameterType)
             {
-                case FitParameterType.FitParameterTypes.UnboundFluorescence:
+                case FitParameterType.FitParameterTypes.kd_u:
                     value = sortedRawData.First().Y;
                     significantDigits = 3;
                     break;
-                case FitParameterType.FitParameterTypes.BoundFluorescence:
+                case FitParameterType.FitParameterTypes.kd_b:
                     value = sortedRawData.Last().Y;
                     significantDigits = 3;
                     break;
-                case FitParameterType.FitParameterTypes.KD:
+                case FitParameterType.FitParameterTypes.kd_kd:
                     // Geometric mean of the lowest and highest dose. For example, 0.1 and 1000
                     // give 10^((−1 + 3)/2) = 10. A dose of zero or below gives NaN or zero.
                     value = Math.Pow(10, (Math.Log10(sortedRawData.XValues.Max()) + Math.Log10(sortedRawData.XValues.Min())) / 2);
                     significantDigits = 2;
                     break;
-                case FitParameterType.FitParameterTypes.TotalConcentrationOfFluorophore:
+                case FitParameterType.FitParameterTypes.kd_ct:
                     // Half the Kd starting guess. For example, doses 0.1 to 1000 give 5.
                     value = Math.Pow(10, (Math.Log10(sortedRawData.XValues.Max()) + Math.Log10(sortedRawData.XValues.Min())) / 2) / 2;
                     significantDigits = 2;
@@ -445,10 +445,10 @@ namespace LanveRo.Model.Fitting
         /// </summary>
         protected override IEnumerable<IFitParameterModel> SortFitParameters(ICollection<IFitParameterModel> unsortedFitParameters)
         {
-            yield return unsortedFitParameters.First(fp => (FitParameterType.FitParameterTypes)fp.FitParameterType == FitParameterType.FitParameterTypes.UnboundFluorescence);
-            yield return unsortedFitParameters.First(fp => (FitParameterType.FitParameterTypes)fp.FitParameterType == FitParameterType.FitParameterTypes.BoundFluorescence);
-            yield return unsortedFitParameters.First(fp => (FitParameterType.FitParameterTypes)fp.FitParameterType == FitParameterType.FitParameterTypes.KD);
-            yield return unsortedFitParameters.First(fp => (FitParameterType.FitParameterTypes)fp.FitParameterType == FitParameterType.FitParameterTypes.TotalConcentrationOfFluorophore);
+            yield return unsortedFitParameters.First(fp => (FitParameterType.FitParameterTypes)fp.FitParameterType == FitParameterType.FitParameterTypes.kd_u);
+            yield return unsortedFitParameters.First(fp => (FitParameterType.FitParameterTypes)fp.FitParameterType == FitParameterType.FitParameterTypes.kd_b);
+            yield return unsortedFitParameters.First(fp => (FitParameterType.FitParameterTypes)fp.FitParameterType == FitParameterType.FitParameterTypes.kd_kd);
+            yield return unsortedFitParameters.First(fp => (FitParameterType.FitParameterTypes)fp.FitParameterType == FitParameterType.FitParameterTypes.kd_ct);
         }
     }
 }

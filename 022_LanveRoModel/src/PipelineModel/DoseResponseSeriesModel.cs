@@ -41,7 +41,7 @@ namespace LanveRo.Model.PipelineModel
             // we do not need more trigger if this is enough for us.
             var triggers = new[]
             {
-                new PropertyWrapper.NotifyPropertyChangedEventWrapper<int>(_mstModels, () => _mstModels.Count),
+                new BrinoZo.PropertyWrapper.NotifyPropertyChangedEventWrapper<int>(_mstModels, () => _mstModels.Count),
             };
             var inputs = new List<DoseResponsePointValue>();
             DoseResponseCurveComputationNode = new ComputationNode<List<DoseResponsePointValue>>(

@@ -2,12 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using LanveRo.Resources;
 using BrinoZo;
+using Math = System.Math;
 using BrinoZo.PropertyWrapper;
 using PririVik.Renletia.DataModel;
 using LanveRo.Model;
-using LanveRo.Model.ConcentrationAndValues;
 
 namespace LanveRo.Model.PipelineModel
 {

@@ -126,15 +126,15 @@ namespace LanveRo.Model.PipelineModel
         {
             switch ((IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes)evaluationParameters.EvaluationStrategy)
             {
-                case IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.InitialFluo:
+                case IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.IniFluoOfPhase1:
                     return ComputeDoseResponsePointValue_IniFluoOfPhase1(mstModel);
-                case IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.InitialFluoBleachRate:
+                case IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.SlopeOfPhase1:
                     return ComputeDoseResponsePointValue_SlopeOfPhase1(mstModel);
-                case IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.LinearRegressionInitialFluo:
+                case IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.IniFluoOfManualRegion:
                     return await ComputeDoseResponsePointValue_LinearRegressionOfManualRegion(mstModel, evaluationParameters.RegionStart, evaluationParameters.RegionEnd, true).ConfigureAwait(false);
-                case IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.LinearRegressionBleachRate:
+                case IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.SlopeOfManualRegion:
                     return await ComputeDoseResponsePointValue_LinearRegressionOfManualRegion(mstModel, evaluationParameters.RegionStart, evaluationParameters.RegionEnd, false).ConfigureAwait(false);
-                case IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.AverageRegion:
+                case IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.AverageOfManualRegion:
                     return await ComputeDoseResponsePointValue_AverageOfManualRegion(mstModel, evaluationParameters.RegionStart, evaluationParameters.RegionEnd).ConfigureAwait(false);
             }
             // Reached for Unknown or any value not handled above, so the computation faults

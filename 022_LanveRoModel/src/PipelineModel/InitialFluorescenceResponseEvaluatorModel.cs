@@ -14,9 +14,9 @@ namespace LanveRo.Model.PipelineModel
     /// <para>According to its name <see cref="InitialFluorescenceResponseEvaluatorModel"/> is used to compute the <see cref="DoseResponsePointValue"/> based on initial fluorescence or bleaching rate. 
     /// The evaluation strategy itself is determined by the <see cref="EvaluationStrategy"/> which combines an evaluation strategy with a certain response unit (initial fluorescence or bleaching rate).
     /// In addition, the strategy can be evaluated based on a manually selected region. In the latter case <see cref="IniFluoEvaluationStrategyType.RequiresUserDefinedRegion"/> is true. Beside the region this strategy is described by a 
-    /// <see cref="EvaluationStrategy"/> where <see cref="EvaluationStrategy"/> is used to comprise <see cref="IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.InitialFluo"/>,
-    ///  <see cref="IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.InitialFluoBleachRate"/>, <see cref="IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.LinearRegressionInitialFluo"/>, 
-    /// <see cref="IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.LinearRegressionBleachRate"/>, <see cref="IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.AverageRegion"/>. The selected <see cref="IniFluoEvaluationStrategyType"/> can be identified via 
+    /// <see cref="EvaluationStrategy"/> where <see cref="EvaluationStrategy"/> is used to comprise <see cref="IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.IniFluoOfPhase1"/>,
+    ///  <see cref="IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.SlopeOfPhase1"/>, <see cref="IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.IniFluoOfManualRegion"/>, 
+    /// <see cref="IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.SlopeOfManualRegion"/>, <see cref="IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.AverageOfManualRegion"/>. The selected <see cref="IniFluoEvaluationStrategyType"/> can be identified via 
     /// <see cref="DoseResponseStrategyToString"/>.
     /// </para>
     /// 	<para>
@@ -98,7 +98,7 @@ namespace LanveRo.Model.PipelineModel
             // Set last, after the node exists, because the setter changes the node's dependencies.
             // The initial null strategy counts as a change, so the region dependency is decided
             // here.
-            EvaluationStrategy = IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.InitialFluo;
+            EvaluationStrategy = IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.IniFluoOfPhase1;
         }
                 
         public ComputationNode<InitialFluorescenceResponseEvaluatorParameters> ResponseEvaluatorParameterComputationNode { get; private set; }
@@ -177,18 +177,18 @@ namespace LanveRo.Model.PipelineModel
             {
                 switch ((IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes) EvaluationStrategy)
                 {
-                    case IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.InitialFluo:
-                    case IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.LinearRegressionInitialFluo:
-                    case IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.AverageRegion:
+                    case IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.IniFluoOfPhase1:
+                    case IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.IniFluoOfManualRegion:
+                    case IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.AverageOfManualRegion:
                     return LanveRo.Model.PipelineModel.ResponseUnitType.RawFluorescence;
 
-                    case IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.InitialFluoBleachRate:
-                    case IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.LinearRegressionBleachRate:
+                    case IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.SlopeOfPhase1:
+                    case IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.SlopeOfManualRegion:
                     return LanveRo.Model.PipelineModel.ResponseUnitType.BleachingRate;
 
                     // Unknown is reported as raw fluorescence rather than throwing, so the unit
                     // can still be read before a strategy is resolved.
-                    case IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.Unknown:
+                    case IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.unknown:
                     return LanveRo.Model.PipelineModel.ResponseUnitType.RawFluorescence;
                 }
                 throw new ArgumentOutOfRangeException();
@@ -283,11 +283,11 @@ namespace LanveRo.Model.PipelineModel
         {
             switch (evaluationStrategy)
             {
-                case IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.InitialFluo: return "Phase 1 : Initial Fluorescence";
-                case IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.InitialFluoBleachRate: return "Phase 1 : Bleaching Rate";
-                case IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.LinearRegressionInitialFluo: return "Manual : Initial Fluorescence";
-                case IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.LinearRegressionBleachRate: return "Manual : Slope of Linear Regression";
-                case IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.AverageRegion: return "Manual : Average of Region";
+                case IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.IniFluoOfPhase1: return "Phase 1 : Initial Fluorescence";
+                case IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.SlopeOfPhase1: return "Phase 1 : Bleaching Rate";
+                case IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.IniFluoOfManualRegion: return "Manual : Initial Fluorescence";
+                case IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.SlopeOfManualRegion: return "Manual : Slope of Linear Regression";
+                case IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.AverageOfManualRegion: return "Manual : Average of Region";
             }
             throw new ArgumentOutOfRangeException("evaluationStrategy");
         }
@@ -348,8 +348,8 @@ namespace LanveRo.Model.PipelineModel
             {
                 // True only for bleaching rate responses, since a rate or slope can be negative
                 // while fluorescence values are not expected to be.
-                return _evaluationStrategy == IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.LinearRegressionBleachRate
-                    || _evaluationStrategy == IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.InitialFluoBleachRate;
+                return _evaluationStrategy == IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.SlopeOfManualRegion
+                    || _evaluationStrategy == IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.SlopeOfPhase1;
             }
         }
 

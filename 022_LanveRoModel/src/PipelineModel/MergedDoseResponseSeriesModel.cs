@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using PririVik.Renletia.DataModel;
 using PririVik.SignalProcessing;
 using BrinoZo;
+using Math = System.Math;
 using BrinoZo.PropertyWrapper;
 using System;
 using System.Collections.Generic;
@@ -145,19 +146,19 @@ namespace LanveRo.Model.PipelineModel
                         allDRSCorrespondingToCurrentDiscreteValue.Where(
                             drpv => drpv.Includance == ItemIncludanceInAnalysisState.Included).ToList();
                 }
-                else if (allDRSCorrespondingToCurrentDiscreteValue.Any(drpv => drpv.Includance == ItemIncludanceInAnalysisState.IncludedWithInputControl))
+                else if (allDRSCorrespondingToCurrentDiscreteValue.Any(drpv => drpv.Includance == ItemIncludanceInAnalysisState.Outlier))
                 {
-                    includance = ItemIncludanceInAnalysisState.IncludedWithInputControl;
-                    pointsUsedForTheMerging = allDRSCorrespondingToCurrentDiscreteValue.Where(drpv => drpv.Includance == ItemIncludanceInAnalysisState.IncludedWithInputControl).ToList();
+                    includance = ItemIncludanceInAnalysisState.Outlier;
+                    pointsUsedForTheMerging = allDRSCorrespondingToCurrentDiscreteValue.Where(drpv => drpv.Includance == ItemIncludanceInAnalysisState.Outlier).ToList();
                 }
                 else
                 {
                     // Points in any other state are dropped, so this list can be empty when no
                     // point at the dose is excluded either.
-                    includance = ItemIncludanceInAnalysisState.Excluded;
+                    includance = ItemIncludanceInAnalysisState.InvisibleOutlier;
                     pointsUsedForTheMerging =
                         allDRSCorrespondingToCurrentDiscreteValue.Where(
-                            drpv => drpv.Includance == ItemIncludanceInAnalysisState.Excluded).ToList();
+                            drpv => drpv.Includance == ItemIncludanceInAnalysisState.InvisibleOutlier).ToList();
                 }
 
                 var basicStatistics =
