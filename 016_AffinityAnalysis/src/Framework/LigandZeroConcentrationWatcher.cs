@@ -91,7 +91,7 @@ namespace AffinityAnalysis.Framework
     {
       var alert = new AlertElement()
       {
-        AlertType = AlertType.Info,
+        AlertType = AlertType.Information,
         Name = "Ligand Concentration '0'",
         Description = "An MST trace with a ligand concentration '0' was found in the loaded file.  This cannot be displayed correctly on logarithmic charts. It will be shown in charts as '1E-20' instead."
       };

@@ -6,6 +6,8 @@ using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using PririVik.Renletia.DataModel;
+using MO.Control.Entities;
+using MO.Control.Models.Experiment;
 using static PririVik.Renletia.DataModel.RenletiaBase;
 using PririVik.Renletia.DataModel.Types;
 using PririVik.Renletia.Exceptions;
@@ -120,7 +122,7 @@ namespace AffinityAnalysis.Model
                             Annotation topmostAnnotation =
                                 rawMst.Container.Annotations.SingleOrDefault(
                                     annotation =>
-                                    (AnnotationRole.AnnotationRoles)annotation.AnnotationRole == AnnotationRole.AnnotationRoles.TopmostAction);
+                                    annotation.AnnotationRole.SqlId == "TopmostAction");
                             if (topmostExperimentEntity != null && topmostAnnotation != null)
                             {
                                 defaultRunName =

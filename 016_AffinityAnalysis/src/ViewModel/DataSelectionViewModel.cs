@@ -65,7 +65,7 @@ namespace AffinityAnalysis.ViewModel
       RegisterProject(true);
 
       ThumbnailDisplayType = ThumbnailDisplayType.MSTTrace;
-      DoseResponseRegionType = HotColdRegionState.None;
+      DoseResponseRegionType = HotColdRegionState.DefaultOnTime;
 
       Context.SelectedItemChanged += ContextOnSelectedItemChanged;
 
@@ -249,7 +249,7 @@ namespace AffinityAnalysis.ViewModel
       get
       {
         // Only None is offered at present.
-        return new List<HotColdRegionState> { HotColdRegionState.None };
+        return new List<HotColdRegionState> { HotColdRegionState.DefaultOnTime };
       }
     }
 
@@ -322,7 +322,7 @@ namespace AffinityAnalysis.ViewModel
       // Adding a file to the preview is not undoable; loading starts only after the view model is
       // in DataStorages, so the handlers are attached before any experiments arrive.
       CollectionChangeUndoableCommand<IDataStorageViewModel>.ExecuteAddToCollectionCommand(DataStorages, dataStorageVM,
-                                                                                    undoable: false);
+                                                                                    makesDirty: false);
       dataStorageVM.LoadAsync();
     }
 
@@ -486,7 +486,7 @@ namespace AffinityAnalysis.ViewModel
       using (UndoManager.Instance.StartGroupCommand("Create New Analysis"))
       {
         CollectionChangeUndoableCommand<AnalysisModel>.ExecuteAddToCollectionCommand(ProjectManager.CurrecaldaLio.Analyses,
-                                                                               newModel, undoable: true);
+                                                                               newModel, makesDirty: true);
         var changeApplicationSelection = new ChangeApplicationSelectionCommand(Context, newModel);
         UndoManager.Instance.AddCommandAndExecute(changeApplicationSelection);
       }
@@ -536,7 +536,7 @@ namespace AffinityAnalysis.ViewModel
           IUndoableCommand changeApplicationSelection = new ChangeApplicationSelectionCommand(Context, analysisToSelectAfterwards);
           UndoManager.Instance.AddCommandAndExecute(changeApplicationSelection);
           CollectionChangeUndoableCommand<AnalysisModel>.ExecuteRemoveFromCollectionCommand(ProjectManager.CurrecaldaLio.Analyses,
-                                                                                             analysisToRemove, undoable : true);
+                                                                                             analysisToRemove, makesDirty : true);
         }
         else if (Context.SelectedMergeSet != null)
         {
@@ -548,7 +548,7 @@ namespace AffinityAnalysis.ViewModel
           ChangeApplicationSelectionCommand changeApplicationSelection = new ChangeApplicationSelectionCommand(Context, changeApplicationSelectionTarget);
           UndoManager.Instance.AddCommandAndExecute(changeApplicationSelection);
           CollectionChangeUndoableCommand<MergeSetModel>.ExecuteRemoveFromCollectionCommand(
-            Context.CurrentAnalysis.MergeSets, mergeSetToRemove, undoable:true);
+            Context.CurrentAnalysis.MergeSets, mergeSetToRemove, makesDirty: true);
         }
         else if (Context.SelectedRun != null)
         {
@@ -585,12 +585,12 @@ namespace AffinityAnalysis.ViewModel
         return;
       }
       CollectionChangeUndoableCommand<IDataStorageViewModel>.ExecuteRemoveAtFromListCommand(DataStorages, dataStorageToBeRemoved,
-                                                                                      dataStorageIndex, undoable: true);
+                                                                                      dataStorageIndex, makesDirty: true);
     }
 
     private void RemoveAllDataStorages()
     {
-      CollectionChangeUndoableCommand<IDataStorageViewModel>.ExecuteClearCollectionCommand(DataStorages, undoable: true);
+      CollectionChangeUndoableCommand<IDataStorageViewModel>.ExecuteClearCollectionCommand(DataStorages, makesDirty: true);
     }
 
     #endregion RemoveDataStorage
@@ -705,7 +705,7 @@ namespace AffinityAnalysis.ViewModel
           // undo group stays empty.
           if (newMergeSets.Count > 0)
           {
-            RangeObservableCollectionChangedUndoableCommands<MergeSetModel>.ExecuteAddRangeToCollectionCommand(analysis.MergeSets, newMergeSets, undoable: true);
+            RangeObservableCollectionChangedUndoableCommands<MergeSetModel>.ExecuteAddRangeToCollectionCommand(analysis.MergeSets, newMergeSets, makesDirty: true);
             UndoManager.Instance.AddCommandAndExecute(new ChangeApplicationSelectionCommand(Context, CurrentAnalysis));
           }
         }

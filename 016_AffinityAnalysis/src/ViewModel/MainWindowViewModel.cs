@@ -83,8 +83,7 @@ namespace AffinityAnalysis.ViewModel
                         UndoManager undoManager = GlobalFactory.Instance.Resolve<UndoManager>();
                         if (!undoManager.IsExecutingUndoRedoCommand)
                         {
-                            PropertyUndoableCommand command = PropertyUndoableCommand.CreatePropertyUndoableCommand(this, () => CurrentWorkflowStep, value, "Changed Workflow Step",
-                                shouldBeCoalesced: false);
+                            PropertyUndoableCommand command = PropertyUndoableCommand.CreatePropertyUndoableCommand(this, () => CurrentWorkflowStep, value, "Changed Workflow Step");
                             undoManager.AddCommandAndExecute(command);
                             // Return early: the command's execution already set the field and
                             // raised the change, and falling through would assign twice.

@@ -29,7 +29,7 @@ namespace AffinityAnalysis.ViewModel
         {
             PropertyUndoableCommand command = PropertyUndoableCommand.CreatePropertyUndoableCommand(_mainWindowViewModel, 
                 () => _mainWindowViewModel.CurrentWorkflowStep,
-                _targetWorkflowStep, "Changed Workflow Step to DataSelection", shouldBeCoalesced: true);
+                _targetWorkflowStep, "Changed Workflow Step to DataSelection");
             // Coalesced: successive switches of this kind can merge into one undo entry.
             UndoManager.Instance.AddCommandAndExecute(command);
         }
@@ -37,7 +37,7 @@ namespace AffinityAnalysis.ViewModel
         {
             PropertyUndoableCommand command = PropertyUndoableCommand.CreatePropertyUndoableCommand(_mainWindowViewModel,
                 ()=> _mainWindowViewModel.CurrentWorkflowStep,
-                workflowStep, "Changed Workflow Step", shouldBeCoalesced: true);
+                workflowStep, "Changed Workflow Step");
             UndoManager.Instance.AddCommandAndExecute(command);
         }
 
@@ -48,7 +48,7 @@ namespace AffinityAnalysis.ViewModel
             {
                 // Switch to data selection
                 PropertyUndoableCommand command = PropertyUndoableCommand.CreatePropertyUndoableCommand(_mainWindowViewModel, () => _mainWindowViewModel.CurrentWorkflowStep,
-                    _targetWorkflowStep, "Changed Workflow Step to DataSelection and Load", shouldBeCoalesced: false);
+                    _targetWorkflowStep, "Changed Workflow Step to DataSelection and Load");
 
                 UndoManager.Instance.AddCommandAndExecute(command);
 

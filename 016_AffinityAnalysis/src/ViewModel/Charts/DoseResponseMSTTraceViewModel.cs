@@ -123,7 +123,7 @@ namespace AffinityAnalysis.ViewModel.Charts
                 {
                     return true; // The selectedMST is always visible
                 }
-                if (MSTModel.ItemIncludanceInAnalysisState == PririVik.Renletia.DataModel.ItemIncludanceInAnalysisState.NotActive)
+                if (MSTModel.ItemIncludanceInAnalysisState == PririVik.Renletia.DataModel.ItemIncludanceInAnalysisState.InvisibleOutlier)
                 {
                     return false;
                 }

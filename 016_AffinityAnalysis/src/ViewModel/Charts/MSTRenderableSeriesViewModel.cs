@@ -113,7 +113,7 @@ namespace AffinityAnalysis.ViewModel.Charts
 
         private void UpdateIndexDependingOfIncludanceState(IRenderableSeriesWithOutlierViewModel chartSeriesWithOutlierViewModel)
         {
-            if (chartSeriesWithOutlierViewModel.IncludanceState == ItemIncludanceInAnalysisState.ExcludedFromAnalysis)
+            if (chartSeriesWithOutlierViewModel.IncludanceState == ItemIncludanceInAnalysisState.Outlier)
             {
                 // We have to move it at the beginning
                 int currentIndex = _chartsToMonitor.IndexOf(chartSeriesWithOutlierViewModel);
@@ -122,7 +122,7 @@ namespace AffinityAnalysis.ViewModel.Charts
                 if (currentIndex > 0)
                     _chartsToMonitor.Move(currentIndex, 0);
             }
-            else if (chartSeriesWithOutlierViewModel.IncludanceState == ItemIncludanceInAnalysisState.IncludedInAnalysis)
+            else if (chartSeriesWithOutlierViewModel.IncludanceState == ItemIncludanceInAnalysisState.Included)
             {
                 // We have to move it at the end of the list of outliers
                 int oldIndex = _chartsToMonitor.IndexOf(chartSeriesWithOutlierViewModel);
@@ -133,7 +133,7 @@ namespace AffinityAnalysis.ViewModel.Charts
                     // outlier block; moving there places this series just after the outliers.
                     IRenderableSeriesWithOutlierViewModel nextRegularCurve = _chartsToMonitor.OfType<IRenderableSeriesWithOutlierViewModel>().
                         Where(chartSeriesVM => chartSeriesVM != chartSeriesWithOutlierViewModel).
-                        Where(chartSeriesVM => chartSeriesVM.IncludanceState != ItemIncludanceInAnalysisState.ExcludedFromAnalysis).
+                        Where(chartSeriesVM => chartSeriesVM.IncludanceState != ItemIncludanceInAnalysisState.Outlier).
                         FirstOrDefault();
                     // If there is no other regular series, the series is moved to index 0.
                     if (nextRegularCurve == null)
@@ -160,7 +160,7 @@ namespace AffinityAnalysis.ViewModel.Charts
                 chartSeriesWithOutlierViewModel.IncludanceStateChanged += ChartSeriesWithOutlierViewModelOnIncludanceStateChanged;
                 // Only excluded series need moving when added; included ones may stay where they
                 // were inserted.
-                if (chartSeriesWithOutlierViewModel.IncludanceState == ItemIncludanceInAnalysisState.ExcludedFromAnalysis)
+                if (chartSeriesWithOutlierViewModel.IncludanceState == ItemIncludanceInAnalysisState.Outlier)
                 {
                     // We do it async to avoid position conflict
                     Dispatcher.CurrentDispatcher.BeginInvoke(new Action(() => UpdateIndexDependingOfIncludanceState(chartSeriesWithOutlierViewModel)));

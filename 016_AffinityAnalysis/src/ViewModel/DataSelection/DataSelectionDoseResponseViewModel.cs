@@ -24,7 +24,7 @@ namespace AffinityAnalysis.ViewModel.DataSelection
         /// Dose-response curves are drawn as plain lines on the same default axes as the other
         /// selection series.
         /// </summary>
-        public RenderableSeriesType RenderableSeriesType { get { return RenderableSeriesType.Line; } }
+        public RenderableSeriesType RenderableSeriesType { get { return RenderableSeriesType.FastLine; } }
 
         /// <summary>
         /// Gets ID of the x-axis to bind to. In case of dose reponse

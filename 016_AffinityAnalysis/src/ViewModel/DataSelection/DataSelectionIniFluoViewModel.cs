@@ -24,7 +24,7 @@ namespace AffinityAnalysis.ViewModel.DataSelection
         /// the AxisID of XAxisViewModel.
         /// </summary>
         public IDataSeries DataSeries { get; private set; }
-        public RenderableSeriesType RenderableSeriesType { get { return RenderableSeriesType.Line; } }
+        public RenderableSeriesType RenderableSeriesType { get { return RenderableSeriesType.FastLine; } }
         public string XAxisID { get { return "DefaultAxisId"; } } 
         public string YAxisID { get { return "DefaultAxisId"; } }
     }

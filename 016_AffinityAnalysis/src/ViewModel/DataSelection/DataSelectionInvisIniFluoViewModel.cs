@@ -32,7 +32,7 @@ namespace AffinityAnalysis.ViewModel.DataSelection
         /// <summary>
         /// Gets the type of the renderable series.
         /// </summary>
-        public RenderableSeriesType RenderableSeriesType { get { return RenderableSeriesType.Line; } }
+        public RenderableSeriesType RenderableSeriesType { get { return RenderableSeriesType.FastLine; } }
 
         /// <summary>
         /// Gets ID of the x-axis to bind to. In case of dose reponse

@@ -22,7 +22,7 @@ namespace AffinityAnalysis.ViewModel.DataSelection
         /// MST traces use the fast line type, unlike the plain line used by the fluorescence and
         /// dose-response series.
         /// </summary>
-        public RenderableSeriesType RenderableSeriesType { get { return RenderableSeriesType.FastLineRenderableSeries; } }
+        public RenderableSeriesType RenderableSeriesType { get { return RenderableSeriesType.FastLine; } }
 
         public string XAxisID { get { return "DefaultAxisId"; } }
 

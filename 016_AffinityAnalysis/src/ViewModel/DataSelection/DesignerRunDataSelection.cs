@@ -28,7 +28,7 @@ namespace AffinityAnalysis.ViewModel.DataSelection
             MSTTraces = new List<IMSTDataSelectionViewModel>(Enumerable.Range(0, 5).Select(i => new DesignerMST()));
             _isIncluded = true;
             // A single normalized x-axis matches the axis type the data selection chart expects.
-            XAxes = new NoResetObservableCollection<IAxisViewModel> {new XAxisViewModel(AxisType.Normalized)};
+            XAxes = new NoResetObservableCollection<IAxisViewModel> {new XAxisViewModel(AxisType.Numeric)};
         }
 
         /// <summary>

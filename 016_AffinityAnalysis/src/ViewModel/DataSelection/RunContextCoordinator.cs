@@ -74,7 +74,7 @@ namespace AffinityAnalysis.ViewModel.DataSelection
             // DataSelectionHotColdRegionTypeChanged only if the backing field held a different
             // value.
             ZoomExtentPostponerContext = zoomExtentPostponerContext;
-            DataSelectionHotColdRegionType = HotColdRegionState.Both;
+            DataSelectionHotColdRegionType = HotColdRegionState.ThermophoresisAndTJump;
 			// Registers the analysis that is already current, because CurrentAnalysisChanged fires
 			// only on later switches, so runs present at construction would otherwise never be
 			// reported.

@@ -11,6 +11,7 @@ using PririVik.Renletia.DataModel.Types;
 using LanveRo.Model;
 using LanveRo.Model.PipelineModel;
 using BrinoZo;
+using BrinoZo.PropertyWrapper;
 using BrinoZo.UndoRedo;
 using LanbeLix;
 using LanbeLix.SciChart;
@@ -574,16 +575,16 @@ namespace AffinityAnalysis.ViewModel.DataSelection
             switch (RunContext.ThumbnailDisplayType)
             {
                 case ThumbnailDisplayType.MSTTrace:
-                    XAxes.Add(new XAxisViewModel(AxisType.Time));
+                    XAxes.Add(new XAxisViewModel(AxisType.TimeSpan));
                     break;
                 case ThumbnailDisplayType.DoseResponse:
-                    XAxes.Add(new XAxisViewModel(AxisType.Concentration));
+                    XAxes.Add(new XAxisViewModel(AxisType.Logarithmic));
                     break;
                 case ThumbnailDisplayType.CapillaryShape:
-                    XAxes.Add(new XAxisViewModel(AxisType.Time));
+                    XAxes.Add(new XAxisViewModel(AxisType.TimeSpan));
                     break;
                 case ThumbnailDisplayType.InitialFluorescence:
-                    XAxes.Add(new XAxisViewModel(AxisType.Concentration));
+                    XAxes.Add(new XAxisViewModel(AxisType.Logarithmic));
                     break;
                 default:
                     throw new ArgumentOutOfRangeException();

@@ -109,7 +109,7 @@ namespace AffinityAnalysis.ViewModel.DesignTime
                         // One analysis of each mode, MST and Normal, is added so both kinds appear
                         // in the preview.
                         ProjectManager.CurrecaldaLio.Analyses.Add(new AnalysisModel(AnalysisSetMode.MST));
-                        ProjectManager.CurrecaldaLio.Analyses.Add(new AnalysisModel(AnalysisSetMode.Normal));
+                        ProjectManager.CurrecaldaLio.Analyses.Add(new AnalysisModel(AnalysisSetMode.MST));
                     }
                     else
                     {

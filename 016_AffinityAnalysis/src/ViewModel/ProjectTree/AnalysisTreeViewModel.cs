@@ -395,27 +395,27 @@ namespace AffinityAnalysis.ViewModel.ProjectTree {
                 if (IsInExpertMode) {
                     // The MST and Initial Fluorescence checks exclude each other because each
                     // depends on the current AnalysisSetMode, so at most one strategy is reset.
-                    bool doReEvaluationOfMSTRegions = Model.AnalysisSetMode == AnalysisSetMode.MST && (Model.HotColdRegionModel.HotColdRegionMode != HotColdRegionState.RegionHalfMAX);
-                    bool doInitialFluoStrategyReEvaluation = Model.AnalysisSetMode == AnalysisSetMode.InitialFluorescence && ((IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes)Model.InitialFluorescenceResponseEvaluatorModel.EvaluationStrategy != IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.TopMinus10Percent);
+                    bool doReEvaluationOfMSTRegions = Model.AnalysisSetMode == AnalysisSetMode.MST && (Model.HotColdRegionModel.HotColdRegionMode != HotColdRegionState.DefaultOnTime);
+                    bool doInitialFluoStrategyReEvaluation = Model.AnalysisSetMode == AnalysisSetMode.InitialFluorescence && ((IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes)Model.InitialFluorescenceResponseEvaluatorModel.EvaluationStrategy != IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.IniFluoOfPhase1);
                     if (doReEvaluationOfMSTRegions || doInitialFluoStrategyReEvaluation) {
                         var alertManager = GlobalFactory.Instance.Resolve<ErrorManager>();
-                        var alert = new AlertElement {AlertType = AlertType.Info};
+                        var alert = new AlertElement {AlertType = AlertType.Information};
                         if (doReEvaluationOfMSTRegions) {
-                            string standardModeMSTEvaluationStrategy = HotColdRegionModel.DoseResponseRegionTypeToString(HotColdRegionState.RegionHalfMAX);
+                            string standardModeMSTEvaluationStrategy = HotColdRegionModel.DoseResponseRegionTypeToString(HotColdRegionState.DefaultOnTime);
                             alert.Name = "MST Strategy";
                             alert.Description = "Switching from Expert mode to \"Standard\" mode will change the MST Evaluation strategy to \"" +
                                                 standardModeMSTEvaluationStrategy + "\". This will have an impact on the analysis results";
-                            UndoManager.SetProperty(Model.HotColdRegionModel, () => Model.HotColdRegionModel.HotColdRegionMode, HotColdRegionState.RegionHalfMAX,
+                            UndoManager.SetProperty(Model.HotColdRegionModel, () => Model.HotColdRegionModel.HotColdRegionMode, HotColdRegionState.DefaultOnTime,
                                 "MST Evaluation Strategy re-initialization");
                         }else {
-                            string standardModeInitialFluorescenceStrategy = InitialFluorescenceResponseEvaluatorModel.DoseResponseStrategyToString(IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.TopMinus10Percent);
+                            string standardModeInitialFluorescenceStrategy = InitialFluorescenceResponseEvaluatorModel.DoseResponseStrategyToString(IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.IniFluoOfPhase1);
                             alert.Name = "Initial Fluorescence Strategy";
                             alert.Description =
                                 "Switching from Expert mode to \"Standard\" mode will change the Initial Fluorescence Evaluation strategy to \"" +
                                 standardModeInitialFluorescenceStrategy +
                                 "\". This will have an impact on the analysis results";
                             UndoManager.SetProperty(Model.InitialFluorescenceResponseEvaluatorModel, () => Model.InitialFluorescenceResponseEvaluatorModel.EvaluationStrategy,
-                                (IniFluoEvaluationStrategyType)IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.TopMinus10Percent,
+                                (IniFluoEvaluationStrategyType)IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.IniFluoOfPhase1,
                                 "Initial Fluorescence Evaluation Strategy re-initialization");
                         }
                         // An info alert tells the user that results will change; it is raised only

@@ -23,7 +23,7 @@ namespace AffinityAnalysis.ViewModel.ProjectTree
         {
             Name = name;
             Color = Colors.Green;
-            MarkerShape = (MarkerShape)MarkerShape.MarkerShapes.TriangleUp;
+            MarkerShape = (MarkerShape)MarkerShape.MarkerShapes.Tsu;
             IsExpanded = true;
 
             // This replaces the collection assigned by the field initializer. The read-only

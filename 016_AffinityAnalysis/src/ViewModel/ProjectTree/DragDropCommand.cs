@@ -18,7 +18,7 @@ namespace AffinityAnalysis.ViewModel.ProjectTree {
         /// Initializes a new instance of the <see cref="DragDropCommand{T}"/> class for the given <see cref="Collection"/>.
         /// </summary>
         /// <param name="collection">The collection.</param>
-        public DragDropCommand(RangeObservableCollection<T> collection) {
+        public DragDropCommand(RangeObservableCollection<T> collection = null) {
             Collection = collection;
         }
 

@@ -149,7 +149,7 @@ namespace AffinityAnalysis.ViewModel.ProjectTree
                     return true;
                 case ItemIncludanceInAnalysisState.Outlier:
                     return false;
-                case ItemIncludanceInAnalysisState.Invisible:
+                case ItemIncludanceInAnalysisState.InvisibleOutlier:
                     return null;
                 default:
                     // Unknown enum values assert and then fall back to Outlier (false).
@@ -160,7 +160,7 @@ namespace AffinityAnalysis.ViewModel.ProjectTree
         public static ItemIncludanceInAnalysisState IncludanceInAnalysisConverter(bool? boolState)
         {
             if (boolState == null)
-                return ItemIncludanceInAnalysisState.Invisible;
+                return ItemIncludanceInAnalysisState.InvisibleOutlier;
 
             if ((bool)boolState == true)
                 return ItemIncludanceInAnalysisState.Included;
@@ -180,7 +180,7 @@ namespace AffinityAnalysis.ViewModel.ProjectTree
         {
             if (IsVisibleInAnalysis == false)
             {
-                Model.ItemIncludanceInAnalysisState = ItemIncludanceInAnalysisState.Invisible;
+                Model.ItemIncludanceInAnalysisState = ItemIncludanceInAnalysisState.InvisibleOutlier;
                 return;
             }
 
@@ -212,7 +212,7 @@ namespace AffinityAnalysis.ViewModel.ProjectTree
                     _IsIncludedInAnalysis = false;
                     return;
 
-                case ItemIncludanceInAnalysisState.Invisible:
+                case ItemIncludanceInAnalysisState.InvisibleOutlier:
                     _IsVisibleInAnalysis = false;
                     _IsIncludedInAnalysis = false;
                     return;               
@@ -239,7 +239,7 @@ namespace AffinityAnalysis.ViewModel.ProjectTree
                     IsIncludedInAnalysis = false;
                     return;
 
-                case ItemIncludanceInAnalysisState.Invisible:
+                case ItemIncludanceInAnalysisState.InvisibleOutlier:
                     IsVisibleInAnalysis = false;
                     IsIncludedInAnalysis = false;
                     return;

@@ -342,33 +342,33 @@ namespace AffinityAnalysis.ViewModel.ProjectTree
                     // raises RunDraggingIncompatibilityReasonChanged.
                     RunDraggingIncompatibilityReason = string.Empty;
 
-                    if (CheckAndClearCompatibilityFlag(ref incompatibilityFlags, RunCompatibility.RunExists))
+                    if (CheckAndClearCompatibilityFlag(ref incompatibilityFlags, RunCompatibility.AlreadyContainedInMergeSet))
                         RunDraggingIncompatibilityReason += "Item already exists in this merge-set" + Environment.NewLine;
 
-                    if (CheckAndClearCompatibilityFlag(ref incompatibilityFlags, RunCompatibility.DifferentAcquisitionMode))
+                    if (CheckAndClearCompatibilityFlag(ref incompatibilityFlags, RunCompatibility.MismatchingAcquisitionMode))
                         RunDraggingIncompatibilityReason += String.Format(CultureInfo.InvariantCulture, "This merge-set only accepts items with '{0}' as acquisition mode. (Your item: '{1}'){2}",
                             Model.AcquisitionMode.FullDescription, runModel.AcquisitionMode.FullDescription, Environment.NewLine);
 
-                    if (CheckAndClearCompatibilityFlag(ref incompatibilityFlags, RunCompatibility.DifferentExcitationPower))
+                    if (CheckAndClearCompatibilityFlag(ref incompatibilityFlags, RunCompatibility.MismatchingExcitationPower))
                         RunDraggingIncompatibilityReason += String.Format(CultureInfo.InvariantCulture, "This merge-set only accepts items with {0:F1}% excitation-power. (Your item: {1:F1}%){2}",
                             Model.ExcitationPower, runModel.ExcitationPower, Environment.NewLine);
 
-                    if (CheckAndClearCompatibilityFlag(ref incompatibilityFlags, RunCompatibility.DifferentMstPower))
+                    if (CheckAndClearCompatibilityFlag(ref incompatibilityFlags, RunCompatibility.MismatchingMstPower))
                         RunDraggingIncompatibilityReason += String.Format(CultureInfo.InvariantCulture, "This merge-set only accepts items with {0} MST-power. (Your item: {1}){2}",
                             MSTPowerConverter.FormattedMSTPower(Model.MstPower, "F1"), MSTPowerConverter.FormattedMSTPower(runModel.MstPower, "F1"), Environment.NewLine);
 
-                    if (CheckAndClearCompatibilityFlag(ref incompatibilityFlags, RunCompatibility.DifferentTemperature))
+                    if (CheckAndClearCompatibilityFlag(ref incompatibilityFlags, RunCompatibility.MismatchingTemperatureSetpoint))
                         RunDraggingIncompatibilityReason += String.Format(CultureInfo.InvariantCulture, "This merge-set only accepts items measured at {0:F2}°C. (Your item: {1:F1}°C){2}",
                             Model.TemperatureSetpoint, runModel.TemperatureSetpoint, Environment.NewLine);
                     
-                    if (CheckAndClearCompatibilityFlag(ref incompatibilityFlags, RunCompatibility.DifferentOpticsModule))
+                    if (CheckAndClearCompatibilityFlag(ref incompatibilityFlags, RunCompatibility.MismatchingOpticsModule))
                         RunDraggingIncompatibilityReason += "Item has been measured with a different optics-module than the items in this merge-set" + Environment.NewLine;
 
 
-                    if (CheckAndClearCompatibilityFlag(ref incompatibilityFlags, RunCompatibility.DifferentCapillaryType))
+                    if (CheckAndClearCompatibilityFlag(ref incompatibilityFlags, RunCompatibility.MismatchingCapillaryType))
                         RunDraggingIncompatibilityReason += "Item has been measured with a different capillary type than the items in this merge-set" + Environment.NewLine;
 
-                    if (CheckAndClearCompatibilityFlag(ref incompatibilityFlags, RunCompatibility.DifferentLigandConcentrationUnit))
+                    if (CheckAndClearCompatibilityFlag(ref incompatibilityFlags, RunCompatibility.MismatchingLigandConcentrationUnit))
                         RunDraggingIncompatibilityReason += String.Format(CultureInfo.InvariantCulture, "This merge-set only accepts items with ligand concentrations given in units of '{0}'. (Your item: '{1}'){2}",
                             Model.LigandConcentrationBaseUnit, runModel.LigandConcentrationBaseUnit, Environment.NewLine);
 

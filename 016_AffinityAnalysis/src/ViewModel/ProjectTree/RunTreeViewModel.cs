@@ -160,7 +160,7 @@ namespace AffinityAnalysis.ViewModel.ProjectTree
         public DesignerRunTree(int excitationPower, double mstPower, double temperature, DateTime timeStamp)
         {
             Color = Colors.CornflowerBlue;
-            MarkerShape = (MarkerShape)MarkerShape.MarkerShapes.Triangle;
+            MarkerShape = (MarkerShape)MarkerShape.MarkerShapes.Teu;
             ExcitationPower = excitationPower;
             MSTPower = MSTPowerConverter.FormattedMSTPower(mstPower, "F");
             TemperatureSetpoint = temperature;
