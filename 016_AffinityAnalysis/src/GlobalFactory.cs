@@ -40,15 +40,17 @@ namespace AffinityAnalysis
         /// </summary>
         public static void InitializeFactoryForApplication()
         {
-            Initialize(builder => builder.RegisterType<WindowsIOService>().As<IIOService>().SingleInstance());
+            Initialize(builder => builder.RegisterType<WindowsIOService>().As<IIOService>().SingleInstance(), true);
         }
 
         /// <summary>
-        /// The caller registers its own services (e.g. an IIOService that shows no dialog).
+        /// The caller registers its own services (e.g. an IIOService that shows no dialog). The
+        /// ApplicationFramework module's static container is set up, but its UI element pools (WPF
+        /// elements, resolved by nothing through this factory) are not registered.
         /// </summary>
         public static void InitializeFactoryForTesting(Action<ContainerBuilder> register)
         {
-            Initialize(register);
+            Initialize(register, false);
         }
 
         public static void ShutdownFactory()
@@ -59,7 +61,7 @@ namespace AffinityAnalysis
             Instance = null;
         }
 
-        private static void Initialize(Action<ContainerBuilder> register)
+        private static void Initialize(Action<ContainerBuilder> register, bool withUIElementPools)
         {
             if (Instance != null)
                 return;
@@ -73,7 +75,9 @@ namespace AffinityAnalysis
             builder.RegisterInstance(logger).As<TraceSource>();
             builder.RegisterInstance(applicationOptions).As<ApplicationOptions>().As<IBaseApplicationOptions>();
             builder.RegisterModule(BrinoZoModule.Initialize(logger));
-            builder.RegisterModule(ApplicationFrameworkModule.Initialize(Dispatcher.CurrentDispatcher, logger, applicationOptions));
+            var applicationFrameworkModule = ApplicationFrameworkModule.Initialize(Dispatcher.CurrentDispatcher, logger, applicationOptions);
+            if (withUIElementPools)
+                builder.RegisterModule(applicationFrameworkModule);
             builder.RegisterModule(DataAccessModule.Initialize(logger));
 
             builder.RegisterInstance(UndoManager.Instance).As<UndoManager>();

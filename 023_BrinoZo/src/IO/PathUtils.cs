@@ -10,7 +10,7 @@ namespace BrinoZo.IO
         /// </summary>
         public static bool AreEqualPaths(string path1, string path2)
         {
-            if (path1 == null || path2 == null)
+            if (string.IsNullOrEmpty(path1) || string.IsNullOrEmpty(path2))
             {
                 return path1 == path2;
             }
