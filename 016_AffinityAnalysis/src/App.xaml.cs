@@ -7,7 +7,7 @@ namespace AffinityAnalysis
 {
     /// <summary>
     /// Start: the factory for the application, then the main window with the locator's main
-    /// window view model.
+    /// window view model, its binding errors going to the error list.
     /// </summary>
     public partial class App : Application
     {
@@ -18,8 +18,11 @@ namespace AffinityAnalysis
             GlobalFactory.InitializeFactoryForApplication();
 
             var locator = (ViewModelLocator)Resources["Locator"];
-            MainWindow = new MainWindow { DataContext = locator.MainWindowViewModel };
-            MainWindow.Show();
+            var window = new MainWindow { DataContext = locator.MainWindowViewModel };
+            // Binding errors and animation warnings go to the error list.
+            window.SetListenersTrace();
+            MainWindow = window;
+            window.Show();
         }
 
         protected override void OnExit(ExitEventArgs e)
