@@ -7,6 +7,7 @@ using LanveRo.Model.Fitting;
 using LanveRo.Model.PipelineModel;
 using OfficeOpenXml;
 using BrinoZo;
+using Math = System.Math;
 using LanbeLix;
 using OfficeOpenXml.Style;
 using System.Drawing;
@@ -48,7 +49,7 @@ namespace AffinityAnalysis.Framework
         /// and version. The call advances headerRowStart by three, leaving one blank row after the
         /// two banner rows.
         /// </summary>
-        public static void AddPririvikHeaderToWorksheet(ExcelWorksheet worksheet, ref int headerRowStart, ref int headerColStart)
+        public static void AddPririvikHeaderToWorksheet(this ExcelWorksheet worksheet, ref int headerRowStart, ref int headerColStart)
         {
             // The banner spans the label and value columns, matching the two-column width of the
             // section blocks below.
@@ -75,7 +76,7 @@ namespace AffinityAnalysis.Framework
             headerRowStart += 1;
         }
 
-        public static void AddExportHeaderToWorksheet(ExcelWorksheet worksheet, ref int headerRowStart, ref int headerColStart, string headerValue, ApplicationContext context)
+        public static void AddExportHeaderToWorksheet(this ExcelWorksheet worksheet, ref int headerRowStart, ref int headerColStart, string headerValue, ApplicationContext context)
         {
             AddTitleWithStyleToWorksheet("Origin of exported data", worksheet, ref headerRowStart, ref headerColStart);
             var start = headerRowStart;
@@ -201,7 +202,7 @@ namespace AffinityAnalysis.Framework
             headerRowStart += 1;
         }
 
-        public static void AddMeasurementSettingsHeaderToWorksheet(ExcelWorksheet worksheet, ref int headerRowStart, ref int headerColStart, MSTModel mstModel)
+        public static void AddMeasurementSettingsHeaderToWorksheet(this ExcelWorksheet worksheet, ref int headerRowStart, ref int headerColStart, MSTModel mstModel)
         {
             AddMeasurementSettingsHeaderToWorksheet(worksheet, ref headerRowStart, ref headerColStart, mstModel.MstPower,
                 mstModel.ExcitationPower, mstModel.TemperatureSetpoint, mstModel.AcquisitionMode);
@@ -379,9 +380,9 @@ namespace AffinityAnalysis.Framework
             // The Kd fit lists Top, Bottom, Kd and Slope in that order. Each is looked up by
             // FitParameterType with FirstOrDefault, so the first match wins if a type appears
             // twice.
-            if (currentFitType == FitEquationType.Kd)
+            if (currentFitType == FitEquationType.FitEquationTypes.kd)
             {
-                var topParam = currentFitModel.CurveParameters.Where(x => x.FitParameterType == FitParameterType.Top)
+                var topParam = currentFitModel.CurveParameters.Where(x => x.FitParameterType == FitParameterType.FitParameterTypes.kd_u)
                     .Select(x => x).FirstOrDefault();
 
                 if (topParam.IsFixed)
@@ -396,7 +397,7 @@ namespace AffinityAnalysis.Framework
                 worksheet.Cells[headerRowStart, headerColStart + 1].Value = NaNCheckToExcelOutput(topParam.OutputValue, "n/a");
                 headerRowStart += 1;
 
-                var bottomParam = currentFitModel.CurveParameters.Where(x => x.FitParameterType == FitParameterType.Bottom).Select(x => x).FirstOrDefault();
+                var bottomParam = currentFitModel.CurveParameters.Where(x => x.FitParameterType == FitParameterType.FitParameterTypes.kd_b).Select(x => x).FirstOrDefault();
                 if (bottomParam.IsFixed)
                 {
                     worksheet.Cells[headerRowStart, headerColStart + 1].Style.Numberformat.Format = "General 🔒";
@@ -406,7 +407,7 @@ namespace AffinityAnalysis.Framework
                 worksheet.Cells[headerRowStart, headerColStart + 1].Value = NaNCheckToExcelOutput(bottomParam.OutputValue, "n/a");
                 headerRowStart += 1;
                 
-                var kdParam = currentFitModel.CurveParameters.Where(x => x.FitParameterType == FitParameterType.Kd)
+                var kdParam = currentFitModel.CurveParameters.Where(x => x.FitParameterType == FitParameterType.FitParameterTypes.kd_kd)
                     .Select(x => x).FirstOrDefault();
                 if (kdParam.IsFixed)
                 {
@@ -417,7 +418,7 @@ namespace AffinityAnalysis.Framework
                 worksheet.Cells[headerRowStart, headerColStart + 1].Value = NaNCheckToExcelOutput(kdParam.OutputValue, "n/a");
                 headerRowStart += 1;
 
-                var slopeParam = currentFitModel.CurveParameters.Where(x => x.FitParameterType == FitParameterType.Slope)
+                var slopeParam = currentFitModel.CurveParameters.Where(x => x.FitParameterType == FitParameterType.FitParameterTypes.kd_ct)
                     .Select(x => x).FirstOrDefault();
                 if (slopeParam.IsFixed)
                 {
@@ -428,9 +429,9 @@ namespace AffinityAnalysis.Framework
                 worksheet.Cells[headerRowStart, headerColStart + 1].Value = NaNCheckToExcelOutput(slopeParam.OutputValue, "n/a");
                 headerRowStart += 1;
                 lastParamName = kdParam.Name;
-            } else if (currentFitType == FitEquationType.Hill)
+            } else if (currentFitType == FitEquationType.FitEquationTypes.hill)
             {
-                var topParam = currentFitModel.CurveParameters.Where(x => x.FitParameterType == FitParameterType.HillTop)
+                var topParam = currentFitModel.CurveParameters.Where(x => x.FitParameterType == FitParameterType.FitParameterTypes.hill_u)
                     .Select(x => x).FirstOrDefault();
                 worksheet.Cells[headerRowStart, headerColStart].Value = topParam.Name;
                 worksheet.Cells[headerRowStart, headerColStart].Style.Font.Bold = true;
@@ -441,7 +442,7 @@ namespace AffinityAnalysis.Framework
                 worksheet.Cells[headerRowStart, headerColStart + 1].Value = NaNCheckToExcelOutput(topParam.OutputValue, "n/a");
                 headerRowStart += 1;
 
-                var bottomParam = currentFitModel.CurveParameters.Where(x => x.FitParameterType == FitParameterType.HillBottom)
+                var bottomParam = currentFitModel.CurveParameters.Where(x => x.FitParameterType == FitParameterType.FitParameterTypes.hill_b)
                     .Select(x => x).FirstOrDefault();
                 worksheet.Cells[headerRowStart, headerColStart].Value = bottomParam.Name;
                 worksheet.Cells[headerRowStart, headerColStart].Style.Font.Bold = true;
@@ -452,7 +453,7 @@ namespace AffinityAnalysis.Framework
                 worksheet.Cells[headerRowStart, headerColStart + 1].Value = NaNCheckToExcelOutput(bottomParam.OutputValue, "n/a");
                 headerRowStart += 1;
 
-                var thHillConstParam = currentFitModel.CurveParameters.Where(x => x.FitParameterType == FitParameterType.HillCoefficient)
+                var thHillConstParam = currentFitModel.CurveParameters.Where(x => x.FitParameterType == FitParameterType.FitParameterTypes.hill_s)
                     .Select(x => x).FirstOrDefault();
                 worksheet.Cells[headerRowStart, headerColStart].Value = thHillConstParam.Name;
                 worksheet.Cells[headerRowStart, headerColStart].Style.Font.Bold = true;
@@ -463,7 +464,7 @@ namespace AffinityAnalysis.Framework
                 worksheet.Cells[headerRowStart, headerColStart + 1].Value = NaNCheckToExcelOutput(thHillConstParam.OutputValue, "n/a");
                 headerRowStart += 1;
 
-                var ecHillParam = currentFitModel.CurveParameters.Where(x => x.FitParameterType == FitParameterType.EC50)
+                var ecHillParam = currentFitModel.CurveParameters.Where(x => x.FitParameterType == FitParameterType.FitParameterTypes.hill_e)
                     .Select(x => x).FirstOrDefault();
                 worksheet.Cells[headerRowStart, headerColStart].Value = ecHillParam.Name;
                 worksheet.Cells[headerRowStart, headerColStart].Style.Font.Bold = true;
@@ -533,7 +534,7 @@ namespace AffinityAnalysis.Framework
         /// without a check and must be non-null. A missing parent merge set or run only leaves its
         /// name cell empty.
         /// </summary>
-        public static void AddSampleInfoHeaderToWorksheet(ExcelWorksheet worksheet, ref int headerRowStart, ref int headerColStart, MSTModel mstModel, ApplicationContext context)
+        public static void AddSampleInfoHeaderToWorksheet(this ExcelWorksheet worksheet, ref int headerRowStart, ref int headerColStart, MSTModel mstModel, ApplicationContext context)
         {
             AddTitleWithStyleToWorksheet("Sample Information", worksheet, ref headerRowStart, ref headerColStart);
             var start = headerRowStart;

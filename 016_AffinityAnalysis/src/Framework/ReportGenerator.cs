@@ -23,11 +23,13 @@ using LanveRo.Model;
 using LanveRo.Model.Fitting;
 using LanveRo.Model.PipelineModel;
 using BrinoZo;
+using Math = System.Math;
 using BrinoZo.IO;
 using PdfSharpCore.Drawing;
 using PdfSharpCore.Pdf;
 using Color = MigraDocCore.DocumentObjectModel.Color;
 using Paragraph = MigraDocCore.DocumentObjectModel.Paragraph;
+using PdfImageSource = MigraDocCore.DocumentObjectModel.MigraDoc.DocumentObjectModel.Shapes.ImageSource;
 
 namespace AffinityAnalysis.Framework
 {
@@ -117,6 +119,7 @@ namespace AffinityAnalysis.Framework
             CompareResultsViewModel compareViewModel,
             DoseResponseFitViewModel doseResponseFitViewModel)
         {
+            PdfImageSource.ImageSourceImpl = PdfImageSource.ImageSourceImpl ?? new PdfSharpCore.Utils.ImageSharpImageSource<SixLabors.ImageSharp.PixelFormats.Rgba32>();
             _context = context;
             _compareViewModel = compareViewModel;
             _doseResponseFitViewModel = doseResponseFitViewModel;
@@ -239,7 +242,7 @@ namespace AffinityAnalysis.Framework
             // The number of rows depends on the mode. HotCold always adds four region rows. FRET
             // adds two only when its strategy needs a user-defined region. Other modes leave the
             // strategy cell empty.
-            if (analysis.AnalysisSetMode == AnalysisSetMode.HotCold)
+            if (analysis.AnalysisSetMode == AnalysisSetMode.MST)
             {
                 cell.AddParagraph($"{analysis.HotColdRegionModel.FullDescription()}");
                 row = table.AddRow();
@@ -268,7 +271,7 @@ namespace AffinityAnalysis.Framework
                 cell = row.Cells[1];
                 cell.AddParagraph($"{Math.Round(analysis.HotColdRegionModel.HotEnd, 2).ToString(CultureInfo.InvariantCulture)} s");
             }
-            else if (analysis.AnalysisSetMode == AnalysisSetMode.FRET) {
+            else if (analysis.AnalysisSetMode == AnalysisSetMode.InitialFluorescence) {
                 // In FRET mode the response evaluator is expected to be this type. The direct cast
                 // throws if it is not.
                 var fretEvaluator = (InitialFluorescenceResponseEvaluatorModel)analysis.ResponseEvaluatorModel;
@@ -332,7 +335,7 @@ namespace AffinityAnalysis.Framework
             // This repeats the flag set when the section was created. The logo below must go into
             // the first-page header, which is only used when this flag is true.
             _lastSection.PageSetup.DifferentFirstPageHeaderFooter = true;
-            var image = _lastSection.Headers.FirstPage.AddImage(_pririvikLogoFilePath);
+            var image = _lastSection.Headers.FirstPage.AddImage(PdfImageSource.FromFile(_pririvikLogoFilePath));
             image.Height = "2.5cm";
             image.LockAspectRatio = true;
             // Positioned relative to the header line and right margin, with wrap-through, so the
@@ -495,8 +498,8 @@ namespace AffinityAnalysis.Framework
                     // The first IC50 or EC50 parameter is the main result. Without it, no fit rows
                     // are added at all, not even the quality rows.
                     var mainFitParameterViewModel = fitViewModels
-                        .FirstOrDefault(param => param.Model.FitParameterType == FitParameterType.FitParameterTypes.IC50 ||
-                                                 param.Model.FitParameterType == FitParameterType.FitParameterTypes.EC50);
+                        .FirstOrDefault(param => param.Model.FitParameterType == FitParameterType.FitParameterTypes.kd_kd ||
+                                                 param.Model.FitParameterType == FitParameterType.FitParameterTypes.hill_e);
 
                     if (mainFitParameterViewModel != null)
                     {
@@ -517,7 +520,7 @@ namespace AffinityAnalysis.Framework
                                     "{0:G8}"))));
 
                         var concentrationFitParameterVM = fitViewModels.FirstOrDefault(param =>
-                            param.Model.FitParameterType == FitParameterType.FitParameterTypes.Concentration);
+                            param.Model.FitParameterType == FitParameterType.FitParameterTypes.kd_ct);
 
                         if (concentrationFitParameterVM != null)
                         {
@@ -526,7 +529,7 @@ namespace AffinityAnalysis.Framework
                         }
 
                         var slopeFitParameterVM = fitViewModels.FirstOrDefault(param =>
-                            param.Model.FitParameterType == FitParameterType.FitParameterTypes.Slope);
+                            param.Model.FitParameterType == FitParameterType.FitParameterTypes.hill_s);
 
                         if (slopeFitParameterVM != null)
                         {
@@ -537,8 +540,8 @@ namespace AffinityAnalysis.Framework
                         // Unbound/Top and Bound/Bottom are alternatives, so each pair adds at most
                         // one row, whichever matches first.
                         var unboundFitParameterViewModel = fitViewModels.FirstOrDefault(param =>
-                            param.Model.FitParameterType == FitParameterType.FitParameterTypes.Unbound ||
-                            param.Model.FitParameterType == FitParameterType.FitParameterTypes.Top);
+                            param.Model.FitParameterType == FitParameterType.FitParameterTypes.kd_u ||
+                            param.Model.FitParameterType == FitParameterType.FitParameterTypes.hill_u);
 
                         if (unboundFitParameterViewModel != null)
                         {
@@ -547,8 +550,8 @@ namespace AffinityAnalysis.Framework
                         }
 
                         var boundFitParameterViewModel = fitViewModels.FirstOrDefault(param =>
-                            param.Model.FitParameterType == FitParameterType.FitParameterTypes.Bound ||
-                            param.Model.FitParameterType == FitParameterType.FitParameterTypes.Bottom);
+                            param.Model.FitParameterType == FitParameterType.FitParameterTypes.kd_b ||
+                            param.Model.FitParameterType == FitParameterType.FitParameterTypes.hill_b);
 
                         if (boundFitParameterViewModel != null)
                         {
@@ -775,7 +778,7 @@ namespace AffinityAnalysis.Framework
             {
                 // The main table leaves out Weighted and Unincluded points. All other states,
                 // Inlier included, are listed here.
-                if (mergedDoseResponsePoint.Includance != ItemIncludanceInAnalysisState.Weighted && mergedDoseResponsePoint.Includance != ItemIncludanceInAnalysisState.Unincluded)
+                if (mergedDoseResponsePoint.Includance != ItemIncludanceInAnalysisState.Outlier && mergedDoseResponsePoint.Includance != ItemIncludanceInAnalysisState.InvisibleOutlier)
                 {
                     row = table.AddRow();
                     if (rowIndex % 2 != 0)
@@ -804,7 +807,7 @@ namespace AffinityAnalysis.Framework
             // The outlier table is built only when some point is not an Inlier. It lists every
             // non-Inlier point, so a state other than Weighted or Unincluded shows up in both
             // tables.
-            if (mergedDoseResponsePoints.Any(x => x.Includance != ItemIncludanceInAnalysisState.Inlier))
+            if (mergedDoseResponsePoints.Any(x => x.Includance != ItemIncludanceInAnalysisState.Included))
             {
                 _lastParagraph = _lastSection.AddParagraph();
                 _lastParagraph.AddText("Outlier");
@@ -824,7 +827,7 @@ namespace AffinityAnalysis.Framework
                 rowIndex = 1;
                 foreach (var mergedDoseResponsePoint in mergedDoseResponsePoints)
                 {
-                    if (mergedDoseResponsePoint.Includance != ItemIncludanceInAnalysisState.Inlier)
+                    if (mergedDoseResponsePoint.Includance != ItemIncludanceInAnalysisState.Included)
                     {
                         row = table.AddRow();
                         if (rowIndex % 2 != 0)
@@ -855,7 +858,7 @@ namespace AffinityAnalysis.Framework
         {
             // The true argument renders text as Unicode, which the "Arial Unicode MS" normal style
             // needs for symbols like ●, ± and χ².
-            var renderer = new PdfDocumentRenderer(true, PdfSharp.Pdf.PdfFontEmbedding.Default) { Document = _document };
+            var renderer = new PdfDocumentRenderer(true) { Document = _document };
             renderer.RenderDocument();
             // Save overwrites an existing file at the path. An IO failure propagates to the caller
             // of CreateReport instead of returning false.
@@ -882,7 +885,7 @@ namespace AffinityAnalysis.Framework
                 _lastSection.PageSetup = _pageSetup.Clone();
             }
 
-            var image = _lastSection.AddImage(imagePath);
+            var image = _lastSection.AddImage(PdfImageSource.FromFile(imagePath));
 
             image.LockAspectRatio = true;
             image.Left = ShapePosition.Center;

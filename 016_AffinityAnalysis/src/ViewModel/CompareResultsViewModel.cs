@@ -8,6 +8,7 @@ namespace AffinityAnalysis.ViewModel
     using LanveRo.Model.Fitting;
     using LanveRo.Model.PipelineModel;
     using BrinoZo;
+    using Math = System.Math;
     using BrinoZo.IO;
     using BrinoZo.UndoRedo;
     using LanbeLix.SciChart;
@@ -289,7 +290,7 @@ namespace AffinityAnalysis.ViewModel
                     return CurrentAnalysis.FitEquationForComparison;
                 // Falls back to KD when no analysis is loaded, so the bindings always have a fit
                 // equation.
-                return FitEquationType.FitEquationTypes.KD;
+                return FitEquationType.FitEquationTypes.kd;
             }
             set
             {
@@ -324,7 +325,7 @@ namespace AffinityAnalysis.ViewModel
                 // The grid shows a single main-result column: the first parameter that is either
                 // the binding affinity or the Hill coefficient, whichever the current equation
                 // defines.
-                var mainFitParameterViewModel = _fitParameters.FirstOrDefault(param => param.Model.FitParameterType == FitParameterType.FitParameterTypes.LigandBindingAffinity || param.Model.FitParameterType == FitParameterType.FitParameterTypes.HillCoefficient);
+                var mainFitParameterViewModel = _fitParameters.FirstOrDefault(param => param.Model.FitParameterType == FitParameterType.FitParameterTypes.kd_kd || param.Model.FitParameterType == FitParameterType.FitParameterTypes.hill_s);
                 if (mainFitParameterViewModel != null)
                 {
                     yield return mainFitParameterViewModel;
@@ -336,13 +337,13 @@ namespace AffinityAnalysis.ViewModel
                 yield return MergeSetCompareViewModelColumn.Create(equationString2, context => context.CurrentFitEquationModel.ConfidenceInterval, null, true, "±{0:G5}");
                 
                 yield return MergeSetCompareViewModelColumn.Create("Response Amplitude", context => context.CurrentFitEquationModel.ResponseAmplitude);
-                var boundState = _fitParameters.FirstOrDefault(param => param.Model.FitParameterType == FitParameterType.FitParameterTypes.BoundState);
+                var boundState = _fitParameters.FirstOrDefault(param => param.Model.FitParameterType == FitParameterType.FitParameterTypes.kd_b);
                 if (boundState != null) yield return boundState;
-                var responseBaseLine = _fitParameters.FirstOrDefault(param => param.Model.FitParameterType == FitParameterType.FitParameterTypes.ResponseBaseline);
+                var responseBaseLine = _fitParameters.FirstOrDefault(param => param.Model.FitParameterType == FitParameterType.FitParameterTypes.kd_u);
                 if (responseBaseLine != null) yield return responseBaseLine;
-                var constBaseLine = _fitParameters.FirstOrDefault(param => param.Model.FitParameterType == FitParameterType.FitParameterTypes.ConstBaseline || param.Model.FitParameterType == FitParameterType.FitParameterTypes.Background);
+                var constBaseLine = _fitParameters.FirstOrDefault(param => param.Model.FitParameterType == FitParameterType.FitParameterTypes.hill_u || param.Model.FitParameterType == FitParameterType.FitParameterTypes.hill_b);
                 if (constBaseLine != null) yield return constBaseLine;
-                var ligandConcPar = _fitParameters.FirstOrDefault(param => param.Model.FitParameterType == FitParameterType.FitParameterTypes.ReactantConcentration || param.Model.FitParameterType == FitParameterType.FitParameterTypes.LigandConcentration);
+                var ligandConcPar = _fitParameters.FirstOrDefault(param => param.Model.FitParameterType == FitParameterType.FitParameterTypes.kd_ct || param.Model.FitParameterType == FitParameterType.FitParameterTypes.hill_e);
                 if (ligandConcPar != null) yield return ligandConcPar;
 
                 //Others
@@ -351,7 +352,7 @@ namespace AffinityAnalysis.ViewModel
                 yield return MergeSetCompareViewModelColumn.Create("Reduced χ²", context => context.CurrentFitEquationModel.ReducedChiSquare);
                 yield return MergeSetCompareViewModelColumn.Create("Signal to Noise", context => context.CurrentFitEquationModel.SignalToNoise);
 
-                yield return MergeSetCompareViewModelColumn.Create("Comments", context => context.Comments, makeReadOnly: false);
+                yield return MergeSetCompareViewModelColumn.Create("Comments", context => context.Comments, isReadonly: false);
                  
             }
         }
@@ -417,7 +418,7 @@ namespace AffinityAnalysis.ViewModel
                     .Distinct()
                     .ToList();
                 var unique = baseUnits.FirstOrDefault();
-                if (baseUnits.Count != 1 || unique == BrinoZo.Concentration.BaseUnits.None) return "Ligand Concentration";
+                if (baseUnits.Count != 1 || unique == BrinoZo.Concentration.BaseUnits.Dimless) return "Ligand Concentration";
                 return string.Format("Ligand Concentration [{0}]", unique.GetDescription());
             }
         }
@@ -430,23 +431,23 @@ namespace AffinityAnalysis.ViewModel
                 switch (NormalizationMode)
                 {
                     case NormalizationModes.Fnorm:
-                        if (CurrentAnalysis.AnalysisSetMode == AnalysisSetMode.TempJumpMode) return "Fnorm [‰]";
-                        switch (CurrentAnalysis.InitialFluorescenceResponseEvaluatorModel.EvaluationStrategy)
+                        if (CurrentAnalysis.AnalysisSetMode == AnalysisSetMode.MST) return "Fnorm [‰]";
+                        switch ((IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes)CurrentAnalysis.InitialFluorescenceResponseEvaluatorModel.EvaluationStrategy)
                         {
-                            case IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.ExponentialFit:
+                            case IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.SlopeOfPhase1:
                                 return "Bleaching Rate [‰/s]";
-                            case IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.LinearFitAtX:
+                            case IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.SlopeOfManualRegion:
                                 return "Slope [‰/s]";
                             default:
                                 return "Raw Fluorescence [counts]";
                         }
                     case NormalizationModes.DeltaFNorm:
-                        if (CurrentAnalysis.AnalysisSetMode == AnalysisSetMode.TempJumpMode) return "Δ Fnorm [‰]";
-                        switch (CurrentAnalysis.InitialFluorescenceResponseEvaluatorModel.EvaluationStrategy)
+                        if (CurrentAnalysis.AnalysisSetMode == AnalysisSetMode.MST) return "Δ Fnorm [‰]";
+                        switch ((IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes)CurrentAnalysis.InitialFluorescenceResponseEvaluatorModel.EvaluationStrategy)
                         {
-                            case IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.ExponentialFit:
+                            case IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.SlopeOfPhase1:
                                 return "Δ Bleaching Rate [‰/s]";
-                            case IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.LinearFitAtX:
+                            case IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.SlopeOfManualRegion:
                                 return "Δ Slope [‰/s]";
                             default:
                                 return "Δ Raw Fluorescence [counts]";
@@ -502,7 +503,7 @@ namespace AffinityAnalysis.ViewModel
                 {
                     if (register)
                     {
-                        CurrentAnalysis.EnabledFitEquationTypes.CollectionChanged += CurrentAnalysisFitEquationsChanged;
+                        ((INotifyCollectionChanged)CurrentAnalysis.EnabledFitEquationTypes).CollectionChanged += CurrentAnalysisFitEquationsChanged;
                         CurrentAnalysis.NormalizationModeChanged += CurrentAnalysisOnNormalizationModeChanged;
                         CurrentAnalysis.FitEquationForComparisonChanged += CurrentAnalysisOnFitEquationForComparisonChanged;
                         CurrentAnalysis.HotColdRegionModel.HotColdRegionModeChanged += CurrentAnalysisMSTEvaluationStrategyChanged;
@@ -529,7 +530,7 @@ namespace AffinityAnalysis.ViewModel
                     }
                     else
                     {
-                        CurrentAnalysis.EnabledFitEquationTypes.CollectionChanged -= CurrentAnalysisFitEquationsChanged;
+                        ((INotifyCollectionChanged)CurrentAnalysis.EnabledFitEquationTypes).CollectionChanged -= CurrentAnalysisFitEquationsChanged;
                         CurrentAnalysis.NormalizationModeChanged -= CurrentAnalysisOnNormalizationModeChanged;
                         CurrentAnalysis.FitEquationForComparisonChanged -= CurrentAnalysisOnFitEquationForComparisonChanged;
                         CurrentAnalysis.HotColdRegionModel.HotColdRegionModeChanged -= CurrentAnalysisMSTEvaluationStrategyChanged;
@@ -614,7 +615,7 @@ namespace AffinityAnalysis.ViewModel
                     }
                     createdSeries.AddRange(mergeSetVM.MergeSetCharts);
 
-                    mergeSetVM.Model.Runs.CollectionChanged += OnMergeSetRunsChanged;
+                    ((INotifyCollectionChanged)mergeSetVM.Model.Runs).CollectionChanged += OnMergeSetRunsChanged;
                     mergeSetVM.FitFailedChanged += MergeSetVMOnFitFailedChanged;
                 }
                 DoseResponseChartSeries.Add(createdSeries);
@@ -635,7 +636,7 @@ namespace AffinityAnalysis.ViewModel
                 foreach (var mergeSetVM in removedMergeSetViewModels)
                 {
                     mergeSetVM.FitFailedChanged -= MergeSetVMOnFitFailedChanged;
-                    mergeSetVM.Model.Runs.CollectionChanged -= OnMergeSetRunsChanged;
+                    ((INotifyCollectionChanged)mergeSetVM.Model.Runs).CollectionChanged -= OnMergeSetRunsChanged;
                     _mergeSetsHashes.Remove(mergeSetVM.Model.GetHashCode());
 
                     // Chart series are matched to the removed model by reference, and only series
@@ -865,7 +866,7 @@ namespace AffinityAnalysis.ViewModel
                             // Hidden points and outlier-excluded points still advance
                             // currentOffset, so they leave blank rows inside the good block. Those
                             // rows are still covered by the good-data chart range.
-                            if (value.Includance != ItemIncludanceInAnalysisState.HiddenAndExcluded && value.Includance != ItemIncludanceInAnalysisState.ExcludedDueToOutlierRule)
+                            if (value.Includance != ItemIncludanceInAnalysisState.InvisibleOutlier && value.Includance != ItemIncludanceInAnalysisState.Outlier)
                             {
                                 excelWorksheetExport.Cells[originalRow + currentOffset, col].Value = value.Dose;
                                 excelWorksheetExport.Cells[originalRow + currentOffset, col + 1].Value = value.ResponseAverage;
@@ -896,7 +897,7 @@ namespace AffinityAnalysis.ViewModel
                         int lastRowOutlier = 0;
                         bool outliers = false;
 
-                        if (values.Any(x => x.Includance == ItemIncludanceInAnalysisState.ExcludedDueToOutlierRule))
+                        if (values.Any(x => x.Includance == ItemIncludanceInAnalysisState.Outlier))
                         {
                             using (var goodbadHeading = excelWorksheetExport.Cells[originalRow + currentOffset, col, originalRow + currentOffset, col + 2])
                             {
@@ -921,7 +922,7 @@ namespace AffinityAnalysis.ViewModel
                             // added to originalRow when building the chart address.
                             firstRowOutlier = currentOffset + 1;
 
-                            foreach (var value in values.Where(x => x.Includance == ItemIncludanceInAnalysisState.ExcludedDueToOutlierRule))
+                            foreach (var value in values.Where(x => x.Includance == ItemIncludanceInAnalysisState.Outlier))
                             {
                                 outliers = true;
                                 currentOffset++;
@@ -934,7 +935,7 @@ namespace AffinityAnalysis.ViewModel
                             currentOffset++;
                             currentOffset++;
                         }
-                        if (values.Any(x => x.Includance == ItemIncludanceInAnalysisState.HiddenAndExcluded))
+                        if (values.Any(x => x.Includance == ItemIncludanceInAnalysisState.InvisibleOutlier))
                         {
                             using (var goodbadHeading = excelWorksheetExport.Cells[originalRow + currentOffset, col, originalRow + currentOffset, col + 2])
                             {
@@ -954,7 +955,7 @@ namespace AffinityAnalysis.ViewModel
                             {
                                 excelRange.Style.Font.Bold = true;
                             }
-                            foreach (var value in values.Where(x => x.Includance == ItemIncludanceInAnalysisState.HiddenAndExcluded))
+                            foreach (var value in values.Where(x => x.Includance == ItemIncludanceInAnalysisState.InvisibleOutlier))
                             {
                                 currentOffset++;
                                 excelWorksheetExport.Cells[originalRow + currentOffset, col].Value = value.Dose;
@@ -1003,7 +1004,7 @@ namespace AffinityAnalysis.ViewModel
                                 // order max, min, affinity/Hill, concentration, starting two rows
                                 // below originalRow as it was before that call. Changing that
                                 // helper's layout silently breaks these formulas.
-                                if (mergeSetCVm.CurrentFitEquationType == FitEquationType.FitEquationTypes.KD)
+                                if (mergeSetCVm.CurrentFitEquationType == FitEquationType.FitEquationTypes.kd)
                                 {
                                     string Max = string.Format("Export!{0}",
                                             ExcelCellBase.GetAddress(rowBeginDose, col + 1));
@@ -1023,7 +1024,7 @@ namespace AffinityAnalysis.ViewModel
                                             "(({0}-{1})*({3}+{4}+{2}-SQRT(POWER({3}+{4}+{2},2)-(4*{3}*{4})))/(2*{3}))+{1}",
                                             Max, Min, LigandBindingAfinitity, ReactantConcentration, doseCellKD);
                                 }
-                                else if (mergeSetCVm.CurrentFitEquationType == FitEquationType.FitEquationTypes.Hill)
+                                else if (mergeSetCVm.CurrentFitEquationType == FitEquationType.FitEquationTypes.hill)
                                 {
                                     string Max = string.Format("Export!{0}",
                                             ExcelCellBase.GetAddress(rowBeginDose, col + 1));
@@ -1044,8 +1045,8 @@ namespace AffinityAnalysis.ViewModel
                                 }
 
                                 //norm cell depends if either Fnorm, deltaFnorm or FractionBound
-                                if (mergeSetCVm.CurrentFitEquationType == FitEquationType.FitEquationTypes.Hill
-                                    || mergeSetCVm.CurrentFitEquationType == FitEquationType.FitEquationTypes.KD)
+                                if (mergeSetCVm.CurrentFitEquationType == FitEquationType.FitEquationTypes.hill
+                                    || mergeSetCVm.CurrentFitEquationType == FitEquationType.FitEquationTypes.kd)
                                 {
                                     string doseCellFitNorm = string.Format("Export!{0}",
                                             ExcelCellBase.GetAddress(rowBeginDose, col + 1));
@@ -1089,11 +1090,11 @@ namespace AffinityAnalysis.ViewModel
                             chart2.XAxis.Title.Font.Size = 12;
                             chart2.YAxis.Title.Text = DoseResponseYAxisTitle;
                             chart2.YAxis.Title.Font.Size = 12;
-                            if (mergeSetCVm.CurrentFitEquationType == FitEquationType.FitEquationTypes.KD)
+                            if (mergeSetCVm.CurrentFitEquationType == FitEquationType.FitEquationTypes.kd)
                             {
                                 chart2.Name = "KD-Fit #" + postfix;
                             }
-                            else if (mergeSetCVm.CurrentFitEquationType == FitEquationType.FitEquationTypes.Hill)
+                            else if (mergeSetCVm.CurrentFitEquationType == FitEquationType.FitEquationTypes.hill)
                             {
                                 chart2.Name = "Hill-Fit #" + postfix;
                             }
@@ -1106,11 +1107,11 @@ namespace AffinityAnalysis.ViewModel
                             // is saved.
                             chart2.YAxis.CrossesAt = minDose2 / 2; // if axis value is 0 it makes no sense
                             chart2.Title.Text = mergeSetCVm.Name;
-                            if (mergeSetCVm.CurrentFitEquationType == FitEquationType.FitEquationTypes.KD)
+                            if (mergeSetCVm.CurrentFitEquationType == FitEquationType.FitEquationTypes.kd)
                             {
                                 chart2.Title.Text = chart2.Title.Text + " KD-Fit";
                             }
-                            else if (mergeSetCVm.CurrentFitEquationType == FitEquationType.FitEquationTypes.Hill)
+                            else if (mergeSetCVm.CurrentFitEquationType == FitEquationType.FitEquationTypes.hill)
                             {
                                 chart2.Title.Text = chart2.Title.Text + " Hill-Fit";
                             }
@@ -1346,7 +1347,7 @@ namespace AffinityAnalysis.ViewModel
                 {
                     // One row per merge set, in MergeSets order, matching the image column built
                     // above.
-                    var rawValue = mergeSet.GetValueWithoutNaN(column.BindingPath);
+                    var rawValue = PropertyPathHelper.GetValueWithoutNaN(mergeSet, column.BindingPath);
                     // Doubles use the invariant culture so the CSV decimal separator does not
                     // depend on the user's locale. rawValue must be non-null here.
                     var formattedValue = rawValue is double ? ((double)rawValue).ToString(CultureInfo.InvariantCulture) : rawValue.ToString();
@@ -1388,7 +1389,7 @@ namespace AffinityAnalysis.ViewModel
 
                     foreach (var mergeSet in MergeSets)
                     {
-                        object rawValue = mergeSet.GetValueWithoutNaN(column.BindingPath);
+                        object rawValue = PropertyPathHelper.GetValueWithoutNaN(mergeSet, column.BindingPath);
                         // Raw objects are written so Excel keeps numbers numeric. The layout is
                         // one column per grid column, with merge sets running down the rows.
                         excelWorksheet.Cells[row + currentOffset, col].Value = rawValue;

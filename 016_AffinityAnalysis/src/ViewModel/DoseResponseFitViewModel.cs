@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using BrinoZo;
+using Math = System.Math;
 using BrinoZo.IO;
+using OfficeOpenXml;
 
 namespace AffinityAnalysis.ViewModel
 {
@@ -52,8 +54,8 @@ namespace AffinityAnalysis.ViewModel
 
             MSTChartSeries = new BrinoZo.RangeObservableCollection<LanbeLix.SciChart.INTRenderableSeriesViewModel>();
             DoseResponseChartSeries = new BrinoZo.RangeObservableCollection<LanbeLix.SciChart.INTRenderableSeriesViewModel>();
-            KdFitViewModel = new DoseResponseFit.FitEquationViewModel(PririVik.Renletia.DataModel.Types.FitEquationType.FitEquationTypes.Kd, Context);
-            HillFitViewModel = new DoseResponseFit.FitEquationViewModel(PririVik.Renletia.DataModel.Types.FitEquationType.FitEquationTypes.Hill, Context);
+            KdFitViewModel = new DoseResponseFit.FitEquationViewModel(PririVik.Renletia.DataModel.Types.FitEquationType.FitEquationTypes.kd, Context);
+            HillFitViewModel = new DoseResponseFit.FitEquationViewModel(PririVik.Renletia.DataModel.Types.FitEquationType.FitEquationTypes.hill, Context);
             _ioService = GlobalFactory.Instance.Resolve<LanbeLix.IIOService>();
             _zoomExtentTaskPostponerContext = zoomExtentTaskPostponerContext;
             _zoomExtentTaskPostponerContext.RegisterAction(OnZoomExtentRequested);
@@ -348,7 +350,7 @@ namespace AffinityAnalysis.ViewModel
             RaisePropertyChanged(() => ShowHotColdRegionManualHandles);
         }
 
-        public PririVik.Renletia.DataModel.Types.IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes InitialFluorescenceEvaluationStrategy => CurrentAnalysis == null ? PririVik.Renletia.DataModel.Types.IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.Manual : (PririVik.Renletia.DataModel.Types.IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes) CurrentAnalysis.InitialFluorescenceResponseEvaluatorModel.EvaluationStrategy;
+        public PririVik.Renletia.DataModel.Types.IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes InitialFluorescenceEvaluationStrategy => CurrentAnalysis == null ? PririVik.Renletia.DataModel.Types.IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.IniFluoOfManualRegion : (PririVik.Renletia.DataModel.Types.IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes) CurrentAnalysis.InitialFluorescenceResponseEvaluatorModel.EvaluationStrategy;
 
         private void ChangeInitialFluorescenceEvaluationStrategyWithCommand(PririVik.Renletia.DataModel.Types.IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes strategy)
         {
@@ -357,7 +359,7 @@ namespace AffinityAnalysis.ViewModel
                 return;
             }
 
-            var cmd = new BrinoZo.UndoRedo.UsingClauseUndoableCommand(BrinoZo.UndoRedo.PropertyUndoableCommand.CreatePropertyUndoableCommand(CurrentAnalysis.InitialFluorescenceResponseEvaluatorModel, () => CurrentAnalysis.InitialFluorescenceResponseEvaluatorModel.EvaluationStrategy, strategy, "Change Initial Fluorescence Evaluation Strategy Mode"), _zoomExtentTaskPostponerContext.StartTaskContext);
+            var cmd = new BrinoZo.UndoRedo.UsingClauseUndoableCommand(BrinoZo.UndoRedo.PropertyUndoableCommand.CreatePropertyUndoableCommand(CurrentAnalysis.InitialFluorescenceResponseEvaluatorModel, () => CurrentAnalysis.InitialFluorescenceResponseEvaluatorModel.EvaluationStrategy, (PririVik.Renletia.DataModel.Types.IniFluoEvaluationStrategyType)strategy, "Change Initial Fluorescence Evaluation Strategy Mode"), _zoomExtentTaskPostponerContext.StartTaskContext);
             BrinoZo.UndoRedo.UndoManager.Instance.AddCommandAndExecute(cmd);
         }
         #endregion
@@ -437,11 +439,11 @@ namespace AffinityAnalysis.ViewModel
 
         #region Properties
 
-        public bool IsAnalysisSetModeMST => CurrentAnalysis != null && CurrentAnalysis.AnalysisSetMode == LanveRo.Model.AnalysisSetMode.Mst;
+        public bool IsAnalysisSetModeMST => CurrentAnalysis != null && CurrentAnalysis.AnalysisSetMode == LanveRo.Model.AnalysisSetMode.MST;
 
         public bool IsAnalysisSetModeInitialFluorescence => CurrentAnalysis != null && CurrentAnalysis.AnalysisSetMode == LanveRo.Model.AnalysisSetMode.InitialFluorescence;
 
-        public bool ShowIrrelevantAreaForFluorescenceAnalysis => CurrentAnalysis != null && CurrentAnalysis.AnalysisSetMode == LanveRo.Model.AnalysisSetMode.InitialFluorescence && (CurrentAnalysis.InitialFluorescenceResponseEvaluatorModel.EvaluationStrategy == PririVik.Renletia.DataModel.Types.IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.FittingHillCoefficient || CurrentAnalysis.InitialFluorescenceResponseEvaluatorModel.EvaluationStrategy == PririVik.Renletia.DataModel.Types.IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.SigmoidalHillCoefficient);
+        public bool ShowIrrelevantAreaForFluorescenceAnalysis => CurrentAnalysis != null && CurrentAnalysis.AnalysisSetMode == LanveRo.Model.AnalysisSetMode.InitialFluorescence && (CurrentAnalysis.InitialFluorescenceResponseEvaluatorModel.EvaluationStrategy == PririVik.Renletia.DataModel.Types.IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.IniFluoOfPhase1 || CurrentAnalysis.InitialFluorescenceResponseEvaluatorModel.EvaluationStrategy == PririVik.Renletia.DataModel.Types.IniFluoEvaluationStrategyType.IniFluoEvaluationStrategyTypes.SlopeOfPhase1);
 
 
         public bool ShowLinearRegressionOfInitialFluorescence => CurrentAnalysis != null && CurrentAnalysis.AnalysisSetMode == LanveRo.Model.AnalysisSetMode.InitialFluorescence && Context.SelectedMST != null && Context.IsSelectionInContext;
@@ -458,12 +460,12 @@ namespace AffinityAnalysis.ViewModel
                 {
                     var unitsInSet  = Context.CurrentAnalysis.MergeSets.Select(mergeSet => mergeSet.LigandConcentrationBaseUnit).Distinct().ToList();
                     var unit = unitsInSet.FirstOrDefault();
-                    if (unitsInSet.Count == 1 && unit != BrinoZo.Concentration.BaseUnits.NotSet)
+                    if (unitsInSet.Count == 1 && unit != BrinoZo.Concentration.BaseUnits.Dimless)
                     {
                         return $"Ligand Concentration [{unit.GetDescription()}]";
                     }
                 }
-                return (Context.CurrentMergeSet == null || Context.CurrentMergeSet.LigandConcentrationBaseUnit == BrinoZo.Concentration.BaseUnits.NotSet) ? "Ligand Concentration" : $"Ligand Concentration [{Context.CurrentMergeSet.LigandConcentrationBaseUnit.GetDescription()}]";
+                return (Context.CurrentMergeSet == null || Context.CurrentMergeSet.LigandConcentrationBaseUnit == BrinoZo.Concentration.BaseUnits.Dimless) ? "Ligand Concentration" : $"Ligand Concentration [{Context.CurrentMergeSet.LigandConcentrationBaseUnit.GetDescription()}]";
             }
         }
 
@@ -664,7 +666,7 @@ namespace AffinityAnalysis.ViewModel
                         PririVik.Renletia.DataModel.Types.ListOfTfSingles trace;
                         // The mode decides between the normalized and raw trace. That is why a
                         // change of AnalysisSetMode removes and reloads all MST series.
-                        if (CurrentAnalysis.AnalysisSetMode == LanveRo.Model.AnalysisSetMode.Mst)
+                        if (CurrentAnalysis.AnalysisSetMode == LanveRo.Model.AnalysisSetMode.MST)
                         {
                             trace = await mstModel.GetNormalizedMstTraceAsync();
                         }
@@ -681,7 +683,7 @@ namespace AffinityAnalysis.ViewModel
                             var hashCode = mstModel.GetHashCode();
                             _affinityModelHashes[hashCode] = mstModel;
                             xyzDataSeries.Append(dataSeries.XValues, dataSeries.YValues, Enumerable.Repeat((double)hashCode, dataSeries.Count));
-                            var mstModelViewModel = new Charts.DoseResponseMSTTraceViewModel(Context, mstModel, dataSeries);
+                            var mstModelViewModel = new Charts.DoseResponseMSTTraceViewModel(Context, mstModel, dataSeries, LanbeLix.SciChart.RenderableSeriesType.FastLine, false);
                             _mstModelToViewModel[mstModel] = mstModelViewModel;
                             MSTChartSeries.Add(mstModelViewModel);
                         }
@@ -756,10 +758,10 @@ namespace AffinityAnalysis.ViewModel
                         var mergedDoseResponse = mergeSetModel.MergedDoseResponseSeries.MergedDoseResponseSeriesComputationNode;
 
                         _mergedDoseResponseManager.SetupComputationNodeOnDataSerie(mergedDoseResponse, new DoseResponseFit.ComputationNodeOutputDataWithOutliers<Framework.HlczDataSeries, LanveRo.Model.MergeSetModel>(mergeSetDoseResponsePointModels, mergeSetDoseResponsePointModelsOutliers,mergeSetModel));
-                        doseResponseChartSeries.Add(new DoseResponseFit.MergedDoseResponseCurveViewModel(Context, mergeSetModel, false, mergeSetDoseResponsePointModels, LanbeLix.SciChart.RenderableSeriesType.LineSeries));
-                        doseResponseChartSeries.Add(new DoseResponseFit.MergedDoseResponseCurveViewModel(Context, mergeSetModel, false, mergeSetDoseResponsePointModels, LanbeLix.SciChart.RenderableSeriesType.ErrorBarSeries));
-                        shiftedDoseResponseChart.Add(new DoseResponseFit.MergedDoseResponseCurveViewModel(Context, mergeSetModel, true, mergeSetDoseResponsePointModelsOutliers, LanbeLix.SciChart.RenderableSeriesType.LineSeries));
-                        shiftedDoseResponseChart.Add(new DoseResponseFit.MergedDoseResponseCurveViewModel(Context, mergeSetModel, true, mergeSetDoseResponsePointModelsOutliers, LanbeLix.SciChart.RenderableSeriesType.ErrorBarSeries));
+                        doseResponseChartSeries.Add(new DoseResponseFit.MergedDoseResponseCurveViewModel(Context, mergeSetModel, false, mergeSetDoseResponsePointModels, LanbeLix.SciChart.RenderableSeriesType.XyScatter));
+                        doseResponseChartSeries.Add(new DoseResponseFit.MergedDoseResponseCurveViewModel(Context, mergeSetModel, false, mergeSetDoseResponsePointModels, LanbeLix.SciChart.RenderableSeriesType.FastErrorsBars));
+                        shiftedDoseResponseChart.Add(new DoseResponseFit.MergedDoseResponseCurveViewModel(Context, mergeSetModel, true, mergeSetDoseResponsePointModelsOutliers, LanbeLix.SciChart.RenderableSeriesType.XyScatter));
+                        shiftedDoseResponseChart.Add(new DoseResponseFit.MergedDoseResponseCurveViewModel(Context, mergeSetModel, true, mergeSetDoseResponsePointModelsOutliers, LanbeLix.SciChart.RenderableSeriesType.FastErrorsBars));
                         var mergeSetClosure = mergeSetModel;
                         var fitEquationsNotifyCollectionChangedHelper =
                             BrinoZo.NotifyCollectionChangedHelper<LanveRo.Model.Fitting.FitEquationBaseModel>.Create(
@@ -1018,7 +1020,7 @@ namespace AffinityAnalysis.ViewModel
                     {
                         headline = "Outlier";
                     }
-                    else if (mstModel.ItemIncludanceInAnalysisState == PririVik.Renletia.DataModel.ItemIncludanceInAnalysisState.Discarded)
+                    else if (mstModel.ItemIncludanceInAnalysisState == PririVik.Renletia.DataModel.ItemIncludanceInAnalysisState.InvisibleOutlier)
                     {
                         headline = "Discarded/Hidden";
                     }
@@ -1216,7 +1218,7 @@ namespace AffinityAnalysis.ViewModel
                     // next to the names column, so that both columns stay the same length.
                     columnDataRaw.Add("Outlier");
                 }
-                else if (mstModel.ItemIncludanceInAnalysisState == PririVik.Renletia.DataModel.ItemIncludanceInAnalysisState.Discarded)
+                else if (mstModel.ItemIncludanceInAnalysisState == PririVik.Renletia.DataModel.ItemIncludanceInAnalysisState.InvisibleOutlier)
                 {
                     columnNames.Add("Hidden");
                     columnDataRaw.Add("Hidden");
@@ -1340,7 +1342,7 @@ namespace AffinityAnalysis.ViewModel
                                 var listOfDoseResponsePoints = runModel.DoseReponseSeries.DoseResponseCurveComputationNode.GetOrComputeValue();
                                 foreach (var mstModel in runModel.MSTModels)
                                 {
-                                    if (mstModel.ItemIncludanceInAnalysisState != PririVik.Renletia.DataModel.ItemIncludanceInAnalysisState.Discarded)
+                                    if (mstModel.ItemIncludanceInAnalysisState != PririVik.Renletia.DataModel.ItemIncludanceInAnalysisState.InvisibleOutlier)
                                     {
                                         var doseResponsePoint =
                                             listOfDoseResponsePoints.FirstOrDefault(p => mstModel == p.MstModel);
@@ -1354,7 +1356,7 @@ namespace AffinityAnalysis.ViewModel
 
                                         switch (Context.CurrentAnalysis.AnalysisSetMode)
                                         {
-                                            case LanveRo.Model.AnalysisSetMode.Mst:
+                                            case LanveRo.Model.AnalysisSetMode.MST:
                                                 columnAnalysisSetType.AddCell("MST");
                                                 columnEvaluationStrategy.AddCell(coldHotRegionModel.FullDescription());
                                                 break;
@@ -1410,7 +1412,7 @@ namespace AffinityAnalysis.ViewModel
                 // afterwards.
                 switch (Context.CurrentAnalysis.AnalysisSetMode)
                 {
-                    case LanveRo.Model.AnalysisSetMode.Mst:
+                    case LanveRo.Model.AnalysisSetMode.MST:
                         table.Columns.Remove(columnRegionStart);
                         table.Columns.Remove(columnRegionEnd);
                         break;
@@ -1582,9 +1584,9 @@ namespace AffinityAnalysis.ViewModel
                                 {
                                     var fitEquationModelValue = fitEquationModel.Key;
                                     var fitEquationType = fitEquationModel.Key.FitEquationType;
-                                    switch (fitEquationType)
+                                    switch ((PririVik.Renletia.DataModel.Types.FitEquationType.FitEquationTypes)fitEquationType)
                                     {
-                                        case PririVik.Renletia.DataModel.Types.FitEquationType.FitEquationTypes.Kd:
+                                        case PririVik.Renletia.DataModel.Types.FitEquationType.FitEquationTypes.kd:
                                             // This stores a row number in a variable named as a
                                             // column. Row + 2 is where
                                             // AddAnalysisResultsHeaderToWorksheet places the first
@@ -1592,7 +1594,7 @@ namespace AffinityAnalysis.ViewModel
                                             // address that cell in column col + 1.
                                             colOfFitsAbsCurveX = row + 2;
                                             break;
-                                        case PririVik.Renletia.DataModel.Types.FitEquationType.FitEquationTypes.Hill:
+                                        case PririVik.Renletia.DataModel.Types.FitEquationType.FitEquationTypes.hill:
                                             colOfFitsEcCurveX = row + 2;
                                             break;
                                     }
@@ -1634,7 +1636,7 @@ namespace AffinityAnalysis.ViewModel
                             {
                                 foreach (var doseResponsePointValue in doseResponsePoints)
                                 {
-                                    if (doseResponsePointValue.Includance != PririVik.Renletia.DataModel.ItemIncludanceInAnalysisState.Discarded && doseResponsePointValue.Includance != PririVik.Renletia.DataModel.ItemIncludanceInAnalysisState.Outlier)
+                                    if (doseResponsePointValue.Includance != PririVik.Renletia.DataModel.ItemIncludanceInAnalysisState.InvisibleOutlier && doseResponsePointValue.Includance != PririVik.Renletia.DataModel.ItemIncludanceInAnalysisState.Outlier)
                                     {
                                         row++;
                                         worksheet.Cells[row, col].Value = doseResponsePointValue.Dose;
@@ -1730,7 +1732,7 @@ namespace AffinityAnalysis.ViewModel
                                     foreach (var doseResponsePointValue in outlierDoseResponsePoints)
                                     {
                                         if (doseResponsePointValue.Includance !=
-                                            PririVik.Renletia.DataModel.ItemIncludanceInAnalysisState.Discarded &&
+                                            PririVik.Renletia.DataModel.ItemIncludanceInAnalysisState.InvisibleOutlier &&
                                             doseResponsePointValue.Includance !=
                                             PririVik.Renletia.DataModel.ItemIncludanceInAnalysisState.Included)
                                         {
@@ -1836,10 +1838,10 @@ namespace AffinityAnalysis.ViewModel
                                             {
                                                 PririVik.Renletia.DataModel.Types.FitEquationType fitEquationType =
                                                     fitEquationModel.Key.FitEquationType;
-                                                switch (fitEquationType)
+                                                switch ((PririVik.Renletia.DataModel.Types.FitEquationType.FitEquationTypes)fitEquationType)
                                                 {
                                                     case PririVik.Renletia.DataModel.Types.FitEquationType.FitEquationTypes
-                                                        .Kd:
+                                                        .kd:
                                                         var doseAdress =
                                                             $"RawData!{OfficeOpenXml.ExcelCellBase.GetAddress(colOfFitsAbsCurveX, col + 1)}";
                                                         var addressOfKd =
@@ -1854,18 +1856,18 @@ namespace AffinityAnalysis.ViewModel
                                                             $"(({doseAdress}-{addressOfKd})*({addressOfFd}+{addressConc}+{addressHill}-SQRT(POWER({addressOfFd}+{addressConc}+{addressHill},2)-(4*{addressOfFd}*{addressConc})))/(2*{addressOfFd}))+{addressOfKd}";
                                                         if (!dictOfNeededFittingCurveFits.ContainsKey(
                                                             PririVik.Renletia.DataModel.Types.FitEquationType.FitEquationTypes
-                                                                .Kd))
+                                                                .kd))
                                                         {
                                                             dictOfNeededFittingCurveFits.Add(
                                                                 PririVik.Renletia.DataModel.Types.FitEquationType.FitEquationTypes
-                                                                    .Kd, colInner + 1);
+                                                                    .kd, colInner + 1);
                                                         }
 
                                                         colInner++;
                                                         break;
 
                                                     case PririVik.Renletia.DataModel.Types.FitEquationType.FitEquationTypes
-                                                        .Hill:
+                                                        .hill:
 
                                                         var ecAddress =
                                                             $"RawData!{OfficeOpenXml.ExcelCellBase.GetAddress(colOfFitsEcCurveX, col + 1)}";
@@ -1888,11 +1890,11 @@ $"{ecMinAddress} + (({ecAddress} - {ecMinAddress}) * (1 / (1 + (POWER({hillAddre
                                                         if (
                                                             !dictOfNeededFittingCurveFits.ContainsKey(
                                                                 PririVik.Renletia.DataModel.Types.FitEquationType.FitEquationTypes
-                                                                    .Hill))
+                                                                    .hill))
                                                         {
                                                             dictOfNeededFittingCurveFits.Add(
                                                                 PririVik.Renletia.DataModel.Types.FitEquationType.FitEquationTypes
-                                                                    .Hill, colInner + 1);
+                                                                    .hill, colInner + 1);
                                                         }
 
                                                         colInner++;
@@ -1999,7 +2001,7 @@ $"{ecMinAddress} + (({ecAddress} - {ecMinAddress}) * (1 / (1 + (POWER({hillAddre
                                             excludedMovedDoseResponsePoints.Reverse();
                                             foreach (var doseResponsePointValue in excludedMovedDoseResponsePoints)
                                             {
-                                                if (doseResponsePointValue.Includance != PririVik.Renletia.DataModel.ItemIncludanceInAnalysisState.Discarded && doseResponsePointValue.Includance != PririVik.Renletia.DataModel.ItemIncludanceInAnalysisState.Outlier)
+                                                if (doseResponsePointValue.Includance != PririVik.Renletia.DataModel.ItemIncludanceInAnalysisState.InvisibleOutlier && doseResponsePointValue.Includance != PririVik.Renletia.DataModel.ItemIncludanceInAnalysisState.Outlier)
                                                 {
                                                     worksheet.Cells[row, col].Value =
                                                         doseResponsePointValue.Dose;
@@ -2077,7 +2079,7 @@ $"{ecMinAddress} + (({ecAddress} - {ecMinAddress}) * (1 / (1 + (POWER({hillAddre
                                                 excludedDoseResponsePoints.Reverse();
                                                 foreach (var doseResponsePointValue in excludedDoseResponsePoints)
                                                 {
-                                                    if (doseResponsePointValue.Includance != PririVik.Renletia.DataModel.ItemIncludanceInAnalysisState.Discarded && doseResponsePointValue.Includance != PririVik.Renletia.DataModel.ItemIncludanceInAnalysisState.Included)
+                                                    if (doseResponsePointValue.Includance != PririVik.Renletia.DataModel.ItemIncludanceInAnalysisState.InvisibleOutlier && doseResponsePointValue.Includance != PririVik.Renletia.DataModel.ItemIncludanceInAnalysisState.Included)
                                                     {
                                                         shiftedOutliersAdded = true;
                                                         row++;
@@ -2207,7 +2209,7 @@ $"{ecMinAddress} + (({ecAddress} - {ecMinAddress}) * (1 / (1 + (POWER({hillAddre
 
             switch (CurrentAnalysis.AnalysisSetMode)
             {
-                case LanveRo.Model.AnalysisSetMode.Mst:
+                case LanveRo.Model.AnalysisSetMode.MST:
                     columnNamesExport.Add("AnalysisType:");
                     columnExportData.Add("MST");
                     columnNamesExport.Add("EvaluationStrategy:");
@@ -2325,10 +2327,10 @@ $"{ecMinAddress} + (({ecAddress} - {ecMinAddress}) * (1 / (1 + (POWER({hillAddre
                     // Discarded points are already filtered out, so the check inside the loop
                     // never fails. Outliers stay in, and their response is tagged with "
                     // (outlier)".
-                    var includedDoseResponsePoints = kvp.Key.MergedDoseResponseSeries.MergedDoseResponseSeriesComputationNode.GetOrComputeValue().Where(x => x.Includance != PririVik.Renletia.DataModel.ItemIncludanceInAnalysisState.Discarded).OrderByDescending(mdrp => mdrp.Dose).ToList();
+                    var includedDoseResponsePoints = kvp.Key.MergedDoseResponseSeries.MergedDoseResponseSeriesComputationNode.GetOrComputeValue().Where(x => x.Includance != PririVik.Renletia.DataModel.ItemIncludanceInAnalysisState.InvisibleOutlier).OrderByDescending(mdrp => mdrp.Dose).ToList();
                     foreach (var doseResponsePointValue in includedDoseResponsePoints)
                     {
-                        if (doseResponsePointValue.Includance != PririVik.Renletia.DataModel.ItemIncludanceInAnalysisState.Discarded)
+                        if (doseResponsePointValue.Includance != PririVik.Renletia.DataModel.ItemIncludanceInAnalysisState.InvisibleOutlier)
                         {
                             var doseToExport = doseResponsePointValue.Dose.ToString(System.Globalization.CultureInfo.InvariantCulture);
                             var repsonseToExport = doseResponsePointValue.ResponseAverage.ToString(System.Globalization.CultureInfo.InvariantCulture);
@@ -2390,7 +2392,7 @@ $"{ecMinAddress} + (({ecAddress} - {ecMinAddress}) * (1 / (1 + (POWER({hillAddre
                                 {
                                     // Discarded points keep an empty row, so every run column has
                                     // one row per point, in ascending dose order.
-                                    if (doseResponsePointValue.Includance == PririVik.Renletia.DataModel.ItemIncludanceInAnalysisState.Discarded)
+                                    if (doseResponsePointValue.Includance == PririVik.Renletia.DataModel.ItemIncludanceInAnalysisState.InvisibleOutlier)
                                     {
                                         columnMergeSetNameInner.Add("");
                                         columnMergeSetDataInner.Add("");

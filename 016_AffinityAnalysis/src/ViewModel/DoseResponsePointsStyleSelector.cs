@@ -41,11 +41,11 @@ namespace AffinityAnalysis.ViewModel
             {
                 result = SelectedStyle;
             }
-            else if (item is MergedDoseResponseCurveViewModel && ((MergedDoseResponseCurveViewModel)item).RenderableSeriesType == RenderableSeriesType.Scatter)
+            else if (item is MergedDoseResponseCurveViewModel && ((MergedDoseResponseCurveViewModel)item).RenderableSeriesType == RenderableSeriesType.XyScatter)
             {
                 result = MergedDoseResponseScatterStyle;
             }
-            else if (item is MergedDoseResponseCurveViewModel && ((MergedDoseResponseCurveViewModel)item).RenderableSeriesType == RenderableSeriesType.ErrorBars)
+            else if (item is MergedDoseResponseCurveViewModel && ((MergedDoseResponseCurveViewModel)item).RenderableSeriesType == RenderableSeriesType.FastErrorsBars)
             {
                 result = MergedDoseResponseErrorBarsStyle;
             }

@@ -1,4 +1,3 @@
-using Common.SharedResourceDictionary.CoreControls;
 using System.Windows;
 using System.Windows.Controls;
 using DORTELIN.XControls;

@@ -21,9 +21,9 @@ namespace AffinityAnalysis.ViewModel.CompareResults
             var mergedSeries = item as MergedDoseResponseCurveCompareViewModel;
             if (mergedSeries != null)
             {
-                if (mergedSeries.RenderableSeriesType == LanbeLix.SciChart.RenderableSeriesType.MergedPointScatter)
+                if (mergedSeries.RenderableSeriesType == LanbeLix.SciChart.RenderableSeriesType.XyScatter)
                     return MergedDoseResponsePointScatterStyle;
-                if (mergedSeries.RenderableSeriesType == LanbeLix.SciChart.RenderableSeriesType.MergedPointError)
+                if (mergedSeries.RenderableSeriesType == LanbeLix.SciChart.RenderableSeriesType.FastErrorsBars)
                     return MergedDoseResponsePointErrorBarStyle;
             }
             // Any other item, including a merged series of another series type, is rejected rather

@@ -19,7 +19,7 @@ namespace AffinityAnalysis.ViewModel.CompareResults
         /// Creates an instance of the <see cref="CompareFitCurveTraceViewModel"/> class.
         /// </summary>
         public CompareFitCurveTraceViewModel(ApplicationContext context, MergeSetModel model, IDataSeries dataSeries) 
-            : base(dataSeries, model, RenderableSeriesType.FastLineRenderableSeries)
+            : base(dataSeries, model, RenderableSeriesType.FastLine)
         {
             Context = context;
             MergeSetModel = model;

@@ -310,10 +310,10 @@ namespace AffinityAnalysis.ViewModel.CompareResults
                 // merge set a point belongs to.
                 int key = this.Model.GetHashCode();
                 List<MergedDoseResponsePointValue> mergedPoints =
-                    tmpMergedDoseResponsePoint.Where(point => point.Includance == ItemIncludanceInAnalysisState.IncludedInAnalysis).ToList();
+                    tmpMergedDoseResponsePoint.Where(point => point.Includance == ItemIncludanceInAnalysisState.Included).ToList();
                 FillDataSeriesFromPointSeries(_mergedDoseResponseDataSeries, mergedPoints, key);
                 List<MergedDoseResponsePointValue> outlierPoints =
-                    tmpMergedDoseResponsePoint.Where(point => point.Includance == ItemIncludanceInAnalysisState.ExcludedFromAnalysis).ToList();
+                    tmpMergedDoseResponsePoint.Where(point => point.Includance == ItemIncludanceInAnalysisState.Outlier).ToList();
                 FillDataSeriesFromPointSeries(_outlierMergedDoseResponseDataSeries, outlierPoints, key);
             }
         }
@@ -363,15 +363,15 @@ namespace AffinityAnalysis.ViewModel.CompareResults
         {
             // non-outlier series
             _mergeSetCharts.Add(new MergedDoseResponseCurveCompareViewModel(context, 
-                this.Model, false, _mergedDoseResponseDataSeries,RenderableSeriesType.MergedPointScatter));
+                this.Model, false, _mergedDoseResponseDataSeries,RenderableSeriesType.XyScatter));
             _mergeSetCharts.Add(new MergedDoseResponseCurveCompareViewModel(context, 
-                this.Model, false, _mergedDoseResponseDataSeries, RenderableSeriesType.MergedPointError));
+                this.Model, false, _mergedDoseResponseDataSeries, RenderableSeriesType.FastErrorsBars));
 
             // outlier series
             _mergeSetCharts.Insert(0, new MergedDoseResponseCurveCompareViewModel(context,
-                this.Model, true, _outlierMergedDoseResponseDataSeries, RenderableSeriesType.MergedPointScatter));
+                this.Model, true, _outlierMergedDoseResponseDataSeries, RenderableSeriesType.XyScatter));
             _mergeSetCharts.Insert(0, new MergedDoseResponseCurveCompareViewModel(context,
-                this.Model, true, _outlierMergedDoseResponseDataSeries, RenderableSeriesType.MergedPointError));
+                this.Model, true, _outlierMergedDoseResponseDataSeries, RenderableSeriesType.FastErrorsBars));
         }
 
         private void MergedSeriesComputationNodeValueChanged(object sender, EventArgs eventArgs)

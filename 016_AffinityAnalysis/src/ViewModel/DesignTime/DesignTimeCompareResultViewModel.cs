@@ -4,6 +4,7 @@ using AffinityAnalysis.ViewModel.SciChartHelpers;
 using ApplicationFramework.DesignTime;
 using LanveRo.Model;
 using LanveRo.Model.PipelineModel;
+using LanveRo.Model.Fakes;
 using BrinoZo;
 using BrinoZo.PropertyWrapper;
 using System;

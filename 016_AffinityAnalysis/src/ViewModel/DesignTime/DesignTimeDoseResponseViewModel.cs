@@ -6,7 +6,6 @@ using AffinityAnalysis.ViewModel.DataSelection;
 using AffinityAnalysis.ViewModel.SciChartHelpers;
 using AffinityAnalysis.Views.Helpers;
 using LanveRo.Model;
-using LanveRo.Model.Primitives;
 using PririVik.Renletia.DataModel.Types;
 using LanveRo.Model.PipelineModel;
 using LanveRo.Model.Fakes;
@@ -70,13 +69,13 @@ namespace AffinityAnalysis.ViewModel.DesignTime
             new ProjectTreeAndContextMediator(ProjectTree, Context);
 
             // create fake analysis
-            _mstAnalysis = new AnalysisModel(AnalysisSetMode.MSTAnalysis) { Caption = "Design Time MST Analysis" };
+            _mstAnalysis = new AnalysisModel(AnalysisSetMode.MST) { Caption = "Design Time MST Analysis" };
             // AddFakeMST adds one merge set holding one run, which UpdateSelectedAnalysis later
             // reads at index zero.
             AddFakeMST(_mstAnalysis);
             _mstAnalysis.MergeSets.Add(new MergeSetModel(ConstReadOnlyProperty.Create(_mstAnalysis.HotColdRegionModel)));
 
-            _initialFluorescenceAnalysis = new AnalysisModel(AnalysisSetMode.InitialFluorescenceAnalysis) { Caption = "Design Time IF Analysis" };
+            _initialFluorescenceAnalysis = new AnalysisModel(AnalysisSetMode.InitialFluorescence) { Caption = "Design Time IF Analysis" };
             AddFakeMST(_initialFluorescenceAnalysis);
             _initialFluorescenceAnalysis.MergeSets.Add(new MergeSetModel(ConstReadOnlyProperty.Create(_initialFluorescenceAnalysis.HotColdRegionModel)));
             _initialFluorescenceAnalysis.InitialFluorescenceResponseEvaluatorModel.EvaluationStrategyChanged += (sender, args) =>

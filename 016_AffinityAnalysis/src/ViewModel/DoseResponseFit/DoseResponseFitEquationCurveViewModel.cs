@@ -14,7 +14,7 @@ namespace AffinityAnalysis.ViewModel.DoseResponseFit
     public class DoseResponseFitEquationCurveViewModel : AffinityAnalysis.ViewModel.Charts.AnalysisRenderableSeriesViewModel<MergeSetModel>
     {
         public DoseResponseFitEquationCurveViewModel(ApplicationContext context, MergeSetModel model, IDataSeries dataSeries)
-            : base(dataSeries, model, RenderableSeriesType.Base)
+            : base(dataSeries, model, RenderableSeriesType.FastLine)
         {
             Context = context;
             MergeSetModel = model;

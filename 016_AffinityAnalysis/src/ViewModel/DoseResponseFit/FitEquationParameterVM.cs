@@ -46,7 +46,7 @@ namespace AffinityAnalysis.ViewModel.DoseResponseFit
             {
                 // A unit suffix is added only when the concentration has a base unit. For example,
                 // a parameter named "Kd" with original unit "nM" is shown as "Kd [nM]".
-                if (_concentrationWrapperForUnitConversion == null || _concentrationWrapperForUnitConversion.Value.BaseUnit == Concentration.BaseUnits.None)
+                if (_concentrationWrapperForUnitConversion == null || _concentrationWrapperForUnitConversion.Value.BaseUnit == Concentration.BaseUnits.Dimless)
                     return _parameterModel.Name;
 
                 return string.Format("{0} [{1}]", _parameterModel.Name, _concentrationWrapperForUnitConversion.Value.OriginalUnit);

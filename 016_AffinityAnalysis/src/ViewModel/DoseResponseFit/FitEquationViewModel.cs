@@ -86,7 +86,7 @@ namespace AffinityAnalysis.ViewModel.DoseResponseFit
                 {
                     if (MergeSet != null)
                     {
-                        MergeSet.FitEquationModels.CollectionChanged -= OnMergeSetFitEquationModelsCollectionChanged;
+                        ((INotifyCollectionChanged)MergeSet.FitEquationModels).CollectionChanged -= OnMergeSetFitEquationModelsCollectionChanged;
                         MergeSet.HighestLigandConcentrationChanged -= OnConfidenceIntervalChanged;
                     }
 
@@ -94,7 +94,7 @@ namespace AffinityAnalysis.ViewModel.DoseResponseFit
 
                     if (MergeSet != null)
                     {
-                        MergeSet.FitEquationModels.CollectionChanged += OnMergeSetFitEquationModelsCollectionChanged;
+                        ((INotifyCollectionChanged)MergeSet.FitEquationModels).CollectionChanged += OnMergeSetFitEquationModelsCollectionChanged;
                         MergeSet.HighestLigandConcentrationChanged += OnConfidenceIntervalChanged;
                     }
 
@@ -405,7 +405,7 @@ namespace AffinityAnalysis.ViewModel.DoseResponseFit
         {
             // EC50 is used only for the single exponential EC50/Ct50 model; every other type
             // labels its interval as Kd.
-            string param = (FitEquationType.FitEquationTypes)_fitEquationType == FitEquationType.FitEquationTypes.SingleexponentialEC50orCt50
+            string param = (FitEquationType.FitEquationTypes)_fitEquationType == FitEquationType.FitEquationTypes.hill
                 ? "EC50"
                 : "Kd";
 
@@ -489,14 +489,14 @@ namespace AffinityAnalysis.ViewModel.DoseResponseFit
 
         private void OnNewMergeSet(MergeSetModel newMergeSet)
         {
-            newMergeSet.FitEquationModels.CollectionChanged += OnMergeSetFitEquationsChanged;
+            ((INotifyCollectionChanged)newMergeSet.FitEquationModels).CollectionChanged += OnMergeSetFitEquationsChanged;
             UpdateBatchData();
             UpdateMergesetForFitEquation();
         }
 
         private void OnRemovedMergeSet(MergeSetModel removedMergeSet)
         {
-            removedMergeSet.FitEquationModels.CollectionChanged -= OnMergeSetFitEquationsChanged;
+            ((INotifyCollectionChanged)removedMergeSet.FitEquationModels).CollectionChanged -= OnMergeSetFitEquationsChanged;
             UpdateBatchData();
             UpdateMergesetForFitEquation();
         }
@@ -601,15 +601,15 @@ namespace AffinityAnalysis.ViewModel.DoseResponseFit
         private IReadOnlyPropertyWrapper<Concentration> ConcentrationForUnitConversion(
             FitParameterType fitParameterType)
         {
-            if ((FitParameterType.FitParameterTypes)fitParameterType == FitParameterType.FitParameterTypes.Kd ||
-                (FitParameterType.FitParameterTypes)fitParameterType == FitParameterType.FitParameterTypes.EC50orCt50)
+            if ((FitParameterType.FitParameterTypes)fitParameterType == FitParameterType.FitParameterTypes.kd_kd ||
+                (FitParameterType.FitParameterTypes)fitParameterType == FitParameterType.FitParameterTypes.hill_e)
             {
                 // Wrapped as a constant, so the view model keeps the concentration that was
                 // current when the model was selected; a later change only takes effect when
                 // FitEquationModel is set again.
                 return ConstReadOnlyProperty.Create(MergeSet.HighestLigandConcentration);
             }
-            if ((FitParameterType.FitParameterTypes)fitParameterType == FitParameterType.FitParameterTypes.InitialConcentrationTarget)
+            if ((FitParameterType.FitParameterTypes)fitParameterType == FitParameterType.FitParameterTypes.kd_ct)
             {
                 return ConstReadOnlyProperty.Create(MergeSet.TargetConcentration);
             }

@@ -6,6 +6,7 @@ using AffinityAnalysis.Framework;
 using LanveRo.Model;
 using LanveRo.Model.PipelineModel;
 using BrinoZo;
+using Math = System.Math;
 using BrinoZo.UndoRedo;
 
 namespace AffinityAnalysis.ViewModel.DoseResponseFit

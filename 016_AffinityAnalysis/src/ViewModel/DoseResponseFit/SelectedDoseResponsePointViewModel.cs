@@ -23,7 +23,7 @@ namespace AffinityAnalysis.ViewModel.DoseResponseFit
         {
             Context = context;
 
-            RenderableSeriesType = RenderableSeriesType.Scatter;
+            RenderableSeriesType = RenderableSeriesType.XyScatter;
             _dataSeries = new XyDataSeries<double, double>();
             context.SelectedItemChanged += ContextOnSelectedItemChanged;
             SetupSelectedDoseResponsesFromSelection();

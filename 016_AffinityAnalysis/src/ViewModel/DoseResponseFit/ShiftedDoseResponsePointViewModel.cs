@@ -17,7 +17,7 @@ namespace AffinityAnalysis.ViewModel.DoseResponseFit
         private readonly bool _isOutlier;
 
         public ShiftedDoseResponsePointViewModel(ApplicationContext context, MergeSetModel model , bool isOutlier, IDataSeries dataSeries)
-            : base(dataSeries,model, RenderableSeriesType.ScatterRenderableSeries)
+            : base(dataSeries,model, RenderableSeriesType.XyScatter)
         {
             _isOutlier = isOutlier;
 

@@ -16,6 +16,7 @@ using LanveRo.Model.Fitting;
 using LanveRo.Model.PipelineModel;
 using LanveRo.Model.Types;
 using BrinoZo;
+using Math = System.Math;
 using BrinoZo.IO;
 using LanbeLix;
 using LanbeLix;
@@ -225,11 +226,11 @@ namespace AffinityAnalysis.ViewModel.Export
                 var dataPoints = trace.Select(trace1 => new DataPoint(trace1.T, trace1.F));
                 // Excluded traces and traces with no parent merge set get an empty title. They are
                 // drawn but never take a legend slot or count toward the 23-entry limit.
-                var title = parentMergeSet != null && item.ItemIncludanceInAnalysisState != ItemIncludanceInAnalysisState.Excluded ? SeriesTitleOverwatch(pm, usedMergeSets, parentMergeSet) : "";
+                var title = parentMergeSet != null && item.ItemIncludanceInAnalysisState != ItemIncludanceInAnalysisState.Outlier ? SeriesTitleOverwatch(pm, usedMergeSets, parentMergeSet) : "";
 
                 LineSeries mstTraceSeries = new LineSeries()
                 {
-                    Color = item.ItemIncludanceInAnalysisState == ItemIncludanceInAnalysisState.Excluded ? outlierOxyColor : color,
+                    Color = item.ItemIncludanceInAnalysisState == ItemIncludanceInAnalysisState.Outlier ? outlierOxyColor : color,
                     StrokeThickness = 1,
                     Title = title
                 };
@@ -244,12 +245,12 @@ namespace AffinityAnalysis.ViewModel.Export
             // other mode adds nothing.
             if (applicationContext.CurrentAnalysis != null)
             {
-                if (applicationContext.CurrentAnalysis.AnalysisSetMode == AnalysisSetMode.Comparability &&
+                if (applicationContext.CurrentAnalysis.AnalysisSetMode == AnalysisSetMode.MST &&
                     withHotColdRegions)
                 {
                     AddHotColdRegions(pm, applicationContext.CurrentAnalysis.HotColdRegionModel);
                 }
-                else if (applicationContext.CurrentAnalysis.AnalysisSetMode == AnalysisSetMode.FluorescenceResponse &&
+                else if (applicationContext.CurrentAnalysis.AnalysisSetMode == AnalysisSetMode.InitialFluorescence &&
                          withHotColdRegions)
                 {
                     AddGreyRegions(pm, applicationContext.CurrentAnalysis.InitialFluorescenceResponseEvaluatorModel);
@@ -288,7 +289,7 @@ namespace AffinityAnalysis.ViewModel.Export
                             MarkerType = MarkerType.Plus
                         };
 
-                        foreach (var doseResponsePoint in listOfDoseResponsePoints.Where(x => x.Includance != ItemIncludanceInAnalysisState.Excluded))
+                        foreach (var doseResponsePoint in listOfDoseResponsePoints.Where(x => x.Includance != ItemIncludanceInAnalysisState.Outlier))
                         {
                             shiftedPointsReg.Points.Add(new ScatterPoint(doseResponsePoint.NonZeroDose, doseResponsePoint.Response));
                         }
@@ -305,7 +306,7 @@ namespace AffinityAnalysis.ViewModel.Export
                         foreach (
                             var doseResponsePoint in
                             listOfDoseResponsePoints.Where(
-                                x => x.Includance == ItemIncludanceInAnalysisState.Excluded))
+                                x => x.Includance == ItemIncludanceInAnalysisState.Outlier))
                         {
                             shiftedPointsOutlier.Points.Add(new ScatterPoint(doseResponsePoint.NonZeroDose, doseResponsePoint.Response));
                         }
@@ -353,7 +354,7 @@ namespace AffinityAnalysis.ViewModel.Export
                 MarkerType = MarkerType.Circle
             };
 
-            foreach (var mergedDoseResponsePoint in mergedDoseResponsePointValue.Where(mergedDoseResponsePoint => mergedDoseResponsePoint.Includance == ItemIncludanceInAnalysisState.Excluded))
+            foreach (var mergedDoseResponsePoint in mergedDoseResponsePointValue.Where(mergedDoseResponsePoint => mergedDoseResponsePoint.Includance == ItemIncludanceInAnalysisState.Outlier))
             {
                 outliedPoints.Points.Add(new ScatterErrorPoint(mergedDoseResponsePoint.NonZeroDose, mergedDoseResponsePoint.ResponseAverage, 0, double.IsNaN(mergedDoseResponsePoint.ResponseStdDev) ? 0 : mergedDoseResponsePoint.ResponseStdDev * 2));
             }
@@ -406,7 +407,7 @@ namespace AffinityAnalysis.ViewModel.Export
 
             var mergeSetDataToExport = applicationContext.SelectedItem is AnalysisModel ? mergeSetAssociatedDataToDisposes.ToList() : mergeSetAssociatedDataToDisposes.Where(mergeSetDict => mergeSetDict.Key == applicationContext.CurrentMergeSet).ToList();
             var mergedDoseResponsePointValues =
-                mergeSetDataToExport.Select(x => x.Key.MergedDoseResponseSeries.MergedDoseResponseSeriesComputationNode.GetOrComputeValue().Where(md => md.Includance != ItemIncludanceInAnalysisState.Visible) ).ToList();
+                mergeSetDataToExport.Select(x => x.Key.MergedDoseResponseSeries.MergedDoseResponseSeriesComputationNode.GetOrComputeValue().Where(md => md.Includance != ItemIncludanceInAnalysisState.InvisibleOutlier) ).ToList();
 
             // Only fits whose Item1 flag is true count toward the range. With none, MaxValue and
             // MinValue drop out of the Min and Max, so the point data alone sets the range.
@@ -427,8 +428,8 @@ namespace AffinityAnalysis.ViewModel.Export
             var pm = SetUpPlotModel(GenerateTitleFromContext(applicationContext, "Dose Response"),
                 "Ligand Concentration",
                 null,
-                applicationContext.CurrentAnalysis.AnalysisSetMode == AnalysisSetMode.Comparability ? "Fnorm" : "Raw Fluorescence",
-                applicationContext.CurrentAnalysis.AnalysisSetMode == AnalysisSetMode.Comparability ? "‰" : "counts",
+                applicationContext.CurrentAnalysis.AnalysisSetMode == AnalysisSetMode.MST ? "Fnorm" : "Raw Fluorescence",
+                applicationContext.CurrentAnalysis.AnalysisSetMode == AnalysisSetMode.MST ? "‰" : "counts",
                 false,
                 xPadding: 0.1, yMin: yMinValue - YAxisPadding, yMax: yMaxValue + YAxisPadding
                 , yTopPadding: .1);
@@ -492,13 +493,13 @@ namespace AffinityAnalysis.ViewModel.Export
             string yAxisTitle, yAxisUnit;
             switch (normalizationMode)
             {
-                case NormalizationModes.FNorm:
-                    yAxisTitle = analysisMode == AnalysisSetMode.Comparability ? "FNorm" : "Raw Fluorescence";
-                    yAxisUnit = analysisMode == AnalysisSetMode.Comparability ? "‰" : "counts";
+                case NormalizationModes.Fnorm:
+                    yAxisTitle = analysisMode == AnalysisSetMode.MST ? "FNorm" : "Raw Fluorescence";
+                    yAxisUnit = analysisMode == AnalysisSetMode.MST ? "‰" : "counts";
                     break;
-                case NormalizationModes.ChangeInFNorm:
-                    yAxisTitle = analysisMode == AnalysisSetMode.Comparability ? "Δ FNorm" : "Δ Raw Fluorescence";
-                    yAxisUnit = analysisMode == AnalysisSetMode.Comparability ? "‰" : "counts";
+                case NormalizationModes.DeltaFNorm:
+                    yAxisTitle = analysisMode == AnalysisSetMode.MST ? "Δ FNorm" : "Δ Raw Fluorescence";
+                    yAxisUnit = analysisMode == AnalysisSetMode.MST ? "‰" : "counts";
                     break;
                 case NormalizationModes.FractionBound:
                     yAxisTitle = "Fraction Bound";
@@ -516,7 +517,7 @@ namespace AffinityAnalysis.ViewModel.Export
             var mergedDoseResponsePointValues = 
                 validMergeSetViewModels.Where(x => x.IsVisible).Select(y =>
                     y.CurrentFitEquationModel.NormalizedMergedDoseResponseSeriesComputationNode.GetOrComputeValue()
-                        .Where(mergedDoseResponsePoint => mergedDoseResponsePoint.Includance != ItemIncludanceInAnalysisState.Visible)).ToList();
+                        .Where(mergedDoseResponsePoint => mergedDoseResponsePoint.Includance != ItemIncludanceInAnalysisState.InvisibleOutlier)).ToList();
 
             var minYFit = validMergeSetViewModels
                 .SelectMany(item => item.CurrentFitEquationModel.NormalizedFittedCurveComputationNode.GetOrComputeValue().Select(pt => pt.Y))
@@ -614,12 +615,12 @@ namespace AffinityAnalysis.ViewModel.Export
 
                 var parentMergeSet = applicationContext.Hierarchy.GetParentMergeSet(mstModel);
 
-                var title = (parentMergeSet != null && mstModel.ItemIncludanceInAnalysisState != ItemIncludanceInAnalysisState.Excluded)
+                var title = (parentMergeSet != null && mstModel.ItemIncludanceInAnalysisState != ItemIncludanceInAnalysisState.Outlier)
                     ? SeriesTitleOverwatch(pm, usedMergeSets, parentMergeSet) : "";
 
                 LineSeries lineSeries = new LineSeries()
                 {
-                    Color = mstModel.ItemIncludanceInAnalysisState == ItemIncludanceInAnalysisState.Excluded ? outlierColor : color.ToOxyColor(),
+                    Color = mstModel.ItemIncludanceInAnalysisState == ItemIncludanceInAnalysisState.Outlier ? outlierColor : color.ToOxyColor(),
                     LineStyle = LineStyle.Solid,
                     StrokeThickness = 1,
                     Title = title
@@ -728,13 +729,13 @@ namespace AffinityAnalysis.ViewModel.Export
                 var mstModel = mergedDoseResponsePoint.Item1;
                 var color = mergedDoseResponsePoint.Item2.ToOxyColor();
                 var parentMergeSet = applicationContext.Hierarchy.GetParentMergeSet(mstModel);
-                var title2 = (parentMergeSet != null && mstModel.ItemIncludanceInAnalysisState != ItemIncludanceInAnalysisState.Excluded)
+                var title2 = (parentMergeSet != null && mstModel.ItemIncludanceInAnalysisState != ItemIncludanceInAnalysisState.Outlier)
                     ? SeriesTitleOverwatch(pm, usedMergeSets, parentMergeSet) : "";
                 ScatterSeries scatterPoint = new ScatterSeries
                 {
                     MarkerType = MarkerType.Circle,
                     Title = title2,
-                    MarkerFill = mstModel.ItemIncludanceInAnalysisState == ItemIncludanceInAnalysisState.Excluded ? outlierColor : color
+                    MarkerFill = mstModel.ItemIncludanceInAnalysisState == ItemIncludanceInAnalysisState.Outlier ? outlierColor : color
                 };
                 // A zero concentration cannot be shown on the logarithmic axis, so it is plotted
                 // at 1e-20 instead.
@@ -783,13 +784,13 @@ namespace AffinityAnalysis.ViewModel.Export
 
                 var parentMergeSet = applicationContext.Hierarchy.GetParentMergeSet(mstModel);
 
-                var title = (parentMergeSet != null && mstModel.ItemIncludanceInAnalysisState != ItemIncludanceInAnalysisState.Excluded)
+                var title = (parentMergeSet != null && mstModel.ItemIncludanceInAnalysisState != ItemIncludanceInAnalysisState.Outlier)
                     ? SeriesTitleOverwatch(pm, usedMergeSets, parentMergeSet) : "";
 
                 ScatterSeries scatterPoint = new ScatterSeries
                 {
                     MarkerType = MarkerType.Circle,
-                    MarkerFill = mstModel.ItemIncludanceInAnalysisState == ItemIncludanceInAnalysisState.Excluded ? outlierColor : color,
+                    MarkerFill = mstModel.ItemIncludanceInAnalysisState == ItemIncludanceInAnalysisState.Outlier ? outlierColor : color,
                     Title = title
                 };
                 var point = new ScatterPoint(mstModel.CapillaryPositionIndex, mstModel.BleachingRate);

@@ -11,6 +11,7 @@ using PririVik.Renletia.DataModel;
 using PririVik.Renletia.DataModel.Types;
 using LanveRo.Model;
 using BrinoZo;
+using Math = System.Math;
 using BrinoZo.IO;
 using BrinoZo.PropertyWrapper;
 using LanbeLix;
@@ -81,9 +82,9 @@ namespace AffinityAnalysis.ViewModel.RawInspection {
       // The sorter attaches itself to the collection. No reference to it is kept here.
       new ChartSeriesWithOutliersSorter(CapScanChartSeries);
 
-      ExportCapScanRawDataCommand = new DelegateCommand(ExportCurrentCapScanRawData, null);
-      ExportCapScanChartOxyCommand = new DelegateCommand(ExportChart, null);
-      ExportChartToClipboardCommand = new DelegateCommand(ExportChartToClipboard, null);
+      ExportCapScanRawDataCommand = new DelegateCommand(ExportCurrentCapScanRawData);
+      ExportCapScanChartOxyCommand = new DelegateCommand(ExportChart);
+      ExportChartToClipboardCommand = new DelegateCommand(ExportChartToClipboard);
     }
 
     public RangeObservableCollection<INTRenderableSeriesViewModel> CapScanChartSeries { get; private set; }
@@ -117,7 +118,7 @@ namespace AffinityAnalysis.ViewModel.RawInspection {
             // traces are also skipped.
             if (traceData != null && _mstModelsTickets.ContainsKey(mstModelTicket.Key) && traceData.Count >= 1) {
               var capScan = TraceConverter.ConvertTraceToXyDataSeries(traceData, TraceConverter.Axis.X);
-              var mstTraceModel = new DoseResponseMSTTraceViewModel(Context, mstModel, capScan, RenderableSeriesType.NoFitCurve, true);
+              var mstTraceModel = new DoseResponseMSTTraceViewModel(Context, mstModel, capScan, RenderableSeriesType.FastLine, true);
               _mstModelToViewModel[mstModel] = mstTraceModel;
               CapScanChartSeries.Add(mstTraceModel);
             }
@@ -325,7 +326,7 @@ namespace AffinityAnalysis.ViewModel.RawInspection {
       if (mstModel.ItemIncludanceInAnalysisState == ItemIncludanceInAnalysisState.Outlier) {
         caption = "Outlier";
       }
-      else if (mstModel.ItemIncludanceInAnalysisState == ItemIncludanceInAnalysisState.Discarded) {
+      else if (mstModel.ItemIncludanceInAnalysisState == ItemIncludanceInAnalysisState.InvisibleOutlier) {
         caption = "Discarded/Hidden";
       }
 
@@ -506,10 +507,10 @@ namespace AffinityAnalysis.ViewModel.RawInspection {
   /// tracked in the model-to-view-model map.
   /// </summary>
   public class OutOfContextMSTCurveViewModel : MSTRenderableSeriesViewModel {
-    public OutOfContextMSTCurveViewModel(IDataSeries dataSeries, MSTModel model) : base(dataSeries, model, RenderableSeriesType.NoFitCurve) {
+    public OutOfContextMSTCurveViewModel(IDataSeries dataSeries, MSTModel model) : base(dataSeries, model, RenderableSeriesType.FastLine) {
     }
 
-    public OutOfContextMSTCurveViewModel(XyDataSeries<double, double> nonNormalizedDataSeries, XyDataSeries<double, double> normalizedDataSeries, IReadOnlyPropertyWrapper<bool> useNormalizedProperty, MSTModel model) : base(nonNormalizedDataSeries, normalizedDataSeries, useNormalizedProperty, model, RenderableSeriesType.NoFitCurve) {
+    public OutOfContextMSTCurveViewModel(XyDataSeries<double, double> nonNormalizedDataSeries, XyDataSeries<double, double> normalizedDataSeries, IReadOnlyPropertyWrapper<bool> useNormalizedProperty, MSTModel model) : base(nonNormalizedDataSeries, normalizedDataSeries, useNormalizedProperty, model, RenderableSeriesType.FastLine) {
     }
   }
 }

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Windows;
 using AffinityAnalysis.Framework;
 using AffinityAnalysis.ViewModel.Charts;
-using AffinityAnalysis.ViewModel.Factories;
 using AffinityAnalysis.ViewModel.Export;
 using PririVik.Renletia.DataModel;
 using LanveRo.Model;
@@ -20,7 +19,6 @@ using Exporting;
 using OfficeOpenXml;
 using OfficeOpenXml.Drawing;
 using OfficeOpenXml.Drawing.Chart;
-using OfficeOpenXml.Drawing.Shapes;
 using SciChart.Charting.Model.DataSeries;
 using SciChart.Charting.Numerics.TickProviders;
 
@@ -311,7 +309,7 @@ namespace AffinityAnalysis.ViewModel.RawInspection
                     // Capillaries excluded by capillary index go into a second table under the
                     // included block, so outliers still appear in the sheet and on the chart.
                     // Other exclusion states are not written at all.
-                    if (runDataDict[currentRun].Any(x => x.Item5 == ItemIncludanceInAnalysisState.ExcludedByCapillaryIndex))
+                    if (runDataDict[currentRun].Any(x => x.Item5 == ItemIncludanceInAnalysisState.Outlier))
                     {
                         int rowCount2ndTab = runColCountDict[currentRun].Item2 + rowCountSeg;
                         var colCount2ndTab = runColCountDict[currentRun].Item1;
@@ -329,7 +327,7 @@ namespace AffinityAnalysis.ViewModel.RawInspection
                         rowCountSeg = rowCount2ndTab;
                         foreach (var tup in runDataDict[currentRun].OrderBy(y => y.Item1))
                         {
-                            if (tup.Item5 == ItemIncludanceInAnalysisState.ExcludedByCapillaryIndex)
+                            if (tup.Item5 == ItemIncludanceInAnalysisState.Outlier)
                             {
                                 worksheet.Cells[rowCountSeg, runColCountDict[currentRun].Item1].Value =
                                     tup.Item1;

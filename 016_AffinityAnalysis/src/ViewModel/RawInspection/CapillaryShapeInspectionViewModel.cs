@@ -86,7 +86,7 @@ namespace AffinityAnalysis.ViewModel.RawInspection
                             var series = TraceConverter.ConvertTraceToXyDataSeries(
                                 capillaryShapeTrace, TraceConverter.Axis.X);
 
-                            var viewModel = new DoseResponseMSTTraceViewModel( Context, mstModel, series, RenderableSeriesType.Line, true);
+                            var viewModel = new DoseResponseMSTTraceViewModel( Context, mstModel, series, RenderableSeriesType.FastLine, true);
 
                             // The indexer overwrites rather than throws, so a sample processed
                             // twice keeps only the newest view model in the map.
@@ -324,7 +324,7 @@ namespace AffinityAnalysis.ViewModel.RawInspection
             {
                 grouping = "Outlier";
             }
-            else if (mstModel.ItemIncludanceInAnalysisState == ItemIncludanceInAnalysisState.Discarded)
+            else if (mstModel.ItemIncludanceInAnalysisState == ItemIncludanceInAnalysisState.InvisibleOutlier)
             {
                 grouping = "Discarded/Hidden";
             }

@@ -20,7 +20,7 @@ namespace AffinityAnalysis.ViewModel.RawInspection
         /// Dot control in Raw Data inspection "Fluorescence" (Sample Details tab)
         /// </summary>
         public FluorescenceDotWithPointMarkersViewModel(ApplicationContext context, MSTModel model, IDataSeries dataSeries)
-            : base(dataSeries, model, RenderableSeriesType.Scatter)
+            : base(dataSeries, model, RenderableSeriesType.XyScatter)
         {
             Context = context;
             MSTModel = model;
@@ -86,7 +86,7 @@ namespace AffinityAnalysis.ViewModel.RawInspection
 
                 if (IsSelected) return true;
 
-                if (MSTModel.ItemIncludanceInAnalysisState == ItemIncludanceInAnalysisState.Discarded)
+                if (MSTModel.ItemIncludanceInAnalysisState == ItemIncludanceInAnalysisState.InvisibleOutlier)
                     return false;
 
                 var parentMergeSet = Context.Hierarchy.GetParentMergeSet(ParentRun);

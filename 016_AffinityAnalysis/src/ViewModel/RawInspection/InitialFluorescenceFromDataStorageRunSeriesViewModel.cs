@@ -28,7 +28,7 @@ namespace AffinityAnalysis.ViewModel.RawInspection
     public class InitialFluorescenceFromDataStorageRunSeriesViewModel : AnalysisRenderableSeriesViewModel<MSTModel>
     {
         public InitialFluorescenceFromDataStorageRunSeriesViewModel(IDataSeries dataSeries, MSTModel model)
-            : base(dataSeries, model, RenderableSeriesType.BarSeries)
+            : base(dataSeries, model, RenderableSeriesType.FastLine)
         { }
     }
 }

@@ -8,8 +8,6 @@ using System.IO;
 using System.Linq;
 using System.Windows.Media.Animation;
 using AffinityAnalysis.Framework;
-using AffinityAnalysis.Resources;
-using AffinityAnalysis.View.Export;
 using AffinityAnalysis.ViewModel.Charts;
 using AffinityAnalysis.ViewModel.Export;
 using LanveRo.Model;

@@ -11,8 +11,6 @@ using AffinityAnalysis.ViewModel.Export;
 using Exporting;
 using Microsoft.Win32;
 using PririVik.Renletia.DataModel;
-using PririVik.Renletia.DataModel.DataSources;
-using PririVik.Renletia.DataModel.DortelinTypes;
 using PririVik.Renletia.DataModel.Types;
 using OfficeOpenXml;
 using OfficeOpenXml.Drawing.Chart;
@@ -63,7 +61,7 @@ namespace AffinityAnalysis.ViewModel.RawInspection
             // Set after the series collection exists, since the setter raises change notifications
             // and a zoom request.
             UseNormalizedTraces = true;
-            SwitchMSTTracesNormalization = new DelegateCommand(() => UseNormalizedTraces = !UseNormalizedTraces, null);
+            SwitchMSTTracesNormalization = new DelegateCommand(() => UseNormalizedTraces = !UseNormalizedTraces);
 
             ExportTraceRawDataCommand = new DelegateCommand<bool>(ExportCurrentTraceRawData);
             ExportTraceChartOxyCommand = new DelegateCommand<bool>(ExportChart);
@@ -361,7 +359,7 @@ namespace AffinityAnalysis.ViewModel.RawInspection
                 case ItemIncludanceInAnalysisState.Outlier:
                     temp = "Outlier";
                     break;
-                case ItemIncludanceInAnalysisState.DiscardedItem:
+                case ItemIncludanceInAnalysisState.InvisibleOutlier:
                     temp = "Discarded/Hidden";
                     break;
                 default:
@@ -582,7 +580,7 @@ namespace AffinityAnalysis.ViewModel.RawInspection
                 (mergeset == null) ? "" : mergeset.Caption,
                 (run == null) ? "" : run.Caption,
                 (run == null) ? "" : run.RawDataOrigin,
-                mstModel.MstPower.FormattedMSTPower("F"),
+                MSTPowerConverter.FormattedMSTPower(mstModel.MstPower, "F"),
                 mstModel.ExcitationPower.ToString(CultureInfo.InvariantCulture),
                 mstModel.UtcStarted.ToLocalTime().ToString("R"),
                 mstModel.CapillaryPositionIndex.ToString(CultureInfo.InvariantCulture),
