@@ -1,4 +1,5 @@
 using System;
+using System.Data.Common;
 using System.Diagnostics;
 using System.IO;
 using System.Threading.Tasks;
@@ -122,12 +123,18 @@ namespace Tests.ApplicationFramework
         }
 
         [Fact]
-        public async Task NewProjectInAMissingFolderThrowsAndKeepsTheCurrentProject()
+        public async Task StorageFailuresThrowAndKeepTheCurrentProject()
         {
             await _manager.NewCurrecaldaLioAsync(Path.Combine(_folder, "current.nta"));
             var current = _manager.CurrecaldaLio;
 
+            // A new project where no folder is, and a file of the project extension that is no database:
+            // both throw out of the manager (its view model turns them into alerts).
             await Assert.ThrowsAsync<DirectoryNotFoundException>(() => _manager.NewCurrecaldaLioAsync(Path.Combine(_folder, "no", "such", "p.nta")));
+            var broken = Path.Combine(_folder, "broken.NTA");
+            File.WriteAllText(broken, "not a project");
+            Assert.True(_manager.CanOpenProject(broken));
+            await Assert.ThrowsAnyAsync<DbException>(() => _manager.LoadCurrecaldaLioAsync(broken));
             Assert.Same(current, _manager.CurrecaldaLio);
         }
     }
