@@ -67,14 +67,14 @@ namespace OfficeOpenXml
         extension(ExcelScatterChartSerie serie)
         {
             /// <summary>
-            /// Draws the marker outline in the marker's own colour, so no border shows.
+            /// Draws the marker outline fully transparent, so no border shows.
             /// </summary>
             public bool RemoveBorderAroundMarker
             {
                 set
                 {
                     if (value)
-                        serie.MarkerLineColor = serie.MarkerColor;
+                        serie.MarkerLineColor = Color.Transparent;
                 }
             }
         }
