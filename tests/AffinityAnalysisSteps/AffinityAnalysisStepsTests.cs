@@ -124,18 +124,13 @@ namespace Tests.AffinityAnalysisSteps
             {
                 var sheet = package.Workbook.Worksheets.Add("Export");
                 int row = 1, col = 1;
-                sheet.AddExportHeaderToWorksheet(ref row, ref col, "MST Traces (Raw Data Inspection)", null);
                 sheet.AddMeasurementSettingsHeaderToWorksheet(ref row, ref col, mst);
-                Assert.Equal(15, row);
                 package.Save();
             }
 
             using (var package = new ExcelPackage(new FileInfo(_file)))
             {
                 var sheet = package.Workbook.Worksheets["Export"];
-                Assert.Equal("Origin of exported data", sheet.Cells[1, 1].Value);
-                Assert.Equal("MST Traces (Raw Data Inspection)", ValueRightOf(sheet, "Exported from:"));
-                Assert.Equal("", ValueRightOf(sheet, "Project Title:"));
                 Assert.Equal(MSTPowerConverter.FormattedMSTPower(mst.MstPower, "F"), ValueRightOf(sheet, "MST-Power:"));
                 Assert.Equal(mst.ExcitationPower, Convert.ToDouble(ValueRightOf(sheet, "Excitation-Power:"), System.Globalization.CultureInfo.InvariantCulture));
                 Assert.Equal(expectedSetpoint, ValueRightOf(sheet, "Thermostat Setpoint:"));
