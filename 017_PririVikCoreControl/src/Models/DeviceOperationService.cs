@@ -101,7 +101,7 @@ namespace PririVik.Core.Control.Models
             {
                 ParentAction = topmost,
                 IndexOnParentAction = 1,
-                Operation = aHandling.Operations.Open
+                Operation = aHandling.Operations.RemoveSample
             });
 
             return ExecuteUsingTemporaryDataStorageAndCreatePoller(topmost, openDrawerObjects);
@@ -116,7 +116,7 @@ namespace PririVik.Core.Control.Models
             {
                 ParentAction = openAction,
                 IndexOnParentAction = 0,
-                Operation = aHandling.Operations.Close
+                Operation = aHandling.Operations.CloseGate
             };
 
             return ExecuteUsingTemporaryDataStorageAndCreatePoller(openAction, new RenletiaBase[] {openAction, closeHandling});

@@ -57,7 +57,7 @@ namespace PririVik.Core.Control.Models.Device
                 throw new ArgumentException(string.Format("Unknown endpoint {0}", endpointUri), "endpointUri");
             }
 
-            DeviceType = sDeviceType.DeviceTypes.Unknown;
+            DeviceType = sDeviceType.DeviceTypes.unknown;
             _realTimeTraceModelsReadOnly = new ReadOnlyObservableCollection<IRealTimeTraceModel>(_realTimeTraceModels);
             // The timer runs on the dispatcher resolved from the module at Background priority, so
             // ticks are serialised with UI work and never overlap with each other.
@@ -137,7 +137,7 @@ namespace PririVik.Core.Control.Models.Device
                 var isOlderNteThanVersion2 = deviceModel.NteVersion.Major == 1;
                 // This value has three states. A version 1 NTE gives false. A version 2 or later
                 // NTE gives true, except on NT004 with version 2 or later, which gives null.
-                deviceModel.SupportsDiscoveryScan = isOlderNteThanVersion2 || deviceType != sDeviceType.DeviceTypes.NT004 ? (bool?) !isOlderNteThanVersion2 : null;
+                deviceModel.SupportsDiscoveryScan = isOlderNteThanVersion2 || deviceType != sDeviceType.DeviceTypes.Prometheus ? (bool?) !isOlderNteThanVersion2 : null;
                 deviceModel.SupportsDrawerCommands = !deviceType.IsNT115Device();
                 // A null list from the device yields an empty mode list, not an exception. ToList
                 // materialises the list once, so later reads do not re-filter.
@@ -209,8 +209,8 @@ namespace PririVik.Core.Control.Models.Device
             {
                 // Invoke runs the handler synchronously on the UI dispatcher. Setters called from
                 // a pool thread therefore block until the handler finishes.
-                BrinoZoControlModule.Resolve<Dispatcher>().Invoke(
-                    () => { handler(this, EventArgs.Empty); });
+                BrinoZoControlModule.Resolve<Dispatcher>().BeginInvoke(DispatcherPriority.Send, // Mono's WindowsBase implements no Dispatcher.Invoke; queued at the highest priority instead
+                    new Action(() => { handler(this, EventArgs.Empty); }));
             }
         }
 
@@ -235,8 +235,8 @@ namespace PririVik.Core.Control.Models.Device
             var handler = IsBusyChanged;
             if (handler != null)
             {
-                BrinoZoControlModule.Resolve<Dispatcher>().Invoke(
-                    () => { handler(this, EventArgs.Empty); });
+                BrinoZoControlModule.Resolve<Dispatcher>().BeginInvoke(DispatcherPriority.Send, // Mono's WindowsBase implements no Dispatcher.Invoke; queued at the highest priority instead
+                    new Action(() => { handler(this, EventArgs.Empty); }));
             }
         }
 
@@ -263,8 +263,8 @@ namespace PririVik.Core.Control.Models.Device
             var handler = IsTrayOpenChanged;
             if (handler != null)
             {
-                BrinoZoControlModule.Resolve<Dispatcher>().Invoke(
-                    () => { handler(this, EventArgs.Empty); });
+                BrinoZoControlModule.Resolve<Dispatcher>().BeginInvoke(DispatcherPriority.Send, // Mono's WindowsBase implements no Dispatcher.Invoke; queued at the highest priority instead
+                    new Action(() => { handler(this, EventArgs.Empty); }));
             }
         }
 
@@ -289,8 +289,8 @@ namespace PririVik.Core.Control.Models.Device
             var handler = CurrentlyLoadedTopmostContainerSqlIdChanged;
             if (handler != null)
             {
-                BrinoZoControlModule.Resolve<Dispatcher>().Invoke(
-                    () => { handler(this, EventArgs.Empty); });
+                BrinoZoControlModule.Resolve<Dispatcher>().BeginInvoke(DispatcherPriority.Send, // Mono's WindowsBase implements no Dispatcher.Invoke; queued at the highest priority instead
+                    new Action(() => { handler(this, EventArgs.Empty); }));
             }
         }
 
@@ -361,8 +361,8 @@ namespace PririVik.Core.Control.Models.Device
             var handler = CurrentTemperatureChanged;
             if (handler != null)
             {
-                BrinoZoControlModule.Resolve<Dispatcher>().Invoke(
-                    () => { handler(this, EventArgs.Empty); });
+                BrinoZoControlModule.Resolve<Dispatcher>().BeginInvoke(DispatcherPriority.Send, // Mono's WindowsBase implements no Dispatcher.Invoke; queued at the highest priority instead
+                    new Action(() => { handler(this, EventArgs.Empty); }));
             }
         }
 
@@ -387,8 +387,8 @@ namespace PririVik.Core.Control.Models.Device
             var handler = ThermostatSetpointChanged;
             if (handler != null)
             {
-                BrinoZoControlModule.Resolve<Dispatcher>().Invoke(
-                    () => { handler(this, EventArgs.Empty); });
+                BrinoZoControlModule.Resolve<Dispatcher>().BeginInvoke(DispatcherPriority.Send, // Mono's WindowsBase implements no Dispatcher.Invoke; queued at the highest priority instead
+                    new Action(() => { handler(this, EventArgs.Empty); }));
             }
         }
 
@@ -439,8 +439,8 @@ namespace PririVik.Core.Control.Models.Device
             EventHandler handler = TopmostActionSqlIdChanged;
             if (handler != null)
             {
-                BrinoZoControlModule.Resolve<Dispatcher>().Invoke(
-                    () => { handler(this, EventArgs.Empty); });
+                BrinoZoControlModule.Resolve<Dispatcher>().BeginInvoke(DispatcherPriority.Send, // Mono's WindowsBase implements no Dispatcher.Invoke; queued at the highest priority instead
+                    new Action(() => { handler(this, EventArgs.Empty); }));
             }
         }
 
@@ -470,12 +470,12 @@ namespace PririVik.Core.Control.Models.Device
                 nteControlClient.InnerChannel.OperationTimeout = previousInnerChannelOperationTimeout;
                 switch (result)
                 {
-                    case OperationResults.Success:
+                    case OperationResults.Succeeded:
                         return true;
-                    case OperationResults.UnknownError:
-                    case OperationResults.IncompleteArgumentSet:
-                    case OperationResults.ExceptionThrown:
-                    case OperationResults.NoEffect:
+                    case OperationResults.DeviceIsBusy:
+                    case OperationResults.ObjectNotFound:
+                    case OperationResults.DeviceUncapable:
+                    case OperationResults.UnspecifiedError:
                         // In these format strings SerialNumber fills {0}, which the text does not
                         // use. Only {1}, the result, appears in the message.
                         _logger.TraceEvent(TraceEventType.Error, 0, "Failed to cancel ongoing action. Received unexpected OperationResult: {1}", SerialNumber, result.ToString());
@@ -511,8 +511,8 @@ namespace PririVik.Core.Control.Models.Device
                     _logger.TraceEvent(TraceEventType.Information, 0, "DeviceModel.Start{0}Tray({1}): About to generate action template.", openIt ? "Opening" : "Closing", SerialNumber);
                     var tempFile = TempUtils.GetTempFileName(true);
                     var drawerControlAction = openIt
-                        ? new aHandling() { Operation = aHandling.Operations.Open, Caption = "Open Drawer", Tag = "OpenDrawer" }
-                        : new aHandling() { Operation = aHandling.Operations.Close, Caption = "Close Drawer", Tag = "CloseDrawer" };
+                        ? new aHandling() { Operation = aHandling.Operations.RemoveSample, Caption = "Open Drawer", Tag = "OpenDrawer" }
+                        : new aHandling() { Operation = aHandling.Operations.CloseGate, Caption = "Close Drawer", Tag = "CloseDrawer" };
                     using (var dataStorage = RenletiaBase.DataStorage.Create(tempFile))
                     {
                         dataStorage.Save(drawerControlAction);
@@ -696,12 +696,12 @@ namespace PririVik.Core.Control.Models.Device
                 var result = nteControlClient.StartExternalProcess("NteUpgradeTest.bat", "DasIstEinParameter", "", false);
                 switch (result)
                 {
-                    case OperationResults.Success:
+                    case OperationResults.Succeeded:
                         return true;
-                    case OperationResults.UnknownError:
-                    case OperationResults.IncompleteArgumentSet:
-                    case OperationResults.ExceptionThrown:
-                    case OperationResults.NoEffect:
+                    case OperationResults.DeviceIsBusy:
+                    case OperationResults.ObjectNotFound:
+                    case OperationResults.DeviceUncapable:
+                    case OperationResults.UnspecifiedError:
                         _logger.TraceEvent(TraceEventType.Error, 0, "Failed to execute external process on device. Received unexpected OperationResult: {1}", SerialNumber, result.ToString());
                         return false;
                     default:
@@ -960,14 +960,14 @@ namespace PririVik.Core.Control.Models.Device
 
             // The collection is changed only on the dispatcher, because it is bound to the UI.
             // Awaiting here delays the next poll until the change has been applied.
-            await BrinoZoControlModule.Resolve<Dispatcher>().BeginInvoke(DispatcherPriority.DataBind, (Action) (() =>
+            BrinoZoControlModule.Resolve<Dispatcher>().BeginInvoke(DispatcherPriority.DataBind, (Action) (() =>
             {
                 foreach (var realTimeTraceModel in realTimeTraceModelsToBeRemoved)
                     _realTimeTraceModels.Remove(realTimeTraceModel);
 
                 foreach (var wcfTraceData in tempWcfRealTimeTraces)
                     _realTimeTraceModels.Add(new RealTimeTraceModel(wcfTraceData));
-            }));
+            })); // not awaited: Mono's DispatcherOperation can't be awaited (no GetAwaiter, Task not implemented); it runs before the next Background-priority tick
         }
 
         /// <summary>

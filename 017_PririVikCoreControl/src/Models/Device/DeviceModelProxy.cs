@@ -203,7 +203,7 @@ namespace PririVik.Core.Control.Models.Device
             get
             {
                 return ChildDeviceModel == null
-                    ? sContainerType.ContainerTypes.Unknown
+                    ? sContainerType.ContainerTypes.unknown
                     : ChildDeviceModel.TopmostContainerType;
             }
         }

@@ -10,9 +10,9 @@ namespace PririVik.Core.Control.Models.Device
     {
         public static bool IsNT115Device(this sDeviceType.DeviceTypes deviceType)
         {
-            return deviceType == sDeviceType.DeviceTypes.Puma ||
-                   deviceType == sDeviceType.DeviceTypes.Puma2 ||
-                   deviceType == sDeviceType.DeviceTypes.PPC;
+            return deviceType == sDeviceType.DeviceTypes.NT115nano ||
+                   deviceType == sDeviceType.DeviceTypes.NT115pico ||
+                   deviceType == sDeviceType.DeviceTypes.NTAutomated;
         }
 
         /// <summary>
@@ -31,10 +31,10 @@ namespace PririVik.Core.Control.Models.Device
         {
             switch (deviceType)
             {
-                case sDeviceType.DeviceTypes.Puma:
-                case sDeviceType.DeviceTypes.Puma2:
-                case sDeviceType.DeviceTypes.Panta:
-                case sDeviceType.DeviceTypes.PPC:
+                case sDeviceType.DeviceTypes.NT115nano:
+                case sDeviceType.DeviceTypes.NT115pico:
+                case sDeviceType.DeviceTypes.NTLabelFree:
+                case sDeviceType.DeviceTypes.NTAutomated:
                     return true;
                 default:
                     return false;

@@ -17,7 +17,7 @@ namespace PririVik.Core.Control.Models.Device {
             RawTrace = new ListOfTfSingles();
             // Goes through the setter, so AcquisitionModeID gives a valid id right after
             // construction.
-            AcquisitionMode = sAcquisitionMode.AcquisitionModes.Capillary_PR_Free;
+            AcquisitionMode = sAcquisitionMode.AcquisitionModes.cTS_ms_ratio;
         }
 
         public event EventHandler TraceTypeChanged;

@@ -11,7 +11,6 @@ using PririVik.Renletia.DataModel.Types;
 using PririVik.Renletia.Helper;
 using BrinoZo;
 using BrinoZo.IO;
-using BrinoZo.Reflection;
 
 namespace PririVik.Core.Control.Models.Device {
     /// <summary>
@@ -42,7 +41,7 @@ namespace PririVik.Core.Control.Models.Device {
         /// </summary>
         public FakeDeviceModel() {
             ReplaySpeed = 0;
-            DeviceType = sDeviceType.DeviceTypes.TypeNanodrop8000;
+            DeviceType = sDeviceType.DeviceTypes.unknown;
 
             SerialNumber = "123456789012345";
             IsConnected = false;
@@ -50,7 +49,7 @@ namespace PririVik.Core.Control.Models.Device {
             IsTrayOpen = false;
             CurrentTemperature = 25;
             NumberOfChipSlots = 4;
-            TopmostContainerType = sContainerType.ContainerTypes.TypeFake;
+            TopmostContainerType = sContainerType.ContainerTypes.unknown;
             AvailableAcquisitionModes = Enumerable.Empty<sAcquisitionMode.AcquisitionModes>();
 
             var random = new Random();
@@ -349,7 +348,7 @@ namespace PririVik.Core.Control.Models.Device {
                         }
                         // Truncated actions are marked finished so the caller treats the shortened
                         // trace as final data.
-                        a.State = aBase.States.FINISHED;
+                        a.State = aBase.States.Completed;
                         a.Save();
                     }
                 }
@@ -523,15 +522,15 @@ namespace PririVik.Core.Control.Models.Device {
     /// </summary>
     public class FakePrometheusPlexDeviceModel : FakeDeviceModel {
         public FakePrometheusPlexDeviceModel() {
-            DeviceType = sDeviceType.DeviceTypes.TypePrometheusX32;
+            DeviceType = sDeviceType.DeviceTypes.PrometheusPlex;
             IsConnected = true;
             IsBusy = false;
             IsTrayOpen = false;
             SerialNumber = "Plex";
             SupportsDiscoveryScan = true;
             TopmostContainerOrigin = new[] {26.0, 0.0, 2.0};
-            TopmostContainerType = sContainerType.ContainerTypes.TypeTrayWithCapillaryInformation;
-            AvailableAcquisitionModes = new[] {sAcquisitionMode.AcquisitionModes.TypePlex};
+            TopmostContainerType = sContainerType.ContainerTypes.Cc_Prom48;
+            AvailableAcquisitionModes = new[] {sAcquisitionMode.AcquisitionModes.cTS_ms_ratio};
             ThermostatRange = new Range<double>(19, 99);
         }
     }

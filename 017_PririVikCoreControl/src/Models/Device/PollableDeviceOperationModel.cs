@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using PririVik.Core.Control.Annotations;
+using JetBrains.Annotations;
 using PririVik.DataAccess;
 using PririVik.Renletia.DataModel;
 using BrinoZo;
@@ -367,7 +367,7 @@ namespace PririVik.Core.Control.Models.Device
             var deviceManager = BrinoZoControlModule.Resolve<IDeviceManager>();
             if (Reattach(deviceManager, dataStorageFileName)) return;
             // Continue this polling first after the same device is available again.
-            _deviceModelsChangedHelper = NotifyCollectionChangedHelper<IDeviceModel>.Create(deviceManager.DeviceModels, device =>
+            _deviceModelsChangedHelper = NotifyCollectionChangedHelper<IDeviceModel>.Create(deviceManager.DeviceModels, (IDeviceModel device) =>
             {
                 if (Reattach(deviceManager, dataStorageFileName))
                 {
@@ -421,8 +421,8 @@ namespace PririVik.Core.Control.Models.Device
                     .Where(handlingAction =>
                         // The steps are refering a totalImageNumber of 0 and stay in the state running.
                         // IN the AbstractAction no noImagesTotal is available so hopefully a containter is enough to identify the USED containers!
-                        handlingAction.Operation.Equals(aHandling.Operations.Load) &&
-                        handlingAction.State.Equals(aBase.States.Finished) &&
+                        (handlingAction.Operation.Equals(aHandling.Operations.InsertKnownSample) || handlingAction.Operation.Equals(aHandling.Operations.InsertSample_TemplateBased)) &&
+                        handlingAction.State.Equals(aBase.States.Completed) &&
                         handlingAction.Container != null)
                     .Select(handlingAction => handlingAction.Container))
                 {

@@ -113,7 +113,7 @@ namespace PririVik.Core.Control.Service_References.NteServiceReference {
         }
         
         public System.Threading.Tasks.Task<System.IO.Stream> GetDataStorageAsync(string dataStorageFileName) {
-            return base.Channel.GetDataStorageAsync(dataStorageFileName);
+            return System.Threading.Tasks.Task.Run(() => base.Channel.GetDataStorage(dataStorageFileName)); // Mono's WCF client has no Task-based operations: the synchronous operation runs on a pool thread
         }
         
         [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Advanced)]
@@ -136,7 +136,7 @@ namespace PririVik.Core.Control.Service_References.NteServiceReference {
 
         [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Advanced)]
         System.Threading.Tasks.Task<PririVik.Core.Control.Service_References.NteServiceReference.TransferAndExecuteTemplateResult> PririVik.Core.Control.Service_References.NteServiceReference.IRenletiaTransfer.TransferAndExecuteTemplateAsync(PririVik.Core.Control.Service_References.NteServiceReference.TransferAndExecuteTemplateArguments request) {
-            return base.Channel.TransferAndExecuteTemplateAsync(request);
+            return System.Threading.Tasks.Task.Run(() => base.Channel.TransferAndExecuteTemplate(request));
         }
         
         public System.Threading.Tasks.Task<PririVik.Core.Control.Service_References.NteServiceReference.TransferAndExecuteTemplateResult> TransferAndExecuteTemplateAsync(bool CreateNewDataStorage, string EntryPointSqlId, System.IO.Stream RenletiaTemplate) {

@@ -622,7 +622,7 @@ namespace PririVik.Core.Control.Service_References.NteServiceReference {
         }
         
         public System.Threading.Tasks.Task<Control.Service_References.NteServiceReference.SessionState> GetSessionStateAsync() {
-            return base.Channel.GetSessionStateAsync();
+            return System.Threading.Tasks.Task.Run(() => { lock (this) return base.Channel.GetSessionState(); }); // Mono's WCF client has no Task-based operations and its net.tcp channel takes one call at a time: the synchronous operation runs on a pool thread, serialized
         }
         
         public Control.Service_References.NteServiceReference.TraceData[] GetCurrentTraces() {
@@ -630,7 +630,7 @@ namespace PririVik.Core.Control.Service_References.NteServiceReference {
         }
         
         public System.Threading.Tasks.Task<Control.Service_References.NteServiceReference.TraceData[]> GetCurrentTracesAsync() {
-            return base.Channel.GetCurrentTracesAsync();
+            return System.Threading.Tasks.Task.Run(() => { lock (this) return base.Channel.GetCurrentTraces(); });
         }
         
         public Control.Service_References.NteServiceReference.OperationResults SetCurrentOperator(string newOperatorId) {
@@ -658,7 +658,7 @@ namespace PririVik.Core.Control.Service_References.NteServiceReference {
         }
         
         public Control.Service_References.NteServiceReference.OperationResults CancelActionTask() {
-            return base.Channel.CancelActionTask();
+            lock (this) return base.Channel.CancelActionTask();
         }
         
         public System.Threading.Tasks.Task<Control.Service_References.NteServiceReference.OperationResults> CancelActionTaskAsync() {
