@@ -550,7 +550,10 @@ namespace PririVik.Renletia.DataModel
                     ReadOnly = isReadOnly,
                     JournalMode = SQLiteJournalModeEnum.Delete,
                     ForeignKeys = true,
-                    SyncMode = SynchronizationModes.Normal
+                    SyncMode = SynchronizationModes.Normal,
+                    // The storage commits its own transactions; an ambient System.Transactions one (Mono's WCF net.tcp
+                    // channels leave one on the thread that opens them) must not take them over.
+                    Enlist = false
                 };
 
                 _theConnection = new SQLiteConnection(connectionStringBuilder.ConnectionString);
