@@ -86,7 +86,6 @@ namespace Tests.CoreControl
             private readonly Dispatcher _dispatcher;
             public DispatcherContext(Dispatcher dispatcher) { _dispatcher = dispatcher; }
             public override void Post(SendOrPostCallback callback, object state) => _dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => callback(state)));
-            public override void Send(SendOrPostCallback callback, object state) => _dispatcher.Invoke(DispatcherPriority.Send, new Action(() => callback(state)));
             public override SynchronizationContext CreateCopy() => this;
         }
 

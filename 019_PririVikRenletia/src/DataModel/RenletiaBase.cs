@@ -1041,7 +1041,7 @@ namespace PririVik.Renletia.DataModel
                     throw new ArgumentNullException();
 
                 SQLiteConnection source = _theConnection;
-                using (SQLiteConnection dest = new SQLiteConnection(string.Format("Data Source='{0}' ; Foreign Keys=False ; Journal Mode=Off ; Synchronous=Off ;",copyFileName)))
+                using (SQLiteConnection dest = new SQLiteConnection(string.Format("Data Source='{0}' ; Foreign Keys=False ; Journal Mode=Off ; Synchronous=Off ; Enlist=False ;",copyFileName)))
                 {
                     dest.Open();
                     // Copies the open database page by page, 1000 pages per step with a 100 ms
