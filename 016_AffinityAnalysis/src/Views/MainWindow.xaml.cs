@@ -29,6 +29,8 @@ namespace AffinityAnalysis.Views
         public MainWindow()
         {
             Loaded += OnLoaded;
+            // The view model cancels the close and shuts the application down once the project is closed.
+            Closing += (sender, args) => ViewModel.ClosingCommand.ExecuteAsync(args);
             Closed += OnClosed;
 
             InitializeComponent();
