@@ -3,6 +3,7 @@
 using System.Windows.Markup;
 
 [assembly: XmlnsDefinition("http://schemas.abtsoftware.co.uk/scichart", "SciChart.Charting.Visuals")]
+[assembly: XmlnsDefinition("http://schemas.abtsoftware.co.uk/scichart", "SciChart.Charting.Visuals.Axes")]
 
 namespace SciChart.Charting.Model
 {
