@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.ServiceModel;
 using System.ServiceModel.Configuration;
 using System.Threading;
@@ -228,6 +229,34 @@ namespace Tests.CoreControl
                 var error = Assert.Throws<Exception>(() => device.Execute(null, null, new RenletiaBase[0]));
                 Assert.Equal("Device is currently not reachable", error.Message);
             }
+        }
+
+        [Fact]
+        public async Task DisposedWhileAPollIsInFlightTheDeviceDoesNotStartItsTimerAgain()
+        {
+            using (_f.StartDevice("SN-7", out var uri))
+            {
+                // On the dispatcher, as in a program: the factory starts the first poll, whose reply can only come back
+                // on the dispatcher after this action, so it is in flight when Dispose runs.
+                var device = await OnDispatcher(() =>
+                {
+                    var model = DeviceModel.CreateFromEndpointUri(uri);
+                    model.Dispose();
+                    return model;
+                });
+                await Until(() => device.CurrentTemperature == 25); // that poll came back
+                var timer = (DispatcherTimer)typeof(DeviceModel).GetField("_deviceStateUpdateTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(device);
+
+                // Two hops: the rest of the tick, posted while the reply was handled, runs before the second one.
+                Assert.False(await OnDispatcher(() => OnDispatcher(() => timer.IsEnabled)).Unwrap());
+            }
+        }
+
+        private Task<T> OnDispatcher<T>(Func<T> func)
+        {
+            var result = new TaskCompletionSource<T>();
+            _f.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => result.SetResult(func())));
+            return result.Task;
         }
 
         [Fact]

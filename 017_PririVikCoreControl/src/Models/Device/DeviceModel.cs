@@ -207,8 +207,8 @@ namespace PririVik.Core.Control.Models.Device
             var handler = IsConnectedChanged;
             if (handler != null)
             {
-                // Invoke runs the handler synchronously on the UI dispatcher. Setters called from
-                // a pool thread therefore block until the handler finishes.
+                // BeginInvoke queues the handler on the UI dispatcher and returns at once, so setters
+                // called from a pool thread do not wait for the handler to run.
                 BrinoZoControlModule.Resolve<Dispatcher>().BeginInvoke(DispatcherPriority.Send, // Mono's WindowsBase implements no Dispatcher.Invoke; queued at the highest priority instead
                     new Action(() => { handler(this, EventArgs.Empty); }));
             }
@@ -838,7 +838,8 @@ namespace PririVik.Core.Control.Models.Device
                 DisconnectedUnexpectedly();
             }
 
-            _deviceStateUpdateTimer.Start();
+            if (!_hasBeenDisposed)
+                _deviceStateUpdateTimer.Start();
         }
 
         /// <summary>
