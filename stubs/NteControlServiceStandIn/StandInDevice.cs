@@ -1,6 +1,7 @@
 // Stand-in for the instrument's control service (not rebuilt here): a WCF service on loopback that
 // answers the INteControl and IRenletiaTransfer members 017 calls, with plain bookkeeping of one
 // device (identity, temperature, gate, the template it runs, a temperature trace while running).
+// Start: NteControlServiceStandIn.exe [port], default 9020; it serves net.tcp://127.0.0.1:port/PririVik/NTE.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -123,7 +124,7 @@ namespace NteControlServiceStandIn
                     _runningId = _lastStartedId = top.SqlId;
                     _lastStartedTag = top.Tag;
                     _runStart = DateTime.UtcNow;
-                    _trace = new TraceData { Guid = Guid.NewGuid().ToString(), TraceType = TraceTypes.TemperatureOverTime, Caption_Main = top.Caption, Caption_AxisX = "Time [s]", Caption_AxisY = "Temperature [°C]", Trace_XValues = new float[0], Trace_YValues = new float[0] };
+                    _trace = new TraceData { Guid = Guid.NewGuid().ToString(), TraceType = TraceTypes.TemperatureOverTime, Caption_Main = top.Caption, Caption_AxisX = "Time [s]", Caption_AxisY = "Temperature [°C]", AcquisitionModeId = _info.AvailableAcquisitionModeSqlIds.FirstOrDefault(), Trace_XValues = new float[0], Trace_YValues = new float[0] };
                 }
                 return new TransferAndExecuteTemplateResult
                 {
@@ -226,6 +227,29 @@ namespace NteControlServiceStandIn
         public void Dispose()
         {
             _host.Close();
+        }
+
+        /// <summary>Serves one device on 127.0.0.1 with the binding of 017's client configuration, until Enter.</summary>
+        public static void Main(string[] args)
+        {
+            int port = args.Length > 0 ? int.Parse(args[0]) : 9020;
+            var info = new DeviceInfo
+            {
+                SerialNumber = "SN-0001", MacAddress = "0001295196AA", NteVersion = "NTE v2.3.1",
+                DeviceTypeSqlId = "PrometheusPlex", TopmostContainerTypeSqlId = "Cc_Prom48",
+                AvailableAcquisitionModeSqlIds = new[] { "cTS_ms_ratio", "cR" },
+                ThermostatSetpointMin = 15, ThermostatSetpointMax = 95, TopmostContainerPositionCoordinates = new[] { 26.0, 0, 2 }
+            };
+            var folder = Path.Combine(Path.GetTempPath(), "NteControlServiceStandIn_" + Guid.NewGuid().ToString("N"));
+            var binding = new NetTcpBinding(SecurityMode.None) { HostNameComparisonMode = HostNameComparisonMode.Exact, MaxBufferSize = 67108864, MaxReceivedMessageSize = 67108864 };
+            binding.ReaderQuotas.MaxStringContentLength = binding.ReaderQuotas.MaxArrayLength = 67108864;
+            var baseAddress = new Uri("net.tcp://127.0.0.1:" + port + "/PririVik/NTE");
+            using (new NteControlServiceHost(new StandInDevice(info, folder), baseAddress, binding))
+            {
+                Console.WriteLine("Instrument control service stand-in on " + baseAddress + ", Enter ends it.");
+                Console.ReadLine();
+            }
+            Directory.Delete(folder, true);
         }
     }
 }
