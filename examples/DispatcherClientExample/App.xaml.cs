@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace DispatcherClientExample
+{
+    public partial class App : Application
+    {
+    }
+}
