@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Data;
 using DORTELIN.XControls;
+using SytaVel.Util.SampleData;
 
 namespace ControlsExample
 {
@@ -21,6 +22,9 @@ namespace ControlsExample
             var view = new ListCollectionView(samples);
             view.GroupDescriptions.Add(new PropertyGroupDescription(nameof(Sample.Group)));
             SampleList.ItemsSource = view;
+
+            // 021's sample data reads its images from the application resources (App.xaml).
+            AnalysisTree.ItemsSource = new DataFactoryViewModel().AnalysisTreeSampleData;
         }
 
         private void OnMenuItemClick(object sender, RoutedEventArgs e)
