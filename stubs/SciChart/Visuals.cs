@@ -246,8 +246,14 @@ namespace SciChart.Charting.Visuals
         {
             var surface = (SciChartSurface)d;
             bool isX = e.Property == XAxisProperty;
-            if (e.OldValue is AxisBase oldAxis) oldAxis.ParentSurface = null;
+            if (e.OldValue is AxisBase oldAxis)
+            {
+                oldAxis.ParentSurface = null;
+                if (oldAxis.Parent == surface) surface.RemoveLogicalChild(oldAxis);
+            }
             if (e.NewValue is IAxis newAxis) surface.AttachAxis(newAxis, isX);
+            // An axis set here joins the surface's logical tree, so its bindings see the surface's DataContext.
+            if (e.NewValue is AxisBase axisElement && axisElement.Parent == null) surface.AddLogicalChild(axisElement);
             surface.InvalidateElement();
         }
 
