@@ -236,27 +236,25 @@ namespace Tests.CoreControl
         {
             using (_f.StartDevice("SN-7", out var uri))
             {
-                // On the dispatcher, as in a program: the factory starts the first poll, whose reply can only come back
-                // on the dispatcher after this action, so it is in flight when Dispose runs.
-                var device = await OnDispatcher(() =>
-                {
-                    var model = DeviceModel.CreateFromEndpointUri(uri);
-                    model.Dispose();
-                    return model;
-                });
-                await Until(() => device.CurrentTemperature == 25); // that poll came back
+                var device = DeviceModel.CreateFromEndpointUri(uri);
                 var timer = (DispatcherTimer)typeof(DeviceModel).GetField("_deviceStateUpdateTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(device);
+                var disposed = new TaskCompletionSource<bool>();
+                // Runs after the model's own tick handler, which has stopped the timer and awaits its poll.
+                timer.Tick += (sender, args) =>
+                {
+                    if (disposed.Task.IsCompleted) return;
+                    device.Dispose();
+                    disposed.SetResult(true);
+                };
+                await disposed.Task;
 
-                // Two hops: the rest of the tick, posted while the reply was handled, runs before the second one.
-                Assert.False(await OnDispatcher(() => OnDispatcher(() => timer.IsEnabled)).Unwrap());
+                // The poll in flight comes back meanwhile; the timer stays stopped.
+                for (var i = 0; i < 20; i++)
+                {
+                    await Task.Delay(50);
+                    Assert.False(timer.IsEnabled);
+                }
             }
-        }
-
-        private Task<T> OnDispatcher<T>(Func<T> func)
-        {
-            var result = new TaskCompletionSource<T>();
-            _f.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => result.SetResult(func())));
-            return result.Task;
         }
 
         [Fact]
