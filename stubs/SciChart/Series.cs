@@ -1,5 +1,6 @@
 // Stand-in for SciChart (not served here): renderable series, point markers and hit-test results.
-// Series hold their data series and axis ids; they draw nothing, so nothing is ever hit.
+// Series hold their data series, axis ids, style settings and point marker; they draw nothing, so
+// nothing is ever hit.
 using System;
 using System.Windows;
 using System.Windows.Controls;
@@ -62,7 +63,9 @@ namespace SciChart.Charting.Visuals.RenderableSeries
         public static readonly DependencyProperty StrokeThicknessProperty = DependencyProperty.Register(
             nameof(StrokeThickness), typeof(int), typeof(BaseRenderableSeries), new PropertyMetadata(1));
         public static readonly DependencyProperty PointMarkerProperty = DependencyProperty.Register(
-            nameof(PointMarker), typeof(BasePointMarker), typeof(BaseRenderableSeries), new PropertyMetadata(null));
+            nameof(PointMarker), typeof(BasePointMarker), typeof(BaseRenderableSeries), new PropertyMetadata(null, OnPointMarkerChanged));
+        public static readonly DependencyProperty PointMarkerTemplateProperty = DependencyProperty.Register(
+            nameof(PointMarkerTemplate), typeof(ControlTemplate), typeof(BaseRenderableSeries), new PropertyMetadata(null, OnPointMarkerTemplateChanged));
 
         public IDataSeries DataSeries
         {
@@ -108,6 +111,13 @@ namespace SciChart.Charting.Visuals.RenderableSeries
             set => SetValue(PointMarkerProperty, value);
         }
 
+        /// <summary>Each series makes its own PointMarker from this template, so a style can give every series a marker.</summary>
+        public ControlTemplate PointMarkerTemplate
+        {
+            get => (ControlTemplate)GetValue(PointMarkerTemplateProperty);
+            set => SetValue(PointMarkerTemplateProperty, value);
+        }
+
         public ISciChartSurface ParentSurface { get; set; }
         public IAxis XAxis { get; set; }
         public IAxis YAxis { get; set; }
@@ -123,6 +133,19 @@ namespace SciChart.Charting.Visuals.RenderableSeries
             var surface = ((BaseRenderableSeries)d).ParentSurface;
             if (e.NewValue is IDataSeries dataSeries && surface != null) dataSeries.ParentSurface = surface;
             surface?.InvalidateElement();
+        }
+
+        private static void OnPointMarkerTemplateChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            ((BaseRenderableSeries)d).PointMarker = (e.NewValue as ControlTemplate)?.LoadContent() as BasePointMarker;
+        }
+
+        /// <summary>The marker joins the series' logical tree, so its bindings see the series' DataContext.</summary>
+        private static void OnPointMarkerChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            var series = (BaseRenderableSeries)d;
+            if (e.OldValue is BasePointMarker oldMarker && oldMarker.Parent == series) series.RemoveLogicalChild(oldMarker);
+            if (e.NewValue is BasePointMarker newMarker && newMarker.Parent == null) series.AddLogicalChild(newMarker);
         }
 
         private static void OnIsVisibleChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
@@ -152,6 +175,19 @@ namespace SciChart.Charting.Visuals.RenderableSeries
 namespace SciChart.Charting.Visuals.PointMarkers
 {
     public abstract class BasePointMarker : ContentControl
+    {
+        public static readonly DependencyProperty FillProperty = DependencyProperty.Register(
+            nameof(Fill), typeof(Color), typeof(BasePointMarker), new PropertyMetadata(Colors.Transparent));
+
+        /// <summary>The colour each point is filled with; the marker's Width and Height give its size.</summary>
+        public Color Fill
+        {
+            get => (Color)GetValue(FillProperty);
+            set => SetValue(FillProperty, value);
+        }
+    }
+
+    public class EllipsePointMarker : BasePointMarker
     {
     }
 }

@@ -58,7 +58,7 @@ namespace SciChart.Charting.Visuals
         public static readonly DependencyProperty YAxesProperty = DependencyProperty.Register(
             nameof(YAxes), typeof(AxisCollection), typeof(SciChartSurface), new PropertyMetadata(null, OnCollectionChanged));
         public static readonly DependencyProperty AnnotationsProperty = DependencyProperty.Register(
-            nameof(Annotations), typeof(AnnotationCollection), typeof(SciChartSurface), new PropertyMetadata(null));
+            nameof(Annotations), typeof(AnnotationCollection), typeof(SciChartSurface), new PropertyMetadata(null, OnAnnotationsChanged));
         public static readonly DependencyProperty ChartModifierProperty = DependencyProperty.Register(
             nameof(ChartModifier), typeof(IChartModifier), typeof(SciChartSurface), new PropertyMetadata(null, OnChartModifierChanged));
         public static readonly DependencyProperty RenderSurfaceProperty = DependencyProperty.Register(
@@ -255,6 +255,38 @@ namespace SciChart.Charting.Visuals
             // An axis set here joins the surface's logical tree, so its bindings see the surface's DataContext.
             if (e.NewValue is AxisBase axisElement && axisElement.Parent == null) surface.AddLogicalChild(axisElement);
             surface.InvalidateElement();
+        }
+
+        private static void OnAnnotationsChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            var surface = (SciChartSurface)d;
+            if (e.OldValue is AnnotationCollection oldAnnotations)
+            {
+                oldAnnotations.CollectionChanged -= surface.OnAnnotationItemsChanged;
+                foreach (var annotation in oldAnnotations) surface.RemoveAnnotationChild(annotation);
+            }
+            if (e.NewValue is AnnotationCollection newAnnotations)
+            {
+                newAnnotations.CollectionChanged += surface.OnAnnotationItemsChanged;
+                foreach (var annotation in newAnnotations) surface.AddAnnotationChild(annotation);
+            }
+        }
+
+        private void OnAnnotationItemsChanged(object sender, NotifyCollectionChangedEventArgs e)
+        {
+            foreach (var annotation in e.OldItems?.Cast<IAnnotation>() ?? Enumerable.Empty<IAnnotation>()) RemoveAnnotationChild(annotation);
+            foreach (var annotation in e.NewItems?.Cast<IAnnotation>() ?? Enumerable.Empty<IAnnotation>()) AddAnnotationChild(annotation);
+        }
+
+        /// <summary>An annotation joins the surface's logical tree, so its bindings see the surface's DataContext.</summary>
+        private void AddAnnotationChild(IAnnotation annotation)
+        {
+            if (annotation is FrameworkElement element && element.Parent == null) AddLogicalChild(element);
+        }
+
+        private void RemoveAnnotationChild(IAnnotation annotation)
+        {
+            if (annotation is FrameworkElement element && element.Parent == this) RemoveLogicalChild(element);
         }
 
         private static void OnChartModifierChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)

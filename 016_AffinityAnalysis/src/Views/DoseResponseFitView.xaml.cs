@@ -38,6 +38,30 @@ namespace AffinityAnalysis.Views
             DoseResponseSciChartSurface.ZoomExtents();
         }
 
+        /// <summary>
+        /// A drag of a region box runs between the region view model's StartRegionModification and
+        /// EndRegionModification, so that the whole drag is one undo step.
+        /// </summary>
+        private void HotColdRegionAnnotation_OnDragStarted(object sender, EventArgs e)
+        {
+            ((DoseResponseFitViewModel)DataContext).HotColdRegionViewModel?.StartRegionModification();
+        }
+
+        private void HotColdRegionAnnotation_OnDragEnded(object sender, EventArgs e)
+        {
+            ((DoseResponseFitViewModel)DataContext).HotColdRegionViewModel?.EndRegionModification();
+        }
+
+        private void InitialFluorescenceRegionAnnotation_OnDragStarted(object sender, EventArgs e)
+        {
+            ((DoseResponseFitViewModel)DataContext).InitialFluorescenceEvaluatorViewModel?.StartRegionModification();
+        }
+
+        private void InitialFluorescenceRegionAnnotation_OnDragEnded(object sender, EventArgs e)
+        {
+            ((DoseResponseFitViewModel)DataContext).InitialFluorescenceEvaluatorViewModel?.EndRegionModification();
+        }
+
         private void MSTTracesSciChartSurface_OnMouseUp(object sender, MouseButtonEventArgs e)
         {
             var viewModel = (DoseResponseFitViewModel)DataContext;
