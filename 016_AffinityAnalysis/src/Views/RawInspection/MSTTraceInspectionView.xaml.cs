@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -17,6 +18,28 @@ namespace AffinityAnalysis.Views.RawInspection
         public MSTTraceInspectionView()
         {
             InitializeComponent();
+            DataContextChanged += OnDataContextChanged;
+        }
+
+        /// <summary>
+        /// The view model asks for a zoom to the data after new traces are loaded and after
+        /// switching between raw and normalized traces, whose ranges differ.
+        /// </summary>
+        private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            if (e.OldValue is MSTTraceInspectionViewModel oldViewModel)
+            {
+                oldViewModel.ZoomExtentRequested -= ViewModelOnZoomExtentRequested;
+            }
+            if (e.NewValue is MSTTraceInspectionViewModel newViewModel)
+            {
+                newViewModel.ZoomExtentRequested += ViewModelOnZoomExtentRequested;
+            }
+        }
+
+        private void ViewModelOnZoomExtentRequested(object sender, EventArgs e)
+        {
+            MSTTracesSciChartSurface.ZoomExtents();
         }
 
         private void MSTTracesSciChartSurface_OnMouseUp(object sender, MouseButtonEventArgs e)

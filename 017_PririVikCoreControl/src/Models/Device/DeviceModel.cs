@@ -960,7 +960,8 @@ namespace PririVik.Core.Control.Models.Device
             }
 
             // The collection is changed only on the dispatcher, because it is bound to the UI.
-            // Awaiting here delays the next poll until the change has been applied.
+            // Queued at DataBind priority, above the poll timer's Background priority, so the change
+            // is applied before the timer's next tick; the poll does not wait for it.
             BrinoZoControlModule.Resolve<Dispatcher>().BeginInvoke(DispatcherPriority.DataBind, (Action) (() =>
             {
                 foreach (var realTimeTraceModel in realTimeTraceModelsToBeRemoved)
