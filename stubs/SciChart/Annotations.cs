@@ -11,7 +11,6 @@ namespace SciChart.Charting.Visuals.Annotations
     public enum AnnotationCoordinateMode
     {
         Absolute,
-        Relative,
         RelativeX,
         RelativeY
     }
