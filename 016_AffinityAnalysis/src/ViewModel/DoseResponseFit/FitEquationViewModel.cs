@@ -302,6 +302,7 @@ namespace AffinityAnalysis.ViewModel.DoseResponseFit
         {
             EventHandler handler = NumberOfFitsChanged;
             if (handler != null) handler(this, EventArgs.Empty);
+            OnFittingStatusStringChanged();
         }
 
         public event EventHandler NumberOfFailedFitsChanged;
@@ -323,6 +324,7 @@ namespace AffinityAnalysis.ViewModel.DoseResponseFit
         {
             EventHandler handler = NumberOfFailedFitsChanged;
             if (handler != null) handler(this, EventArgs.Empty);
+            OnFittingStatusStringChanged();
         }
 
         public event EventHandler IsFittingChanged;
@@ -338,6 +340,8 @@ namespace AffinityAnalysis.ViewModel.DoseResponseFit
             if (handler != null) handler(this, EventArgs.Empty);
         }
 
+        public event EventHandler FittingStatusStringChanged;
+
         public string FittingStatusString
         {
             get
@@ -348,6 +352,12 @@ namespace AffinityAnalysis.ViewModel.DoseResponseFit
 
                 return string.Format("Number of failed fits: {0} of {1}", NumberOfFailedFits, NumberOfFits);
             }
+        }
+
+        protected virtual void OnFittingStatusStringChanged()
+        {
+            EventHandler handler = FittingStatusStringChanged;
+            if (handler != null) handler(this, EventArgs.Empty);
         }
 
         #endregion
