@@ -35,7 +35,7 @@ namespace Tests.ApplicationFramework
 
         private class TestProjectManager : ProjectManager<TestProject>
         {
-            public TestProjectManager() : base(new DataAccess(), new UndoManager()) { }
+            public TestProjectManager(UndoManager undoManager = null) : base(new DataAccess(), undoManager ?? new UndoManager()) { }
 
             public override string ReadWriteFileExtension => ".nta";
 
@@ -86,6 +86,22 @@ namespace Tests.ApplicationFramework
             Assert.True(await _manager.LoadCurrecaldaLioAsync(path));
             Assert.NotSame(reopened, _manager.CurrecaldaLio);
             Assert.Equal("Binding run", _manager.CurrecaldaLio.Name);
+        }
+
+        [Fact]
+        public async Task NewProjectDropsTheUndoHistoryOfTheOldOne()
+        {
+            UndoManager.Instance = new UndoManager();
+            var manager = new TestProjectManager(UndoManager.Instance);
+            await manager.NewCurrecaldaLioAsync(Path.Combine(_folder, "first.nta"));
+            var first = manager.CurrecaldaLio;
+            UndoManager.SetProperty(first, () => first.Name, "Renamed", "rename");
+            Assert.True(UndoManager.Instance.CanUndo);
+
+            await manager.NewCurrecaldaLioAsync(Path.Combine(_folder, "second.nta"));
+            Assert.False(UndoManager.Instance.CanUndo);
+            Assert.False(UndoManager.Instance.IsDirty);
+            await manager.CloseCurrecaldaLioAsync();
         }
 
         [Fact]

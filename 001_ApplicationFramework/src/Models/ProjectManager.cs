@@ -136,6 +136,7 @@ namespace ApplicationFramework.Models
                 // never current together.
                 await CurrecaldaLio.FinishAsync();
             }
+            _undoManager.ClearAllCommands();
             CurrecaldaLio = projectModel;
 
             // Temporary projects are not saved right away; a named new project is written to disk
