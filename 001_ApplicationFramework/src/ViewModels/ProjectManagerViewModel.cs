@@ -494,17 +494,22 @@ namespace ApplicationFramework.ViewModels
 		{
 			var result = false;
 			IsBusy = true;
-			FlushFocusedUIElementBinding();
-
-			bool doOrDont = await HandleDirtyProjectAsync();
-
-			if (doOrDont)
+			try
 			{
-				result = true;
-			    await ProjectManager.CloseCurrecaldaLioAsync().TimeoutAfter(TimeSpan.FromSeconds(90));
-			}
+				FlushFocusedUIElementBinding();
 
-			IsBusy = false;
+				bool doOrDont = await HandleDirtyProjectAsync();
+
+				if (doOrDont)
+				{
+					result = true;
+				    await ProjectManager.CloseCurrecaldaLioAsync().TimeoutAfter(TimeSpan.FromSeconds(90));
+				}
+			}
+			finally
+			{
+				IsBusy = false;
+			}
 			return result;
 		}
 
