@@ -217,6 +217,7 @@ namespace DispatcherClient
                 // ConnectionFlag is static, so it holds the outcome of the last Open made by any
                 // dispatcher.
                 MethodDispatcher.ConnectionFlag = false;
+                if (!ns) TcpCommClient.Busy(false);
                 return false;
             }
             else
@@ -275,8 +276,9 @@ namespace DispatcherClient
             {
                 try
                 {
-                    MyDummyControl.Dispatcher.Invoke(MyGuiEnabling, true);
                     MyNextToCall = null;
+                    PTcpClient.NextToCall = null;
+                    MyDummyControl.Dispatcher.Invoke(MyGuiEnabling, true);
                 }
                 catch (Exception)
                 {
@@ -562,7 +564,11 @@ namespace DispatcherClient
             // false.
             if (TcpCommClient.Busy(true)) return false;
             //if previously closed, then now the connection is opened
-            PTcpClient.Open(false);
+            if (!PTcpClient.Open(false))
+            {
+                TcpCommClient.Busy(false);
+                return false;
+            }
             //the connection stays open for all subsequent calls
             PTcpClient.ThreadTcpComm = new Thread(TcpToEngineMethod);
             PTcpClient.ThreadTcpComm.Name = "TcpComm_PD_" + TcpCommClient.PCounter;
