@@ -78,7 +78,11 @@ namespace DispatcherClient
             MyDummyControl.Dispatcher.Invoke(MyInformationLine, "Sending Data");
             // Returns false without sending when another exchange already holds the busy flag.
             if (TcpCommClient.Busy(true) == true) return false;
-            PTcpClient.Open(false);
+            if (!PTcpClient.Open(false))
+            {
+                TcpCommClient.Busy(false);
+                return false;
+            }
             PTcpClient.ThreadTcpComm = new Thread(new ParameterizedThreadStart(TcpToEngineMethod));
             PTcpClient.ThreadTcpComm.Name = "TcpComm_PAD_" + TcpCommClient.PCounter;
             // The worker thread is created before Execute because Execute registers and starts it.
@@ -113,7 +117,7 @@ namespace DispatcherClient
                         try
                         {
                             // Rows that fail to parse are skipped for int columns. The double
-                            // branch below has no try, so a bad cell ends the worker thread.
+                            // branch below skips them the same way.
                             if (indexcon > -1 && bool.Parse((String)dt.Rows[row][indexcon]) == true) listofints.Add((int.Parse((String)dt.Rows[row][tindex])));
                             else if (indexcon <= -1) listofints.Add((int.Parse((String)dt.Rows[row][tindex])));
                         }
@@ -136,10 +140,16 @@ namespace DispatcherClient
                     listofdoubles.Clear();
                     for (row = 0; row < dt.Rows.Count; row++)
                     {
-                        // Commas are replaced with dots before parsing with an invariant-style
-                        // NumberFormatInfo, so "1,5" and "1.5" both give 1.5.
-                        if (indexcon > -1 && bool.Parse((String)dt.Rows[row][indexcon]) == true) listofdoubles.Add((double.Parse(((String)dt.Rows[row][indextindex]).Trim().Replace(',','.'), TheNumberFormatInfo)));
-                        else if (indexcon <= -1) listofdoubles.Add((double.Parse(((String)dt.Rows[row][indextindex]).Trim().Replace(',', '.'), TheNumberFormatInfo)));
+                        try
+                        {
+                            // Commas are replaced with dots before parsing with an invariant-style
+                            // NumberFormatInfo, so "1,5" and "1.5" both give 1.5.
+                            if (indexcon > -1 && bool.Parse((String)dt.Rows[row][indexcon]) == true) listofdoubles.Add((double.Parse(((String)dt.Rows[row][indextindex]).Trim().Replace(',','.'), TheNumberFormatInfo)));
+                            else if (indexcon <= -1) listofdoubles.Add((double.Parse(((String)dt.Rows[row][indextindex]).Trim().Replace(',', '.'), TheNumberFormatInfo)));
+                        }
+                        catch(Exception e)
+                        {
+                        }
                     }
                     values2 = new double[listofdoubles.Count];
                     for (row = 0; row < listofdoubles.Count; row++)
