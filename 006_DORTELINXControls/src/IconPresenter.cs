@@ -250,14 +250,14 @@ namespace DORTELIN.XControls
         #region Element Operation
 
         /// <summary>
-        /// Changes to Icon are ignored until the control is loaded, and while it is checked,
-        /// because IconChecked or the Icon fallback is already shown. Loading shows the current
+        /// Changes to Icon are ignored until the control is loaded, and while it is checked with
+        /// an IconChecked set, because IconChecked is shown then. Loading shows the current
         /// value.
         /// </summary>
         protected void OnIconChangedAction(DependencyObject source, DependencyPropertyChangedEventArgs e)
         {
             if (!isLoaded) return;
-            if (IsCheckedTest(IsChecked)) return;
+            if (IsCheckedTest(IsChecked) && IconChecked != null) return;
             // This compares references, so a boxed value equal to the old one but in a different
             // object still triggers an update.
             if (e.NewValue == e.OldValue) return;
