@@ -144,9 +144,9 @@ namespace DORTELIN.XControls
             SHAppBarMessage((int) ABMsg.ABM_GETTASKBARPOS, ref abd);
             int uEdge = GetEdge(abd.rc);
 
-            // ABM_GETSTATE returns a bit mask. Any non-zero value, auto-hide or always-on-top,
-            // counts as true here.
-            bool autoHide = Convert.ToBoolean(SHAppBarMessage((int) ABMsg.ABM_GETSTATE, ref abd));
+            // ABM_GETSTATE returns a bit mask. Only the auto-hide bit (ABS_AUTOHIDE, 0x1)
+            // counts as true here; always-on-top is ignored.
+            bool autoHide = (SHAppBarMessage((int) ABMsg.ABM_GETSTATE, ref abd) & 0x1) != 0;
             if (!autoHide)
                 return mmi;
             switch (uEdge)
