@@ -809,7 +809,7 @@ namespace Custom.Flyout
 
             bool show = IsOpen && IsVisible;
 
-            if (_isOpenInternal == show)
+            if (_isOpenInternal == show && !(show && closeAnimation))
             {
                 return;
             }
@@ -820,6 +820,8 @@ namespace Custom.Flyout
             }
             else
             {
+                // A close request drops a show deferred while the flyout was still closing.
+                showCounter = 0;
                 Close();
             }
 
