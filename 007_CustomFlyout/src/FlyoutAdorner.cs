@@ -73,7 +73,7 @@ namespace Custom.Flyout
 			{
 				VerticalAlignment = VerticalAlignment.Stretch,
 				HorizontalAlignment = HorizontalAlignment.Stretch,
-				Background = Brushes.Red,
+				Background = new SolidColorBrush(Colors.Transparent),
 			};
 
 			contentPresenter = new ContentPresenter
