@@ -16,8 +16,8 @@ namespace Custom.Flyout.Placement
 		public override Boolean IsFitsWidth()
 		{
 			// Space is measured from the host's left edge to the target's left side;
-			// HorizontalOffset is subtracted because it moves the item further left.
-			return flyoutItem.ActualWidth - flyout.HorizontalOffset + flyout.PlacementMargin < pointOfTarget.X;
+			// HorizontalOffset is added because it moves the item further left.
+			return flyoutItem.ActualWidth + flyout.HorizontalOffset + flyout.PlacementMargin < pointOfTarget.X;
 		}
 
 		public override Boolean IsFitsHeight()
@@ -47,8 +47,7 @@ namespace Custom.Flyout.Placement
 				itemY = flyout.PlacementMargin;
 			}
 
-			// Reads the east part here too, so the indicator offset depends on EastIndicator being
-			// present.
+			// Reads the east part, so the indicator offset depends on EastIndicator being present.
 			if (flyoutItem.EastIndicator != null)
 			{
 				double pointOfTargetCenter = pointOfTarget.Y + targetCenter;
