@@ -56,7 +56,7 @@ namespace Custom.Flyout.Placement
 
 			// Indicator offset moves the indicator from the item's centre to the target's centre
 			// along Y.
-			if (flyoutItem.EastIndicator != null)
+			if (flyoutItem.WestIndicator != null)
 			{
 				double pointOfTargetCenter = pointOfTarget.Y + targetCenter;
 				double itemCenterY = itemY + itemCenter;
