@@ -20,9 +20,9 @@ namespace Custom.Flyout.Placement
         }
         public override bool IsFitsHeight()
         {
-            // Compares the space above the target's top edge with the panel height, less the
+            // Compares the space above the target's top edge with the panel height, plus the
             // vertical offset, plus one margin.
-            return flyoutItem.ActualHeight - flyout.VerticalOffset + flyout.PlacementMargin < pointOfTarget.Y;
+            return flyoutItem.ActualHeight + flyout.VerticalOffset + flyout.PlacementMargin < pointOfTarget.Y;
         }
 
         public override PlacementAlgorithmResult CalculatePlacement()
