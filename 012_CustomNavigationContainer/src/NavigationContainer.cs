@@ -497,14 +497,18 @@ namespace Custom.NavigationContainer
             // collection change.
             this.InitPanel();
 
-            // Only Add and Move snap the panel to the selected page here, and they do it without
-            // animation.
+            // Add, Move, Remove and Replace snap the panel to the selected page here, and they do
+            // it without animation.
             switch (e.Action)
             {
                 case NotifyCollectionChangedAction.Add:
                     this.AnimateToIndex(this.SelectedIndex, false);
                     break;
                 case NotifyCollectionChangedAction.Move:
+                    this.AnimateToIndex(this.SelectedIndex, false);
+                    break;
+                case NotifyCollectionChangedAction.Remove:
+                case NotifyCollectionChangedAction.Replace:
                     this.AnimateToIndex(this.SelectedIndex, false);
                     break;
             }
