@@ -60,8 +60,8 @@ namespace Custom.SlideListBox
         {
             get { return partSelectionMarker; }
             // Replacing the marker tears down the old storyboard and builds a new one targeting
-            // the new element. internalIsLoaded is reset, so marker updates stay off until it is
-            // set true again.
+            // the new element. internalIsLoaded is reset, so marker updates stay off until a
+            // deferred load sets it true again.
             set
             {
                 if (partSelectionMarker == value)
@@ -78,6 +78,15 @@ namespace Custom.SlideListBox
                     }
                     isStoryboardApplied = false;
                     internalIsLoaded = false;
+                    this.Dispatcher.BeginInvoke(new Action(() =>
+                    {
+                        if (internalIsLoaded)
+                        {
+                            return;
+                        }
+                        internalIsLoaded = true;
+                        Init();
+                    }), DispatcherPriority.Loaded);
                     widthAnimation = null;
                     heightAnimation = null;
                     offsetAnimation = null;
