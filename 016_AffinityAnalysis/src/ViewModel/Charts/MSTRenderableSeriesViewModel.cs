@@ -135,9 +135,9 @@ namespace AffinityAnalysis.ViewModel.Charts
                         Where(chartSeriesVM => chartSeriesVM != chartSeriesWithOutlierViewModel).
                         Where(chartSeriesVM => chartSeriesVM.IncludanceState != ItemIncludanceInAnalysisState.Outlier).
                         FirstOrDefault();
-                    // If there is no other regular series, the series is moved to index 0.
+                    // If there is no other regular series, the series is moved to the end.
                     if (nextRegularCurve == null)
-                        newIndex = 0;
+                        newIndex = _chartsToMonitor.Count - 1;
                     else
                         newIndex = _chartsToMonitor.IndexOf(nextRegularCurve);
 
