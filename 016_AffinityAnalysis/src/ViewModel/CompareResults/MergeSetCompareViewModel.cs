@@ -304,8 +304,11 @@ namespace AffinityAnalysis.ViewModel.CompareResults
             // computation throws.
             using (_loadingFlag.StartLoading())
             {
+                FitEquationBaseModel fitEquationModel = CurrentFitEquationModel;
                 List<MergedDoseResponsePointValue> tmpMergedDoseResponsePoint =
-                    await CurrentFitEquationModel.NormalizedMergedDoseResponseSeriesComputationNode.GetOrComputeValueAsync();
+                    await fitEquationModel.NormalizedMergedDoseResponseSeriesComputationNode.GetOrComputeValueAsync();
+                if (fitEquationModel != CurrentFitEquationModel)
+                    return;
                 // The model's hash code is stored as the z value of every point to identify which
                 // merge set a point belongs to.
                 int key = this.Model.GetHashCode();
@@ -384,8 +387,14 @@ namespace AffinityAnalysis.ViewModel.CompareResults
 
         public void Dispose()
         {
-            // Only the fit trace and model events are released here; the subscriptions on the
-            // current fit model stay attached.
+            // The fit trace, model events and the subscriptions on the current fit model are
+            // released here.
+            if (CurrentFitEquationModel != null)
+            {
+                _fittingCurveDataSeriesBuilder.Dispose();
+                CurrentFitEquationModel.NormalizedMergedDoseResponseSeriesComputationNode.ValueChanged -= MergedSeriesComputationNodeValueChanged;
+                CurrentFitEquationModel.RawFitComputationNode.ValueChanged -= RawFitComputationNodeOnValueChanged;
+            }
             CompareFitCurveTraceViewModel.Dispose();
             Model.CaptionChanged -= ModelOnCaptionChanged;
             Model.CommentsChanged -= OnModelCommentsChanged;
