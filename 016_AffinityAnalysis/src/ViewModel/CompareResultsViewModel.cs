@@ -1214,7 +1214,7 @@ namespace AffinityAnalysis.ViewModel
             var csvExporter = new CsvExporter();
 
             var col1 = new List<string>() { this.CurrentAnalysis.Caption, "HotRegion", "ColdRegion", "" };
-            var col2 = new List<string>() { "Exported on: " + DateTime.UtcNow.ToUniversalTime() + "(UTC)", this.CurrentAnalysis.HotColdRegionModel.ColdStart + " --> " + this.CurrentAnalysis.HotColdRegionModel.ColdEnd, this.CurrentAnalysis.HotColdRegionModel.HotStart + " --> " + this.CurrentAnalysis.HotColdRegionModel.HotEnd, "" };
+            var col2 = new List<string>() { "Exported on: " + DateTime.UtcNow.ToUniversalTime() + "(UTC)", this.CurrentAnalysis.HotColdRegionModel.HotStart + " --> " + this.CurrentAnalysis.HotColdRegionModel.HotEnd, this.CurrentAnalysis.HotColdRegionModel.ColdStart + " --> " + this.CurrentAnalysis.HotColdRegionModel.ColdEnd, "" };
             csvExporter.AddHeaderColumn(col1);
             csvExporter.AddHeaderColumn(col2);
 
