@@ -29,16 +29,15 @@ namespace AffinityAnalysis.ViewModel.DataSelection
         }
 
         /// <summary>
-        /// Not used (should return a hash code for the specified object.)
+        /// Returns a hash code for the specified object, based on its unique content id.
         /// </summary>
         /// <param name="obj">The <see cref="RunDataSelectionViewModel"/> for which a hash code is to be returned.</param>
         /// <returns></returns>
         public int GetHashCode(RunDataSelectionViewModel obj)
         {
-            // This hash comes from the instance, not the content id, so two equal selections can
-            // hash differently and hash-based lookups will not find them; only pairwise comparison
-            // gives correct results.
-            return obj.GetHashCode();
+            // This hash comes from the content id, so two equal selections hash the same and
+            // hash-based lookups find them.
+            return obj.Model.GetUniqueContentId().GetHashCode();
         }
     }
 }
