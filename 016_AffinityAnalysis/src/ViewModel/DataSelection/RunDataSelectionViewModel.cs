@@ -671,9 +671,9 @@ namespace AffinityAnalysis.ViewModel.DataSelection
                 // Only measured points count: NaN initial fluorescence is dropped before averaging
                 // and plotting, and points are sorted by ligand concentration so the series is
                 // appended in ascending X order. If every value is NaN or there are no MST models,
-                // the list is empty and Average throws.
+                // the list is empty and Mean is NaN.
                 List<MSTModel> sortedMstList = Model.MSTModels.Where(m => !double.IsNaN(m.InitialFluorescence)).OrderBy(mstModel => mstModel.LigandConcentration.BaseValue).ToList();
-                Mean = sortedMstList.Average(m => m.InitialFluorescence);
+                Mean = sortedMstList.Count > 0 ? sortedMstList.Average(m => m.InitialFluorescence) : double.NaN;
 
                 foreach (MSTModel m in sortedMstList)
                 {
