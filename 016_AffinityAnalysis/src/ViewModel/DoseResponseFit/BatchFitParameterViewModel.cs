@@ -134,7 +134,7 @@ namespace AffinityAnalysis.ViewModel.DoseResponseFit
 
         public bool HasDifferentFixedValues
         {
-            get { return HasFixedValue.HasValue; }
+            get { return !HasFixedValue.HasValue; }
         }
 
         protected virtual void OnHasDifferentFixedValuesChanged()
