@@ -489,8 +489,9 @@ namespace AffinityAnalysis.ViewModel.DoseResponseFit
                 // analysis being left.
                 Context.CurrentAnalysis.MergeSets.ForEach(OnRemovedMergeSet);
                 _mergeSetsHelper.Dispose();
-                BatchParameters.ForEach(param => param.Dispose());
+                ClearBatchData();
                 BatchParameters = new List<BatchFitParameterViewModel>();
+                OnNumberOfFitsChanged();
             }
 
             UpdateFitFailedCount();
