@@ -990,7 +990,7 @@ namespace AffinityAnalysis.ViewModel
                 chart.SetSize(800, 600);
                 chart.Title.Text = "MST-Trace Chart";
                 chart.XAxis.Title.Text = "MST experiment time [s]";
-                chart.YAxis.Title.Text = "Relative Fluorescence [-]";
+                chart.YAxis.Title.Text = isNormalized ? "Relative Fluorescence [-]" : "Raw Fluorescence [counts]";
                 chart.YAxis.CrossesAt = 0;
 
                 var highestValue = double.NaN;
@@ -1118,9 +1118,8 @@ namespace AffinityAnalysis.ViewModel
 
                     OfficeOpenXml.EPPlusHelper.SetSolidBackgroundWithBorderAndAlign(worksheet, firstValueRow, row - 1, col, col + 1, Framework.EPPlusAffinityHelper.BodyBackgroundColor);
                     // The y range starts at firstValueRow + 1, which is the first value row. The x
-                    // range starts one row lower, at firstValueRow + 2, so the x and y ranges are
-                    // offset by one row.
-                    chart.Series.Add(String.Format("RawData!{0}", new OfficeOpenXml.ExcelAddress(firstValueRow + 1, col + 1, row - 1, col + 1).Address), String.Format("RawData!{0}", new OfficeOpenXml.ExcelAddress(firstValueRow + 2, col, row - 1, col).Address));
+                    // range starts on the same row, so each time pairs with its own value.
+                    chart.Series.Add(String.Format("RawData!{0}", new OfficeOpenXml.ExcelAddress(firstValueRow + 1, col + 1, row - 1, col + 1).Address), String.Format("RawData!{0}", new OfficeOpenXml.ExcelAddress(firstValueRow + 1, col, row - 1, col).Address));
                     var mergeSetModel = Context.Hierarchy.GetParentMergeSet(mstModel);
                     var color = mergeSetModel == null
                         ? Charts.RenderableSeriesHelper.DefaultDortelinRenderableSeriesColor
@@ -1158,7 +1157,7 @@ namespace AffinityAnalysis.ViewModel
             var columnNamesExport = new System.Collections.Generic.List<string>();
             var columnExportData = new System.Collections.Generic.List<string>();
             columnNamesExport.Add("ExportedOn:");
-            columnExportData.Add(DateTime.Now.ToString("R"));
+            columnExportData.Add(DateTime.UtcNow.ToString("R"));
             columnNamesExport.Add("ProjectName:");
             columnExportData.Add(Context.ProjectManager.CurrecaldaLio.Name);
             columnNamesExport.Add("Project-File Path:");
@@ -1199,7 +1198,7 @@ namespace AffinityAnalysis.ViewModel
                     run.RawDataOrigin,
                     LanbeLix.MSTPowerConverter.FormattedMSTPower(mstModel.MstPower, "F"),
                     mstModel.ExcitationPower.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                    mstModel.UtcStarted.ToLocalTime().ToString("R"),
+                    mstModel.UtcStarted.ToString("R"),
                     mstModel.CapillaryPositionIndex.ToString(System.Globalization.CultureInfo.InvariantCulture),
                     mstModel.TargetCaption,
                     mstModel.TargetConcentration.BaseValue.ToString(System.Globalization.CultureInfo.InvariantCulture),
@@ -2199,7 +2198,7 @@ $"{ecMinAddress} + (({ecAddress} - {ecMinAddress}) * (1 / (1 + (POWER({hillAddre
             var columnNamesExport = new System.Collections.Generic.List<string>();
             var columnExportData = new System.Collections.Generic.List<string>();
             columnNamesExport.Add("ExportedOn:");
-            columnExportData.Add(DateTime.Now.ToString("R"));
+            columnExportData.Add(DateTime.UtcNow.ToString("R"));
             columnNamesExport.Add("ProjectName:");
             columnExportData.Add(ProjectManager.CurrecaldaLio.Name);
             columnNamesExport.Add("Project-File Path:");
