@@ -53,6 +53,7 @@ namespace AffinityAnalysis.ViewModel.ProjectTree
         {
             get
             {
+                if (Model == null) return string.Empty;
                 string subHeader = String.Format(CultureInfo.InvariantCulture, "MST: {0}  Exc: {1:F0}%",
                                      MSTPowerConverter.FormattedMSTPower(Model.MstPower, "F0"), Model.ExcitationPower);
                 if (!double.IsNaN(Model.TemperatureSetpoint)) {
