@@ -67,8 +67,8 @@ namespace AffinityAnalysis.ViewModel.ProjectTree
                 // undone as one step.
                 BrinoZo.UndoRedo.UndoManager.Instance.AddCommandAndExecute(new InitializeAsNonBinders(analysisModel, Model));
             }, CanInitializeActiveFitsAsNonBinder);
-            ((INotifyCollectionChanged)_analysisModel.EnabledFitEquationTypes).CollectionChanged += (sender, args) => { SetAsNonBinderCommand.RaiseCanExecuteChanged(); };
-            ((INotifyCollectionChanged)Model.FitEquationModels).CollectionChanged += (sender, args) => { SetAsNonBinderCommand.RaiseCanExecuteChanged(); };
+            ((INotifyCollectionChanged)_analysisModel.EnabledFitEquationTypes).CollectionChanged += FitEquationsOnCollectionChanged;
+            ((INotifyCollectionChanged)Model.FitEquationModels).CollectionChanged += FitEquationsOnCollectionChanged;
         }
 
         private IRunTreeViewModel CreateNewRunViewModel(RunModel runModel)
@@ -427,6 +427,11 @@ namespace AffinityAnalysis.ViewModel.ProjectTree
             return Model.FitEquationModels.Any() && _analysisModel.EnabledFitEquationTypes.Any();
         }
 
+        private void FitEquationsOnCollectionChanged(object sender, NotifyCollectionChangedEventArgs args)
+        {
+            SetAsNonBinderCommand.RaiseCanExecuteChanged();
+        }
+
         #region IDisposable Members
 
         public void Dispose()
@@ -437,6 +442,8 @@ namespace AffinityAnalysis.ViewModel.ProjectTree
             Model.CaptionChanged -= OnNameChanged;
             Model.ColorChanged -= ModelOnColorChanged;
             _draggingContext.DraggingChanged -= DraggingContextOnDraggingChanged;
+            ((INotifyCollectionChanged)_analysisModel.EnabledFitEquationTypes).CollectionChanged -= FitEquationsOnCollectionChanged;
+            ((INotifyCollectionChanged)Model.FitEquationModels).CollectionChanged -= FitEquationsOnCollectionChanged;
             _runs.ForEach(run => run.Dispose());
             _runs.CollectionChanged -= RunsOnCollectionChanged;
         }
