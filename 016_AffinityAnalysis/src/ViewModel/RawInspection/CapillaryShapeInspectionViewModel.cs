@@ -284,7 +284,7 @@ namespace AffinityAnalysis.ViewModel.RawInspection
                     : _outOfContextRunModel.MSTModels;
 
                 // Ordered by start time, so tables run left to right in measurement order.
-                foreach (var mst in mstModels.OrderBy(mstModel => mstModel.UtcStarted))
+                foreach (var mst in mstModels.Where(mstModel => mstModel.CapScan != null).OrderBy(mstModel => mstModel.UtcStarted))
                 {
                     AddDataToCurrentCapShapeExcelExport(worksheet, rowCount, ref colCount, ref maxYValue, ref minYValue, ref minXValue,
                         ref traceChart, mst, Context);
@@ -433,7 +433,7 @@ namespace AffinityAnalysis.ViewModel.RawInspection
 
             if (_outOfContextSelectionCharts.Count > 0 && _outOfContextRunModel != null)
             {
-                foreach (var mstModel in _outOfContextRunModel.MSTModels)
+                foreach (var mstModel in _outOfContextRunModel.MSTModels.Where(model => model.CapScan != null))
                 {
                     AddMstToCsvExport(true, _outOfContextRunModel, mstModel, csvExporter);
                 }
