@@ -285,7 +285,7 @@ namespace AffinityAnalysis.ViewModel.RawInspection
                 traceChart.SetSize(800, 600);
                 traceChart.Title.Text = "MST-Trace Chart";
                 traceChart.XAxis.Title.Text = "MST experiment time [s]";
-                traceChart.YAxis.Title.Text = "Relative Fluorescence [-]";
+                traceChart.YAxis.Title.Text = isNormalized ? "Relative Fluorescence [-]" : "Raw Fluorescence [counts]";
                 traceChart.YAxis.CrossesAt = 0;
 
                 // Guard against not being able to determine the min/max
@@ -511,7 +511,7 @@ namespace AffinityAnalysis.ViewModel.RawInspection
             valuesForEntries.Add("");
 
             headerEntries.Add("ExportedOn:");
-            valuesForEntries.Add(DateTime.Now.ToString("R"));
+            valuesForEntries.Add(DateTime.UtcNow.ToString("R"));
 
             headerEntries.Add("ProjectName:");
             // Out of context there is no project or analysis set to name, so these cells stay
@@ -582,7 +582,7 @@ namespace AffinityAnalysis.ViewModel.RawInspection
                 (run == null) ? "" : run.RawDataOrigin,
                 MSTPowerConverter.FormattedMSTPower(mstModel.MstPower, "F"),
                 mstModel.ExcitationPower.ToString(CultureInfo.InvariantCulture),
-                mstModel.UtcStarted.ToLocalTime().ToString("R"),
+                mstModel.UtcStarted.ToString("R"),
                 mstModel.CapillaryPositionIndex.ToString(CultureInfo.InvariantCulture),
                 mstModel.TargetCaption,
                 mstModel.TargetConcentration.BaseValue.ToString(CultureInfo.InvariantCulture),
