@@ -98,7 +98,7 @@ namespace AffinityAnalysis.Views
 
         #region Tree Utilities
         /// <summary>
-        /// Selects the container of newSelection. Null clears only the remembered container. If no
+        /// Selects the container of newSelection. Null clears the currently selected container. If no
         /// container is found, the selection is left as it was.
         /// </summary>
         protected virtual void SelectTreeViewItem(TreeView treeView, object newSelection, ref TreeViewItem previousSelection)
@@ -115,9 +115,13 @@ namespace AffinityAnalysis.Views
                 return;
             }
 
-            if (newSelection == null && previousSelection != null)
+            if (newSelection == null)
             {
-                previousSelection.SetValue(TreeViewItem.IsSelectedProperty, false);
+                var selectedContainer = GetTreeViewItem(treeView, treeView.SelectedItem) ?? previousSelection;
+                if (selectedContainer != null)
+                {
+                    selectedContainer.SetValue(TreeViewItem.IsSelectedProperty, false);
+                }
             }
 
             var treeViewItem = GetTreeViewItem(treeView, newSelection);
@@ -203,7 +207,10 @@ namespace AffinityAnalysis.Views
 
                         // Bring the item into view to maintain the 
                         // same behavior as with a virtualizing panel.
-                        subContainer.BringIntoView();
+                        if (subContainer != null)
+                        {
+                            subContainer.BringIntoView();
+                        }
                     }
 
                     if (subContainer != null)
@@ -358,7 +365,10 @@ namespace AffinityAnalysis.Views
 
                         // Bring the item into view to maintain the 
                         // same behavior as with a virtualizing panel.
-                        subContainer.BringIntoView();
+                        if (subContainer != null)
+                        {
+                            subContainer.BringIntoView();
+                        }
                     }
 
                     if (subContainer != null)
@@ -505,10 +515,10 @@ namespace AffinityAnalysis.Views
                     var runTreeVM = parecaldaLioItem as IRunTreeViewModel;
                     if (runTreeVM != null)
                     {
-                        // Under a run only MST items are expected. The direct cast throws for any
-                        // other item type.
-                        var mstTreeVM = (IMSTTreeViewModel)item;
-                        if (hierarchy.GetParentRun(mstTreeVM.Model) == runTreeVM.Model)
+                        // Under a run only MST items are expected. Any other item type does not
+                        // match.
+                        var mstTreeVM = item as IMSTTreeViewModel;
+                        if (mstTreeVM != null && hierarchy.GetParentRun(mstTreeVM.Model) == runTreeVM.Model)
                         {
                             return true;
                         }
