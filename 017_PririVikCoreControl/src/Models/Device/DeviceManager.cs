@@ -76,7 +76,8 @@ namespace PririVik.Core.Control.Models.Device
                 // not a different one.
                 if (_deviceFilter != null && deviceFilter != null && _deviceFilter != deviceFilter)
                     throw new ArgumentException("Changing the device filter is not supported", "deviceFilter");
-                _deviceFilter = deviceFilter;
+                if (deviceFilter != null)
+                    _deviceFilter = deviceFilter;
                 // Enabling again while already enabled keeps the running timer.
                 if (IsAutoDiscoveryEnabled && _discoveryUpdateTimer != null)
                     return;
