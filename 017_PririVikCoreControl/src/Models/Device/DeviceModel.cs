@@ -789,7 +789,7 @@ namespace PririVik.Core.Control.Models.Device
 
                 if (_nteTransferClient != null)
                 {
-                    ((IDisposable) _nteTransferClient).Dispose();
+                    _nteTransferClient.Abort();
                     _nteTransferClient = null;
                 }
 
