@@ -217,11 +217,11 @@ namespace PririVik.Core.Control.Models.Device
         }
 
         /// <summary>
-        /// Version "0" stands for no child; there is no change event for this value.
+        /// Version 0.0 stands for no child; there is no change event for this value.
         /// </summary>
         public Version NteVersion
         {
-            get { return ChildDeviceModel == null ? new Version("0") : ChildDeviceModel.NteVersion; }
+            get { return ChildDeviceModel == null ? new Version(0, 0) : ChildDeviceModel.NteVersion; }
         }
 
         /// <summary>
