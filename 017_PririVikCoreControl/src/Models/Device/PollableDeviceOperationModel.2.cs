@@ -322,8 +322,6 @@ namespace PririVik.Core.Control.Models.Device {
                         var realDuration = a.UtcFinished - a.UtcStarted;
                         var mCapScan = a as mCapScan;
                         if (null != mCapScan) {
-                            mCapScan.CapScanTrace = new ListOfXyzfSingles();
-
                             // The trace is kept in proportion to the share of its duration that
                             // has elapsed: 4 s elapsed of a 10 s action keeps floor(0.4 × 200) =
                             // 80 of 200 points.
@@ -439,7 +437,7 @@ namespace PririVik.Core.Control.Models.Device {
             // movement instead of remapping containers.
             if (genericTemplateObjects.OfType<aSeries>().Any(series => series.Caption == "Opening drawer" || series.Caption == "Closing drawer")) {
                 filenameOfDownloadedFile = TempUtils.GetTempFileName(deleted:false);
-                File.Copy(remoteFilename, filenameOfDownloadedFile);
+                File.Copy(remoteFilename, filenameOfDownloadedFile, true);
                 if (genericTemplateObjects.OfType<aSeries>().Any(series => series.Caption == "Opening drawer")) {
                     // Busy is set on the dispatcher thread, a background thread waits 2 s, then
                     // the dispatcher opens the tray and clears busy, mimicking drawer travel time.
