@@ -865,6 +865,7 @@ namespace PririVik.Renletia.DataModel
                 catch (Exception e)
                 {
                     TheTraceSource.TraceEvent( TraceEventType.Error, 0, "DataStorage.Open(): Failed to initialize RENLETIA data-storage! {0}: {1}", e.GetType().Name, e.Message);
+                    ds.Dispose();
                     return null;
                 }
 
@@ -904,6 +905,7 @@ namespace PririVik.Renletia.DataModel
                 catch (Exception e)
                 {
                     TheTraceSource.TraceEvent( TraceEventType.Error, 0, "DataStorage.OpenRead(): Failed to initialize RENLETIA data-storage! {0}: {1}", e.GetType().Name, e.Message);
+                    ds.Dispose();
                     return null;
                 }
 
@@ -941,6 +943,7 @@ namespace PririVik.Renletia.DataModel
                 catch (Exception e)
                 {
                     TheTraceSource.TraceEvent(  TraceEventType.Error, 0, "DataStorage.Create(): Failed to initialize RENLETIA data-storage! {0}: {1}", e.GetType().Name, e.Message);
+                    ds.Dispose();
                     return null;
                 }
                 return ds;
@@ -1596,8 +1599,8 @@ namespace PririVik.Renletia.DataModel
 
 
 
-                        // An empty string means an empty list; the property then keeps its current
-                        // value instead of being set to a new empty list.
+                        // An empty string means an empty list; the property is then set to a new
+                        // empty list.
                         if (! string.IsNullOrWhiteSpace(idsOfReferencedobjects))
                         {
                             var sqlIdsOfReferencedObjects = idsOfReferencedobjects.Split(';');
@@ -1619,6 +1622,10 @@ namespace PririVik.Renletia.DataModel
                             var loadedObjects = LoadMany<RenletiaBase>(sqlIdsOfReferencedObjects.ToList(), elementType);
                             var annotations = new ListOfReferences<Annotation>(loadedObjects.Cast<Annotation>());
                             propertyInfo.SetValue(objToLoad, annotations);
+                        }
+                        else
+                        {
+                            propertyInfo.SetValue(objToLoad, new ListOfReferences<Annotation>());
                         }
                     }
                     else if (renletiaPropertyMapping.DataType == RenletiaDataTypes.Blob)
@@ -2190,6 +2197,8 @@ namespace PririVik.Renletia.DataModel
                 var refrencingObjs = GetObjWithRefToGivenObj<T>(entity).Where(referrer => !keep.Contains(referrer.SqlId));
                 foreach (var refrencingObj in refrencingObjs)
                 {
+                    if (!ReferenceEquals(refrencingObj.OriginDataStorage, this))
+                        continue;
                     Delete(refrencingObj, transaction);
                 }
             }
