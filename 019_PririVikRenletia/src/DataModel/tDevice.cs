@@ -79,7 +79,7 @@ namespace PririVik.Renletia.DataModel
             if (hexString.Length != 12) return false;
 
             return hexString.All(c =>
-                (('0' <= c) && (c <= '9')) || (('A' <= c) && (c <= 'F'))
+                (('0' <= c) && (c <= '9')) || (('A' <= c) && (c <= 'F')) || (('a' <= c) && (c <= 'f'))
                 );
         }
 
