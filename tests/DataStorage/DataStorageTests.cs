@@ -140,6 +140,22 @@ namespace Tests.DataStorage
         }
 
         [Fact]
+        public void ScopeCommitsAgainAfterItsFirstCommit()
+        {
+            using (var ds = DS.Create(PathOf("twice.ntdb")))
+            {
+                using (var transaction = ds.BeginTransaction())
+                {
+                    transaction.Save(new tContainer { Caption = "first", ContainerType = sContainerType.Unknown });
+                    transaction.CommitTransaction();
+                    transaction.Save(new tContainer { Caption = "second", ContainerType = sContainerType.Unknown });
+                    transaction.CommitTransaction();
+                }
+                Assert.Equal(2, ds.GetInstances<tContainer>("").Count);
+            }
+        }
+
+        [Fact]
         public void StorageOfAnOlderMinorVersionIsMigratedOnOpen()
         {
             var path = PathOf("v0.ntdb");

@@ -21,7 +21,7 @@ namespace PririVik.Renletia.Helper.SQLManagement
         #region Set up and closing
 
         private readonly DataModel.RenletiaBase.DataStorage _renletiaDataStorage;
-        private readonly SQLiteTransaction _sqliteTransaction;
+        private SQLiteTransaction _sqliteTransaction;
         private readonly SQLiteConnection _sqliteConnection;
         private readonly Logging.ActivityScope _traceLogActivityScope;
 
@@ -168,6 +168,8 @@ namespace PririVik.Renletia.Helper.SQLManagement
                 // and Dispose will later report zero commits.
                 throw;
             }
+            _sqliteTransaction.Dispose();
+            _sqliteTransaction = _sqliteConnection.BeginTransaction(IsolationLevel.Serializable);
         }
 
 
