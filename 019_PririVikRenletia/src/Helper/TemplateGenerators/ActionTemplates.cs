@@ -84,14 +84,13 @@ namespace PririVik.Renletia.Helper.TemplateGenerators
 
 
             int indexOfChildElement2 = 0;
-            // The container is left null on the scans and the MST step, while the aHandling step
-            // alone carries topMostContainer.
+            // The scans and the MST step target topMostContainer, like the aHandling step.
             var mCapScan0 = new mCapScan
             {
                 ParentAction = aSeries2,
                 IndexOnParentAction = indexOfChildElement2++,
                 Caption = "XScan Pre",
-                Container = null,
+                Container = topMostContainer,
                 AlongAxis = mCapScan.AlongAxisDirections.X,
                 ExcitationPower = excitationPower,
                 AcquisitionMode = acqMode,
@@ -104,7 +103,7 @@ namespace PririVik.Renletia.Helper.TemplateGenerators
                 ParentAction = aSeries2,
                 IndexOnParentAction = indexOfChildElement2++,
                 Caption = "ZScan",
-                Container = null,
+                Container = topMostContainer,
                 AlongAxis = mCapScan.AlongAxisDirections.Z,
                 ExcitationPower = excitationPower,
                 AcquisitionMode = acqMode,
@@ -117,7 +116,7 @@ namespace PririVik.Renletia.Helper.TemplateGenerators
                 ParentAction = aSeries2,
                 Caption = "XScan Post",
                 IndexOnParentAction = indexOfChildElement2++,
-                Container = null,
+                Container = topMostContainer,
                 AlongAxis = mCapScan.AlongAxisDirections.X,
                 ExcitationPower = excitationPower,
                 AcquisitionMode = acqMode,
@@ -131,7 +130,7 @@ namespace PririVik.Renletia.Helper.TemplateGenerators
                 ParentAction = aSeries2,
                 Caption = "MST",
                 IndexOnParentAction = indexOfChildElement2++,
-                Container = null,
+                Container = topMostContainer,
                 NominalDurationOfPhase1 = mstPeriod1,
                 NominalDurationOfPhase2 = mstPeriod2,
                 NominalDurationOfPhase3 = mstPeriod3,
