@@ -226,6 +226,16 @@ namespace Tests.SignalProcessing
             Assert.All(smoothed, v => Assert.Equal(3.0, v, 9));
             Assert.Null(Kernels.ApplyKernel(kernel, new List<double> { 1, 2 }));
         }
+
+        [Fact]
+        public void FallingTemperaturesFallBackToTheMeanFluorescence()
+        {
+            var falling = FluorescenceTests.Trace(t => t, 20, 95, 0.1).AsEnumerable().Reverse().ToList();
+            var mean = falling.Average(p => p.F);
+            var smoothed = Smoother.SmoothTrace(falling, 0.3).ToList();
+            Assert.Equal(falling.Count, smoothed.Count);
+            Assert.All(smoothed, p => Assert.Equal(mean, p.F, 3));
+        }
     }
 
     public class AggregationTests

@@ -40,7 +40,7 @@ namespace PririVik.SignalProcessing.Convolution
             // taken here only when no second pass follows.
             double[] smoothedValues = new LoessInterpolator(GetValidBandwidth(initialBandwidth, 20.0 / validMeltingCurveTrace.Count(), MaximumBandwidth)).Smooth(temperatures, validMeltingCurveTrace.Select(a => (double)a.F).ToArray(), derive && !dynamicBandwidth);
 
-            if (dynamicBandwidth)
+            if (dynamicBandwidth && smoothedValues != null)
             {
                 // Residual spread relative to the smoothed range sets the second-pass bandwidth:
                 // noisier curves get a wider window. A flat result uses a denominator of 1 to
