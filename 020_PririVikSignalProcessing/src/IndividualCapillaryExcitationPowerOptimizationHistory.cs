@@ -187,13 +187,13 @@ namespace PririVik.SignalProcessing
 			// With fewer than two in-range points, the fit is padded with the nearest out-of-range
 			// points, then the origin, assuming zero power gives zero brightness. Because the
 			// origin is added first, the unreliable point is reached only when nothing else was.
-			if (linearRegressionCandidateEvidence.Count < 2 && TooDarkEvidence.Any())
+			if (linearRegressionCandidateEvidence.Count < 2 && _evidence.Any(pt => pt.Y < BrightnessMinLimit))
 			{
-				linearRegressionCandidateEvidence.Add(TooDarkEvidence.OrderByDescending(pt => pt.X).First());
+				linearRegressionCandidateEvidence.Add(_evidence.Where(pt => pt.Y < BrightnessMinLimit).OrderByDescending(pt => pt.X).First());
 			}
-			if (linearRegressionCandidateEvidence.Count < 2 && TooBrightEvidence.Any())
+			if (linearRegressionCandidateEvidence.Count < 2 && _evidence.Any(pt => pt.Y > BrightnessMaxLimit))
 			{
-				linearRegressionCandidateEvidence.Add(TooBrightEvidence.OrderBy(pt => pt.X).First());
+				linearRegressionCandidateEvidence.Add(_evidence.Where(pt => pt.Y > BrightnessMaxLimit).OrderBy(pt => pt.X).First());
 			}
 			if (linearRegressionCandidateEvidence.Count < 2)
 			{

@@ -338,6 +338,16 @@ namespace Tests.SignalProcessing
         }
 
         [Fact]
+        public void UnreliablePointStaysOutOfTheFit()
+        {
+            var history = new IndividualCapillaryExcitationPowerOptimizationHistory(6000, 5000, 4000, 10, "D1");
+            history.RegisterNewMeasurement(40, 4400, false);
+            history.RegisterNewMeasurement(60, 1000, true);
+            history.NeedsToTestNextExcitationPower(out var next);
+            Assert.Equal(5000 / 110.0, next, 6);
+        }
+
+        [Fact]
         public void TooBrightEvenAtLowestPower()
         {
             var history = Optimize("B1", 10000);
