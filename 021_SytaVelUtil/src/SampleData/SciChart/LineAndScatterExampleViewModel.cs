@@ -84,8 +84,8 @@ namespace SytaVel.Util.SampleData.SciChart
         }
 
         /// <summary>
-        /// An x that occurs more than once yields several y values. For example, 87 yields 87, 90
-        /// and 96, so this sequence grows longer than xFitted, by 3 extra values for this data.
+        /// An x that occurs more than once yields only its first y value. For example, 87 yields 82,
+        /// so this sequence has exactly one value for each entry of xFitted.
         /// </summary>
         private IEnumerable<double> GetYScatterValues(IList<double> xFitted, IList<double> xRaw, IList<double> yRaw)
         {
@@ -97,7 +97,10 @@ namespace SytaVel.Util.SampleData.SciChart
                     {
                         var val2 = xRaw[i];
                         if (val2 == val)
+                        {
                             yield return yRaw[i];
+                            break;
+                        }
                     }
                 }
                 else
