@@ -74,8 +74,8 @@ namespace SytaVel.Util.Util
 
         
         /// <summary>
-        /// Entries are produced lazily. Each nested entry is re-read from its own merged dictionary
-        /// so it carries that dictionary's Source.
+        /// Entries are produced lazily. Each nested entry is read from the merged dictionary that
+        /// holds it, so it carries that dictionary's Source.
         /// </summary>
         public static IEnumerable<ResDictEntry> GetResDictEntries(ResourceDictionary resDict)
         {
@@ -86,7 +86,7 @@ namespace SytaVel.Util.Util
             {
                 var res = GetResDictEntries(mergedDict);
                 foreach (var r in res)
-                    yield return new ResDictEntry { Key = r.Key, Icon = mergedDict[r.Key], Source = mergedDict.Source };
+                    yield return r;
             }
         }
 
