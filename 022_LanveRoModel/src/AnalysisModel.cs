@@ -218,9 +218,9 @@ namespace LanveRo.Model
 
                 list.Add(new Tuple<string, string>("Caption", Caption));
                 list.Add(new Tuple<string, string>("Number of merge-sets", MergeSets.Count.ToString(CultureInfo.InvariantCulture)));
-                // The timestamp is stored in UTC and shown in local time using the RFC1123 "R"
-                // pattern.
-                list.Add(new Tuple<string, string>("Created", UtcTimestamp.ToLocalTime().ToString("R")));
+                // The timestamp is stored in UTC and shown in local time using an RFC1123-style
+                // pattern with the local UTC offset.
+                list.Add(new Tuple<string, string>("Created", UtcTimestamp.ToLocalTime().ToString("ddd, dd MMM yyyy HH:mm:ss zzz", CultureInfo.InvariantCulture)));
 
                 switch (AnalysisSetMode)
                 {
