@@ -331,6 +331,7 @@ namespace LanveRo.Model.Fitting
                 if (value == _isFixed) return;
                 _isFixed = value;
                 OnIsFixedChanged();
+                OnPrettyOutputValueChanged();
             }
         }
 
@@ -378,8 +379,8 @@ namespace LanveRo.Model.Fitting
             var handler = OutputValueChanged;
             if (null != handler) handler(this, EventArgs.Empty);
             // PrettyOutputValue is derived from OutputValue, so listeners of the formatted text
-            // are notified as well. It also shows IsFixed, but a change to IsFixed alone does not
-            // raise PrettyOutputValueChanged.
+            // are notified as well. It also shows IsFixed, so a change to IsFixed raises
+            // PrettyOutputValueChanged too.
             OnPrettyOutputValueChanged();
         }
 
