@@ -107,14 +107,14 @@ namespace LanveRo.Model.Fitting
                     FitFailed = true;
                 }
 
-                // The variance-covariance matrix is read even when Fit threw. FitFailed is
-                // overwritten a few lines below.
-                Variances = fitter.GetVarianceCovarianceMatrix().GetDiagonal().ToList();
+                // The variance-covariance matrix is read only when Fit succeeded; otherwise each
+                // free parameter gets a NaN variance.
+                Variances = FitFailed ? parameters.Select(value => Double.NaN).ToList() : fitter.GetVarianceCovarianceMatrix().GetDiagonal().ToList();
                 // If any refined estimate ends at or beyond half or double the simplex estimate,
                 // the two fits are taken to disagree, and all variances become NaN while the
                 // output values are kept. A negative simplex estimate flips the sense of these
                 // comparisons.
-                if (fitter.BestFitParameters.ToList().Zip(parameters, (bestLm, output) => (bestLm <= (output * 0.5)) || (bestLm >= (output * 2))).Any(differentEstimate => differentEstimate))
+                if (!FitFailed && fitter.BestFitParameters.ToList().Zip(parameters, (bestLm, output) => (bestLm <= (output * 0.5)) || (bestLm >= (output * 2))).Any(differentEstimate => differentEstimate))
                     Variances = Variances.Select(value => Double.NaN).ToList();
 
                 // A free parameter whose range is not collapsed fails the fit if its value lies
@@ -124,9 +124,9 @@ namespace LanveRo.Model.Fitting
                     .Zip(fitParameterInitializationValues, (outputValue, initialValue) =>
                     (!initialValue.FitParameterValues.IsFixed) && (initialValue.LowerBound != initialValue.UpperBound) &&
                     (BrinoZo.Math.IsSmallerOrEqualWithEpsilon((float)outputValue, (float)initialValue.LowerBound, 1e-5f) || BrinoZo.Math.IsGreaterOrEqualWithEpsilon((float)outputValue, (float)initialValue.UpperBound, 1e-5f)));
-                // Assigned, not combined with OR, so an earlier failure from the refinement step
-                // is replaced by the result of this bounds check.
-                FitFailed = outputValuesOutOfBounds.Any(parameterOutOfBounds => parameterOutOfBounds);
+                // Combined with OR, so an earlier failure from the refinement step is kept
+                // alongside the result of this bounds check.
+                FitFailed = FitFailed || outputValuesOutOfBounds.Any(parameterOutOfBounds => parameterOutOfBounds);
                 if (FitFailed)
                     OutputValues = OutputValues.Select(value => Double.NaN).ToList();
 
