@@ -206,9 +206,7 @@ namespace LanveRo.Model
 					targetRelatedString += this.TargetConcentration.PrettyValueAndUnit;
 				}
 
-				// The format string contains no placeholders. A caption containing braces would
-				// make String.Format throw.
-				returnValue.Add(new Tuple<string, string>("Target", String.Format(CultureInfo.InvariantCulture, targetRelatedString)));
+				returnValue.Add(new Tuple<string, string>("Target", String.Format(CultureInfo.InvariantCulture, "{0}", targetRelatedString)));
 
 				string ligandRelatedString;
 
@@ -227,7 +225,7 @@ namespace LanveRo.Model
 				{
 					ligandRelatedString += this.LigandConcentration.PrettyValueAndUnit;
 				}
-				returnValue.Add(new Tuple<string, string>("Ligand", String.Format(CultureInfo.InvariantCulture, ligandRelatedString)));
+				returnValue.Add(new Tuple<string, string>("Ligand", String.Format(CultureInfo.InvariantCulture, "{0}", ligandRelatedString)));
 
 				// metadata about CapillaryPosition
 
@@ -264,8 +262,8 @@ namespace LanveRo.Model
 				var rawMst = _handleAffinityAnalysisMstTrace.GetOrCreateObject().RawMst;
 
 				// "R" formats the time in RFC1123 style.
-				returnValue.Add(new Tuple<string, string>("Started", rawMst.UtcStarted.ToLocalTime().ToString("R")));
-				returnValue.Add(new Tuple<string, string>("Finished", rawMst.UtcFinished.ToLocalTime().ToString("R")));
+				returnValue.Add(new Tuple<string, string>("Started", rawMst.UtcStarted.ToString("R")));
+				returnValue.Add(new Tuple<string, string>("Finished", rawMst.UtcFinished.ToString("R")));
 
 				var capillaryScanText = string.Empty;
 				if (CapScan == null)
@@ -274,7 +272,7 @@ namespace LanveRo.Model
 				}
 				else
 				{
-					capillaryScanText += String.Format(CultureInfo.InvariantCulture, "Peaks at {0:F3}mm and was measured on {1}", CapScan.PeakCenterPosition, CapScan.UtcStarted.ToLocalTime().ToString("R"));
+					capillaryScanText += String.Format(CultureInfo.InvariantCulture, "Peaks at {0:F3}mm and was measured on {1}", CapScan.PeakCenterPosition, CapScan.UtcStarted.ToString("R"));
 				}
 				returnValue.Add(new Tuple<string, string>("Capillary-Scan", capillaryScanText));
 
