@@ -104,30 +104,6 @@ namespace LanveRo.Model
 			// Listen for changes to update list of metadata labels
 
 			CaptionChanged += UpdateListOfMetaDataLabels;
-
-			// These subscriptions are made once, at construction, against the runs present then.
-			// Runs appended later through TryToAppendRun are not wired to these events, and if the
-			// first run is removed the handler stays on it.
-			var firstRun = Runs.FirstOrDefault();
-			if (firstRun != null)
-			{
-				firstRun.LigandConcentrationBaseUnitChanged += (sender, args) => this.OnLigandConcentrationBaseUnitChanged();
-			}
-
-			Runs.SelectMany(r => r.MSTModels).ForEach(
-				m =>
-				{
-					m.LigandConcentrationChanged += (sender, args) => OnLowestLigandConcentrationChanged();
-					m.LigandConcentrationChanged += (sender, args) => OnHighestLigandConcentrationChanged();
-				});
-
-			// Mirrors TargetConcentration, which reads the first run with a defined target, not
-			// simply the first run.
-			var firstDefinedTargetConcentrationRun = Runs.FirstOrDefault(r => !r.TargetConcentration.Equals(Concentration.Undefined));
-			if (firstDefinedTargetConcentrationRun != null)
-			{
-				firstDefinedTargetConcentrationRun.TargetConcentrationChanged += (sender, args) => OnTargetConcentrationChanged();
-			}
 		}
 
 
@@ -495,9 +471,7 @@ namespace LanveRo.Model
 				if (TargetConcentration.IsValid)
 					targetBase += TargetConcentration.PrettyValueAndUnit;
 
-				// targetBase is passed as the format string, so a caption containing braces makes
-				// string.Format throw.
-				result.Add(new Tuple<string, string>("Target", string.Format(CultureInfo.InvariantCulture, targetBase)));
+				result.Add(new Tuple<string, string>("Target", string.Format(CultureInfo.InvariantCulture, "{0}", targetBase)));
 
 
 				// Ligand
@@ -1028,14 +1002,13 @@ namespace LanveRo.Model
 			_runModels.Add(candidateRun);
 
 			candidateRun.ResponseEvaluatorSource = ResponseEvaluatorSource;
+			candidateRun.LigandConcentrationBaseUnitChanged += Run_LigandConcentrationBaseUnitChanged;
+			candidateRun.TargetConcentrationChanged += Run_TargetConcentrationChanged;
 
 			candidateRun.MSTModels.ForEach(
 				mm =>
 				{
-					mm.LigandConcentrationChanged += (sender, args) =>
-					{
-						OnListOfMetaDataLabelsAndValuesChanged();
-					};
+					mm.LigandConcentrationChanged += MstModel_LigandConcentrationChanged;
 				});
 			MergedDoseResponseSeries.AddDoseResponseSeries(candidateRun.DoseReponseSeries);
 
@@ -1058,10 +1031,30 @@ namespace LanveRo.Model
 			MergedDoseResponseSeries.RemoveDoseResponseSeries(runModel.DoseReponseSeries);
 
 			runModel.ResponseEvaluatorSource = null;
+			runModel.LigandConcentrationBaseUnitChanged -= Run_LigandConcentrationBaseUnitChanged;
+			runModel.TargetConcentrationChanged -= Run_TargetConcentrationChanged;
+			runModel.MSTModels.ForEach(mm => mm.LigandConcentrationChanged -= MstModel_LigandConcentrationChanged);
 
 			OnListOfMetaDataLabelsAndValuesChanged();
 
 			return true;
+		}
+
+		private void Run_LigandConcentrationBaseUnitChanged(object sender, EventArgs e)
+		{
+			OnLigandConcentrationBaseUnitChanged();
+		}
+
+		private void Run_TargetConcentrationChanged(object sender, EventArgs e)
+		{
+			OnTargetConcentrationChanged();
+		}
+
+		private void MstModel_LigandConcentrationChanged(object sender, EventArgs e)
+		{
+			OnListOfMetaDataLabelsAndValuesChanged();
+			OnLowestLigandConcentrationChanged();
+			OnHighestLigandConcentrationChanged();
 		}
 	}
 }
