@@ -106,9 +106,11 @@ namespace LanveRo.Model.PipelineModel
                     weightedMeanOfCurrentDRS += (meanInThisDRSForCurrentDose - overallMeanForCurrentDose);
                 }
 
-                // A series with no included points gives 0/0 here, making the offset NaN and every
-                // shifted response of that series NaN.
-                weightedMeanOfCurrentDRS /= discreteValuesOfDRS.Count;
+                // A series with no included points has no offset and is left unshifted.
+                if (discreteValuesOfDRS.Count > 0)
+                {
+                    weightedMeanOfCurrentDRS /= discreteValuesOfDRS.Count;
+                }
 
                 foreach (var drpv in shiftedDoseResponseSeries[j])
                 {
