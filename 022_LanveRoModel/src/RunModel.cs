@@ -165,6 +165,10 @@ namespace LanveRo.Model
             // The copy starts without a response evaluator source. Traces are cloned and appended
             // one by one, so they pass the same join checks as the originals.
             var modelRun = new RunModel(newRenletiaRun,null);
+            modelRun.Caption = Caption;
+            modelRun.RawDataOrigin = RawDataOrigin;
+            modelRun.Color = Color;
+            modelRun.MarkerShape = MarkerShape;
             foreach (var mstModel in MSTModels)
             {
                 var mstModelClone = mstModel.Clone();
@@ -518,6 +522,11 @@ namespace LanveRo.Model
             // The content id depends on the set of traces, so the cached value is dropped before
             // the set changes.
             _cacheedUniqueContentId = null;
+            if (MSTModels.Count == 0)
+            {
+                candidateMSTModel.TargetConcentrationChanged += (sender, args) => { OnTargetConcentrationChanged(); };
+                candidateMSTModel.LigandConcentrationChanged += (sender, args) => { OnLigandConcentrationBaseUnitChanged(); };
+            }
             candidateMSTModel.LigandConcentrationChanged += (sender, args) => { OnListOfMetaDataLabelsAndValuesChanged(); };
             DoseReponseSeries.AddMSTToSeries(candidateMSTModel);
             return true;
@@ -576,9 +585,7 @@ namespace LanveRo.Model
                     : TargetCaption + "=";
                 if (TargetConcentration.IsValid)
                     targetMoniker += TargetConcentration.PrettyValueAndUnit;
-                // targetMoniker is passed as the format string, so a brace in a caption would make
-                // string.Format throw.
-                ret.Add(new Tuple<string, string>("Target", string.Format(CultureInfo.InvariantCulture, targetMoniker)));
+                ret.Add(new Tuple<string, string>("Target", string.Format(CultureInfo.InvariantCulture, "{0}", targetMoniker)));
 
                 var ligandMoniker = string.IsNullOrWhiteSpace(LigandCaption) || LigandCaption.Equals("ligand", StringComparison.InvariantCultureIgnoreCase)
                     ? string.Empty
@@ -608,8 +615,8 @@ namespace LanveRo.Model
                 ret.Add(new Tuple<string, string>("MST power", string.Format(CultureInfo.InvariantCulture, "{0:F1}%", MstPower)));
                 ret.Add(new Tuple<string, string>("Excitation power", string.Format(CultureInfo.InvariantCulture, "{0:F1}%", ExcitationPower)));
                 ret.Add(new Tuple<string, string>("Acquisition mode", AcquisitionMode.FullDescription));
-                ret.Add(new Tuple<string, string>("Started", UtcStarted.ToLocalTime().ToString("R")));
-                ret.Add(new Tuple<string, string>("Finished", UtcFinished.ToLocalTime().ToString("R")));
+                ret.Add(new Tuple<string, string>("Started", UtcStarted.ToString("R")));
+                ret.Add(new Tuple<string, string>("Finished", UtcFinished.ToString("R")));
                 // A NaN setpoint means the thermostat was off, and a NaN measured temperature
                 // means it is unknown.
                 ret.Add(new Tuple<string, string>("Thermostat setpoint",
