@@ -182,7 +182,10 @@ namespace BrinoZo
 
           // Only the first new item is used; a multi-item replace updates one position.
           var sourceItem = notifyCollectionChangedEventArgs.NewItems.Cast<TOrigin>().First();
-          destinationList[notifyCollectionChangedEventArgs.NewStartingIndex] = itemsMapper.FactoryDelegate(sourceItem);
+          var destinationItem = itemsMapper.FactoryDelegate(sourceItem);
+          itemsMapper.RemoveOrigin(notifyCollectionChangedEventArgs.OldItems.Cast<TOrigin>().First());
+          itemsMapper.AddOriginToDestinationRange(new List<TOrigin> { sourceItem }, new List<TDestination> { destinationItem });
+          destinationList[notifyCollectionChangedEventArgs.NewStartingIndex] = destinationItem;
           isSynchronizingFlag.IsSynchronizing = false;
           break;
         }

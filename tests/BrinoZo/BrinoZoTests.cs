@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using BrinoZo;
 using BrinoZo.UndoRedo;
 using Xunit;
@@ -29,6 +30,20 @@ namespace Tests.BrinoZo
             UndoManager.Instance.RedoLastCommand();
             Assert.Equal("B", person.Name);
             Assert.False(UndoManager.Instance.CanRedo);
+        }
+
+        [Fact]
+        public void SynchronizerRemovesAReplacedItem()
+        {
+            var source = new RangeObservableCollection<string> { "a", "b" };
+            var target = new List<string>();
+            using (new CollectionSynchronizer<string, string>(source, target, s => s.ToUpperInvariant()))
+            {
+                source[0] = "c";
+                Assert.Equal(new[] { "C", "B" }, target);
+                source.RemoveAt(0);
+                Assert.Equal(new[] { "B" }, target);
+            }
         }
 
         [Theory]
