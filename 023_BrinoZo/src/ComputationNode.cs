@@ -454,7 +454,14 @@ namespace BrinoZo
 
             // The computation runs outside the lock so other callers are not blocked while it
             // executes.
-            localStartedComputationTask.SetResult(await _computationFunc());
+            try
+            {
+                localStartedComputationTask.SetResult(await _computationFunc());
+            }
+            catch (Exception ex)
+            {
+                localStartedComputationTask.SetException(ex);
+            }
         }
 
         /// <summary>
