@@ -50,8 +50,8 @@ namespace BrinoZo
     public static T Clamp<T>(T val, T min, T max) where T : IComparable
     {
       if (min.CompareTo(max) > 0) throw new ArgumentException("Min can't be bigger than max.");
-      if (val.CompareTo(max) == 1) return max;
-      return val.CompareTo(min) == -1 ? min : val;
+      if (val.CompareTo(max) > 0) return max;
+      return val.CompareTo(min) < 0 ? min : val;
     }
 
     /// <summary>
