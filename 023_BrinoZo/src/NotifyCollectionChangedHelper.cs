@@ -337,9 +337,8 @@ namespace BrinoZo
       _collectionOwner = collectionOwner;
       _addMultipleAction = addAction;
 
-      // A remove wrapper is always passed here. Reset on a collection that is not an
-      // ICollectionView therefore throws even without a remove callback.
-      _collectionChangedHelper = NotifyCollectionChangedHelper<T>.Create(notifyCollectionChanged, OnNewItems, OnRemovedItems);
+      // Without a remove callback, removals and Reset are ignored.
+      _collectionChangedHelper = NotifyCollectionChangedHelper<T>.Create(notifyCollectionChanged, OnNewItems);
     }
 
     /// <summary>
@@ -385,8 +384,7 @@ namespace BrinoZo
 
     private void OnRemovedItems(System.Collections.Generic.IEnumerable<T> objects)
     {
-      // The null check covers the constructor that registers this wrapper without a remove
-      // callback.
+      // The null check covers a missing remove callback.
       if (_removeMultipleAction != null)
         _removeMultipleAction(_collectionOwner, objects);
     }
