@@ -48,7 +48,7 @@ namespace BrinoZo.PropertyWrapper
             remove
             {
                 _valueChanged -= value;
-                if (_valueChanged == null)
+                if (_valueChanged == null && _dependencyPropertyDescriptor != null)
                 {
                     _dependencyPropertyDescriptor.RemoveValueChanged(_dependencyObject, DependencyPropertyChanged);
                     _dependencyPropertyDescriptor = null;
