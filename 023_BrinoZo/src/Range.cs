@@ -19,7 +19,7 @@ namespace BrinoZo
             AssertionExtensions.AssertTrue(Min.Equals(Max));
             return Min;
         }
-        public string ToString()
+        public override string ToString()
         {
             return "[" + Min + ", " + Max + "]";
         }
