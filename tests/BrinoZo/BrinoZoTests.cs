@@ -33,6 +33,21 @@ namespace Tests.BrinoZo
         }
 
         [Fact]
+        public void NewChangeAfterUndoingPastTheSavedStateStaysDirty()
+        {
+            UndoManager.Instance = new UndoManager();
+            var person = new Person { Name = "A" };
+            UndoManager.SetProperty(person, () => person.Name, "B", "rename");
+            UndoManager.Instance.SetClean();
+            UndoManager.Instance.UndoLastCommand();
+
+            UndoManager.SetProperty(person, () => person.Name, "C", "rename");
+            Assert.True(UndoManager.Instance.IsDirty);
+            UndoManager.Instance.UndoLastCommand();
+            Assert.True(UndoManager.Instance.IsDirty);
+        }
+
+        [Fact]
         public void SynchronizerRemovesAReplacedItem()
         {
             var source = new RangeObservableCollection<string> { "a", "b" };

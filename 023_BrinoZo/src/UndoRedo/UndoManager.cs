@@ -302,6 +302,8 @@ namespace BrinoZo.UndoRedo
 
             _undoStack.Clear();
             _redoStack.Clear();
+            OnUndoChanged();
+            OnRedoChanged();
 
             // Clearing always marks the state clean, whatever was unsaved before.
             SetClean();
@@ -396,12 +398,19 @@ namespace BrinoZo.UndoRedo
 				_logger.TraceEvent(TraceEventType.Information, 2000, "Executing command {0}", GetDescriptionByReflectionIfEmpty(newCommand));
 
                 // Dirty count is raised here, before the caller executes the command.
-                if (newCommand.MakesDirty)
+                // If the clean state was in the redo history it is lost, so the distance is set
+                // beyond the reach of undoing every command.
+                if (DistanceFromCleanliness < 0)
+                    DistanceFromCleanliness = _undoStack.Count(c => c.MakesDirty) + 1;
+                else if (newCommand.MakesDirty)
                     DistanceFromCleanliness++;
 
                 _redoStack
 					.ForEach(redoCommand => redoCommand.IsValidChanged -= NewCommandOnIsValidChanged);
                 _redoStack.Clear();
+
+                OnUndoChanged();
+                OnRedoChanged();
             }
         }
 
@@ -447,6 +456,9 @@ namespace BrinoZo.UndoRedo
                     if (!_undoStack.Remove(command) && !_redoStack.Remove(command))
 						_logger.TraceEvent(TraceEventType.Warning, 0, "Invalid undoable command could not be found in undo or redo stack");
                 }
+
+                OnUndoChanged();
+                OnRedoChanged();
             }
         }
 
