@@ -12,13 +12,15 @@ namespace BrinoZo.UndoRedo
         private readonly string _commandDescription;
         private readonly List<IUndoableCommand> _childCommands;
 
-        private readonly bool _makesDirty;
+        private bool _makesDirty;
 
         #endregion
 
         public GroupUndoCommand(IEnumerable<IUndoableCommand> childCommands, string description)
         {
             _childCommands = new List<IUndoableCommand>(childCommands);
+            foreach (var childCommand in _childCommands)
+                childCommand.IsValidChanged += ChildCommandOnIsValidChanged;
             _commandDescription = description;
 
             // If any of the commands makes the document dirty then the group command needs to make the document dirty
@@ -59,8 +61,9 @@ namespace BrinoZo.UndoRedo
         public void AddChildCommand(IUndoableCommand childCommand)
         {
             _childCommands.Add(childCommand);
-            // Only children added through this method are watched for invalidation; those passed
-            // to the constructor are not.
+            _makesDirty |= childCommand.MakesDirty;
+            // Children added through this method are watched for invalidation, as are those passed
+            // to the constructor.
             childCommand.IsValidChanged += ChildCommandOnIsValidChanged;
         }
 
