@@ -104,12 +104,18 @@ namespace LanbeLix.Behaviors
 
         private static void ListBox_Unloaded(object sender, RoutedEventArgs e)
         {
-            UnregisterListBox((ListBox)sender);
+            ListBox listBox = (ListBox)sender;
+            StopListBoxItemsMonitoring(listBox);
+            TypeDescriptor.GetProperties(listBox)["ItemsSource"].RemoveValueChanged(listBox, ListBox_ItemsSourceChanged);
         }
 
         private static void ListBox_Loaded(object sender, RoutedEventArgs e)
         {
-            UpdateListBoxItemsMonitoring((ListBox) sender);
+            ListBox listBox = (ListBox) sender;
+            PropertyDescriptor itemsSourceProperty = TypeDescriptor.GetProperties(listBox)["ItemsSource"];
+            itemsSourceProperty.RemoveValueChanged(listBox, ListBox_ItemsSourceChanged);
+            itemsSourceProperty.AddValueChanged(listBox, ListBox_ItemsSourceChanged);
+            UpdateListBoxItemsMonitoring(listBox);
         }
 
         private static void RegisterListBox(ListBox listBox)
