@@ -255,9 +255,9 @@ namespace LanbeLix.Controls
                     num3 = currentValue + 1;
                     break;
             }
-            // No change when the second column does not exist, including a grid with no column
-            // definitions.
-            if (num3 >= grid.ColumnDefinitions.Count)
+            // No change when either column of the pair does not exist, e.g. PreviousAndCurrent in
+            // column 0 or a grid with no column definitions.
+            if (num2 < 0 || num3 >= grid.ColumnDefinitions.Count)
                 return;
 
             ColumnDefinition column1 = grid.ColumnDefinitions[num2];
@@ -315,7 +315,10 @@ namespace LanbeLix.Controls
                 {
                     // Avoids dividing by an empty star space.
                     if (gridWidthSansFixedColumns < 1)
+                    {
+                        grid.EndInit();
                         return;
+                    }
 
                     // Keeps the pair's total weight. E.g. weights 1, 1, 2 over 400 px, column 1 at
                     // 100 moved +50: weight 4·150/400 = 1.5, column 2 gets 1 − 1.5 + 1 = 0.5, i.e.
@@ -400,7 +403,7 @@ namespace LanbeLix.Controls
                     num3 = currentValue + 1;
                     break;
             }
-            if (num3 >= grid.RowDefinitions.Count)
+            if (num2 < 0 || num3 >= grid.RowDefinitions.Count)
                 return;
 
             RowDefinition row1 = grid.RowDefinitions[num2];
@@ -450,7 +453,10 @@ namespace LanbeLix.Controls
                 if (row2GridUnitType == GridUnitType.Star)
                 {
                     if (gridHeightSansFixedRows < 1)
+                    {
+                        grid.EndInit();
                         return;
+                    }
 
                     double sum = row1.Height.Value;
                     double starResultForRow1 = Math.Max(0, starResWeightSum * row1ActualHeight / gridHeightSansFixedRows);
