@@ -53,7 +53,7 @@ namespace LanbeLix.Controls
         {
             // Mouse.OverrideCursor is application-wide, so this resets the cursor for every
             // window, not only for this control.
-            Mouse.OverrideCursor = Cursors.Arrow;
+            Mouse.OverrideCursor = null;
             _animationTimer.Tick -= HandleAnimationTick;
         }
 
