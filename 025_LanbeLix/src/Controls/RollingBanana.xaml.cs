@@ -30,7 +30,7 @@ namespace LanbeLix.Controls
         private void Stop()
         {
             // Resets the application-wide cursor override, not only this control's cursor.
-            Mouse.OverrideCursor = Cursors.Arrow;
+            Mouse.OverrideCursor = null;
             _animationTimer.Tick -= HandleAnimationTick;
         }
 
