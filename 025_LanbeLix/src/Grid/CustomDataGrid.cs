@@ -179,11 +179,11 @@ namespace LanbeLix.Grid
 		{
 			base.OnPreviewKeyDown(e);
 
-			// Writes an empty string straight to each visible TextBlock and pushes it to the
-			// source; cells whose content is not a TextBlock are left unchanged.
+			// Writes an empty string straight to each visible TextBlock of a writable column and
+			// pushes it to the source; cells whose content is not a TextBlock are left unchanged.
 			if (e.Key == Key.Delete)
 			{
-				var textBlocks = SelectedCells.Select(dataGridCellInfo => dataGridCellInfo.Column.GetCellContent(dataGridCellInfo.Item)).OfType<TextBlock>();
+				var textBlocks = SelectedCells.Where(dataGridCellInfo => !dataGridCellInfo.Column.IsReadOnly).Select(dataGridCellInfo => dataGridCellInfo.Column.GetCellContent(dataGridCellInfo.Item)).OfType<TextBlock>();
 				foreach (var textBlock in textBlocks)
 				{
 					textBlock.Text = "";
@@ -209,7 +209,7 @@ namespace LanbeLix.Grid
 				// not in Items, which Math.Max turns into 0.
 				var minRowIndex = SelectedCells.Select(cell => System.Math.Max(Items.IndexOf(cell.Item), 0)).Min();
 				// In FullRow mode the paste always starts at the first column.
-				var minColumnDisplayIndex = SelectionUnit != DataGridSelectionUnit.FullRow ? SelectedCells.Select(cell => Columns.IndexOf(cell.Column)).Min() : 0;
+				var minColumnDisplayIndex = SelectionUnit != DataGridSelectionUnit.FullRow ? SelectedCells.Select(cell => cell.Column.DisplayIndex).Min() : 0;
 
 				// Determine the number of rows that we might modify
 				int maxRowCount = Items.Count - 1;
@@ -334,6 +334,8 @@ namespace LanbeLix.Grid
 						foreach (var textBlockBackup in _backupForCancellingEdit)
 						{
 							var textBlock = textBlockBackup.Key;
+							var dataGridCell = textBlock.Parent as DataGridCell;
+							if (dataGridCell != null && dataGridCell.IsReadOnly) continue;
 							textBlock.Text = text;
 							var expr = textBlock.GetBindingExpression(TextBlock.TextProperty);
 							if (expr != null) expr.UpdateSource();
@@ -405,7 +407,8 @@ namespace LanbeLix.Grid
 
 		public void ExternSorted(IEnumerable<SortDescription> newSortDescriptions, IEnumerable<SortDescription> oldSortDescriptions = null)
 		{
-			SelectedDataGridCellInfos.Clear();
+			if (SelectedDataGridCellInfos != null)
+				SelectedDataGridCellInfos.Clear();
 			OnExternSortingChanged();
 		}
 
@@ -473,7 +476,7 @@ namespace LanbeLix.Grid
 				// collection instead of being selected.
 				if (ntDataGridInfo._columnIndex < Columns.Count)
 				{
-					var clonedCellInfo = new DataGridCellInfo(ntDataGridInfo._dataGridCellInfo.Item, Columns[ntDataGridInfo._columnIndex]);
+					var clonedCellInfo = new DataGridCellInfo(ntDataGridInfo._dataGridCellInfo.Item, ColumnFromDisplayIndex(ntDataGridInfo._columnIndex));
 
 					if (!SelectedCells.Contains(clonedCellInfo))
 						SelectedCells.Add(clonedCellInfo);
