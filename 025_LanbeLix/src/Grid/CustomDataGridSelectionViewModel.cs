@@ -137,8 +137,14 @@ namespace LanbeLix.Grid
       private void SelectedCapillariesCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
       {
          _externAnnotationCapillariesSelection = true;
-         SynchronizeSelectedItems(e);
-         _externAnnotationCapillariesSelection = false;
+         try
+         {
+            SynchronizeSelectedItems(e);
+         }
+         finally
+         {
+            _externAnnotationCapillariesSelection = false;
+         }
       }
 
       private void OnNewSelectedCells(IEnumerable<NTDataGridCellInfo> newSelectedCells)
@@ -208,6 +214,7 @@ namespace LanbeLix.Grid
       public void Dispose()
       {
          _cellCollectionChangedHelper.Dispose();
+         _selectedCapillaries.CollectionChanged -= SelectedCapillariesCollectionChanged;
          SelectedItems.CollectionChanged -= SelectedItemsCollectionChanged;
          SelectedDataGridCellInfos.Clear();
       }
