@@ -135,8 +135,11 @@ namespace LanbeLix.Grid
                 throw new ArgumentException("ColumnSettingsTemplate attached property can only be attached on a DataGrid");
             }
 
+            ReleaseDataGridFromGeneratedColumns(dataGrid);
+
             IEnumerable<IDataGridColumnSettingsViewModel> viewModels = GetDisplayColumns(dataGrid);
             DataTemplate dataTemplate = e.NewValue as DataTemplate;
+            dataGrid.Unloaded += DataGridOnUnloaded;
             CreateColumns(dataGrid, viewModels, dataTemplate);
         }
 
