@@ -37,8 +37,18 @@ namespace LanbeLix.Grid
          {
             synchronizer = new DataGridSelectedItemsAndListSynchronizer(listBox, e.NewValue as IList);
             _synchronizers.Add(synchronizer);
+            listBox.Unloaded -= DataGridOnUnloaded;
             listBox.Unloaded += DataGridOnUnloaded;
+            listBox.Loaded -= DataGridOnLoaded;
+            listBox.Loaded += DataGridOnLoaded;
          }
+      }
+
+      private static void DataGridOnLoaded(object sender, RoutedEventArgs e)
+      {
+         var dataGrid = sender as DataGrid;
+         if (dataGrid == null || _synchronizers.Any(syncher => syncher.DataGrid == dataGrid)) return;
+         _synchronizers.Add(new DataGridSelectedItemsAndListSynchronizer(dataGrid, GetListToSync(dataGrid)));
       }
 
       private static void DataGridOnUnloaded(object sender, RoutedEventArgs e)
