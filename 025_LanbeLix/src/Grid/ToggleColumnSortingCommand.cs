@@ -99,7 +99,8 @@ namespace LanbeLix.Grid
                column.SortDirection = null;
          }
 
-         PerformSort(DataGrid, columnToSort);
+         if (columnToSort != null)
+            PerformSort(DataGrid, columnToSort);
       }
       public event EventHandler CanExecuteChanged;
       protected virtual void OnCanExecuteChanged()
