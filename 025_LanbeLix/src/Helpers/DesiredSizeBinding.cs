@@ -89,8 +89,9 @@ namespace LanbeLix.Helpers
 
         private static void UnRegisterFrameworkElement(FrameworkElement frameworkElement)
         {
-            // Unloading only unregisters: MonitorDesiredSize stays true, so setting it to true
-            // again raises no change and does not re-register.
+            // Also drops a pending Loaded wait; FrameworkElementOnUnloaded arms it again while
+            // MonitorDesiredSize stays true, so a reloaded element registers anew.
+            frameworkElement.Loaded -= FrameworkElementOnLoaded;
             frameworkElement.Unloaded -= FrameworkElementOnUnloaded;
             frameworkElement.SizeChanged -= FrameworkElementOnSizeChanged;
 
@@ -128,7 +129,12 @@ namespace LanbeLix.Helpers
 
         private static void FrameworkElementOnUnloaded(object sender, RoutedEventArgs routedEventArgs)
         {
-            UnRegisterFrameworkElement((FrameworkElement)sender);
+            FrameworkElement frameworkElement = (FrameworkElement)sender;
+            UnRegisterFrameworkElement(frameworkElement);
+            if (GetMonitorDesiredSize(frameworkElement))
+            {
+                frameworkElement.Loaded += FrameworkElementOnLoaded;
+            }
         }
     }
 }
