@@ -68,8 +68,8 @@ namespace LanbeLix.Helpers
 
             ListBoxAndListSynchronizer synchronizer = ListBoxAndListSynchronizers.FirstOrDefault(syncher => syncher.ListBox == listBox);
             // A ListBox that already has a synchronizer gets only its list swapped. A new
-            // synchronizer is created only for a non-null list, and the Unloaded handler is
-            // attached once, here.
+            // synchronizer is created only for a non-null list, and the Unloaded and Loaded
+            // handlers are attached here.
             if (synchronizer != null)
             {
                 synchronizer.ListToSync = e.NewValue as IList;
@@ -81,7 +81,23 @@ namespace LanbeLix.Helpers
                     synchronizer = new ListBoxAndListSynchronizer(listBox, e.NewValue as IList);
                     ListBoxAndListSynchronizers.Add(synchronizer);
                     listBox.Unloaded += listBox_Unloaded;
+                    listBox.Loaded -= listBox_Loaded;
+                    listBox.Loaded += listBox_Loaded;
                 }
+            }
+        }
+
+        private static void listBox_Loaded( object sender, RoutedEventArgs e )
+        {
+            var listBox = sender as ListBox;
+            if (listBox == null)
+            {
+                return;
+            }
+            IList list = GetListToSync(listBox);
+            if (list != null && !ListBoxAndListSynchronizers.Any(syncher => syncher.ListBox == listBox))
+            {
+                ListBoxAndListSynchronizers.Add(new ListBoxAndListSynchronizer(listBox, list));
             }
         }
 
