@@ -248,6 +248,7 @@ namespace LanbeLix.Helpers
 			{
 				// StartAnimation reads ParentSurface, so the work waits until the axis is loaded.
 				// OnAxisLoaded removes this handler after one call.
+				axis.Loaded -= OnAxisLoaded;
 				axis.Loaded += OnAxisLoaded;
 				return;
 			}
@@ -390,7 +391,8 @@ namespace LanbeLix.Helpers
 				{
 					var axes = GetAxesToAnimateOnSurface(surface);
 
-					axes.Remove(axis);
+					if (!axes.Remove(axis))
+						return;
 
 					if (axes.Count == 0)
 					{
