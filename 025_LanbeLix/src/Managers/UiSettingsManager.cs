@@ -124,7 +124,7 @@ namespace LanbeLix.Managers
       // A null value only detaches the handlers; nothing is scrolled.
       if (e.NewValue != null)
       {
-        var scrollViewer = GetChild<ScrollViewer>(frameworkElement);
+        var scrollViewer = (frameworkElement as ScrollViewer) ?? GetChild<ScrollViewer>(frameworkElement);
 
         if (scrollViewer != null)
         {
@@ -155,7 +155,7 @@ namespace LanbeLix.Managers
 
       if (e.NewValue != null)
       {
-        var scrollViewer = GetChild<ScrollViewer>(frameworkElement);
+        var scrollViewer = (frameworkElement as ScrollViewer) ?? GetChild<ScrollViewer>(frameworkElement);
 
         if (scrollViewer != null)
         {
@@ -193,7 +193,7 @@ namespace LanbeLix.Managers
     {
       var frameworkElement = (FrameworkElement)sender;
 
-      var scrollViewer = GetChild<ScrollViewer>(frameworkElement);
+      var scrollViewer = (frameworkElement as ScrollViewer) ?? GetChild<ScrollViewer>(frameworkElement);
 
       // Only the axis that moved is written back. That avoids overwriting a stored offset the
       // ScrollViewer has not restored yet.
