@@ -18,6 +18,7 @@ namespace LanbeLix
         private readonly string _versionNumber;
         private readonly Color _splashScreenColor;
         private Window _splashScreen;
+        private readonly ManualResetEvent _splashScreenReady = new ManualResetEvent(false);
 
         private SplashScreenConfigurator(Uri splashScreenImage, string versionNumber, Color splashScreenColor)
         {
@@ -43,6 +44,7 @@ namespace LanbeLix
         {
             // Closing has to run on the splash thread's dispatcher, and the window must already
             // have been assigned by that thread.
+            this._splashScreenReady.WaitOne();
             this._splashScreen.Dispatcher.BeginInvoke(new Action(this.CleanUpSplash));
         }
 
@@ -54,6 +56,7 @@ namespace LanbeLix
             window.Closed += (s, e) => this._splashScreen.Dispatcher.InvokeShutdown();
             window.Show();
             this._splashScreen = window;
+            this._splashScreenReady.Set();
             // Pumps messages for the splash window until the shutdown above.
             Dispatcher.Run();
         }
