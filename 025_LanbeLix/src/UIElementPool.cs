@@ -133,14 +133,14 @@ namespace LanbeLix
 
         private static async Task<T> CreateRenderableSeries()
         { 
-            // Dispatcher.CurrentDispatcher belongs to the calling thread, so the element is
-            // created for that thread.
-            if (Thread.CurrentThread == Dispatcher.CurrentDispatcher.Thread)
+            // The element is created on the application's UI dispatcher, whichever thread calls.
+            var dispatcher = Application.Current != null ? Application.Current.Dispatcher : Dispatcher.CurrentDispatcher;
+            if (Thread.CurrentThread == dispatcher.Thread)
             {
                 return new T();
             }
 
-            var result = await Dispatcher.CurrentDispatcher.InvokeAsync(() => new T());
+            var result = await dispatcher.InvokeAsync(() => new T());
             return result;
         }
 
