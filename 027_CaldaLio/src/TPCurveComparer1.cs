@@ -19,7 +19,7 @@ namespace CaldaLio
 			}
 			else if (ca.Parameter != cb.Parameter)
 			{
-				return (int)(ca.Parameter - cb.Parameter);
+				return ca.Parameter.CompareTo(cb.Parameter);
 			}
 			else
 				return String.Compare(ca.Name, cb.Name);
