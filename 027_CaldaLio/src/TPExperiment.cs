@@ -972,7 +972,7 @@ namespace CaldaLio
 						{
 							if (r.LaserPower < 1 || r.LaserPower > 100)
 							{
-								if (MyLaserPower > 0 && MyLaserPower <= 100)
+								if (MyTPTimeTraces[i].LaserPower > 0 && MyTPTimeTraces[i].LaserPower <= 100)
 								{
 									r.LaserPower = (int)MyTPTimeTraces[i].LaserPower;
 								}
