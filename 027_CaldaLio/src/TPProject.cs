@@ -34,10 +34,10 @@ namespace CaldaLio
 		private bool MyNewPointsSinceLastSaving = false;
 		private bool TheLastCapillariesNotSavedYet = false;
 		/// <summary>
-		/// This shares the static output array, so reading a file overwrites
-		/// CVersionOfNtpFileFormatOutput for every project.
+		/// This starts as a copy of the static output array; reading a file overwrites
+		/// only this project's copy.
 		/// </summary>
-		public UInt16[] VersionOfNtpFileFormat = CVersionOfNtpFileFormatOutput;
+		public UInt16[] VersionOfNtpFileFormat = (UInt16[])CVersionOfNtpFileFormatOutput.Clone();
 		private TPExperiment TheLastExperiment = null;
 		private Capillaries TheLastCapillaries = null;
 
@@ -214,9 +214,9 @@ namespace CaldaLio
 		public bool JustOneProjectOneLaserPower()
 		{
 			if (this.NumberOfExperiments > 1) return false;
-			// Throws when the project has no experiment or the first experiment has no trace.
+			// Throws when the project has no experiment or the first experiment has no run.
 			double laserPowerFirst = MyTPExperiments[0][0].LaserPower;
-			for (int i = 1; i < MyTPExperiments[0].NumberOfTimeTraces; i++)
+			for (int i = 1; i < MyTPExperiments[0].NumberOfRuns; i++)
 			{
 				// Laser powers closer than 1e-4 count as the same power.
 				if (Math.Abs(laserPowerFirst - (MyTPExperiments[0][i].LaserPower)) > 1.0e-4) return false;

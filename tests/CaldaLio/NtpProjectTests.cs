@@ -41,6 +41,35 @@ namespace Tests.CaldaLio
         }
 
         [Fact]
+        public void ReadingAnotherVersionLeavesTheVersionThatIsWritten()
+        {
+            var older = Path.GetTempFileName();
+            var path = Path.GetTempFileName();
+            try
+            {
+                using (var writer = new BinaryWriter(File.Create(older)))
+                {
+                    writer.Write(TPProject.CMagicNumber);
+                    writer.Write((ushort)0); writer.Write((ushort)1); writer.Write((ushort)4);
+                    writer.Write("dir"); writer.Write(0); writer.Write("name"); writer.Write("path"); writer.Write("user");
+                }
+                new TPProject().ReadAnyNtpFileFormatFromFile(older);
+
+                var project = new TPProject(path, "binding");
+                project.AddTPExperiment();
+                project.WriteToXLOpen();
+                project.WriteToXLAll2Rec();
+                project.WriteToXLClose();
+                Assert.Equal(new ushort[] { 0, 1, 5 }, TPProject.GetNtpFileFormatVersionFromFile(path));
+            }
+            finally
+            {
+                File.Delete(older);
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
         public void FileWithoutMagicNumberHasNoVersion()
         {
             var path = Path.GetTempFileName();
