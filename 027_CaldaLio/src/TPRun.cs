@@ -215,10 +215,10 @@ namespace CaldaLio
          for (int i = 0; i < MyParentExperiment.NumberOfRuns; i++)
             if (this.Equals(MyParentExperiment[i]))
                return i;
-         // This search reads trace 0 of this run and of every run, outside any try, so it needs
-         // each of them to hold at least one trace.
+         // This search reads trace 0 of this run and of every run, outside any try, so it skips
+         // any of them that holds no trace.
          for (int i = 0; i < MyParentExperiment.NumberOfRuns; i++)
-            if (MyTimeTraces[0].TimeStamp.Equals(MyParentExperiment[i][0].TimeStamp))
+            if (MyTimeTraces.Count > 0 && MyParentExperiment[i][0] != null && MyTimeTraces[0].TimeStamp.Equals(MyParentExperiment[i][0].TimeStamp))
                return i;
          try { return this.MyTimeTraces[0].RepeatNumber; }
          catch (Exception) { }
