@@ -358,7 +358,7 @@ namespace CaldaLio
             // shapeOffCopy.
             double minimum = double.MaxValue; //for loop (minimum on)
             double minimum2 = double.MinValue; // for loop (minimum off)
-            // These sentinels are overwritten before the method returns, unless it throws first.
+            // These sentinels stay in place when no switch point is found.
             timeOn = double.MaxValue;
             timeOff = double.MinValue;
             numberOn = -1;
@@ -392,9 +392,11 @@ namespace CaldaLio
             }
 
             // If fewer than 18 points exist, or no point met the sign condition, numberOn or
-            // numberOff stays -1. The indexing below then throws ArgumentOutOfRangeException.
-            timeOn = MyTPPoint2s[numberOn].t;
-            timeOff = MyTPPoint2s[numberOff].t;
+            // numberOff stays -1. The matching time then keeps its sentinel value.
+            if (numberOn >= 0)
+                timeOn = MyTPPoint2s[numberOn].t;
+            if (numberOff >= 0)
+                timeOff = MyTPPoint2s[numberOff].t;
 
         }
 
@@ -1235,6 +1237,15 @@ namespace CaldaLio
             result.RepeatNumber = source.RepeatNumber;
             result.Temperature = source.Temperature;
             result.TimeStamp = source.TimeStamp;
+            result.MyCapillaryPositionIndex = source.MyCapillaryPositionIndex;
+            result.LedPower = source.LedPower;
+            result.LaserFirstSwitchedOffTime = source.LaserFirstSwitchedOffTime;
+            result.LaserSwitchedOffTime = source.LaserSwitchedOffTime;
+            result.LaserSwitchedOnTime = source.LaserSwitchedOnTime;
+            result.LaserOnTime = source.LaserOnTime;
+            result.LaserOffTime = source.LaserOffTime;
+            result.TemperatureControlUsed = source.TemperatureControlUsed;
+            result.MyTimeTraceType = source.MyTimeTraceType;
 
             string[] help = source.GetInfotext();
             for (int i = 0; i < help.Length; i++)
@@ -1253,6 +1264,11 @@ namespace CaldaLio
             for (int i = 0; i < source_names.Count; i++)
             {
                 result.SetCustParameter(source_names[i], source.GetCustParameterValues(source_names[i]));
+            }
+
+            for (int i = 0; i < source.MyFitParameterNames.Count; i++)
+            {
+                result.SetFitParameter(source.MyFitParameterNames[i], source.MyFitParameterValues[i]);
             }
 
             return result;
