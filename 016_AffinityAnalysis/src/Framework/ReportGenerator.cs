@@ -298,7 +298,7 @@ namespace AffinityAnalysis.Framework
             cell = row.Cells[1];
             // The "r" format writes an RFC1123-style timestamp that does not depend on the current
             // culture.
-            _lastParagraph = cell.AddParagraph(DateTime.Now.ToString("r"));
+            _lastParagraph = cell.AddParagraph(DateTime.UtcNow.ToString("r"));
 
             if (!string.IsNullOrWhiteSpace(_context.ProjectManager.CurrecaldaLio.Path))
             {
