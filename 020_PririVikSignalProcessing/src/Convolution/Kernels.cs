@@ -64,8 +64,9 @@ namespace PririVik.SignalProcessing.Convolution
 				kernel.Add(kernelFunction(x));
 			}
 
-			// Dividing by step^power scales the result to units per degree: with step 0.5 and
-			// power 1, weights summing to 1 in magnitude end up summing to 2.
+			// Dividing the magnitude sum by step^power multiplies the weights by step^power, so
+			// results are per sample step: with step 0.5 and power 1, weights summing to 1 in
+			// magnitude end up summing to 0.5.
 			var total = kernel.Select(Math.Abs).Sum() / Math.Pow(temperatureStep, temperatureStepPowerForKernelNormalization);
 			kernel = kernel.Select(value => value / total).ToList();
 	
