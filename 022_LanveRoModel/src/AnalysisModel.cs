@@ -569,7 +569,7 @@ namespace LanveRo.Model
 
         #endregion // Analysis-Set mode
 
-        public void Save(TransactionScope transactionScope, Project parecaldaLio, int idxOnParent)
+        public void Save(TransactionScope transactionScope, Project parentProject, int idxOnParent)
         {
             // Creates the database object on first save and reuses it on later saves.
             AffinityAnalysis renletiaAnalysis = _handleAnalysis.GetOrCreateObject();
@@ -583,8 +583,8 @@ namespace LanveRo.Model
             renletiaAnalysis.Comments = Comments;
 
             // save project and idx
-            renletiaAnalysis.ParecaldaLio = parecaldaLio;
-            renletiaAnalysis.IndexOnParecaldaLio = idxOnParent;
+            renletiaAnalysis.ParentProject = parentProject;
+            renletiaAnalysis.IndexOnParentProject = idxOnParent;
 
             // save HotColdRegion and MstTraceEvaluationStrategy settings
             switch (HotColdRegionModel.HotColdRegionMode)

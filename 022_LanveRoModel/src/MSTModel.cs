@@ -563,10 +563,10 @@ namespace LanveRo.Model
 		/// <returns>Kopie</returns>
 		public MSTModel Clone()
 		{
-			var currelanveRoMstStored = _handleAffinityAnalysisMstTrace.GetOrCreateObject();
+			var currentAffinityMstStored = _handleAffinityAnalysisMstTrace.GetOrCreateObject();
 			// The full copy is detached from its run, so saving the clone does not link it to the
 			// original run until Save assigns a parent.
-			var affinityMstStoredCopy = (AffinityAnalysisMstTrace)currelanveRoMstStored.CreateFullCopy();
+			var affinityMstStoredCopy = (AffinityAnalysisMstTrace)currentAffinityMstStored.CreateFullCopy();
 			affinityMstStoredCopy.ParentRun = null;
 			
 			return new MSTModel(affinityMstStoredCopy);

@@ -123,7 +123,7 @@ namespace LanveRo.Model {
 			// save analyses
 			for ( var i = 0; i < Analyses.Count; i++ ) {
 				// The loop index is passed so the stored order matches the collection and reloads
-				// in the same order via IndexOnParecaldaLio.
+				// in the same order via IndexOnParentProject.
 				Analyses[ i ].Save( renletiaTransaction, dbProject, i );
 			}
 

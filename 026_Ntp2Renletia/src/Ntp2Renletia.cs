@@ -177,10 +177,10 @@ namespace Ntp2Renletia
         /// <returns></returns>
         private static aBase ImportExperiment(TPExperiment ntpExperiment, aBase parentAction, ref List<RenletiaBase> objToBeSaved)
         {            
-            var experimentNumber = ntpExperiment.ParecaldaLio.MyTPExperiments.IndexOf(ntpExperiment);
+            var experimentNumber = ntpExperiment.ParentProject.MyTPExperiments.IndexOf(ntpExperiment);
             using (new Logging.ActivityScope("Processing Experiment #" + experimentNumber))
             {
-                var actionImplementationName = "NTControl (NTP v"+string.Join(".", ntpExperiment.ParecaldaLio.VersionOfNtpFileFormat)+")";
+                var actionImplementationName = "NTControl (NTP v"+string.Join(".", ntpExperiment.ParentProject.VersionOfNtpFileFormat)+")";
             
                 var renletiaDevice = ImportDevice(ntpExperiment);
                 // The unspecified device is not saved, and only a device built from a valid MAC is
@@ -266,7 +266,7 @@ namespace Ntp2Renletia
                         }
                         
                         //For each capillary used in experiment create & store a copy of the renletiaCapScan using a filter to only store the relevant part of the capScan's trace
-                        var ntpCapScan = ntpExperiment.ParecaldaLio.MyCapillaries[ntpExperiment.CapScanID - 1];
+                        var ntpCapScan = ntpExperiment.ParentProject.MyCapillaries[ntpExperiment.CapScanID - 1];
                         var capillaryPositions = ntpCapScan.GetCapillaryPositions();
                         int firstCapillaryPositionIndex;
                         // When First is greater than Last the scan ran backwards, so the positions
@@ -368,7 +368,7 @@ namespace Ntp2Renletia
                         // Only format minor version 5 or later, with both laser times set, uses
                         // the per-trace on/off times. Everything else falls back to the run-level
                         // phase lengths and the unit heuristics below.
-                        if (ntpExperiment.ParecaldaLio.VersionOfNtpFileFormat[2] >= 5  && ntpTimeTrace.LaserOnTime > 0.001 && ntpTimeTrace.LaserOffTime > 0.001)
+                        if (ntpExperiment.ParentProject.VersionOfNtpFileFormat[2] >= 5  && ntpTimeTrace.LaserOnTime > 0.001 && ntpTimeTrace.LaserOffTime > 0.001)
                         {
                             nominalDurationOfPhase1 = ntpRun.LaserOffBefore;
                             nominalDurationOfPhase2 = ntpRun.LaserOnWhile;
@@ -403,7 +403,7 @@ namespace Ntp2Renletia
                         else
                         {
                             //NTP converter for really old versions require multiplying with 0.001
-                            var multFactorLaserTimes = ntpExperiment.ParecaldaLio.VersionOfNtpFileFormat[2] < 2 ? 1.0/1000.0 : 1.0;
+                            var multFactorLaserTimes = ntpExperiment.ParentProject.VersionOfNtpFileFormat[2] < 2 ? 1.0/1000.0 : 1.0;
                             nominalDurationOfPhase1 = ntpTimeTrace.ParentRun.LaserOffBefore*multFactorLaserTimes;
                             nominalDurationOfPhase2 = ntpTimeTrace.ParentRun.LaserOnWhile*multFactorLaserTimes;
                             nominalDurationOfPhase3 = ntpTimeTrace.ParentRun.LaserOffAfter*multFactorLaserTimes;
@@ -465,7 +465,7 @@ namespace Ntp2Renletia
 
                         // From minor version 2 onward, the temperature parameter is stored in
                         // hundredths. For example, 2500 times 0.01 gives 25.0.
-                        var parameterWorkaroundFactor = ntpExperiment.ParecaldaLio.VersionOfNtpFileFormat[2] < 2 ? 1.0 : 0.01;
+                        var parameterWorkaroundFactor = ntpExperiment.ParentProject.VersionOfNtpFileFormat[2] < 2 ? 1.0 : 0.01;
                         
                         if (ntpTimeTrace.TemperatureControlUsed)
                         {

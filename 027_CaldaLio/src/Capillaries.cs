@@ -145,8 +145,8 @@ namespace CaldaLio {
 			get {
 				// Projects whose file format is older than 0.1.5 report int.MaxValue instead of
 				// the stored count.
-				if (ParecaldaLio != null &&
-				    TPProject.CompareVersion(ParecaldaLio.VersionOfNtpFileFormat, new ushort[] { 0x00, 0x01, 0x05 }) < 0)
+				if (ParentProject != null &&
+				    TPProject.CompareVersion(ParentProject.VersionOfNtpFileFormat, new ushort[] { 0x00, 0x01, 0x05 }) < 0)
 				{
 					return int.MaxValue;
 				}
@@ -212,7 +212,7 @@ namespace CaldaLio {
 		/// Gets or sets the parent project.
 		/// </summary>
 		/// <value>The parent project.</value>
-		public TPProject ParecaldaLio {
+		public TPProject ParentProject {
 			get { return this.TheParentTpProject; }
 			set { this.TheParentTpProject = value; }
 		}

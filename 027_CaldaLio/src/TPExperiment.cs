@@ -136,7 +136,7 @@ namespace CaldaLio
 			= new List<TPRun>();
 
 		//'hilfsvariablen
-		private TPProject MyParecaldaLio;
+		private TPProject MyParentProject;
 
 		//
 		//            '--- file pointer---
@@ -212,7 +212,7 @@ namespace CaldaLio
 				// Values older than file format 0.1.5 stored 1000000.0 where no concentration was
 				// known. For those files that exact value is reported as NaN; from 0.1.5 on it is
 				// returned unchanged.
-				if( (MyConcentrationOne == 1000000.0) && (TPProject.CompareVersion(ParecaldaLio.VersionOfNtpFileFormat, new ushort[3] { 0, 1, 5 }) < 0) )
+				if( (MyConcentrationOne == 1000000.0) && (TPProject.CompareVersion(ParentProject.VersionOfNtpFileFormat, new ushort[3] { 0, 1, 5 }) < 0) )
 				{
 					return (double.NaN);
 				}//if
@@ -233,7 +233,7 @@ namespace CaldaLio
             {
                 // Detector type was only recorded from file format 0.1.5 on, so older files always
                 // report Unknown, whatever raw value they hold.
-                if( TPProject.CompareVersion(ParecaldaLio.VersionOfNtpFileFormat, new ushort[3] { 0, 1, 5 })  < 0 )
+                if( TPProject.CompareVersion(ParentProject.VersionOfNtpFileFormat, new ushort[3] { 0, 1, 5 })  < 0 )
                 {
                     return eDetectorType.Unknown;
                 }
@@ -255,7 +255,7 @@ namespace CaldaLio
 			get
 			{
 				// Same rule as DetectorType: before format 0.1.5 the LED type is always Unknown.
-				if (TPProject.CompareVersion(ParecaldaLio.VersionOfNtpFileFormat, new ushort[3] { 0, 1, 5 }) < 0)
+				if (TPProject.CompareVersion(ParentProject.VersionOfNtpFileFormat, new ushort[3] { 0, 1, 5 }) < 0)
 				{
 					return eLedType.Unknown;
 				}
@@ -279,7 +279,7 @@ namespace CaldaLio
 				Int32 hwn;
 				// The hardware number lives in the info text, not in a field, and is only trusted
 				// from format 0.1.5 on.
-				if (TPProject.CompareVersion(ParecaldaLio.VersionOfNtpFileFormat, new ushort[3] { 0, 1, 5 }) < 0)
+				if (TPProject.CompareVersion(ParentProject.VersionOfNtpFileFormat, new ushort[3] { 0, 1, 5 }) < 0)
 				{
 					return (eHardwareNumber.Unknown);
 				}
@@ -326,7 +326,7 @@ namespace CaldaLio
 			{
 				// The device id is read from the "DeviceUID" info text entry; files before format
 				// 0.1.5 give null.
-				if (TPProject.CompareVersion(ParecaldaLio.VersionOfNtpFileFormat, new ushort[3] { 0, 1, 5 }) < 0)
+				if (TPProject.CompareVersion(ParentProject.VersionOfNtpFileFormat, new ushort[3] { 0, 1, 5 }) < 0)
 				{
 					return (null);
 				}
@@ -363,7 +363,7 @@ namespace CaldaLio
 			get
 			{
 				// Before format 0.1.5 the cold room flag is unknown and reported as null.
-				if (TPProject.CompareVersion(ParecaldaLio.VersionOfNtpFileFormat, new ushort[3] { 0, 1, 5 }) < 0)
+				if (TPProject.CompareVersion(ParentProject.VersionOfNtpFileFormat, new ushort[3] { 0, 1, 5 }) < 0)
 				{
 					return (null);
 				}
@@ -456,7 +456,7 @@ namespace CaldaLio
 				// Only the third version number is checked. Up to x.x.3 the traces live in the
 				// flat list; later formats keep them inside runs, so the count is summed over all
 				// runs. For example, runs of 4, 4 and 2 traces give 10.
-				if (this.MyParecaldaLio.VersionOfNtpFileFormat[2] <= 3)
+				if (this.MyParentProject.VersionOfNtpFileFormat[2] <= 3)
 				{
 					return (MyTPTimeTraces.Count);
 				}
@@ -478,10 +478,10 @@ namespace CaldaLio
 			get { return (MyFitParameter.Count); }
 		}
 
-		public TPProject ParecaldaLio
+		public TPProject ParentProject
 		{
-			get { return (MyParecaldaLio); }
-			set { MyParecaldaLio = value; }
+			get { return (MyParentProject); }
+			set { MyParentProject = value; }
 		}
 
 		public string ProjectsOldName
@@ -877,7 +877,7 @@ namespace CaldaLio
 			// Reads from the project's shared reader, so the stream must sit right after the
 			// record written by WriteToXL. The "EXPERIMENT" tag written first is not read here and
 			// must already be consumed.
-			this.MyBinaryReader = this.ParecaldaLio.BinaryReader;
+			this.MyBinaryReader = this.ParentProject.BinaryReader;
 			timeStampStorage = this.MyBinaryReader.ReadInt64();
 			this.MyTimeStamp = DateTime.FromBinary(timeStampStorage);
 			// The field order must mirror WriteToXL exactly: time, cap scan id, detector, LED,
@@ -1096,7 +1096,7 @@ namespace CaldaLio
 		{
 			// Writes to the project's shared writer; the layout must match ReadFromXL field for
 			// field.
-			this.MyBinaryWriter = this.MyParecaldaLio.BinaryWriter;
+			this.MyBinaryWriter = this.MyParentProject.BinaryWriter;
 			if (this.MyTimeStamp != null)
 			{
 				this.MyTimeStamp.ToBinary();

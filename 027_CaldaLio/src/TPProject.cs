@@ -93,7 +93,7 @@ namespace CaldaLio
 			Capillaries c = new Capillaries();
 			MyCapillaries.Add(c);
 			this.TheLastCapillaries = c;
-			c.ParecaldaLio = this;
+			c.ParentProject = this;
 		}
 
 		//---------------------------------------------------------- 
@@ -167,10 +167,10 @@ namespace CaldaLio
 		public void AddTPExperiment()
 		{
 			TPExperiment TPExperi = new TPExperiment();
-			TPExperi.ParecaldaLio = this;
+			TPExperi.ParentProject = this;
 			MyTPExperiments.Add(TPExperi);
 			TheLastExperiment = TPExperi;
-			TPExperi.ParecaldaLio = this;
+			TPExperi.ParentProject = this;
 		}
 
 		//---------------------------------------------------------- 
@@ -179,7 +179,7 @@ namespace CaldaLio
 		{
 			MyTPExperiments.Add(tpe);
 			TheLastExperiment = tpe;
-			tpe.ParecaldaLio = this;
+			tpe.ParentProject = this;
 		}
 
 		//---------------------------------------------------------- 

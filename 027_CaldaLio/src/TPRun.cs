@@ -74,7 +74,7 @@ namespace CaldaLio
          {
             try
             {
-               if (r.MyParentExperiment.ParecaldaLio.VersionOfNtpFileFormat[2].Equals((UInt16)2) || r.MyParentExperiment.ParecaldaLio.VersionOfNtpFileFormat[2].Equals((UInt16)3) || r.MyParentExperiment.ParecaldaLio.VersionOfNtpFileFormat[2].Equals((UInt16)5))
+               if (r.MyParentExperiment.ParentProject.VersionOfNtpFileFormat[2].Equals((UInt16)2) || r.MyParentExperiment.ParentProject.VersionOfNtpFileFormat[2].Equals((UInt16)3) || r.MyParentExperiment.ParentProject.VersionOfNtpFileFormat[2].Equals((UInt16)5))
                {
                   if (!l.Contains(r.LedPower))
                   {
@@ -312,7 +312,7 @@ namespace CaldaLio
       /// </summary>
       public void ReadFromXL()
       {
-         MyBinaryReader = this.MyParentExperiment.ParecaldaLio.BinaryReader;
+         MyBinaryReader = this.MyParentExperiment.ParentProject.BinaryReader;
          this.MyLEDPower = MyBinaryReader.ReadInt32();
          this.MyLaserPower = MyBinaryReader.ReadInt32();
          this.MyLaserOffBefore = MyBinaryReader.ReadInt32();
@@ -327,7 +327,7 @@ namespace CaldaLio
       }
       public void WriteToXL()
       {
-         MyBinaryWriter = this.MyParentExperiment.ParecaldaLio.BinaryWriter;
+         MyBinaryWriter = this.MyParentExperiment.ParentProject.BinaryWriter;
          // The marker comes before the fields so a reader can tell a run record apart.
          this.MyBinaryWriter.Write("RUN");
          this.MyBinaryWriter.Write(MyLEDPower);

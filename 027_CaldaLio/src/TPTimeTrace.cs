@@ -171,9 +171,9 @@ namespace CaldaLio
             get
             {
                 // Files with a format version below 0.1.5 carry no MeasPosX entry, so null is
-                // returned. This getter throws if ParentRun, its experiment or ParecaldaLio is
+                // returned. This getter throws if ParentRun, its experiment or ParentProject is
                 // null.
-                if (TPProject.CompareVersion(this.ParentRun.ParentExperiment.ParecaldaLio.VersionOfNtpFileFormat, 0, 1, 5) < 0)
+                if (TPProject.CompareVersion(this.ParentRun.ParentExperiment.ParentProject.VersionOfNtpFileFormat, 0, 1, 5) < 0)
                 {
                     return null;
                 }
@@ -234,7 +234,7 @@ namespace CaldaLio
             {
                 // For file format versions below 0.1.5, the stored value 999 means "not set" and
                 // is reported as 0. This also needs the parent chain to be set.
-                if (MyCapillaryPositionIndex == 999 && TPProject.CompareVersion(this.ParentRun.ParentExperiment.ParecaldaLio.VersionOfNtpFileFormat, 0, 1, 5) < 0)
+                if (MyCapillaryPositionIndex == 999 && TPProject.CompareVersion(this.ParentRun.ParentExperiment.ParentProject.VersionOfNtpFileFormat, 0, 1, 5) < 0)
                 {
                     return (ushort)0;
                 }
@@ -832,7 +832,7 @@ namespace CaldaLio
         /// </summary>
         public void ReadFromXL()
         {
-            MyBinaryReader = MyParentRun.ParentExperiment.ParecaldaLio.BinaryReader;
+            MyBinaryReader = MyParentRun.ParentExperiment.ParentProject.BinaryReader;
 
             long help = MyBinaryReader.ReadInt64();
             MyTimeStamp = DateTime.FromBinary(help);
@@ -926,7 +926,7 @@ namespace CaldaLio
         /// </summary>
         public void WriteToXL()
         {
-            MyBinaryWriter = MyParentRun.ParentExperiment.ParecaldaLio.BinaryWriter;
+            MyBinaryWriter = MyParentRun.ParentExperiment.ParentProject.BinaryWriter;
 
             //I start the TimeTrace definition with the word TIMETRACE to make sure we really write a TimeTrace != point.
             MyBinaryWriter.Write("TIMETRACE");

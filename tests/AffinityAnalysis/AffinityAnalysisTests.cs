@@ -60,20 +60,20 @@ namespace Tests.AffinityAnalysisProgram
         public async Task ProjectIsCreatedSavedAndReopenedByTheProjectManager()
         {
             var manager = new ProjectManager();
-            Assert.True(manager.CurrecaldaLio.IsTemporaryProject);
+            Assert.True(manager.CurrentProject.IsTemporaryProject);
 
             var path = Path.Combine(_dir, "binding.nta");
-            await manager.NewCurrecaldaLioAsync(path);
-            manager.CurrecaldaLio.Name = "Lysozyme binding";
-            manager.CurrecaldaLio.Comments = "16 capillaries";
-            Assert.True(await manager.SaveCurrecaldaLioAsync());
-            await manager.CloseCurrecaldaLioAsync();
+            await manager.NewCurrentProjectAsync(path);
+            manager.CurrentProject.Name = "Lysozyme binding";
+            manager.CurrentProject.Comments = "16 capillaries";
+            Assert.True(await manager.SaveCurrentProjectAsync());
+            await manager.CloseCurrentProjectAsync();
 
-            Assert.True(await manager.LoadCurrecaldaLioAsync(path));
-            Assert.Equal("Lysozyme binding", manager.CurrecaldaLio.Name);
-            Assert.Equal("16 capillaries", manager.CurrecaldaLio.Comments);
-            Assert.Empty(manager.CurrecaldaLio.Analyses);
-            await manager.CloseCurrecaldaLioAsync();
+            Assert.True(await manager.LoadCurrentProjectAsync(path));
+            Assert.Equal("Lysozyme binding", manager.CurrentProject.Name);
+            Assert.Equal("16 capillaries", manager.CurrentProject.Comments);
+            Assert.Empty(manager.CurrentProject.Analyses);
+            await manager.CloseCurrentProjectAsync();
         }
 
         private static async Task<DataStorageViewModel> LoadAsData(IDataStorageProvider provider, string name)

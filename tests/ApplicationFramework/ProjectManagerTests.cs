@@ -58,7 +58,7 @@ namespace Tests.ApplicationFramework
 
         public void Dispose()
         {
-            _manager.CloseCurrecaldaLioAsync().Wait();
+            _manager.CloseCurrentProjectAsync().Wait();
             Directory.Delete(_folder, true);
         }
 
@@ -66,26 +66,26 @@ namespace Tests.ApplicationFramework
         public async Task NewProjectIsWrittenSavedAndReopenedWithItsValues()
         {
             var path = Path.Combine(_folder, "run1.nta");
-            await _manager.NewCurrecaldaLioAsync(path);
+            await _manager.NewCurrentProjectAsync(path);
             Assert.True(File.Exists(path));
-            Assert.Equal(path, _manager.CurrecaldaLio.Path);
+            Assert.Equal(path, _manager.CurrentProject.Path);
 
-            _manager.CurrecaldaLio.Name = "Binding run";
-            _manager.CurrecaldaLio.Comments = "Lysozyme, 16 capillaries";
-            Assert.True(await _manager.SaveCurrecaldaLioAsync());
-            await _manager.CloseCurrecaldaLioAsync();
-            Assert.Null(_manager.CurrecaldaLio);
+            _manager.CurrentProject.Name = "Binding run";
+            _manager.CurrentProject.Comments = "Lysozyme, 16 capillaries";
+            Assert.True(await _manager.SaveCurrentProjectAsync());
+            await _manager.CloseCurrentProjectAsync();
+            Assert.Null(_manager.CurrentProject);
 
-            Assert.True(await _manager.LoadCurrecaldaLioAsync(path));
-            Assert.Equal("Binding run", _manager.CurrecaldaLio.Name);
-            Assert.Equal("Lysozyme, 16 capillaries", _manager.CurrecaldaLio.Comments);
-            Assert.False(_manager.CurrecaldaLio.IsTemporaryProject);
+            Assert.True(await _manager.LoadCurrentProjectAsync(path));
+            Assert.Equal("Binding run", _manager.CurrentProject.Name);
+            Assert.Equal("Lysozyme, 16 capillaries", _manager.CurrentProject.Comments);
+            Assert.False(_manager.CurrentProject.IsTemporaryProject);
 
             // Opening the file that is open now first moves to a temporary project, so the file's lock is let go.
-            var reopened = _manager.CurrecaldaLio;
-            Assert.True(await _manager.LoadCurrecaldaLioAsync(path));
-            Assert.NotSame(reopened, _manager.CurrecaldaLio);
-            Assert.Equal("Binding run", _manager.CurrecaldaLio.Name);
+            var reopened = _manager.CurrentProject;
+            Assert.True(await _manager.LoadCurrentProjectAsync(path));
+            Assert.NotSame(reopened, _manager.CurrentProject);
+            Assert.Equal("Binding run", _manager.CurrentProject.Name);
         }
 
         [Fact]
@@ -93,33 +93,33 @@ namespace Tests.ApplicationFramework
         {
             UndoManager.Instance = new UndoManager();
             var manager = new TestProjectManager(UndoManager.Instance);
-            await manager.NewCurrecaldaLioAsync(Path.Combine(_folder, "first.nta"));
-            var first = manager.CurrecaldaLio;
+            await manager.NewCurrentProjectAsync(Path.Combine(_folder, "first.nta"));
+            var first = manager.CurrentProject;
             UndoManager.SetProperty(first, () => first.Name, "Renamed", "rename");
             Assert.True(UndoManager.Instance.CanUndo);
 
-            await manager.NewCurrecaldaLioAsync(Path.Combine(_folder, "second.nta"));
+            await manager.NewCurrentProjectAsync(Path.Combine(_folder, "second.nta"));
             Assert.False(UndoManager.Instance.CanUndo);
             Assert.False(UndoManager.Instance.IsDirty);
-            await manager.CloseCurrecaldaLioAsync();
+            await manager.CloseCurrentProjectAsync();
         }
 
         [Fact]
         public async Task TemporaryProjectSavedAsFileBecomesThatFile()
         {
-            await _manager.NewCurrecaldaLioAsync(TempUtils.GetTempFileName(true), true);
-            Assert.True(_manager.CurrecaldaLio.IsTemporaryProject);
-            Assert.Equal("", _manager.CurrecaldaLio.Path);
+            await _manager.NewCurrentProjectAsync(TempUtils.GetTempFileName(true), true);
+            Assert.True(_manager.CurrentProject.IsTemporaryProject);
+            Assert.Equal("", _manager.CurrentProject.Path);
 
             var path = Path.Combine(_folder, "saved.nta");
-            _manager.CurrecaldaLio.Name = "Kept";
-            Assert.True(await _manager.SaveAsCurrecaldaLioAsync(path));
-            Assert.False(_manager.CurrecaldaLio.IsTemporaryProject);
-            Assert.Equal(path, _manager.CurrecaldaLio.Path);
-            await _manager.CloseCurrecaldaLioAsync();
+            _manager.CurrentProject.Name = "Kept";
+            Assert.True(await _manager.SaveAsCurrentProjectAsync(path));
+            Assert.False(_manager.CurrentProject.IsTemporaryProject);
+            Assert.Equal(path, _manager.CurrentProject.Path);
+            await _manager.CloseCurrentProjectAsync();
 
-            Assert.True(await _manager.LoadCurrecaldaLioAsync(path));
-            Assert.Equal("Kept", _manager.CurrecaldaLio.Name);
+            Assert.True(await _manager.LoadCurrentProjectAsync(path));
+            Assert.Equal("Kept", _manager.CurrentProject.Name);
         }
 
         [Theory]
@@ -128,30 +128,30 @@ namespace Tests.ApplicationFramework
         [InlineData("noextension", true)]
         public async Task FilesThatCannotBeOpenedLeaveTheCurrentProject(string name, bool exists)
         {
-            await _manager.NewCurrecaldaLioAsync(Path.Combine(_folder, "current.nta"));
-            var current = _manager.CurrecaldaLio;
+            await _manager.NewCurrentProjectAsync(Path.Combine(_folder, "current.nta"));
+            var current = _manager.CurrentProject;
             var path = Path.Combine(_folder, name);
             if (exists) File.WriteAllText(path, "not a project");
 
             Assert.False(_manager.CanOpenProject(path));
-            Assert.False(await _manager.LoadCurrecaldaLioAsync(path));
-            Assert.Same(current, _manager.CurrecaldaLio);
+            Assert.False(await _manager.LoadCurrentProjectAsync(path));
+            Assert.Same(current, _manager.CurrentProject);
         }
 
         [Fact]
         public async Task StorageFailuresThrowAndKeepTheCurrentProject()
         {
-            await _manager.NewCurrecaldaLioAsync(Path.Combine(_folder, "current.nta"));
-            var current = _manager.CurrecaldaLio;
+            await _manager.NewCurrentProjectAsync(Path.Combine(_folder, "current.nta"));
+            var current = _manager.CurrentProject;
 
             // A new project where no folder is, and a file of the project extension that is no database:
             // both throw out of the manager (its view model turns them into alerts).
-            await Assert.ThrowsAsync<DirectoryNotFoundException>(() => _manager.NewCurrecaldaLioAsync(Path.Combine(_folder, "no", "such", "p.nta")));
+            await Assert.ThrowsAsync<DirectoryNotFoundException>(() => _manager.NewCurrentProjectAsync(Path.Combine(_folder, "no", "such", "p.nta")));
             var broken = Path.Combine(_folder, "broken.NTA");
             File.WriteAllText(broken, "not a project");
             Assert.True(_manager.CanOpenProject(broken));
-            await Assert.ThrowsAnyAsync<DbException>(() => _manager.LoadCurrecaldaLioAsync(broken));
-            Assert.Same(current, _manager.CurrecaldaLio);
+            await Assert.ThrowsAnyAsync<DbException>(() => _manager.LoadCurrentProjectAsync(broken));
+            Assert.Same(current, _manager.CurrentProject);
         }
     }
 }

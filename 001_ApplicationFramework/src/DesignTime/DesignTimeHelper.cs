@@ -108,11 +108,11 @@ namespace ApplicationFramework.DesignTime
 
         }
 
-        public static void FakeFileAsSaved(ProjectModelBase currecaldaLio)
+        public static void FakeFileAsSaved(ProjectModelBase currentProject)
         {
             // Sets the private Path setter on the base type by reflection; this only works when
             // the project's direct base type is ProjectModelBase.
-            currecaldaLio.GetType().BaseType.GetProperty("Path").GetSetMethod(true).Invoke(currecaldaLio, new object[]{"C:\\toto.ntc"});
+            currentProject.GetType().BaseType.GetProperty("Path").GetSetMethod(true).Invoke(currentProject, new object[]{"C:\\toto.ntc"});
         }
     }
 }

@@ -19,7 +19,7 @@ namespace ApplicationFramework.Models
     {
         private readonly UndoManager _undoManager;
         private readonly IDataAccess _dataAccess;
-        private TProjectModel _currecaldaLio;
+        private TProjectModel _currentProject;
         private bool _ensuringOriginalDbFileIsUpToDate;
 
         public abstract string ReadWriteFileExtension { get; }
@@ -31,34 +31,34 @@ namespace ApplicationFramework.Models
             get { return null; }
         }
 
-        public event EventHandler CurrecaldaLioChanging;
-        public event EventHandler CurrecaldaLioChanged;
+        public event EventHandler CurrentProjectChanging;
+        public event EventHandler CurrentProjectChanged;
 
-        public TProjectModel CurrecaldaLio
+        public TProjectModel CurrentProject
         {
-            get { return _currecaldaLio; }
+            get { return _currentProject; }
             private set
             {
-                // CurrecaldaLioChanging is raised while the old project is still current, so
+                // CurrentProjectChanging is raised while the old project is still current, so
                 // handlers can still reach it.
-                if (_currecaldaLio != value)
+                if (_currentProject != value)
                 {
-                    OnCurrecaldaLioChanging();
-                    _currecaldaLio = value;
-                    OnCurrecaldaLioChanged();
+                    OnCurrentProjectChanging();
+                    _currentProject = value;
+                    OnCurrentProjectChanged();
                 }
             }
         }
 
-        protected virtual void OnCurrecaldaLioChanging()
+        protected virtual void OnCurrentProjectChanging()
         {
-            EventHandler handler = CurrecaldaLioChanging;
+            EventHandler handler = CurrentProjectChanging;
             if (handler != null) handler(this, EventArgs.Empty);
         }
 
-        protected virtual void OnCurrecaldaLioChanged()
+        protected virtual void OnCurrentProjectChanged()
         {
-            EventHandler handler = CurrecaldaLioChanged;
+            EventHandler handler = CurrentProjectChanged;
             if (handler != null) handler(this, EventArgs.Empty);
         }
 
@@ -110,11 +110,11 @@ namespace ApplicationFramework.Models
             }
         }
 
-        public async Task NewCurrecaldaLioAsync(string filePath, bool isTemporaryPath = false)
+        public async Task NewCurrentProjectAsync(string filePath, bool isTemporaryPath = false)
         {
             // If the target file is the one currently open, switch to a fresh temporary project
             // first so the file is no longer held before it is recreated.
-            await NewTemporaryCurrecaldaLioIfAlreadyOpenAsync(filePath);
+            await NewTemporaryCurrentProjectIfAlreadyOpenAsync(filePath);
 
             var dataStorage = _dataAccess.CreateWithLocker(filePath);
 
@@ -130,14 +130,14 @@ namespace ApplicationFramework.Models
 
             var projectModel = CreateProject(dataStorage, isTemporaryPath);
 
-            if (CurrecaldaLio != null)
+            if (CurrentProject != null)
             {
                 // The old project is finished before the new one becomes current, so both are
                 // never current together.
-                await CurrecaldaLio.FinishAsync();
+                await CurrentProject.FinishAsync();
             }
             _undoManager.ClearAllCommands();
-            CurrecaldaLio = projectModel;
+            CurrentProject = projectModel;
 
             // Temporary projects are not saved right away; a named new project is written to disk
             // immediately.
@@ -161,14 +161,14 @@ namespace ApplicationFramework.Models
             return false;
         }
 
-        public async Task<bool> LoadCurrecaldaLioAsync(string filePath)
+        public async Task<bool> LoadCurrentProjectAsync(string filePath)
         {
             if (!CanOpenProject(filePath))
             {
                 return false;
             }
 
-            await NewTemporaryCurrecaldaLioIfAlreadyOpenAsync(filePath);
+            await NewTemporaryCurrentProjectIfAlreadyOpenAsync(filePath);
 
             var dataStorage = _dataAccess.OpenWithLocker(filePath);
 
@@ -191,19 +191,19 @@ namespace ApplicationFramework.Models
             // then stays as it was.
             if (success)
             {
-                if (CurrecaldaLio != null)
+                if (CurrentProject != null)
                 {
-                    await CurrecaldaLio.FinishAsync();
+                    await CurrentProject.FinishAsync();
                 }
-                CurrecaldaLio = projectModel;
+                CurrentProject = projectModel;
             }
             return success;
         }
 
-        public async Task<bool> SaveCurrecaldaLioAsync()
+        public async Task<bool> SaveCurrentProjectAsync()
         {
             // Assumes a current project; calling this with none throws.
-            var result = await CurrecaldaLio.SaveAsync();
+            var result = await CurrentProject.SaveAsync();
             if (result)
             {
                 // The undo stack is marked clean only when the save actually reached the file.
@@ -212,7 +212,7 @@ namespace ApplicationFramework.Models
             return result;
         }
 
-        public async Task<bool> SaveAsCurrecaldaLioAsync(string filePath)
+        public async Task<bool> SaveAsCurrentProjectAsync(string filePath)
         {
             var newDataStorage = _dataAccess.CreateWithLocker(filePath);
             if (newDataStorage == null)
@@ -224,7 +224,7 @@ namespace ApplicationFramework.Models
             // Handlers are attached before SaveAsAsync, since the new storage becomes the
             // project's storage on success.
             newDataStorage.EnsuringOriginalDbFileIsUpToDateChanged += (sender, args) => EnsuringOriginalDbFileIsUpToDate = newDataStorage.EnsuringOriginalDbFileIsUpToDate;
-            var result = await CurrecaldaLio.SaveAsAsync(newDataStorage);
+            var result = await CurrentProject.SaveAsAsync(newDataStorage);
             if (result)
             {
                 _undoManager.SetClean();
@@ -232,22 +232,22 @@ namespace ApplicationFramework.Models
             return result;
         }
 
-        public async Task CloseCurrecaldaLioAsync()
+        public async Task CloseCurrentProjectAsync()
         {
-            if (CurrecaldaLio != null)
+            if (CurrentProject != null)
             {
-                await CurrecaldaLio.FinishAsync();
+                await CurrentProject.FinishAsync();
 
-                CurrecaldaLio = null;
+                CurrentProject = null;
             }
             // Undo history is cleared even when no project was open.
             _undoManager.ClearAllCommands();
         }
 
-        protected async Task NewTemporaryCurrecaldaLioAsync()
+        protected async Task NewTemporaryCurrentProjectAsync()
         {
             // Creates a new temp file name and opens it as a temporary project that is not saved.
-            await NewCurrecaldaLioAsync(TempUtils.GetTempFileName(true), true);
+            await NewCurrentProjectAsync(TempUtils.GetTempFileName(true), true);
         }
 
         protected virtual void OnEnsureOriginalDbFileIsUpToDateFailed(IOException e)
@@ -259,13 +259,13 @@ namespace ApplicationFramework.Models
         protected abstract TProjectModel CreateProject(IDataStorageWrapper dataStorageWrapper, bool isTemporaryProject);
         protected abstract Task<TProjectModel> LoadProject(IDataStorageWrapper dataStorageWrapper, Project projectEntity);
 
-        private async Task NewTemporaryCurrecaldaLioIfAlreadyOpenAsync(string filePath)
+        private async Task NewTemporaryCurrentProjectIfAlreadyOpenAsync(string filePath)
         {
             // Paths are compared with PathUtils rather than by string, so different spellings of
             // the same file still match.
-            if (CurrecaldaLio != null && PathUtils.AreEqualPaths(CurrecaldaLio.Path, filePath))
+            if (CurrentProject != null && PathUtils.AreEqualPaths(CurrentProject.Path, filePath))
             {
-                await NewTemporaryCurrecaldaLioAsync();
+                await NewTemporaryCurrentProjectAsync();
             }
         }
 

@@ -25,7 +25,7 @@ namespace ApplicationFramework.ViewModels
 
         private readonly string _applicationName;
         private int _closing;
-        private bool _hasCurrecaldaLioBeenRegisteredOnce;
+        private bool _hasCurrentProjectBeenRegisteredOnce;
         private readonly IBaseApplicationOptions _applicationOptions = ApplicationFrameworkModule.Resolve<IBaseApplicationOptions>();
 
         #endregion
@@ -35,20 +35,20 @@ namespace ApplicationFramework.ViewModels
         protected MainWindowViewModelBase(ProjectManagerViewModel<TProjectModel> projectManagerViewModel)
         {
             this._applicationName = projectManagerViewModel.ApplicationName;
-            projectManagerViewModel.ProjectManager.CurrecaldaLioChanging += delegate
+            projectManagerViewModel.ProjectManager.CurrentProjectChanging += delegate
                 {
-                    // Derived classes must call RegisterCurrecaldaLio once before the first
+                    // Derived classes must call RegisterCurrentProject once before the first
                     // project switch, or the first switch throws.
-                    if (!_hasCurrecaldaLioBeenRegisteredOnce)
+                    if (!_hasCurrentProjectBeenRegisteredOnce)
                     {
                         throw new InvalidOperationException(
-                            "You need to call \"RegisterCurrecaldaLio\" in any derived class of MainWindowViewModelBase");
+                            "You need to call \"RegisterCurrentProject\" in any derived class of MainWindowViewModelBase");
                     }
-                    this.RegisterCurrecaldaLio(false);
+                    this.RegisterCurrentProject(false);
                 };
-            projectManagerViewModel.ProjectManager.CurrecaldaLioChanged += delegate
+            projectManagerViewModel.ProjectManager.CurrentProjectChanged += delegate
                 {
-                    this.RegisterCurrecaldaLio(true);
+                    this.RegisterCurrentProject(true);
                 };
 
             UndoManager.Instance.IsDirtyChanged += delegate { RaisePropertyChanged(() => Title); };
@@ -72,7 +72,7 @@ namespace ApplicationFramework.ViewModels
         {
             get
             {
-                TProjectModel project = this.ProjectManagerViewModel.CurrecaldaLio;
+                TProjectModel project = this.ProjectManagerViewModel.CurrentProject;
                 string projName = "";
                 if (project != null)
                 {
@@ -101,30 +101,30 @@ namespace ApplicationFramework.ViewModels
 
         #endregion
 
-        protected void RegisterCurrecaldaLio(bool register)
+        protected void RegisterCurrentProject(bool register)
         {
             // Set before the null check, so the call counts even with no current project.
-            _hasCurrecaldaLioBeenRegisteredOnce = true;
-            if (ProjectManagerViewModel.CurrecaldaLio != null)
+            _hasCurrentProjectBeenRegisteredOnce = true;
+            if (ProjectManagerViewModel.CurrentProject != null)
             {
                 if (register)
                 {
-                    ProjectManagerViewModel.CurrecaldaLio.NameChanged += TitleDependencyChanged;
-                    ProjectManagerViewModel.CurrecaldaLio.PathChanged += TitleDependencyChanged;
-                    ProjectManagerViewModel.CurrecaldaLio.IsTemporaryProjectChanged += TitleDependencyChanged;
+                    ProjectManagerViewModel.CurrentProject.NameChanged += TitleDependencyChanged;
+                    ProjectManagerViewModel.CurrentProject.PathChanged += TitleDependencyChanged;
+                    ProjectManagerViewModel.CurrentProject.IsTemporaryProjectChanged += TitleDependencyChanged;
                 }
                 else
                 {
-                    ProjectManagerViewModel.CurrecaldaLio.NameChanged -= TitleDependencyChanged;
-                    ProjectManagerViewModel.CurrecaldaLio.PathChanged -= TitleDependencyChanged;
-                    ProjectManagerViewModel.CurrecaldaLio.IsTemporaryProjectChanged -= TitleDependencyChanged;
+                    ProjectManagerViewModel.CurrentProject.NameChanged -= TitleDependencyChanged;
+                    ProjectManagerViewModel.CurrentProject.PathChanged -= TitleDependencyChanged;
+                    ProjectManagerViewModel.CurrentProject.IsTemporaryProjectChanged -= TitleDependencyChanged;
                 }
             }
-            OnRegisterCurrecaldaLio(register);
+            OnRegisterCurrentProject(register);
             RaisePropertyChanged(() => Title);
         }
 
-        protected virtual void OnRegisterCurrecaldaLio(bool register)
+        protected virtual void OnRegisterCurrentProject(bool register)
         {
         }
 

@@ -34,9 +34,9 @@ namespace ApplicationFramework.ViewModels
 
 		public ProjectManager<TProjectModel> ProjectManager { get; private set; }
 
-		public TProjectModel CurrecaldaLio
+		public TProjectModel CurrentProject
 		{
-			get { return ProjectManager.CurrecaldaLio; }
+			get { return ProjectManager.CurrentProject; }
 		}
 
 		/// <summary>
@@ -45,20 +45,20 @@ namespace ApplicationFramework.ViewModels
 		/// </summary>
 		void RegisterProject(bool register)
 		{
-			if (CurrecaldaLio == null) return;
+			if (CurrentProject == null) return;
 			if (register)
 			{
-				CurrecaldaLio.NameChanged += CurrecaldaLioOnNameChanged;
-				CurrecaldaLio.CommentsChanged += CurrecaldaLioOnCommentsChanged;
-				CurrecaldaLio.PathChanged += CurrecaldaLioOnPathChanged;
-				CurrecaldaLio.IsTemporaryProjectChanged += CurrecaldaLioOnPathChanged;
+				CurrentProject.NameChanged += CurrentProjectOnNameChanged;
+				CurrentProject.CommentsChanged += CurrentProjectOnCommentsChanged;
+				CurrentProject.PathChanged += CurrentProjectOnPathChanged;
+				CurrentProject.IsTemporaryProjectChanged += CurrentProjectOnPathChanged;
 			}
 			else
 			{
-				CurrecaldaLio.NameChanged -= CurrecaldaLioOnNameChanged;
-				CurrecaldaLio.CommentsChanged -= CurrecaldaLioOnCommentsChanged;
-				CurrecaldaLio.PathChanged -= CurrecaldaLioOnPathChanged;
-				CurrecaldaLio.IsTemporaryProjectChanged -= CurrecaldaLioOnPathChanged;
+				CurrentProject.NameChanged -= CurrentProjectOnNameChanged;
+				CurrentProject.CommentsChanged -= CurrentProjectOnCommentsChanged;
+				CurrentProject.PathChanged -= CurrentProjectOnPathChanged;
+				CurrentProject.IsTemporaryProjectChanged -= CurrentProjectOnPathChanged;
 			}
 		}
 
@@ -66,7 +66,7 @@ namespace ApplicationFramework.ViewModels
 		/// Unsubscribe before the project is replaced, so the outgoing project's events no longer
 		/// update this view model.
 		/// </summary>
-		protected virtual void ProjectManagerOnCurrecaldaLioChanging(object sender, EventArgs eventArgs)
+		protected virtual void ProjectManagerOnCurrentProjectChanging(object sender, EventArgs eventArgs)
 		{
 			RegisterProject(false);
 		}
@@ -74,7 +74,7 @@ namespace ApplicationFramework.ViewModels
 		/// <summary>
 		/// Subscribe to the new project. The command states depend on whether a project is current.
 		/// </summary>
-		protected virtual void ProjectManagerOnCurrecaldaLioChanged(object sender, EventArgs eventArgs)
+		protected virtual void ProjectManagerOnCurrentProjectChanged(object sender, EventArgs eventArgs)
 		{
 			RegisterProject(true);
 			NewProjectCommand.RaiseCanExecuteChanged();
@@ -85,10 +85,10 @@ namespace ApplicationFramework.ViewModels
 			// We are doing this, because properties like ProjectName are proly _not_ be bound to the
 			// current project directly (because this choice of naming would have been very unclever and
 			// the databinding also woudln't have work very well (or at least we would require a complex converter).
-			// Thus, internal internal funnction like "CurrecaldaLioOnNameChanged" are updateing the bounded
+			// Thus, internal internal funnction like "CurrentProjectOnNameChanged" are updateing the bounded
 			// properties manually...
 
-			RaisePropertyChanged(() => CurrecaldaLio);
+			RaisePropertyChanged(() => CurrentProject);
 			RaisePropertyChanged(() => ProjectName);
 			RaisePropertyChanged(() => ProjectComments);
 			RaisePropertyChanged(() => ProjectPath);
@@ -96,11 +96,11 @@ namespace ApplicationFramework.ViewModels
 
 		public string ProjectName
 		{
-			get { return CurrecaldaLio == null ? "" : CurrecaldaLio.Name; }
-			set { UndoManager.SetProperty(CurrecaldaLio, () => CurrecaldaLio.Name, value, "Change Project Title"); }
+			get { return CurrentProject == null ? "" : CurrentProject.Name; }
+			set { UndoManager.SetProperty(CurrentProject, () => CurrentProject.Name, value, "Change Project Title"); }
 		}
 
-		private void CurrecaldaLioOnNameChanged(object sender, EventArgs eventArgs)
+		private void CurrentProjectOnNameChanged(object sender, EventArgs eventArgs)
 		{
 			NewProjectCommand.RaiseCanExecuteChanged();
 			RaisePropertyChanged(() => ProjectName);
@@ -108,11 +108,11 @@ namespace ApplicationFramework.ViewModels
 
 		public string ProjectComments
 		{
-			get { return CurrecaldaLio == null ? "" : CurrecaldaLio.Comments; }
-			set { UndoManager.SetProperty(CurrecaldaLio, () => CurrecaldaLio.Comments, value, "Change Project Comments"); }
+			get { return CurrentProject == null ? "" : CurrentProject.Comments; }
+			set { UndoManager.SetProperty(CurrentProject, () => CurrentProject.Comments, value, "Change Project Comments"); }
 		}
 
-		private void CurrecaldaLioOnCommentsChanged(object sender, EventArgs eventArgs)
+		private void CurrentProjectOnCommentsChanged(object sender, EventArgs eventArgs)
 		{
 			NewProjectCommand.RaiseCanExecuteChanged();
 			RaisePropertyChanged(() => ProjectComments);
@@ -121,10 +121,10 @@ namespace ApplicationFramework.ViewModels
 		public string ProjectPath
 		{
 			// A temporary project reports an empty path until it is saved to a chosen file.
-			get { return CurrecaldaLio != null && !CurrecaldaLio.IsTemporaryProject ? CurrecaldaLio.Path : string.Empty; }
+			get { return CurrentProject != null && !CurrentProject.IsTemporaryProject ? CurrentProject.Path : string.Empty; }
 		}
 
-		private void CurrecaldaLioOnPathChanged(object sender, EventArgs eventArgs)
+		private void CurrentProjectOnPathChanged(object sender, EventArgs eventArgs)
 		{
 			NewProjectCommand.RaiseCanExecuteChanged();
 			RaisePropertyChanged(() => ProjectPath);
@@ -173,7 +173,7 @@ namespace ApplicationFramework.ViewModels
 
 		private async Task<bool> SaveAsProjectAsync()
 		{
-			if (ProjectManager.CurrecaldaLio == null)
+			if (ProjectManager.CurrentProject == null)
 				return false;
 
 			var path = _ioService.SaveFileDialog(SaveAsProjectSuggestedName, _saveFileFilter);
@@ -181,10 +181,10 @@ namespace ApplicationFramework.ViewModels
 				return false;
 
 			// Choosing the current file again goes through the ordinary save instead of save-as.
-			if (PathUtils.AreEqualPaths(path, CurrecaldaLio.Path)) return await SaveProjectAsync();
+			if (PathUtils.AreEqualPaths(path, CurrentProject.Path)) return await SaveProjectAsync();
 
 			FlushFocusedUIElementBinding();
-			var result = await ProjectManager.SaveAsCurrecaldaLioAsync(path);
+			var result = await ProjectManager.SaveAsCurrentProjectAsync(path);
 			if (result)
 				MostRecentlyUsedListViewModel.AddToMru(path);
 			return result;
@@ -200,11 +200,11 @@ namespace ApplicationFramework.ViewModels
 			FlushFocusedUIElementBinding();
 			try
 			{
-				if (ProjectManager.CurrecaldaLio.IsTemporaryProject)
+				if (ProjectManager.CurrentProject.IsTemporaryProject)
 				{
 					return await SaveAsProjectAsync();
 				}
-				return await ProjectManager.SaveCurrecaldaLioAsync();
+				return await ProjectManager.SaveCurrentProjectAsync();
 			}
 			finally
 			{
@@ -265,8 +265,8 @@ namespace ApplicationFramework.ViewModels
 			var readFileExtension = String.IsNullOrEmpty(ProjectManager.ReadFileExtension) ? String.Empty : String.Format(";*{0}", projectManager.ReadFileExtension);
 			_openFileFilter = String.Format("{0} Project|*{1}{2}", applicationName, ProjectManager.ReadWriteFileExtension, readFileExtension);
 
-			ProjectManager.CurrecaldaLioChanging += ProjectManagerOnCurrecaldaLioChanging;
-			ProjectManager.CurrecaldaLioChanged += ProjectManagerOnCurrecaldaLioChanged;
+			ProjectManager.CurrentProjectChanging += ProjectManagerOnCurrentProjectChanging;
+			ProjectManager.CurrentProjectChanged += ProjectManagerOnCurrentProjectChanged;
 			ProjectManager.EnsureOriginalDbFileIsUpToDateFailed += ProjectManagerOnEnsureOriginalDbFileIsUpToDateFailed;
 			// Both save commands are disabled while the database file is being brought up to date.
 			// Their availability is re-checked whenever that flag flips.
@@ -285,12 +285,12 @@ namespace ApplicationFramework.ViewModels
 
 			SaveProjectAsCommand = new AsyncCommand(
 				SaveAsProjectAsync,
-				() => ProjectManager.EnsuringOriginalDbFileIsUpToDate == false && ProjectManager.CurrecaldaLio != null);
+				() => ProjectManager.EnsuringOriginalDbFileIsUpToDate == false && ProjectManager.CurrentProject != null);
 			SaveProjectCommand = new AsyncCommand(
 				SaveProjectAsync,
-				() => ProjectManager.EnsuringOriginalDbFileIsUpToDate == false && ProjectManager.CurrecaldaLio != null);
+				() => ProjectManager.EnsuringOriginalDbFileIsUpToDate == false && ProjectManager.CurrentProject != null);
 
-			CloseProjectCommand = new AsyncCommand(CloseCurrecaldaLioAsync);
+			CloseProjectCommand = new AsyncCommand(CloseCurrentProjectAsync);
 		}
 
 		/// <summary>
@@ -301,7 +301,7 @@ namespace ApplicationFramework.ViewModels
 		private async void ProjectManagerOnEnsureOriginalDbFileIsUpToDateFailed(object sender, DataStorageWrapper.EnsureOriginalDbFileIsUpToDateFailedEventArgs errorEventArgs)
 		{
 			var message = String.Format("An error occured while saving the project to {0}. Please pick a destination and try again.\n\nDetails: {1}",
-										CurrecaldaLio.Path,
+										CurrentProject.Path,
 										errorEventArgs.Exception.Message);
             await Application.Current.Dispatcher.Invoke(async () =>
 			                                   	{
@@ -374,7 +374,7 @@ namespace ApplicationFramework.ViewModels
 			IsBusy = true;
 			try
 			{
-				if (await ProjectManager.LoadCurrecaldaLioAsync(path))
+				if (await ProjectManager.LoadCurrentProjectAsync(path))
 				{
 					MostRecentlyUsedListViewModel.AddToMru(path);
 				}
@@ -432,7 +432,7 @@ namespace ApplicationFramework.ViewModels
 
 			try
 			{
-				await ProjectManager.NewCurrecaldaLioAsync(path, NewProjectCommandUsesTemporaryPath);
+				await ProjectManager.NewCurrentProjectAsync(path, NewProjectCommandUsesTemporaryPath);
 
 				// Temporary projects are kept out of the recent-files list.
 				if (!NewProjectCommandUsesTemporaryPath)
@@ -483,14 +483,14 @@ namespace ApplicationFramework.ViewModels
 
 		public Task<bool> Close()
 		{	
-			return CloseCurrecaldaLioAsync();
+			return CloseCurrentProjectAsync();
 		}
 
 		/// <summary>
 		/// Returns true unless the user cancelled the unsaved-changes prompt. Closing is bounded by
 		/// a 90-second TimeoutAfter.
 		/// </summary>
-		private async Task<bool> CloseCurrecaldaLioAsync()
+		private async Task<bool> CloseCurrentProjectAsync()
 		{
 			var result = false;
 			IsBusy = true;
@@ -503,7 +503,7 @@ namespace ApplicationFramework.ViewModels
 				if (doOrDont)
 				{
 					result = true;
-				    await ProjectManager.CloseCurrecaldaLioAsync().TimeoutAfter(TimeSpan.FromSeconds(90));
+				    await ProjectManager.CloseCurrentProjectAsync().TimeoutAfter(TimeSpan.FromSeconds(90));
 				}
 			}
 			finally

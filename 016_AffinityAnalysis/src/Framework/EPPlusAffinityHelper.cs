@@ -87,7 +87,7 @@ namespace AffinityAnalysis.Framework
 
             worksheet.Cells[headerRowStart, headerColStart].Value = "Project Title:";
             worksheet.Cells[headerRowStart, headerColStart].Style.Font.Bold = true;
-            worksheet.Cells[headerRowStart, headerColStart + 1].Value = pm == null ? "" : pm.CurrecaldaLio.Name;
+            worksheet.Cells[headerRowStart, headerColStart + 1].Value = pm == null ? "" : pm.CurrentProject.Name;
             // A single space in the third column. A non-empty neighbour stops a long value from
             // overflowing visually across the cells to its right. The same pattern repeats on the
             // other rows.
@@ -96,7 +96,7 @@ namespace AffinityAnalysis.Framework
 
             worksheet.Cells[headerRowStart, headerColStart].Value = "Comment:";
             worksheet.Cells[headerRowStart, headerColStart].Style.Font.Bold = true;
-            worksheet.Cells[headerRowStart, headerColStart + 1].Value = pm == null ? "" : pm.CurrecaldaLio.Comments;
+            worksheet.Cells[headerRowStart, headerColStart + 1].Value = pm == null ? "" : pm.CurrentProject.Comments;
             // Wrap text so that multi-line project comments stay inside the value cell.
             worksheet.Cells[headerRowStart, headerColStart + 1].Style.WrapText = true;
             worksheet.Cells[headerRowStart, headerColStart + 2].Value = " ";
@@ -104,7 +104,7 @@ namespace AffinityAnalysis.Framework
 
             worksheet.Cells[headerRowStart, headerColStart].Value = "Project File Path:";
             worksheet.Cells[headerRowStart, headerColStart].Style.Font.Bold = true;
-            worksheet.Cells[headerRowStart, headerColStart + 1].Value = pm == null ? "" : pm.CurrecaldaLio.Path;
+            worksheet.Cells[headerRowStart, headerColStart + 1].Value = pm == null ? "" : pm.CurrentProject.Path;
             worksheet.Cells[headerRowStart, headerColStart + 2].Value = " ";
             headerRowStart += 1;
 

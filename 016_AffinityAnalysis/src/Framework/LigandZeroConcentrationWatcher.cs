@@ -21,11 +21,11 @@ namespace AffinityAnalysis.Framework
     {
       _projectManager = projectManager;
       _dataStorages = dataStorages;
-      projectManager.CurrecaldaLioChanged += ProjectManagerOnCurrecaldaLioChanged;
+      projectManager.CurrentProjectChanged += ProjectManagerOnCurrentProjectChanged;
 
       // Data already in the open project is checked at once, because the change event only covers
       // projects opened later.
-      CheckZeroConcentrationOnProject(_projectManager.CurrecaldaLio);
+      CheckZeroConcentrationOnProject(_projectManager.CurrentProject);
 
       _dataStorageHelper = NotifyCollectionChangedHelper<IDataStorageViewModel>.CreateAndAdd(
         dataStorages, OnNewDataStorage, OnRemovedDataStorage);
@@ -48,9 +48,9 @@ namespace AffinityAnalysis.Framework
       }
     }
 
-    private void ProjectManagerOnCurrecaldaLioChanged(object sender, EventArgs eventArgs)
+    private void ProjectManagerOnCurrentProjectChanged(object sender, EventArgs eventArgs)
     {
-      CheckZeroConcentrationOnProject(_projectManager.CurrecaldaLio);
+      CheckZeroConcentrationOnProject(_projectManager.CurrentProject);
     }
 
     private void OnNewDataStorage(IDataStorageViewModel newDataStorage  )
@@ -113,7 +113,7 @@ namespace AffinityAnalysis.Framework
       // assigned, so it may still be null here.
       if (_dataStorageHelper != null)
         _dataStorageHelper.Dispose();
-      _projectManager.CurrecaldaLioChanged -= ProjectManagerOnCurrecaldaLioChanged;
+      _projectManager.CurrentProjectChanged -= ProjectManagerOnCurrentProjectChanged;
       _isDisposed = true;
     }
   }

@@ -17,7 +17,7 @@ namespace AffinityAnalysis.Framework
         {
             // Blocks the constructor until a temporary project exists, so a current project is
             // always available once construction returns.
-            NewTemporaryCurrecaldaLioAsync().Wait();
+            NewTemporaryCurrentProjectAsync().Wait();
         }
 
         protected override Task<ProjectModel> LoadProject(IDataStorageWrapper dataStorageWrapper, Project projectEntity)

@@ -204,18 +204,18 @@ namespace AffinityAnalysis.Framework
 
             // Project name and comment paragraphs are added only when they contain non-whitespace
             // text, so an unnamed project starts directly with the table.
-            if (!string.IsNullOrWhiteSpace(_context.ProjectManager.CurrecaldaLio.Name))
+            if (!string.IsNullOrWhiteSpace(_context.ProjectManager.CurrentProject.Name))
             {
-                _lastParagraph = _lastSection.AddParagraph($"{_context.ProjectManager.CurrecaldaLio.Name}");
+                _lastParagraph = _lastSection.AddParagraph($"{_context.ProjectManager.CurrentProject.Name}");
                 _lastParagraph.Format.Font.Size = new Unit(Header1FontSize);
                 _lastParagraph.Format.SpaceAfter = "1cm";
             }
 
-            if (!string.IsNullOrWhiteSpace(_context.ProjectManager.CurrecaldaLio.Comments))
+            if (!string.IsNullOrWhiteSpace(_context.ProjectManager.CurrentProject.Comments))
             {
                 _lastParagraph = _lastSection.AddParagraph("Comment: ");
                 _lastParagraph.AddLineBreak();
-                _lastParagraph.AddText(_context.ProjectManager.CurrecaldaLio.Comments);
+                _lastParagraph.AddText(_context.ProjectManager.CurrentProject.Comments);
                 _lastParagraph.Format.SpaceAfter = "1cm";
             }
             
@@ -300,14 +300,14 @@ namespace AffinityAnalysis.Framework
             // culture.
             _lastParagraph = cell.AddParagraph(DateTime.UtcNow.ToString("r"));
 
-            if (!string.IsNullOrWhiteSpace(_context.ProjectManager.CurrecaldaLio.Path))
+            if (!string.IsNullOrWhiteSpace(_context.ProjectManager.CurrentProject.Path))
             {
                 row = table.AddRow();
                 cell = row.Cells[0];
                 cell.AddParagraph("File:");
                 cell = row.Cells[1];
                 // Only the file name is printed, not the full project path.
-                cell.AddParagraph($"{Path.GetFileName(_context.ProjectManager.CurrecaldaLio.Path)}");
+                cell.AddParagraph($"{Path.GetFileName(_context.ProjectManager.CurrentProject.Path)}");
             }
             row = table.AddRow();
             cell = row.Cells[0];

@@ -108,8 +108,8 @@ namespace AffinityAnalysis.Model
                         if (currentExperiment == null)
                         {
                             string experimentName = topmostExperimentEntity?.Name ?? topMostContainer.Caption;
-                            string experimentInfo = topmostExperimentEntity != null ? string.Format("({0}, #{1:D2})", ExperimentTypeNameHelper.ExperimentTypeToString(topmostExperimentEntity.ExperimentType), topmostExperimentEntity.IndexOnParecaldaLio) : null;
-                            currentExperiment = new ExperimentModel(topMostContainer, experimentName, experimentInfo, topmostExperimentEntity?.IndexOnParecaldaLio);
+                            string experimentInfo = topmostExperimentEntity != null ? string.Format("({0}, #{1:D2})", ExperimentTypeNameHelper.ExperimentTypeToString(topmostExperimentEntity.ExperimentType), topmostExperimentEntity.IndexOnParentProject) : null;
+                            currentExperiment = new ExperimentModel(topMostContainer, experimentName, experimentInfo, topmostExperimentEntity?.IndexOnParentProject);
                             datastorageModel.Experiments.Add(currentExperiment);
                         }
                         // try appending the mst to an already created run
@@ -129,7 +129,7 @@ namespace AffinityAnalysis.Model
                                     string.Format("{0} (#{1:D2})",
                                     topmostExperimentEntity is ExpertModeEntity
                                         ? topmostAnnotation.Caption
-                                        : topmostExperimentEntity.Name, topmostExperimentEntity.IndexOnParecaldaLio);
+                                        : topmostExperimentEntity.Name, topmostExperimentEntity.IndexOnParentProject);
                             }
                             else
                             {

@@ -25,8 +25,8 @@ namespace AffinityAnalysis.ViewModel
         {
             _projectManager = projectManager;
 
-            projectManager.CurrecaldaLioChanging += (sender, args) => RegisterProject(false);
-            projectManager.CurrecaldaLioChanged  += (sender, args) => RegisterProject(true);
+            projectManager.CurrentProjectChanging += (sender, args) => RegisterProject(false);
+            projectManager.CurrentProjectChanged  += (sender, args) => RegisterProject(true);
 
             RegisterProject(true);
         }
@@ -281,29 +281,29 @@ namespace AffinityAnalysis.ViewModel
         /// </summary>
         private void RegisterProject(bool register)
         {
-            if ( _projectManager.CurrecaldaLio == null )
+            if ( _projectManager.CurrentProject == null )
                 return;
 
             if (register)
             {
-                Hierarchy = new AnalysisHierarchy(_projectManager.CurrecaldaLio);
+                Hierarchy = new AnalysisHierarchy(_projectManager.CurrentProject);
 
                 // A selection restored from the project sets the context through SelectedItem.
                 // Otherwise the first analysis, or none for an empty project, becomes the context.
-                if ( _projectManager.CurrecaldaLio.SelectedModel != null )
+                if ( _projectManager.CurrentProject.SelectedModel != null )
                 {
-                    SelectedItem = _projectManager.CurrecaldaLio.SelectedModel;
+                    SelectedItem = _projectManager.CurrentProject.SelectedModel;
                 }
                 else
                 {
-                    SetContext( _projectManager.CurrecaldaLio.Analyses.FirstOrDefault() );
+                    SetContext( _projectManager.CurrentProject.Analyses.FirstOrDefault() );
                 }
                 
-                _projectManager.CurrecaldaLio.SelectedModelChanged += CurrecaldaLioOnSelectedModelChanged;
+                _projectManager.CurrentProject.SelectedModelChanged += CurrentProjectOnSelectedModelChanged;
             }
             else
             {
-                _projectManager.CurrecaldaLio.SelectedModelChanged -= CurrecaldaLioOnSelectedModelChanged;
+                _projectManager.CurrentProject.SelectedModelChanged -= CurrentProjectOnSelectedModelChanged;
                 // The context is cleared before the hierarchy is disposed, so listeners to the
                 // context change still see a working hierarchy.
                 ClearCurrentContext();
@@ -311,9 +311,9 @@ namespace AffinityAnalysis.ViewModel
             }
         }
 
-        private void CurrecaldaLioOnSelectedModelChanged( object sender, EventArgs eventArgs )
+        private void CurrentProjectOnSelectedModelChanged( object sender, EventArgs eventArgs )
         {
-            SelectedItem = _projectManager.CurrecaldaLio.SelectedModel;
+            SelectedItem = _projectManager.CurrentProject.SelectedModel;
         }
 
         /// <summary>
@@ -322,8 +322,8 @@ namespace AffinityAnalysis.ViewModel
         /// </summary>
         private void UpdateDataModelSelection()
         {
-            if ( _projectManager.CurrecaldaLio != null )
-                _projectManager.CurrecaldaLio.SelectedModel = SelectedItem;
+            if ( _projectManager.CurrentProject != null )
+                _projectManager.CurrentProject.SelectedModel = SelectedItem;
         }
 
         /// <summary>

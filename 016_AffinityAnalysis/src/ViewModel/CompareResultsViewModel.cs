@@ -114,10 +114,10 @@ namespace AffinityAnalysis.ViewModel
             Context.SelectedItemChanged += ProjectTreeOnSelectedItemChanged;
 
             MergeSets.CollectionChanged += (sender, args) => UpdateFitParameters();
-            projectManager.CurrecaldaLioChanging += (sender, args) => RegisterProject(ProjectManager.CurrecaldaLio, false);
-            projectManager.CurrecaldaLioChanged += (sender, args) => RegisterProject(ProjectManager.CurrecaldaLio, true);
+            projectManager.CurrentProjectChanging += (sender, args) => RegisterProject(ProjectManager.CurrentProject, false);
+            projectManager.CurrentProjectChanged += (sender, args) => RegisterProject(ProjectManager.CurrentProject, true);
 
-            RegisterProject(ProjectManager.CurrecaldaLio, true);
+            RegisterProject(ProjectManager.CurrentProject, true);
             RegisterCurrentAnalysis(true);
         }
 
@@ -211,21 +211,21 @@ namespace AffinityAnalysis.ViewModel
 
         private void RegisterProject(ProjectModel project, bool register)
         {
-            // Both register and unregister act on ProjectManager.CurrecaldaLio rather than on the
+            // Both register and unregister act on ProjectManager.CurrentProject rather than on the
             // parameter. This works because the changing and changed events fire while the old and
             // new project are current, respectively.
             if (project == null) return;
 
             if (register)
             {
-                ProjectManager.CurrecaldaLio.Analyses.ForEach(OnNewAnalysis);
+                ProjectManager.CurrentProject.Analyses.ForEach(OnNewAnalysis);
                 // The helper also reacts to analyses added later, so each analysis's merge set
                 // list is watched for the tree-visibility flags.
-                _analysisHelper = NotifyCollectionChangedHelper<AnalysisModel>.Create(ProjectManager.CurrecaldaLio.Analyses, OnNewAnalysis, OnRemovedAnalysis);                
+                _analysisHelper = NotifyCollectionChangedHelper<AnalysisModel>.Create(ProjectManager.CurrentProject.Analyses, OnNewAnalysis, OnRemovedAnalysis);                
             }
             else
             {
-                ProjectManager.CurrecaldaLio.Analyses.ForEach(OnRemovedAnalysis);
+                ProjectManager.CurrentProject.Analyses.ForEach(OnRemovedAnalysis);
             }
         }
 
@@ -249,14 +249,14 @@ namespace AffinityAnalysis.ViewModel
         {
             // Both this flag and IsDefaultProject read the current project without a null check,
             // so they require a loaded project.
-            get { return ProjectManager.CurrecaldaLio.Analyses.Count > 0 && !IsDefaultProject; }
+            get { return ProjectManager.CurrentProject.Analyses.Count > 0 && !IsDefaultProject; }
         }
 
         public bool IsDefaultProject
         {
             // A "default" project is one with a single analysis that has no merge sets. The
             // analysis tree is hidden in that case.
-            get { return ProjectManager.CurrecaldaLio.Analyses.Count == 1 && ProjectManager.CurrecaldaLio.Analyses[0].MergeSets.Count == 0; }
+            get { return ProjectManager.CurrentProject.Analyses.Count == 1 && ProjectManager.CurrentProject.Analyses[0].MergeSets.Count == 0; }
         }
 
         public bool CurrentAnalysisHasRuns
@@ -731,9 +731,9 @@ namespace AffinityAnalysis.ViewModel
 
         private void ExportCurrentRawData()
         {
-            if (ProjectManager.CurrecaldaLio == null) return;
+            if (ProjectManager.CurrentProject == null) return;
 
-            string defaultName = ProjectManager.CurrecaldaLio.GetDefaultNameForProjectRelatedFiles(CurrentAnalysis, "CompareResultsRawData");
+            string defaultName = ProjectManager.CurrentProject.GetDefaultNameForProjectRelatedFiles(CurrentAnalysis, "CompareResultsRawData");
             string filename = _ioService.SaveFileDialog(defaultName, "Excel Spreadsheet (*.xlsx)|*.xlsx|csv files (*.csv)|*.csv");
 
             if (string.IsNullOrEmpty(filename)) return;
@@ -1268,9 +1268,9 @@ namespace AffinityAnalysis.ViewModel
             if (FitEquation == null)
                 throw new InvalidOperationException("Cannot Export if no Fit Equation selected");
 
-            if (ProjectManager.CurrecaldaLio == null) return;
+            if (ProjectManager.CurrentProject == null) return;
 
-            string defaultName = ProjectManager.CurrecaldaLio.GetDefaultNameForProjectRelatedFiles(CurrentAnalysis, "CompareResultsGridAndCharts");
+            string defaultName = ProjectManager.CurrentProject.GetDefaultNameForProjectRelatedFiles(CurrentAnalysis, "CompareResultsGridAndCharts");
             string filename = _ioService.SaveFileDialog(defaultName, "Excel Spreadsheet (*.xlsx)|*.xlsx|csv files (*.csv)|*.csv");
 
             if (string.IsNullOrEmpty(filename)) return;

@@ -60,8 +60,8 @@ namespace AffinityAnalysis.ViewModel
 
       // Analyses-changed handlers are moved from the old project to the new one.
       // RegisterProject(true) is also run once at start-up for a project that is already open.
-      ProjectManager.CurrecaldaLioChanging += (sender, args) => RegisterProject(false);
-      ProjectManager.CurrecaldaLioChanged += (sender, args) => RegisterProject(true);
+      ProjectManager.CurrentProjectChanging += (sender, args) => RegisterProject(false);
+      ProjectManager.CurrentProjectChanged += (sender, args) => RegisterProject(true);
       RegisterProject(true);
 
       ThumbnailDisplayType = ThumbnailDisplayType.MSTTrace;
@@ -81,17 +81,17 @@ namespace AffinityAnalysis.ViewModel
     /// </summary>
     private void RegisterProject(bool register)
     {
-      if (ProjectManager.CurrecaldaLio == null)
+      if (ProjectManager.CurrentProject == null)
       {
         return;
       }
       if (register)
       {
-        ProjectManager.CurrecaldaLio.Analyses.CollectionChanged += AnalysesOnCollectionChanged;
+        ProjectManager.CurrentProject.Analyses.CollectionChanged += AnalysesOnCollectionChanged;
       }
       else
       {
-        ProjectManager.CurrecaldaLio.Analyses.CollectionChanged -= AnalysesOnCollectionChanged;
+        ProjectManager.CurrentProject.Analyses.CollectionChanged -= AnalysesOnCollectionChanged;
       }
       NotifyAnalysisRelatedUI();
     }
@@ -108,15 +108,15 @@ namespace AffinityAnalysis.ViewModel
     /// <summary>
     /// These assume a project is always loaded; with none they throw.
     /// </summary>
-    public bool ShowAnalysisTree { get { return ProjectManager.CurrecaldaLio.Analyses.Count > 0; } }
-    public bool ShowNewAnalysisPane { get { return HasDataToShow && ProjectManager.CurrecaldaLio.Analyses.Count == 0; } }
+    public bool ShowAnalysisTree { get { return ProjectManager.CurrentProject.Analyses.Count > 0; } }
+    public bool ShowNewAnalysisPane { get { return HasDataToShow && ProjectManager.CurrentProject.Analyses.Count == 0; } }
     public bool IsDefaultProject
     {
       get
       {
         // True only for a project with exactly one analysis and no merge sets in it.
-        return ProjectManager.CurrecaldaLio.Analyses.Count == 1
-               && ProjectManager.CurrecaldaLio.Analyses.Any(analysis => analysis.MergeSets.Count == 0);
+        return ProjectManager.CurrentProject.Analyses.Count == 1
+               && ProjectManager.CurrentProject.Analyses.Any(analysis => analysis.MergeSets.Count == 0);
       }
     }
 
@@ -485,7 +485,7 @@ namespace AffinityAnalysis.ViewModel
 
       using (UndoManager.Instance.StartGroupCommand("Create New Analysis"))
       {
-        CollectionChangeUndoableCommand<AnalysisModel>.ExecuteAddToCollectionCommand(ProjectManager.CurrecaldaLio.Analyses,
+        CollectionChangeUndoableCommand<AnalysisModel>.ExecuteAddToCollectionCommand(ProjectManager.CurrentProject.Analyses,
                                                                                newModel, makesDirty: true);
         var changeApplicationSelection = new ChangeApplicationSelectionCommand(Context, newModel);
         UndoManager.Instance.AddCommandAndExecute(changeApplicationSelection);
@@ -527,7 +527,7 @@ namespace AffinityAnalysis.ViewModel
         {
           var analysisToRemove = Context.SelectedAnalysis;
           var analysisToSelectAfterwards =
-            ProjectManager.CurrecaldaLio.Analyses
+            ProjectManager.CurrentProject.Analyses
               .Except(new[] {analysisToRemove})
               .FirstOrDefault();
           // The selection moves to another analysis, or to null when this was the last one, before
@@ -535,7 +535,7 @@ namespace AffinityAnalysis.ViewModel
           // project. Both steps sit in one undo group and are undone together.
           IUndoableCommand changeApplicationSelection = new ChangeApplicationSelectionCommand(Context, analysisToSelectAfterwards);
           UndoManager.Instance.AddCommandAndExecute(changeApplicationSelection);
-          CollectionChangeUndoableCommand<AnalysisModel>.ExecuteRemoveFromCollectionCommand(ProjectManager.CurrecaldaLio.Analyses,
+          CollectionChangeUndoableCommand<AnalysisModel>.ExecuteRemoveFromCollectionCommand(ProjectManager.CurrentProject.Analyses,
                                                                                              analysisToRemove, makesDirty : true);
         }
         else if (Context.SelectedMergeSet != null)
@@ -627,7 +627,7 @@ namespace AffinityAnalysis.ViewModel
       {
         // All() on an empty collection is true, so with no analyses any dragged run counts as
         // having no compatible analysis.
-        IsDraggingRunWithNoCompatibleAnalysis = ProjectManager.CurrecaldaLio.Analyses.All(analysis => !analysis.CanAppendRun(draggedRun));
+        IsDraggingRunWithNoCompatibleAnalysis = ProjectManager.CurrentProject.Analyses.All(analysis => !analysis.CanAppendRun(draggedRun));
       }
     }
 

@@ -106,11 +106,11 @@ namespace AffinityAnalysis.ViewModel
             // The selected-point series is added first, so it stays at index 0 until outlier
             // series are inserted in front of it.
             DoseResponseChartSeries.Add(new DoseResponseFit.SelectedDoseResponsePointViewModel(Context));
-            projectManager.CurrecaldaLioChanging += (sender, args) => RegisterProject(ProjectManager.CurrecaldaLio, false);
-            projectManager.CurrecaldaLioChanged += (sender, args) => RegisterProject(ProjectManager.CurrecaldaLio, true);
+            projectManager.CurrentProjectChanging += (sender, args) => RegisterProject(ProjectManager.CurrentProject, false);
+            projectManager.CurrentProjectChanged += (sender, args) => RegisterProject(ProjectManager.CurrentProject, true);
             // Registers the project that is already open, because the change events only fire for
             // later projects.
-            RegisterProject(ProjectManager.CurrecaldaLio, true);
+            RegisterProject(ProjectManager.CurrentProject, true);
 
             MSTSuspenderRequester = new SciChartHelpers.AwaitableSciChartSurfaceSuspenderRequester();
             DoseResponseSuspenderRequester = new SciChartHelpers.AwaitableSciChartSurfaceSuspenderRequester();
@@ -247,8 +247,8 @@ namespace AffinityAnalysis.ViewModel
         }
 
         /// <summary>
-        /// Called with the old project on CurrecaldaLioChanging and with the new one on
-        /// CurrecaldaLioChanged. Both branches read ProjectManager.CurrecaldaLio, so the call
+        /// Called with the old project on CurrentProjectChanging and with the new one on
+        /// CurrentProjectChanged. Both branches read ProjectManager.CurrentProject, so the call
         /// must happen while that property still refers to the same project.
         /// </summary>
         private void RegisterProject(LanveRo.Model.ProjectModel project, bool register)
@@ -261,15 +261,15 @@ namespace AffinityAnalysis.ViewModel
             if (register)
             {
                 project.Analyses.CollectionChanged += OnMergeSetsChanged;
-                ProjectManager.CurrecaldaLio.Analyses.ForEach(OnNewAnalysis);
+                ProjectManager.CurrentProject.Analyses.ForEach(OnNewAnalysis);
                 // This helper is recreated on every register call and is never disposed on
                 // unregister.
-                _analysisHelper = BrinoZo.NotifyCollectionChangedHelper<LanveRo.Model.AnalysisModel>.Create(ProjectManager.CurrecaldaLio.Analyses, OnNewAnalysis, OnRemovedAnalysis);
+                _analysisHelper = BrinoZo.NotifyCollectionChangedHelper<LanveRo.Model.AnalysisModel>.Create(ProjectManager.CurrentProject.Analyses, OnNewAnalysis, OnRemovedAnalysis);
             }
             else
             {
                 project.Analyses.CollectionChanged -= OnMergeSetsChanged;
-                ProjectManager.CurrecaldaLio.Analyses.ForEach(OnRemovedAnalysis);
+                ProjectManager.CurrentProject.Analyses.ForEach(OnRemovedAnalysis);
             }
 
             OnMergeSetsChanged(null, null);
@@ -300,8 +300,8 @@ namespace AffinityAnalysis.ViewModel
         /// True when merge sets are loaded, or when the project has several analyses, or when it
         /// has a single analysis that contains merge sets.
         /// </summary>
-        public bool IsDisplayContent => IsAnalysesLoaded || ProjectManager.CurrecaldaLio.Analyses.Count > 0 &&
-        (ProjectManager.CurrecaldaLio.Analyses.Count != 1 || ProjectManager.CurrecaldaLio.Analyses.Any(analysis => analysis.MergeSets.Count != 0));
+        public bool IsDisplayContent => IsAnalysesLoaded || ProjectManager.CurrentProject.Analyses.Count > 0 &&
+        (ProjectManager.CurrentProject.Analyses.Count != 1 || ProjectManager.CurrentProject.Analyses.Any(analysis => analysis.MergeSets.Count != 0));
 
         public bool IsDisplayLoadingMSTCurves => IsLoadingMSTCurves && IsAnalysesLoaded;
 
@@ -898,12 +898,12 @@ namespace AffinityAnalysis.ViewModel
 
         private void ExportCurrentTraceRawData(bool isNormalized)
         {
-            if (ProjectManager.CurrecaldaLio == null)
+            if (ProjectManager.CurrentProject == null)
             {
                 return;
             }
 
-            var defaultName = ProjectManager.CurrecaldaLio.GetDefaultNameForProjectRelatedFiles(CurrentAnalysis, "MSTTraceRawData");
+            var defaultName = ProjectManager.CurrentProject.GetDefaultNameForProjectRelatedFiles(CurrentAnalysis, "MSTTraceRawData");
             var path = _ioService.SaveFileDialog(defaultName, "Excel Spreadsheet (*.xlsx)|*.xlsx|csv files (*.csv)|*.csv");
             if (string.IsNullOrEmpty(path))
             {
@@ -1159,9 +1159,9 @@ namespace AffinityAnalysis.ViewModel
             columnNamesExport.Add("ExportedOn:");
             columnExportData.Add(DateTime.UtcNow.ToString("R"));
             columnNamesExport.Add("ProjectName:");
-            columnExportData.Add(Context.ProjectManager.CurrecaldaLio.Name);
+            columnExportData.Add(Context.ProjectManager.CurrentProject.Name);
             columnNamesExport.Add("Project-File Path:");
-            columnExportData.Add(Context.ProjectManager.CurrecaldaLio.Path);
+            columnExportData.Add(Context.ProjectManager.CurrentProject.Path);
             columnNamesExport.Add("AnalysisSet:");
             columnExportData.Add(Context.CurrentAnalysis.Caption);
             columnNamesExport.Add("");
@@ -1255,12 +1255,12 @@ namespace AffinityAnalysis.ViewModel
 
         private void ExportCurrentDoseResponseRawDataFlat()
         {
-            if (ProjectManager.CurrecaldaLio == null)
+            if (ProjectManager.CurrentProject == null)
             {
                 return;
             }
 
-            var defaultName = ProjectManager.CurrecaldaLio.GetDefaultNameForProjectRelatedFiles(CurrentAnalysis, "DoseResponseRawDataFlat");
+            var defaultName = ProjectManager.CurrentProject.GetDefaultNameForProjectRelatedFiles(CurrentAnalysis, "DoseResponseRawDataFlat");
             var path = _ioService.SaveFileDialog(defaultName, "Excel Spreadsheet (*.xlsx)|*.xlsx");
             if (string.IsNullOrEmpty(path))
             {
@@ -1350,7 +1350,7 @@ namespace AffinityAnalysis.ViewModel
                                         // mapped to NaN, and NaN is written as an empty Fnorm
                                         // cell.
                                         var response = doseResponsePoint.MstModel == null ? Double.NaN : doseResponsePoint.Response;
-                                        columnProject.AddCell(ProjectManager.CurrecaldaLio.Name);
+                                        columnProject.AddCell(ProjectManager.CurrentProject.Name);
                                         columnAnalysisSet.AddCell(Context.CurrentAnalysis.Caption);
 
                                         switch (Context.CurrentAnalysis.AnalysisSetMode)
@@ -1455,12 +1455,12 @@ namespace AffinityAnalysis.ViewModel
 
         private void ExportCurrentDoseResponseRawDataGrouped()
         {
-            if (ProjectManager.CurrecaldaLio == null)
+            if (ProjectManager.CurrentProject == null)
             {
                 return;
             }
 
-            var defaultName = ProjectManager.CurrecaldaLio.GetDefaultNameForProjectRelatedFiles(CurrentAnalysis, "DoseResponseRawDataGrouped");
+            var defaultName = ProjectManager.CurrentProject.GetDefaultNameForProjectRelatedFiles(CurrentAnalysis, "DoseResponseRawDataGrouped");
             var path = _ioService.SaveFileDialog(defaultName, "Excel Spreadsheet (*.xlsx)|*.xlsx|csv files (*.csv)|*.csv");
             if (string.IsNullOrEmpty(path))
             {
@@ -2200,9 +2200,9 @@ $"{ecMinAddress} + (({ecAddress} - {ecMinAddress}) * (1 / (1 + (POWER({hillAddre
             columnNamesExport.Add("ExportedOn:");
             columnExportData.Add(DateTime.UtcNow.ToString("R"));
             columnNamesExport.Add("ProjectName:");
-            columnExportData.Add(ProjectManager.CurrecaldaLio.Name);
+            columnExportData.Add(ProjectManager.CurrentProject.Name);
             columnNamesExport.Add("Project-File Path:");
-            columnExportData.Add(ProjectManager.CurrecaldaLio.Path);
+            columnExportData.Add(ProjectManager.CurrentProject.Path);
             columnNamesExport.Add("AnalysisSet:");
             columnExportData.Add(CurrentAnalysis.Caption);
 

@@ -71,7 +71,7 @@ namespace AffinityAnalysis.ViewModel
 
             // Subscribes to the project that is already current; the changing and changed
             // overrides only cover later switches.
-            RegisterCurrecaldaLio(true);
+            RegisterCurrentProject(true);
         }
 
         #endregion
@@ -151,7 +151,7 @@ namespace AffinityAnalysis.ViewModel
         {
             // True only when no data storage is loaded and there is no project or the project has
             // no analyses. Loading data alone makes it false.
-            get { return ! _hasDataStoragesLoadedProperty.Value && (CurrecaldaLio == null || CurrecaldaLio.Analyses.Count == 0); }
+            get { return ! _hasDataStoragesLoadedProperty.Value && (CurrentProject == null || CurrentProject.Analyses.Count == 0); }
         }
 
         public IProjectDataSelectionMediator ProjectDataSelectionMediator { get; private set; }
@@ -175,7 +175,7 @@ namespace AffinityAnalysis.ViewModel
             get
             {
                 IEnumerable<string> origins =
-                    CurrecaldaLio.Analyses.
+                    CurrentProject.Analyses.
                             SelectMany(a => a.MergeSets).
                             SelectMany(m => m.Runs).
                             Select(r => r.RawDataOrigin).
@@ -199,16 +199,16 @@ namespace AffinityAnalysis.ViewModel
         /// Unsubscribes from the old project before it is replaced; without this, the old analyses
         /// collection would keep raising the flag for this view model.
         /// </summary>
-        protected override void ProjectManagerOnCurrecaldaLioChanging(object sender, EventArgs eventArgs)
+        protected override void ProjectManagerOnCurrentProjectChanging(object sender, EventArgs eventArgs)
         {
-            base.ProjectManagerOnCurrecaldaLioChanging(sender, eventArgs);
-            RegisterCurrecaldaLio(false);
+            base.ProjectManagerOnCurrentProjectChanging(sender, eventArgs);
+            RegisterCurrentProject(false);
         }
 
-        protected override void ProjectManagerOnCurrecaldaLioChanged(object sender, EventArgs eventArgs)
+        protected override void ProjectManagerOnCurrentProjectChanged(object sender, EventArgs eventArgs)
         {
-            base.ProjectManagerOnCurrecaldaLioChanged(sender, eventArgs);
-            RegisterCurrecaldaLio(true);
+            base.ProjectManagerOnCurrentProjectChanged(sender, eventArgs);
+            RegisterCurrentProject(true);
         }
 
         #endregion
@@ -218,17 +218,17 @@ namespace AffinityAnalysis.ViewModel
         /// <summary>
         /// The flag is raised even when there is no project, since a null project counts as empty.
         /// </summary>
-        private void RegisterCurrecaldaLio(bool register)
+        private void RegisterCurrentProject(bool register)
         {
-            if (CurrecaldaLio != null)
+            if (CurrentProject != null)
             {
                 if (register)
                 {
-                    CurrecaldaLio.Analyses.CollectionChanged += AnalysesOnCollectionChanged;
+                    CurrentProject.Analyses.CollectionChanged += AnalysesOnCollectionChanged;
                 }
                 else
                 {
-                    CurrecaldaLio.Analyses.CollectionChanged -= AnalysesOnCollectionChanged;
+                    CurrentProject.Analyses.CollectionChanged -= AnalysesOnCollectionChanged;
                 }
             }
             RaisePropertyChanged(() => IsOnEmptyAnalysisAndNoLoadedDataStorages);

@@ -149,14 +149,14 @@ namespace AffinityAnalysis.ViewModel
         {
             get
             {
-                if (_projectManager.CurrecaldaLio == null)
+                if (_projectManager.CurrentProject == null)
                     return string.Empty;
-                string fileName = _projectManager.CurrecaldaLio.Name;
+                string fileName = _projectManager.CurrentProject.Name;
                 if (string.IsNullOrEmpty(fileName))
                 {
                     // An unnamed project falls back to its file name without extension, e.g.
                     // "C:\p\Run7.x" -> "Run7".
-                    fileName = Path.GetFileNameWithoutExtension(_projectManager.CurrecaldaLio.Path);
+                    fileName = Path.GetFileNameWithoutExtension(_projectManager.CurrentProject.Path);
                     if (fileName == null)
                         fileName = string.Empty;
                 }
@@ -242,8 +242,8 @@ namespace AffinityAnalysis.ViewModel
             ErrorListViewModel = new ErrorListViewModel(GlobalFactory.Instance.Resolve<ErrorManager>());
 
             _projectManager = new ProjectManager();
-            _projectManager.CurrecaldaLioChanging += (sender, args) => RegisterCurrecaldaLio(false);
-            _projectManager.CurrecaldaLioChanged += (sender, args) => RegisterCurrecaldaLio(true);
+            _projectManager.CurrentProjectChanging += (sender, args) => RegisterCurrentProject(false);
+            _projectManager.CurrentProjectChanged += (sender, args) => RegisterCurrentProject(true);
 		    TaskPostponerContext = new TaskPostponerContext();
 		    var runDraggingCoordinator = new RunDraggingCoordinator();
 
@@ -282,7 +282,7 @@ namespace AffinityAnalysis.ViewModel
             new LigandZeroConcentrationWatcher(_projectManager, DataSelectionViewModel.DataStorages);
 
             _zoomExtentManager = new ZoomExtentManager(Context, TaskPostponerContext.CreateChild());
-            RegisterCurrecaldaLio(true);
+            RegisterCurrentProject(true);
             RegisterAnalysis(true);
 
             // Not awaited, so the files passed as arguments below start loading while the project
@@ -311,25 +311,25 @@ namespace AffinityAnalysis.ViewModel
             }
         }
 
-        private void RegisterCurrecaldaLio(bool register)
+        private void RegisterCurrentProject(bool register)
         {
-            if (_projectManager.CurrecaldaLio == null)
+            if (_projectManager.CurrentProject == null)
                 return;
 
             if (register)
             {
-                _projectManager.CurrecaldaLio.NameChanged += CurrecaldaLioPropertyChanged;
-                _projectManager.CurrecaldaLio.PathChanged += CurrecaldaLioPropertyChanged;
+                _projectManager.CurrentProject.NameChanged += CurrentProjectPropertyChanged;
+                _projectManager.CurrentProject.PathChanged += CurrentProjectPropertyChanged;
             }
             else
             {
-                _projectManager.CurrecaldaLio.NameChanged -= CurrecaldaLioPropertyChanged;
-                _projectManager.CurrecaldaLio.PathChanged -= CurrecaldaLioPropertyChanged;
+                _projectManager.CurrentProject.NameChanged -= CurrentProjectPropertyChanged;
+                _projectManager.CurrentProject.PathChanged -= CurrentProjectPropertyChanged;
             }
             RaisePropertyChanged(() => Title);
         }
 
-        private void CurrecaldaLioPropertyChanged(object sender, EventArgs eventArgs)
+        private void CurrentProjectPropertyChanged(object sender, EventArgs eventArgs)
         {
             RaisePropertyChanged(() => Title);
         }
@@ -364,11 +364,11 @@ namespace AffinityAnalysis.ViewModel
         /// </summary>
         private async void GenerateReport()
         {
-            if (_projectManager.CurrecaldaLio == null)
+            if (_projectManager.CurrentProject == null)
                 return;
 
             // Open pdf save file dialog
-            string initalPdfFileName = _projectManager.CurrecaldaLio.GetDefaultNameForProjectRelatedFiles(CurrentAnalysis,
+            string initalPdfFileName = _projectManager.CurrentProject.GetDefaultNameForProjectRelatedFiles(CurrentAnalysis,
                 "FullReport");
             string fullFileName = GlobalFactory.Instance.Resolve<IIOService>().SaveFileDialog(
                 initalPdfFileName, "PDF (*.pdf)|*.pdf");

@@ -97,8 +97,8 @@ namespace AffinityAnalysis.ViewModel
 				{
 					GlobalFactory.InitializeFactoryForApplication();
 					var projectManager = new ProjectManager();
-					projectManager.CurrecaldaLio.Name = "Super projet magique";
-					projectManager.CurrecaldaLio.Comments = "Rien à dire";
+					projectManager.CurrentProject.Name = "Super projet magique";
+					projectManager.CurrentProject.Comments = "Rien à dire";
 
 					var runDragginCoordinator = new RunDraggingCoordinator();
 					var projectTreeViewModel = new ProjectTreeViewModel(projectManager, runDragginCoordinator);
@@ -126,8 +126,8 @@ namespace AffinityAnalysis.ViewModel
 				{
 					GlobalFactory.InitializeFactoryForApplication();
 					var projectManager = new ProjectManager();
-					projectManager.CurrecaldaLio.Name = "Super projet magique";
-					projectManager.CurrecaldaLio.Comments = "Rien à dire";
+					projectManager.CurrentProject.Name = "Super projet magique";
+					projectManager.CurrentProject.Comments = "Rien à dire";
 
 					var runDragginCoordinator = new RunDraggingCoordinator();
 					var projectTreeViewModel = new ProjectTreeViewModel(projectManager, runDragginCoordinator);

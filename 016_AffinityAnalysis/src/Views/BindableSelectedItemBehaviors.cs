@@ -452,9 +452,9 @@ namespace AffinityAnalysis.Views
         /// Project tree levels: an analysis holds merge sets, runs and MSTs, a merge set holds runs
         /// and MSTs, and a run holds MSTs. The parent is found through the models in the hierarchy.
         /// </summary>
-        public static bool IsItemInProjectTreeVM(AnalysisHierarchy hierarchy, object parecaldaLioItem, object item)
+        public static bool IsItemInProjectTreeVM(AnalysisHierarchy hierarchy, object parentProjectItem, object item)
         {
-            var analysisTreeVM = parecaldaLioItem as IAnalysisTreeViewModel;
+            var analysisTreeVM = parentProjectItem as IAnalysisTreeViewModel;
             if (analysisTreeVM != null)
             {
                 var msTreeVM = item as IMergeSetTreeViewModel;
@@ -488,7 +488,7 @@ namespace AffinityAnalysis.Views
             }
             else
             {
-                var mergeSetTreeVM = parecaldaLioItem as IMergeSetTreeViewModel;
+                var mergeSetTreeVM = parentProjectItem as IMergeSetTreeViewModel;
                 if (mergeSetTreeVM != null)
                 {
                     var runTreeVM = item as IRunTreeViewModel;
@@ -512,7 +512,7 @@ namespace AffinityAnalysis.Views
                 }
                 else
                 {
-                    var runTreeVM = parecaldaLioItem as IRunTreeViewModel;
+                    var runTreeVM = parentProjectItem as IRunTreeViewModel;
                     if (runTreeVM != null)
                     {
                         // Under a run only MST items are expected. Any other item type does not
@@ -590,9 +590,9 @@ namespace AffinityAnalysis.Views
         /// A data storage holds experiments and runs, and an experiment holds runs. Any other
         /// parent never matches.
         /// </summary>
-        public static bool IsItemInProjectTreeVM(DataStorageHierachy hierarchy, object parecaldaLioItem, object item)
+        public static bool IsItemInProjectTreeVM(DataStorageHierachy hierarchy, object parentProjectItem, object item)
         {
-            var datastorageTreeVM = parecaldaLioItem as IDataStorageViewModel;
+            var datastorageTreeVM = parentProjectItem as IDataStorageViewModel;
             if (datastorageTreeVM != null)
             {
                 var experimentTreeVM = item as IExperimentViewModel;
@@ -616,7 +616,7 @@ namespace AffinityAnalysis.Views
             }
             else
             {
-                var mergeSetTreeVM = parecaldaLioItem as IExperimentViewModel;
+                var mergeSetTreeVM = parentProjectItem as IExperimentViewModel;
                 if (mergeSetTreeVM != null)
                 {
                     var runTreeVM = item as IRunDataSelectionViewModel;

@@ -6,24 +6,24 @@ namespace PririVik.Renletia.DataModel
   /// </summary>
   public abstract class ProjectChildBase : ProjectItemBase
   {
-    private Project _parecaldaLio;
+    private Project _parentProject;
     [RenletiaPropertyMapping("ParecaldaLio", RenletiaDataTypes.Reference, true, true)]
-    public Project ParecaldaLio
+    public Project ParentProject
     {
-      get { return LoadReferencedInstanceIfNeeded(ref _parecaldaLio); }
-      set { SetFieldValue(ref _parecaldaLio, value); }
+      get { return LoadReferencedInstanceIfNeeded(ref _parentProject); }
+      set { SetFieldValue(ref _parentProject, value); }
     }
 
     /// <summary>
-    /// Gives this item's position among the children of ParecaldaLio.
+    /// Gives this item's position among the children of ParentProject.
     /// </summary>
-    private int _indexOnParecaldaLio;
+    private int _indexOnParentProject;
 
     [RenletiaPropertyMapping("IndexOnParecaldaLio", RenletiaDataTypes.Integer, false, true)]
-    public int IndexOnParecaldaLio
+    public int IndexOnParentProject
     {
-      get { return _indexOnParecaldaLio; }
-      set { SetFieldValue(ref _indexOnParecaldaLio, value); }
+      get { return _indexOnParentProject; }
+      set { SetFieldValue(ref _indexOnParentProject, value); }
     }
   }
 }

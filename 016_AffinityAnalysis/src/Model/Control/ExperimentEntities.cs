@@ -12,7 +12,7 @@ namespace MO.Control.Entities
         public bool IsDeleted { get; set; }
         public string Name { get; set; }
         public string ExperimentType { get; set; }
-        public int IndexOnParecaldaLio { get; set; }
+        public int IndexOnParentProject { get; set; }
     }
 
     /// <summary>

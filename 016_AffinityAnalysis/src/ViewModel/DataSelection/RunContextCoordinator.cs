@@ -26,7 +26,7 @@ namespace AffinityAnalysis.ViewModel.DataSelection
 
         /// <summary>
         /// The <see cref="ProjectManager{TProject}"/> gives us access to
-        /// the current <see cref="ProjectModel"/> via the <see cref="ProjectManager{TProject}.CurrecaldaLio"/>.
+        /// the current <see cref="ProjectModel"/> via the <see cref="ProjectManager{TProject}.CurrentProject"/>.
         /// </summary>
         private readonly ProjectManager<ProjectModel> _projectManager;
 
@@ -98,9 +98,9 @@ namespace AffinityAnalysis.ViewModel.DataSelection
         /// </summary>
         public ObservableCollection<AnalysisModel> Analyses
 		{
-			// Throws if the project manager has no current project, since CurrecaldaLio is
+			// Throws if the project manager has no current project, since CurrentProject is
 			// dereferenced with no null check.
-			get { return _projectManager.CurrecaldaLio.Analyses; }
+			get { return _projectManager.CurrentProject.Analyses; }
 		}
 
         /// <summary>

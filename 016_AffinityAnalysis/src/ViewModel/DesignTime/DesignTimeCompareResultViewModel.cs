@@ -60,9 +60,9 @@ namespace AffinityAnalysis.ViewModel.DesignTime
 
         private void UpdateSelectedAnalysis()
         {
-            if (ProjectManager.CurrecaldaLio.Analyses.Count > 0)
+            if (ProjectManager.CurrentProject.Analyses.Count > 0)
             {
-                var analysis = ProjectManager.CurrecaldaLio.Analyses[0];
+                var analysis = ProjectManager.CurrentProject.Analyses[0];
                 Context.SelectedItem = analysis;
             }
         }
@@ -72,9 +72,9 @@ namespace AffinityAnalysis.ViewModel.DesignTime
         /// </summary>
         private void UpdateFit()
         {
-            if (ProjectManager.CurrecaldaLio.Analyses.Count > 0)
+            if (ProjectManager.CurrentProject.Analyses.Count > 0)
             {
-                var analysis = ProjectManager.CurrecaldaLio.Analyses[0];
+                var analysis = ProjectManager.CurrentProject.Analyses[0];
                 analysis.UseKdFitEquation = EnableKDFit;
             }
         }
@@ -98,13 +98,13 @@ namespace AffinityAnalysis.ViewModel.DesignTime
                     // has been removed.
                     if (AppendFakeAnalyses)
                     {
-                        ProjectManager.CurrecaldaLio.Analyses.Add(_mstAnalysis);
+                        ProjectManager.CurrentProject.Analyses.Add(_mstAnalysis);
                     }
                     else
                     {
                         Context.SelectedItem = null;
                         Context.ClearCurrentContext();
-                        ProjectManager.CurrecaldaLio.Analyses.Clear();
+                        ProjectManager.CurrentProject.Analyses.Clear();
                     }
                     OnUseWithDefaultAnalysesChanged();
                     UpdateSelectedAnalysis();
@@ -170,7 +170,7 @@ namespace AffinityAnalysis.ViewModel.DesignTime
         /// </summary>
         public async Task FinishAsync()
         {
-            await _LastDesignTimeProjectManager.CloseCurrecaldaLioAsync();
+            await _LastDesignTimeProjectManager.CloseCurrentProjectAsync();
             // Pairs with the initialization request made by _globalFactoryInitializer.
             AffinityAnalysisDesignTimeHelper.RequestForGlobalFactoryShutdown();
         }

@@ -28,8 +28,8 @@ namespace AffinityAnalysis.ViewModel.DesignTime
         public static DesignTimeProjectManager CreateDesignTimeProjectManager()
         {
             DesignTimeProjectManager projectManager = new DesignTimeProjectManager();
-            projectManager.CurrecaldaLio.Name = "Super projet magique";
-            projectManager.CurrecaldaLio.Comments = "Rien à dire";
+            projectManager.CurrentProject.Name = "Super projet magique";
+            projectManager.CurrentProject.Comments = "Rien à dire";
             _LastDesignTimeProjectManager = projectManager;
             return projectManager;
         }
@@ -108,14 +108,14 @@ namespace AffinityAnalysis.ViewModel.DesignTime
                     {
                         // One analysis of each mode, MST and Normal, is added so both kinds appear
                         // in the preview.
-                        ProjectManager.CurrecaldaLio.Analyses.Add(new AnalysisModel(AnalysisSetMode.MST));
-                        ProjectManager.CurrecaldaLio.Analyses.Add(new AnalysisModel(AnalysisSetMode.MST));
+                        ProjectManager.CurrentProject.Analyses.Add(new AnalysisModel(AnalysisSetMode.MST));
+                        ProjectManager.CurrentProject.Analyses.Add(new AnalysisModel(AnalysisSetMode.MST));
                     }
                     else
                     {
                         // Turning off clears every analysis in the project, including any not
                         // added here.
-                        ProjectManager.CurrecaldaLio.Analyses.Clear();
+                        ProjectManager.CurrentProject.Analyses.Clear();
                     }
                     OnUseWithDefaultAnalysesChanged();
                 }
@@ -134,7 +134,7 @@ namespace AffinityAnalysis.ViewModel.DesignTime
         /// </summary>
         public async Task FinishAsync()
         {
-            await _LastDesignTimeProjectManager.CloseCurrecaldaLioAsync();
+            await _LastDesignTimeProjectManager.CloseCurrentProjectAsync();
 
             AffinityAnalysisDesignTimeHelper.RequestForGlobalFactoryShutdown();
         }

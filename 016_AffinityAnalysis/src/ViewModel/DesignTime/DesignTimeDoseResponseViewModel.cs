@@ -284,9 +284,9 @@ namespace AffinityAnalysis.ViewModel.DesignTime
         /// </summary>
         private void UpdateSelectedAnalysis()
         {
-            if (SelectedAnalysisIndex < ProjectManager.CurrecaldaLio.Analyses.Count)
+            if (SelectedAnalysisIndex < ProjectManager.CurrentProject.Analyses.Count)
             {
-                var selectedAnalysis = ProjectManager.CurrecaldaLio.Analyses[SelectedAnalysisIndex];
+                var selectedAnalysis = ProjectManager.CurrentProject.Analyses[SelectedAnalysisIndex];
                 var selectedMST = selectedAnalysis.MergeSets[0].Runs[0].MSTModels[0];
                 // The cast gives both branches of the conditional one type, IProjectItemModel.
                 Context.SelectedItem = IsMSTSelected ? selectedMST : (IProjectItemModel) selectedAnalysis;
@@ -311,8 +311,8 @@ namespace AffinityAnalysis.ViewModel.DesignTime
             if (AppendFakeAnalyses)
             {
                 // Appends both analyses, so with two analyses valid indices are 0 and 1.
-                ProjectManager.CurrecaldaLio.Analyses.Add(_mstAnalysis);
-                ProjectManager.CurrecaldaLio.Analyses.Add(_initialFluorescenceAnalysis);
+                ProjectManager.CurrentProject.Analyses.Add(_mstAnalysis);
+                ProjectManager.CurrentProject.Analyses.Add(_initialFluorescenceAnalysis);
             }
             else
             {
@@ -321,7 +321,7 @@ namespace AffinityAnalysis.ViewModel.DesignTime
                 Context.SelectedItem = null;
                 Context.ClearCurrentContext();
 
-                ProjectManager.CurrecaldaLio.Analyses.Clear();
+                ProjectManager.CurrentProject.Analyses.Clear();
             }
             UpdateSelectedAnalysis();
         }
@@ -333,7 +333,7 @@ namespace AffinityAnalysis.ViewModel.DesignTime
         public async void Dispose()
         {
             // close current project
-            await _DesignTimeObjectBucket.Get<ProjectManager>(_designTimeInstanceID).CloseCurrecaldaLioAsync();
+            await _DesignTimeObjectBucket.Get<ProjectManager>(_designTimeInstanceID).CloseCurrentProjectAsync();
 
             AffinityAnalysisDesignTimeHelper.RequestForGlobalFactoryShutdown();
         }

@@ -16,9 +16,9 @@ namespace AffinityAnalysis.ViewModel.DesignTime
         public DesignTimeProjectManager()
             : base(new FakeDataAccess(), UndoManager.Instance)
         {
-            // Blocks until the temporary project exists, so CurrecaldaLio is set once
+            // Blocks until the temporary project exists, so CurrentProject is set once
             // construction ends.
-            NewTemporaryCurrecaldaLioAsync().Wait();
+            NewTemporaryCurrentProjectAsync().Wait();
         }
 
         protected override Task<ProjectModel> LoadProject(IDataStorageWrapper dataStorageWrapper, Project projectEntity)

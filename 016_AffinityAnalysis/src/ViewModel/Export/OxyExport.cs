@@ -843,12 +843,12 @@ namespace AffinityAnalysis.ViewModel.Export
 
         public static void ExportWithDialog(ProjectManager projectManager, AnalysisModel currentAnalysis, string fileNameSuffix, Action<FileInfo> exportAction)
         {
-            if (projectManager.CurrecaldaLio == null)
+            if (projectManager.CurrentProject == null)
             {
                 return;
             }
 
-            var defaultName = projectManager.CurrecaldaLio.GetDefaultNameForProjectRelatedFiles(currentAnalysis, fileNameSuffix);
+            var defaultName = projectManager.CurrentProject.GetDefaultNameForProjectRelatedFiles(currentAnalysis, fileNameSuffix);
             ExportWithDialog(defaultName, exportAction);
         }
 

@@ -64,11 +64,11 @@ namespace AffinityAnalysis.ViewModel.ProjectTree
             CollectionItemDisposer.MonitorCollectionToDisposeRemovedItems(this.Analyses);
             // Uses the still-current project so its hierarchy and synchronizer are disposed before
             // the switch; a null project skips this.
-            projectProjectManager.CurrecaldaLioChanging += (sender, args) => RegisterProject(this.ProjectManager.CurrecaldaLio, false);
-            projectProjectManager.CurrecaldaLioChanged += (sender, args) => RegisterProject(this.ProjectManager.CurrecaldaLio, true);
+            projectProjectManager.CurrentProjectChanging += (sender, args) => RegisterProject(this.ProjectManager.CurrentProject, false);
+            projectProjectManager.CurrentProjectChanged += (sender, args) => RegisterProject(this.ProjectManager.CurrentProject, true);
             // Registers the project already open at construction, because the changed event only
             // covers later switches.
-            RegisterProject(projectProjectManager.CurrecaldaLio, true);
+            RegisterProject(projectProjectManager.CurrentProject, true);
         }
 
         public ProjectManager<ProjectModel> ProjectManager { get; private set; }

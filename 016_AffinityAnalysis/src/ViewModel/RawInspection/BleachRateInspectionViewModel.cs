@@ -197,7 +197,7 @@ namespace AffinityAnalysis.ViewModel.RawInspection {
         return;
       }
 
-      var filePath = RawDataInspectionExportHelper.GetDefaultNameForRawDataExportFile(Context, _projectManager.CurrecaldaLio, "CapillaryScanRawData");
+      var filePath = RawDataInspectionExportHelper.GetDefaultNameForRawDataExportFile(Context, _projectManager.CurrentProject, "CapillaryScanRawData");
 
       string newFileName = GlobalFactory.Instance.Resolve<IIOService>()
         .SaveFileDialog(filePath, "Excel Spreadsheet (*.xlsx)|*.xlsx|csv files (*.csv)|*.csv");

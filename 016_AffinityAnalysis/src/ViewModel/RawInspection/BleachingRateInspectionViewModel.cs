@@ -160,7 +160,7 @@ namespace AffinityAnalysis.ViewModel.RawInspection
                 MessageBox.Show("No data in context was found. No export will be created");
                 return;
             }
-            var selectedPath = RawDataInspectionExportHelper.GetDefaultNameForRawDataExportFile(Context, _projectManager.CurrecaldaLio, "BleachingRateRawData");
+            var selectedPath = RawDataInspectionExportHelper.GetDefaultNameForRawDataExportFile(Context, _projectManager.CurrentProject, "BleachingRateRawData");
             var fileName = GlobalFactory.Instance.Resolve<IIOService>().SaveFileDialog(selectedPath, "Excel Spreadsheet (*.xlsx)|*.xlsx|csv files (*.csv)|*.csv");
 
             if (string.IsNullOrEmpty(fileName)) return;

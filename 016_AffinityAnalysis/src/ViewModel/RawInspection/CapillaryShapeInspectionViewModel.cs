@@ -192,7 +192,7 @@ namespace AffinityAnalysis.ViewModel.RawInspection
                 return;
             }
 
-            var defaultFileName = RawDataInspectionExportHelper.GetDefaultNameForRawDataExportFile(Context, _projectManager.CurrecaldaLio, "CapillaryShapeRawData");
+            var defaultFileName = RawDataInspectionExportHelper.GetDefaultNameForRawDataExportFile(Context, _projectManager.CurrentProject, "CapillaryShapeRawData");
 
             var saveFileName = GlobalFactory.Instance.Resolve<IIOService>().SaveFileDialog(
                  defaultFileName,

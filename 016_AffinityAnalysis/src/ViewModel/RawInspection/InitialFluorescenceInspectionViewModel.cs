@@ -323,7 +323,7 @@ namespace AffinityAnalysis.ViewModel.RawInspection
                 System.Windows.MessageBox.Show("No data in context was found. No export will be created");
                 return;
             }
-            var defaultName = RawDataInspectionExportHelper.GetDefaultNameForRawDataExportFile(Context, _projectManager.CurrecaldaLio, "InitialFluorescenceRawData");
+            var defaultName = RawDataInspectionExportHelper.GetDefaultNameForRawDataExportFile(Context, _projectManager.CurrentProject, "InitialFluorescenceRawData");
             var path = GlobalFactory.Instance.Resolve<IIOService>().SaveFileDialog(defaultName, "Excel Spreadsheet (*.xlsx)|*.xlsx|csv files (*.csv)|*.csv");
             if (string.IsNullOrEmpty(path))
                 return;

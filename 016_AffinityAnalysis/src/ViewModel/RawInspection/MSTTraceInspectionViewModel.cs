@@ -219,7 +219,7 @@ namespace AffinityAnalysis.ViewModel.RawInspection
                 return;
             }
 
-            var defaultFileName = RawDataInspectionExportHelper.GetDefaultNameForRawDataExportFile(Context, _projectManager.CurrecaldaLio, "MSTTracesRawData");
+            var defaultFileName = RawDataInspectionExportHelper.GetDefaultNameForRawDataExportFile(Context, _projectManager.CurrentProject, "MSTTracesRawData");
             var filename = GlobalFactory.Instance.Resolve<IIOService>().SaveFileDialog(defaultFileName, "Excel Spreadsheet (*.xlsx)|*.xlsx|csv files (*.csv)|*.csv");
             if (string.IsNullOrEmpty(filename))
                 return;
@@ -516,9 +516,9 @@ namespace AffinityAnalysis.ViewModel.RawInspection
             headerEntries.Add("ProjectName:");
             // Out of context there is no project or analysis set to name, so these cells stay
             // empty.
-            valuesForEntries.Add(outOfContext ? "" : Context.ProjectManager.CurrecaldaLio.Name);
+            valuesForEntries.Add(outOfContext ? "" : Context.ProjectManager.CurrentProject.Name);
             headerEntries.Add("Project-File Path:");
-            valuesForEntries.Add(outOfContext ? "" : Context.ProjectManager.CurrecaldaLio.Path);
+            valuesForEntries.Add(outOfContext ? "" : Context.ProjectManager.CurrentProject.Path);
 
             headerEntries.Add("AnalysisSet:");
             valuesForEntries.Add(outOfContext ? "" : Context.CurrentAnalysis.Caption);

@@ -37,7 +37,7 @@ namespace AffinityAnalysis.ViewModel.RawInspection
         {
             // Opens the export dialog with the proposed name; the chosen file is passed to
             // exportAction.
-            OxyExport.ExportWithDialog(GetDefaultNameForRawDataExportFile(context,projectManager.CurrecaldaLio,fileNameSuffix),
+            OxyExport.ExportWithDialog(GetDefaultNameForRawDataExportFile(context,projectManager.CurrentProject,fileNameSuffix),
                                           exportAction);
         }
     }
