@@ -78,15 +78,7 @@ namespace Custom.SlideListBox
                     }
                     isStoryboardApplied = false;
                     internalIsLoaded = false;
-                    this.Dispatcher.BeginInvoke(new Action(() =>
-                    {
-                        if (internalIsLoaded)
-                        {
-                            return;
-                        }
-                        internalIsLoaded = true;
-                        Init();
-                    }), DispatcherPriority.Loaded);
+                    this.Dispatcher.BeginInvoke(new Action(InitOnce), DispatcherPriority.Loaded);
                     widthAnimation = null;
                     heightAnimation = null;
                     offsetAnimation = null;
@@ -191,15 +183,17 @@ namespace Custom.SlideListBox
         {
             // This is deferred to Loaded priority so the template and item containers exist before
             // the first placement. The flag stops it from running Init a second time.
-            this.Dispatcher.BeginInvoke(new Action(() =>
+            this.Dispatcher.BeginInvoke(new Action(InitOnce), DispatcherPriority.Loaded);
+        }
+
+        private void InitOnce()
+        {
+            if (internalIsLoaded)
             {
-                if (internalIsLoaded)
-                {
-                    return;
-                }
-                internalIsLoaded = true;
-                Init();
-            }), DispatcherPriority.Loaded);
+                return;
+            }
+            internalIsLoaded = true;
+            Init();
         }
 
     /// <summary>
