@@ -462,6 +462,8 @@ namespace CaldaLio
 			{
 				this.MyCapillaries[i].WriteToXL();
 			}
+			// The whole project ends here, so bytes left from a longer earlier save are cut off.
+			this.MyBinaryWriter.BaseStream.SetLength(this.MyBinaryWriter.BaseStream.Position);
 		}
 
 		//---------------------------------------------------------- 
@@ -490,6 +492,7 @@ namespace CaldaLio
 			{
 				this.MyCapillaries[i].WriteToXL();
 			}
+			this.MyBinaryWriter.BaseStream.SetLength(this.MyBinaryWriter.BaseStream.Position);
 		}
 
 		//---------------------------------------------------------- 
@@ -515,8 +518,8 @@ namespace CaldaLio
 		public void WriteToXLOpen()
 		{
 			string path = this.MyPath;
-			// OpenOrCreate does not truncate, so a shorter write leaves old bytes at the end of an
-			// existing file.
+			// OpenOrCreate does not truncate, so the file can be written on at its end; the
+			// whole-project writes cut off what lies beyond their end.
 			this.MyFileStream = new FileStream(path, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Read);
 			// ASCII encoding turns characters above 127 in strings into '?'.
 			MyBinaryWriter = new BinaryWriter(MyFileStream, System.Text.Encoding.ASCII);

@@ -70,6 +70,35 @@ namespace Tests.CaldaLio
         }
 
         [Fact]
+        public void ProjectSavedAgainWithFewerExperimentsReadsBackWithoutTheOldOnes()
+        {
+            var path = Path.GetTempFileName();
+            try
+            {
+                var project = new TPProject(path, "binding");
+                project.AddTPExperiment();
+                project.AddTPExperiment();
+                project.WriteToXLOpen();
+                project.WriteToXLAll2Rec();
+                project.WriteToXLClose();
+
+                var shrunk = new TPProject(path, "binding");
+                shrunk.AddTPExperiment();
+                shrunk.WriteToXLOpen();
+                shrunk.WriteToXLAll2Rec();
+                shrunk.WriteToXLClose();
+
+                var read = new TPProject();
+                read.ReadAnyNtpFileFormatFromFile(path);
+                Assert.Equal(1, read.NumberOfExperiments);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
         public void FileWithoutMagicNumberHasNoVersion()
         {
             var path = Path.GetTempFileName();
