@@ -455,11 +455,11 @@ namespace CaldaLio {
 				if (priority == 3) {
 					ret = (leftPosition2[2] + rightPosition2[2] + leftPosition2[1] + rightPosition2[1] + leftPosition2[0] + rightPosition2[0] + 3) / 6;
 				} else if (priority == 2) {
-					ret = (leftPosition2[2] + rightPosition2[2] + leftPosition2[0] + rightPosition2[0] + 2) / 4;
-				} else if (priority == 1) {
 					ret = (leftPosition2[1] + rightPosition2[1] + leftPosition2[0] + rightPosition2[0] + 2) / 4;
+				} else if (priority == 1) {
+					ret = (leftPosition2[2] + rightPosition2[2] + leftPosition2[0] + rightPosition2[0] + 2) / 4;
 				} else {
-					ret = (leftPosition2[1] + rightPosition2[1] + 1) / 2;
+					ret = (leftPosition2[0] + rightPosition2[0] + 1) / 2;
 				}
 				calculate = true;
 				priority += 4;

@@ -52,6 +52,29 @@ namespace Tests.ShowCapScan
             finally { File.Delete(path); }
         }
 
+        // A peak too low for the threshold clustering is placed by CheckPosition from the levels at
+        // 40, 60 and 80 % of its height (140, 160, 180 over a background of 100) whose crossings are
+        // wide enough. The flanks are straight between the given offsets, one per level on each side.
+        [Theory]
+        [InlineData(-90000, -30000, -15000, 15000, 30000, 50000, 5980000)]   // only 40 % is wide enough
+        [InlineData(-100000, -40000, -35000, 25000, 35000, 40000, 5982500)]  // 80 % and 40 %
+        [InlineData(-100000, -60000, -30000, 10000, 30000, 40000, 5977500)]  // 60 % and 40 %
+        public void LowPeakIsPlacedFromTheLevelsThatPass(int left40, int left60, int left80, int right80, int right60, int right40, int expected)
+        {
+            double[] knotX = { -150000, left40, left60, left80, 0, right80, right60, right40, 110000 };
+            double[] knotY = { 100, 140, 160, 180, 200, 180, 160, 140, 100 };
+            Capillaries scan = new Capillaries(1, 2) { CapDistance = 3000000, CapZero = 0 };
+            for (int x = 0; x <= 9000000; x += 5000)
+            {
+                double y = 100 + 1000 * Math.Exp(-(x - 3000000) * (double)(x - 3000000) / (2 * 150000.0 * 150000.0));
+                int k = Array.FindIndex(knotX, kx => x - 6000000 < kx);
+                if (k > 0) y += knotY[k - 1] - 100 + (knotY[k] - knotY[k - 1]) * (x - 6000000 - knotX[k - 1]) / (knotX[k] - knotX[k - 1]);
+                scan.AddValues(x, (int)Math.Round(y));
+            }
+
+            Assert.Equal(expected, scan.GetCapillaryPositions()[1]);
+        }
+
         [Fact]
         public void FileWithoutTheScanMarkerIsNotLoaded()
         {
