@@ -229,8 +229,8 @@ namespace CaldaLio {
 		/// </summary>
 		private void CheckDirection() {
 			int c = TheTrace.Count;
-			// The trace is reversed only when its first X is not below its last X. Calling this
-			// twice restores the original order.
+			// The trace is reversed only when its first X is not below its last X, so a second
+			// call leaves a reversed trace as it is.
 			if (TheTrace[0].X < TheTrace[c - 1].X) { return; }
 
 			int[] x1 = new int[c];
@@ -625,7 +625,7 @@ namespace CaldaLio {
 			}
 
 			if (direction) {
-				CheckDirection();
+				TheTrace.Reverse();
 			}
 
 			return ret;

@@ -52,6 +52,23 @@ namespace Tests.ShowCapScan
             finally { File.Delete(path); }
         }
 
+        [Fact]
+        public void ScanRecordedRightToLeftKeepsItsOrder()
+        {
+            Capillaries scan = new Capillaries(1, 2) { CapDistance = 3000000, CapZero = 0 };
+            for (int x = 9000000; x >= 0; x -= 20000)
+            {
+                double y = 100;
+                foreach (int p in new[] { 3000000, 6000000 }) y += 1000 * Math.Exp(-(x - p) * (double)(x - p) / (2 * 150000.0 * 150000.0));
+                scan.AddValues(x, (int)Math.Round(y));
+            }
+
+            var positions = scan.GetCapillaryPositions();
+
+            Assert.InRange(positions[0], 2995000, 3005000);
+            Assert.Equal(9000000, scan.Trace[0].X);
+        }
+
         // A peak too low for the threshold clustering is placed by CheckPosition from the levels at
         // 40, 60 and 80 % of its height (140, 160, 180 over a background of 100) whose crossings are
         // wide enough. The flanks are straight between the given offsets, one per level on each side.
