@@ -178,11 +178,10 @@ namespace PririVik.Renletia
     /// </summary>
     public void Dispose()
     {
-      // Disposing the handle also disposes the origin storage it points at, so other users of that
-      // storage lose it too.
+      // The origin storage belongs to whoever opened it and other handles share it, so the handle
+      // only lets go of it.
       if (_originStorage != null)
       {
-        _originStorage.Dispose();
         _originStorage = null;
       }
       _sqlId = null;

@@ -215,9 +215,13 @@ namespace Tests.DataStorage
                 transaction.CommitTransaction();
                 Assert.Same(ds, container.OriginDataStorage);
             }
-            var reopened = new RENLETIAHandle<tContainer>(DS.Open(path).Load<tContainer>(handle.SqlId));
-            using (reopened)
+            // Handles share the storage their objects came from: disposing one leaves it open for the others.
+            using (var storage = DS.Open(path))
+            using (var reopened = new RENLETIAHandle<tContainer>(storage.Load<tContainer>(handle.SqlId)))
+            {
+                new RENLETIAHandle<tContainer>(storage.Load<tContainer>(handle.SqlId)).Dispose();
                 Assert.Equal("held", reopened.GetOrCreateObject().Caption);
+            }
         }
 
         [Fact]
