@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using SciChart.Charting.Common.Extensions;
 using SciChart.Charting.Model.DataSeries;
 using SciChart.Charting.Visuals;
@@ -128,18 +129,24 @@ namespace AffinityAnalysis.Framework {
         }
 
         /// <summary>
-        /// Only the wrapped series changes here; the z list keeps its entry.
+        /// The index is looked up first, so the z at the same index is removed with the point.
         /// </summary>
         public void Remove(double x) {
+            var index = _realSeries.FindIndex(x);
             _realSeries.Remove(x);
+            if (index >= 0) {
+                _zValues.RemoveAt(index);
+            }
         }
 
         public void RemoveAt(int index) {
             _realSeries.RemoveAt(index);
+            _zValues.RemoveAt(index);
         }
 
         public void RemoveRange(int startIndex, int count) {
             _realSeries.RemoveRange(startIndex, count);
+            _zValues.RemoveRange(startIndex, count);
         }
 
         public void Clear() {
@@ -216,7 +223,10 @@ namespace AffinityAnalysis.Framework {
 
         public int? FifoCapacity {
             get { return _realSeries.FifoCapacity; }
-            set { _realSeries.FifoCapacity = value; }
+            set {
+                _realSeries.FifoCapacity = value;
+                TrimFifoZValues();
+            }
         }
 
         public bool HasValues {
@@ -318,23 +328,30 @@ namespace AffinityAnalysis.Framework {
         }
 
         /// <summary>
-        /// These four-value overloads write only the wrapped series, so using them leaves no z for
-        /// the new point.
+        /// These four-value overloads have no z, so each new point gets NaN as its z.
         /// </summary>
         public void Append(double x, double y, double high, double low) {
             _realSeries.Append(x, y, high, low);
+            _zValues.Add(double.NaN);
+            TrimFifoZValues();
         }
 
         public void Append(double x, double y, double high, double low, IPointMetadata metadata) {
             _realSeries.Append(x, y, high, low, metadata);
+            _zValues.Add(double.NaN);
+            TrimFifoZValues();
         }
 
         public void Append(IEnumerable<double> x, IEnumerable<double> y, IEnumerable<double> high, IEnumerable<double> low) {
             _realSeries.Append(x, y, high, low);
+            _zValues.AddRange(x.Select(value => double.NaN));
+            TrimFifoZValues();
         }
 
         public void Append(IEnumerable<double> x, IEnumerable<double> y, IEnumerable<double> high, IEnumerable<double> low, IEnumerable<IPointMetadata> metadata) {
             _realSeries.Append(x, y, high, low, metadata);
+            _zValues.AddRange(x.Select(value => double.NaN));
+            TrimFifoZValues();
         }
 
         /// <summary>
@@ -350,18 +367,22 @@ namespace AffinityAnalysis.Framework {
 
         public void Insert(int index, double x, double y, double high, double low) {
             _realSeries.Insert(index, x, y, high, low);
+            _zValues.Insert(index, double.NaN);
         }
 
         public void Insert(int index, double x, double y, double high, double low, IPointMetadata metadata) {
             _realSeries.Insert(index, x, y, high, low, metadata);
+            _zValues.Insert(index, double.NaN);
         }
 
         public void InsertRange(int startIndex, IEnumerable<double> x, IEnumerable<double> y, IEnumerable<double> high, IEnumerable<double> low) {
             _realSeries.InsertRange(startIndex, x, y, high, low);
+            _zValues.InsertRange(startIndex, x.Select(value => double.NaN));
         }
 
         public void InsertRange(int startIndex, IEnumerable<double> x, IEnumerable<double> y, IEnumerable<double> high, IEnumerable<double> low, IEnumerable<IPointMetadata> metadata) {
             _realSeries.InsertRange(startIndex, x, y, high, low, metadata);
+            _zValues.InsertRange(startIndex, x.Select(value => double.NaN));
         }
 
         public IList<double> HighValues {
@@ -387,6 +408,7 @@ namespace AffinityAnalysis.Framework {
         public void Append(double x, double z, params double[] yValues) {
             _realSeries.Append(x, yValues);
             _zValues.Add(z);
+            TrimFifoZValues();
         }
 
         /// <summary>
@@ -396,16 +418,19 @@ namespace AffinityAnalysis.Framework {
         public void Append(IEnumerable<double> x, IEnumerable<double> z, params IEnumerable<double>[] yValues) {
             _realSeries.Append(x, yValues);
             _zValues.AddRange(z);
+            TrimFifoZValues();
         }
 
         public void Append(IEnumerable<double> x, IEnumerable<double> y, IEnumerable<double> z, IEnumerable<double> high, IEnumerable<double> low) {
             _realSeries.Append(x, y, high, low);
             _zValues.AddRange(z);
+            TrimFifoZValues();
         }
 
         public void Append(double x, double y, double z, double high, double low) {
             _realSeries.Append(x, y, high, low);
             _zValues.Add(z);
+            TrimFifoZValues();
         }
 
         public void Update(double x, double y, double z, double high, double low) {
@@ -430,6 +455,16 @@ namespace AffinityAnalysis.Framework {
             // z is inserted at the same start index; its count must equal that of x, y, high and
             // low.
             _zValues.InsertRange(startIndex, z);
+        }
+
+        /// <summary>
+        /// A FIFO series drops its oldest points past the capacity; the z list drops as many from
+        /// its start.
+        /// </summary>
+        private void TrimFifoZValues() {
+            if (_zValues.Count > _realSeries.Count) {
+                _zValues.RemoveRange(0, _zValues.Count - _realSeries.Count);
+            }
         }
     }
 }

@@ -94,6 +94,29 @@ namespace Tests.AffinityAnalysisSteps
             Assert.Empty(series.ZValues);
             Assert.Equal(3, clone.Count);
         }
+
+        [Fact]
+        public void HlcSeriesWithZKeepsZInStepWhenPointsGoOrComeWithoutZ()
+        {
+            var series = new HlczDataSeries();
+            var x = new[] { 1.0, 2, 3, 4, 5 };
+            series.Append(x, x, new[] { 10.0, 20, 30, 40, 50 }, x, x);
+            series.RemoveAt(0);
+            series.Remove(3.0);
+            series.RemoveRange(0, 1);
+            Assert.Equal(new[] { 40.0, 50 }, series.ZValues);
+
+            series.Append(6, 6, 7, 5);
+            series.Insert(0, 0.5, 1, 2, 0);
+            series.InsertRange(0, new[] { 0.1 }, new[] { 1.0 }, new[] { 2.0 }, new[] { 0.0 });
+            Assert.Equal(series.Count, series.ZValues.Count);
+            Assert.Equal(40.0, (double)series.ToHitTestInfo(2).ZValue);
+
+            var fifo = new HlczDataSeries { FifoCapacity = 2 };
+            fifo.Append(x, x, new[] { 10.0, 20, 30, 40, 50 }, x, x);
+            fifo.Append(6, 6, 60, 6, 6);
+            Assert.Equal(new[] { 50.0, 60 }, fifo.ZValues);
+        }
     }
 
     public class ExcelReportTests : IDisposable
