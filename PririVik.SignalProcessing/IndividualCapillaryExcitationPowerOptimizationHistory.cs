@@ -165,21 +165,23 @@ namespace PririVik.SignalProcessing
 
 			var validEvidence =
 				_evidence.Where(pt => pt.Y >= BrightnessMinLimit && pt.Y <= BrightnessMaxLimit).ToList();
+			double? bisectionGuess = null;
 
 			if (validEvidence.Count == 0)
 			{
 				// When nothing is in range but both sides are bracketed, the guess bisects between
-				// the dimmest too-bright power and the brightest too-dark power.
+				// the dimmest too-bright power and the brightest too-dark power. The fit below is
+				// still made, from the bracketing points, for the Get...WithinSpecs methods.
 				if (TooDarkEvidence.Any() && TooBrightEvidence.Any())
 				{
 					double xMinFromBright = TooBrightEvidence.Min(pt => pt.X);
 					double xMaxFromDark = TooDarkEvidence.Max(pt => pt.X);
-					return (xMinFromBright + xMaxFromDark)/2.0;
+					bisectionGuess = (xMinFromBright + xMaxFromDark)/2.0;
 				}
 				// Only one side seen: jump to the opposite power limit. No regression is produced,
 				// which the Get...WithinSpecs methods read as an infinite result.
-				if (TooBrightEvidence.Any()) return _excitationPowerLowerLimit;
-				if (TooDarkEvidence.Any()) return _excitationPowerUpperLimit;
+				else if (TooBrightEvidence.Any()) return _excitationPowerLowerLimit;
+				else if (TooDarkEvidence.Any()) return _excitationPowerUpperLimit;
 			}
 
 			var linearRegressionCandidateEvidence = validEvidence.ToList();
@@ -218,7 +220,7 @@ namespace PririVik.SignalProcessing
 
 			System.Diagnostics.Trace.Assert(!double.IsNaN(linearRegressionEstimate));
 
-			return TrimExcitationPowerValueToMeasurableRange(linearRegressionEstimate);
+			return bisectionGuess ?? TrimExcitationPowerValueToMeasurableRange(linearRegressionEstimate);
 		}
 
 		public double TrimExcitationPowerValueToMeasurableRange(double excitationPowerValue)

@@ -348,6 +348,19 @@ namespace Tests.SignalProcessing
         }
 
         [Fact]
+        public void SteepSampleBracketedCloselyIsFittedBetweenItsTwoPowers()
+        {
+            var history = new IndividualCapillaryExcitationPowerOptimizationHistory(6000, 5000, 4000, 10, "E1");
+            history.RegisterNewMeasurement(40, 3000, false);
+            history.RegisterNewMeasurement(44, 7000, false);
+            Assert.False(history.NeedsToTestNextExcitationPower(out var next));
+            Assert.Equal(42, next, 6);
+            Assert.Equal(41, history.GetLowestExcitationWithinSpecs(), 6);
+            Assert.Equal(43, history.GetHighestExcitationWithinSpecs(), 6);
+            Assert.Equal(42, history.GetOptimalExcitationWithinSpecs(), 6);
+        }
+
+        [Fact]
         public void TooBrightEvenAtLowestPower()
         {
             var history = Optimize("B1", 10000);
