@@ -387,9 +387,10 @@ namespace LanveRo.Model.Fitting
                 var lowerBoundFit = fitParameter.IsFixed ? en : fitParameter.LowerBoundConstraint;
                 // For a free Kd, the constraint is replaced by two decades around the dose range.
                 // For example, doses 0.1 to 1000 give bounds of 0.001 to 100000. These bounds are
-                // not clamped to the user constraints.
+                // not clamped to the user constraints. A zero-dose control is left out of the
+                // lowest dose, as the simplex works on log10(Kd).
                 if ((FitParameterType.FitParameterTypes)fitParameter.FitParameterType == FitParameterType.FitParameterTypes.kd_kd && !fitParameter.IsFixed && (rawData.XValues.Count() != 0))
-                   lowerBoundFit = rawData.XValues.Min() * 0.01;
+                   lowerBoundFit = rawData.XValues.Where(dose => dose > 0).DefaultIfEmpty().Min() * 0.01;
 
                 var upperBoundFit = fitParameter.IsFixed ? en : fitParameter.UpperBoundConstraint;
                 if ((FitParameterType.FitParameterTypes)fitParameter.FitParameterType == FitParameterType.FitParameterTypes.kd_kd && !fitParameter.IsFixed && (rawData.XValues.Count() != 0))
@@ -415,14 +416,15 @@ namespace LanveRo.Model.Fitting
                     significantDigits = 3;
                     break;
                 case FitParameterType.FitParameterTypes.kd_kd:
-                    // Geometric mean of the lowest and highest dose. For example, 0.1 and 1000
-                    // give 10^((−1 + 3)/2) = 10. A dose of zero or below gives NaN or zero.
-                    value = Math.Pow(10, (Math.Log10(sortedRawData.XValues.Max()) + Math.Log10(sortedRawData.XValues.Min())) / 2);
+                    // Geometric mean of the lowest dose above zero and the highest dose. For
+                    // example, 0.1 and 1000 give 10^((−1 + 3)/2) = 10. Without a dose above zero it
+                    // gives NaN or zero.
+                    value = Math.Pow(10, (Math.Log10(sortedRawData.XValues.Max()) + Math.Log10(sortedRawData.XValues.Where(dose => dose > 0).DefaultIfEmpty().Min())) / 2);
                     significantDigits = 2;
                     break;
                 case FitParameterType.FitParameterTypes.kd_ct:
                     // Half the Kd starting guess. For example, doses 0.1 to 1000 give 5.
-                    value = Math.Pow(10, (Math.Log10(sortedRawData.XValues.Max()) + Math.Log10(sortedRawData.XValues.Min())) / 2) / 2;
+                    value = Math.Pow(10, (Math.Log10(sortedRawData.XValues.Max()) + Math.Log10(sortedRawData.XValues.Where(dose => dose > 0).DefaultIfEmpty().Min())) / 2) / 2;
                     significantDigits = 2;
                     break;
                 default:

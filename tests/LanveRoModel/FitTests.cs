@@ -68,6 +68,16 @@ namespace Tests.LanveRoModel
             Assert.False(double.IsNaN(run.Variances[2]));
         }
 
+        [Fact]
+        public void KdFitWithAZeroDoseControlRecoversKd()
+        {
+            var run = Kd(Series(KdDoses.Concat(new[] { 0.0 }), x => Binding(x, 800, 850, 20, 5)));
+
+            Assert.False(run.Failed);
+            Assert.Equal(20, run.Outputs[2], 1);
+            Assert.Equal(KdDoses.Min() * 0.01, run.Lower[2], 9);
+        }
+
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
