@@ -60,9 +60,9 @@ namespace PririVik.SignalProcessing
 			for (ushort numSteps = 0; numSteps < NumDataPoints; ++numSteps)
 			{
 				double posValue = PosRangeMin + posStep*Convert.ToDouble(numSteps);
-				// Uses exp(-pi * d^2 / w^2), a Gaussian whose area is height times width.
-				// PeakBaseline is stored but not added here.
-				double fluoValue = PeakHeight*Math.Exp(-Math.PI*Math.Pow(posValue - PeakCenter, 2.0)/dampingFactor);
+				// Uses exp(-pi * d^2 / w^2), a Gaussian whose area is height times width, on top of
+				// PeakBaseline.
+				double fluoValue = PeakBaseline + PeakHeight*Math.Exp(-Math.PI*Math.Pow(posValue - PeakCenter, 2.0)/dampingFactor);
 				if (FluoNoise > 0.0)
 				{
 					// Adds noise uniform in plus or minus FluoNoise / 2.

@@ -44,6 +44,14 @@ namespace Tests.SignalProcessing
             Assert.Equal(0.3, analysis.CapillaryCenter, 1);
         }
 
+        [Fact]
+        public void SimulatedShapeSitsOnItsBaseline()
+        {
+            var trace = new CapShapeSimulator(51, peakBaseline: 200).CapShapeTrace;
+            Assert.Equal(200, trace[0].Y, 3);
+            Assert.Equal(1200, trace.Max(p => p.Y), 0);
+        }
+
         [Theory]
         [InlineData(19, 1000.0, 100, 0.0)]  // too few points
         [InlineData(50, 0.0, 100, 0.0)]     // flat, no signal above the borders
