@@ -192,11 +192,9 @@ namespace Custom.HeaderTreeView
 
                 _visibleHeaders.Add(new VisibleItem { Item = hti, HeaderHeight = hti.HeaderHeight });
 
-                // The recursion is driven from the caller's hit test, which keeps running after
-                // this return, so the next filter call must not overwrite _nextItem with this same
-                // item.
+                // The hit test below starts at this item itself, so its first filter call must not
+                // take this same item as _nextItem.
                 _skipFirst = true;
-                return;
             }
 
             _nextItem = null;
