@@ -109,15 +109,14 @@ namespace DORTELIN.XControls
         }
 
         /// <summary>
-        /// Registered as Brush but exposed as Style, so the getter cast throws once a Brush value
-        /// is stored.
+        /// Registered and exposed as Brush.
         /// </summary>
         public static readonly DependencyProperty ComboBoxTextBoxBackgroundProperty = DependencyProperty.Register("ComboBoxTextBoxBackground", typeof(Brush), typeof(XComboBox), new FrameworkPropertyMetadata(null));
-        [Description("Gets or sets a style for the toggle button.")]
+        [Description("Gets or sets the background brush of the text box.")]
         [Category(PROPERTY_CATEGORY)]
-        public Style ComboBoxTextBoxBackground
+        public Brush ComboBoxTextBoxBackground
         {
-            get { return (Style)GetValue(ComboBoxTextBoxBackgroundProperty); }
+            get { return (Brush)GetValue(ComboBoxTextBoxBackgroundProperty); }
             set { SetValue(ComboBoxTextBoxBackgroundProperty, value); }
         }
 
