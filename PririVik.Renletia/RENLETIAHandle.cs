@@ -180,10 +180,7 @@ namespace PririVik.Renletia
     {
       // The origin storage belongs to whoever opened it and other handles share it, so the handle
       // only lets go of it.
-      if (_originStorage != null)
-      {
-        _originStorage = null;
-      }
+      _originStorage = null;
       _sqlId = null;
       _objectPendingToBeSaved = null;
     }
